@@ -1,0 +1,7 @@
+using SharedSDKUtils;
+
+namespace RainierClientSDK {
+    public interface IPlayerInfo {
+        void Update(MatchInfo matchInfo);
+    }
+}

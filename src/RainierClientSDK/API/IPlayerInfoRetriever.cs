@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+namespace RainierClientSDK {
+    public interface IPlayerInfoRetriever {
+        IEnumerable<IPlayerInfo> GetAllPlayerInfos();
+    }
+}

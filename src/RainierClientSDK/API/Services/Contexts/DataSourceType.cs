@@ -1,0 +1,9 @@
+namespace RainierClientSDK.source.ContentLoader {
+    public enum DataSourceType {
+        AssetBundle,
+        Resource,
+        Local,
+        Web,
+        UnityWebRequest,
+    }
+}

@@ -1,0 +1,11 @@
+namespace RainierClientSDK.source.ContentLoader.Strategies
+{
+    public enum ContentLoaderStrategy
+    {
+        AssetBundle,
+        Resource,
+        Local,
+        Remote,
+        Default
+    }
+}

@@ -1,0 +1,7 @@
+namespace RainierClientSDK.source.ContentLoader.Strategies.Contexts
+{
+    public interface IContentLoaderStrategyContext
+    {
+        ContentLoaderStrategy Strategy { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RainierClientSDK.Inventory.Models {
+    public struct CurrencyData {
+        public string id;
+        public int amount;
+    }
+}

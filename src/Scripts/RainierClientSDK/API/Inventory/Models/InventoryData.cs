@@ -1,0 +1,6 @@
+namespace RainierClientSDK.Inventory.Models {
+    public struct InventoryData {
+        public string id;
+        public int count;
+    }
+}

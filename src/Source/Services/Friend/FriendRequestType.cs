@@ -1,0 +1,7 @@
+namespace RainierClientSDK.source.Friend {
+    public enum FriendRequestType {
+        None,
+        Incoming,
+        Outgoing,
+    }
+}
