@@ -154,7 +154,7 @@ namespace RainierClientSDK
 					Thread.Sleep(1000);
 					SelectRandomInput();
 				}
-				else if (lastOperation != null && match.matchState == MatchState.WaitingForPlayers)
+				else if (lastOperation != null && match.matchState == MatchInfo.MatchState.Idle)
 				{
 					string lastOperationID = lastOperation.operationID;
 					Thread.Sleep(1000);

@@ -1,21 +1,13 @@
 using ClientNetworking;
-using ClientNetworking.Logger;
 using ClientNetworking.Models;
 using ClientNetworking.Models.Account;
 using ClientNetworking.Models.WebSocket;
 using MockPlatformSDK;
 using RainierClientSDK.Inventory.Models;
-using RainierClientSDK.source.FeatureFlags;
-using RainierClientSDK.source.Friends;
-using RainierClientSDK.source.GameServers;
 using RainierClientSDK.source.Matchmaking;
 using RainierClientSDK.source.Query;
-using RainierClientSDK.source.Telemetry;
 using RainierClientSDK.source.TimeProviderImplementation;
 using RainierClientSDK.source.Commerce;
-using RainierClientSDK.source.Profile;
-using RainierClientSDK.source.Leaderboards;
-using RainierClientSDK.source.PlayerData.CardDex;
 using SharedLogicUtils.Config;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.Config;
@@ -27,11 +19,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using RainierClientSDK.source.Client;
 using SharedLogicUtils.source;
-using BuildAndBattle;
-using BuildAndBattle.source;
-using RainierClientSDK.source.Matchmaking.PrivateMatch;
+using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 
 namespace RainierClientSDK
 {

@@ -6,7 +6,6 @@ using RainierClientSDK.source.ContentLoader;
 using MockPlatformSDK;
 using RainierClientSDK.source.Game;
 using RainierClientSDK.source.OfflineMatch;
-using Rainier;
 using RainierClientSDK.Inventory;
 using RainierClientSDK.source.Commerce;
 using RainierClientSDK.source.Commerce.Implementations;

@@ -5,7 +5,6 @@ using ClientNetworking.Models.Account;
 using ClientNetworking.Models.Profile;
 using ClientNetworking.Models.Query;
 using ClientNetworking.Models.Migration;
-using ClientNetworking.Models.Telemetry;
 using ClientNetworking.Models.WebSocket;
 using System;
 using System.Collections.Generic;

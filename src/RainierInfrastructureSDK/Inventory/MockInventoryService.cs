@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using ClientNetworking.Models.Inventory;
 using Newtonsoft.Json;
-using RainierClientSDK.Compendium;
-using RainierItems;
 using SharedLogicUtils.CompendiumLoader;
 using SharedLogicUtils.DataTypes;
-using SharedLogicUtils.Inventory;
 namespace RainierClientSDK.Inventory;
 
 public class MockInventoryService : IInventoryService

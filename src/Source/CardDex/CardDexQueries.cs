@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using ClientNetworking;
-using ClientNetworking.Models.Accessors;
 using ClientNetworking.Models.Inventory;
 using RainierClientSDK.Query;
 using RainierClientSDK.source.Query;

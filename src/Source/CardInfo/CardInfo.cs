@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using MatchLogic;
 using RainierClientSDK.Query;
-using RainierClientSDK.source.Mocks.PlatformSDK.Services;
 using RainierClientSDK.source.Query;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.Services.Query.Contexts;

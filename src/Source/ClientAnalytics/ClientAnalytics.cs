@@ -1,6 +1,5 @@
 using RainierClientSDK.Query;
 using RainierClientSDK.source.Query;
-using RainierClientSDK.source.QueryInterface;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.DataTypes.ClientAnalytics;
 using SharedLogicUtils.source.DataTypes;

@@ -1,8 +1,5 @@
-using CachedQueryExecutables;
-using Compendium;
 using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.Query;
-using Rainier;
 using MatchLogic;
 using Newtonsoft.Json;
 using SharedLogicUtils.Config;
@@ -13,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using BuildAndBattle;
 
 
 namespace RainierClientSDK.Inventory

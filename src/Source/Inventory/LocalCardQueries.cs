@@ -1,5 +1,4 @@
 using RainierClientSDK.Inventory.Models;
-using Rainier;
 using MatchLogic;
 using SharedLogicUtils.Config;
 using SharedLogicUtils.DataTypes;

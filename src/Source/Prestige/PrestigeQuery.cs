@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.DataTypes.Analytics;
 using SharedLogicUtils.source.DataTypes.Prestige;
-using SharedLogicUtils.source.DataTypes.Rewards;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using SharedLogicUtils.source.Services.Query.Responses;
 using SharedLogicUtils.Utils;

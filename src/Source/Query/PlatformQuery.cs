@@ -30,15 +30,15 @@ namespace RainierClientSDK.Query
             this.client = client;
         }
 
-        public async Task<Dictionary<source.DataTypes.CurrencyType, long>> GetCurrencyAsync(Action<ErrorResponse> onError)
+        public async Task<Dictionary<SharedLogicUtils.source.DataTypes.CurrencyType, long>> GetCurrencyAsync(Action<ErrorResponse> onError)
         {
-            Dictionary<source.DataTypes.CurrencyType, long> currencies = new Dictionary<source.DataTypes.CurrencyType, long>();
+            Dictionary<SharedLogicUtils.source.DataTypes.CurrencyType, long> currencies = new Dictionary<SharedLogicUtils.source.DataTypes.CurrencyType, long>();
             await client.GetWalletAsync(
                 new ResponseHandler<GetWalletResponse>((IClient sdk, GetWalletResponse message) =>
                 {
                     foreach (CurrencyStackInfo s in message.currencyStacks)
                     {
-                        if(!Enum.TryParse(s.name, out source.DataTypes.CurrencyType currency))
+                        if(!Enum.TryParse(s.name, out SharedLogicUtils.source.DataTypes.CurrencyType currency))
                         {
                             onError?.Invoke(ErrorResponseUtils.GetErrorResponse(42035, $"unknown currency with name '{s.name}'"));
                             continue;
@@ -53,7 +53,7 @@ namespace RainierClientSDK.Query
                     onError?.Invoke(InventoryServiceUtils.ToShared(error));
                 }));
 
-            foreach (source.DataTypes.CurrencyType c in Enum.GetValues(typeof(SharedLogicUtils.source.DataTypes.CurrencyType)))
+            foreach (SharedLogicUtils.source.DataTypes.CurrencyType c in Enum.GetValues(typeof(SharedLogicUtils.source.DataTypes.CurrencyType)))
             {
                 if(!currencies.ContainsKey(c))
                 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using CardDatabase.DataAccess;
-using CardDatabase.DataAccess.Localization;
 using MatchLogic;
-using SharedLogicUtils.InferResource;
 
 namespace RainierClientSDK
 {
@@ -188,7 +186,7 @@ namespace RainierClientSDK
             
             bool isSwapAction = actionSelection.subActionType == SubAction.SubActionType.SwapActive;
             bool canPerformAction = actionSelection.selfMeetsEnergyReqs;
-            CardAction action = matchInfo?.GetAction(actionSelection.selectionOriginActionID);
+            CardAction action = matchInfo?.GetAction(actionSelection.selectionOriginActionID) as CardAction;
 
             foreach (ActionOption actionOption in actionSelection.options)
             {

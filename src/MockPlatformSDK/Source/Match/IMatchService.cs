@@ -4,7 +4,7 @@ namespace MockPlatformSDK
 
     public interface IMatchService
     {
-        void SendEnterMatchmaking(string gameType);
+        void SendEnterMatchmaking(SharedLogicUtils.source.Services.Query.Contexts.MatchmakingContext matchmakingContext);
         void SendRequestMatch(string gameType, string opponentID);
         void SendAcceptRequest(string gameType, string opponentID);
         void GetPlayerList(string gameType);

@@ -1,4 +1,3 @@
-using ClientNetworking.Token;
 using ClientNetworking;
 using ClientNetworking.Models.Config;
 using CardDatabase.DataAccess;

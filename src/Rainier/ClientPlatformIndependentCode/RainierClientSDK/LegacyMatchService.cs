@@ -1,7 +1,6 @@
 using SharedSDKUtils;
 using MockPlatformSDK;
 using Newtonsoft.Json;
-using static SharedSDKUtils.RainierEnums;
 using RainierClientSDK;
 using MatchLogic;
 

@@ -556,7 +556,7 @@ namespace RainierClientSDK
                 return false;
             }
             
-            if (match.matchState != MatchState.CONTINUE || match.sendingMsg)
+            if (match.matchState == MatchInfo.MatchState.Processing || match.sendingMsg)
                 return false;
             
             PlayerOperation playerOperation = CreateUseCardOperation(fromEntityID, actionGuid, match, accountId, player);
@@ -579,7 +579,7 @@ namespace RainierClientSDK
                 return false;
             }
             
-            if (match.matchState != MatchState.CONTINUE || match.sendingMsg)
+            if (match.matchState == MatchInfo.MatchState.Processing || match.sendingMsg)
                 return false;
             
             PlayerOperation playerOperation = CreatePlaceCardOperation(fromEntityID, targetPos, match, accountId);
@@ -602,7 +602,7 @@ namespace RainierClientSDK
                 return false;
             }
             
-            if (match.matchState != MatchState.CONTINUE || match.sendingMsg)
+            if (match.matchState == MatchInfo.MatchState.Processing || match.sendingMsg)
                 return false;
             
             PlayerOperation playerOperation = CreateAttachCardOperation(fromEntityID, targetEntityID, match, accountId);
@@ -626,7 +626,7 @@ namespace RainierClientSDK
                 return false;
             }
             
-            if (match.matchState != MatchState.CONTINUE || match.sendingMsg)
+            if (match.matchState == MatchInfo.MatchState.Processing || match.sendingMsg)
                 return false;
             
             PlayerOperation playerOperation = CreateEvolveCardOperation(fromEntityID, targetEntityID, match, accountId);
@@ -643,7 +643,7 @@ namespace RainierClientSDK
         {
             RainierServiceLogger.Log("CanEndTurn");
             
-            if (match.matchState != MatchState.CONTINUE || match.sendingMsg)
+            if (match.matchState == MatchInfo.MatchState.Processing || match.sendingMsg)
             {
                 RainierServiceLogger.Log($"CanEndTurn result:{false.ToString()}");
                 return false;
@@ -686,7 +686,7 @@ namespace RainierClientSDK
         {
             RainierServiceLogger.Log("CanRetreat");
             bool result;
-            if ((player == 1 || (player == 0 && match.isPlayer1)? match.GetMatchEntities(BoardPos.P1_RETREAT) : match.GetMatchEntities(BoardPos.P2_RETREAT)).Count == 0 || match.matchState != MatchState.CONTINUE
+            if ((player == 1 || (player == 0 && match.isPlayer1)? match.GetMatchEntities(BoardPos.P1_RETREAT) : match.GetMatchEntities(BoardPos.P2_RETREAT)).Count == 0 || match.matchState == MatchInfo.MatchState.Processing
                  || match.sendingMsg)
             {
                 result = false;
@@ -733,7 +733,7 @@ namespace RainierClientSDK
                 return false;
             }
             
-            if (match.matchState != MatchState.CONTINUE || match.sendingMsg)
+            if (match.matchState == MatchInfo.MatchState.Processing || match.sendingMsg)
                 return false;
             
             PlayerOperation playerOperation = CreateAttachCardOperation(fromEntityID, targetEntityID, match, accountId);

@@ -13,7 +13,7 @@ namespace RainierClientSDK
         public BoardPos currentPos { get; }
         public bool isMyCard { get; }
         public bool isEnergy { get; }
-        public bool isDaldedor { get; }
+        public bool isPokemon { get; }
         public bool isTrainer { get; }
 
         ReadOnlyCollection<AppliedStatusEffect> posStatusEffects { get; }

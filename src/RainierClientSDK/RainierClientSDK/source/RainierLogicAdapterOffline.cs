@@ -10,10 +10,6 @@ using SharedSDKUtils;
 using RainierClientSDK.source.Game;
 using RainierClientSDK.source.OfflineMatch;
 using TimeProvider.source;
-using CardDexSharedTypes.source.PlayerCustomization;
-using MatchLogic.source.MatchLogic.MatchData;
-using MatchLogic.source.MatchLogic.MatchOperation.DataObjects;
-using CardDexSharedTypes.source.Services;
 using SharedLogicUtils.DataTypes;
 
 namespace RainierClientSDK

@@ -1,6 +1,5 @@
 using ClientNetworking.Models.Inventory;
 using RainierClientSDK.Inventory.Models;
-using RainierClientSDK.source.Constants;
 using RainierClientSDK.source.Inventory.Booster;
 using RainierClientSDK.source.Inventory.Deck;
 using RainierClientSDK.source.Inventory.Outfit;
@@ -35,6 +34,8 @@ namespace RainierClientSDK.Inventory
         {
             deckQueries = new LocalDeckQueries(inventoryService, collectionService, localSaveDirectory, logger);
         }
+
+        public async Task<bool> Setup(InventoryConfig inventoryConfig, ILogger logger, Action<ErrorResponse> onError) { return true; }
 
         public int GetDeckCustomizationCount(string id) { return 0; }
 

@@ -1,5 +1,4 @@
 using ClientNetworking.Models.Inventory;
-using MatchLogic.source.Data.User;
 using RainierClientSDK.source.Utils;
 using RainierClientSDK.source.Wallet;
 using SharedLogicUtils.CompendiumLoader;

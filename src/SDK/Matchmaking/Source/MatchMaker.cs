@@ -1,7 +1,4 @@
-using LobbyLogic.LobbyState.Host;
 using MatchLogic;
-using MatchLogic.Match;
-using MatchLogic.Match.Logging;
 using System;
 using System.Threading;
 using ClientNetworking;
@@ -12,6 +9,7 @@ using CancellationToken = ClientNetworking.Models.Matchmaking.CancellationToken;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.Utils;
 using System.Collections.Generic;
+using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 
 namespace RainierClientSDK.source.Matchmaking
 {

@@ -8,24 +8,13 @@ using System.Threading;
 using ClientNetworking;
 using ClientNetworking.Models;
 using ClientNetworking.Models.Matchmaking;
-using CardDexSharedTypes.Types;
-using LobbyLogic.LobbyState.Lobby.ClientLobby;
-using LobbyLogic.LobbyState.Message;
-using LobbyLogic.LobbyState.Player;
-using MatchLogic.Match.Logging;
-using RPC.Packets;
-using RPC.Packets.PlayerToLobbyMessages.JoiningLobby;
-using RPC.Packets.PlayerToLobbyMessages.LobbyStageMessages;
-using RPC.Packets.PlayerToLobbyMessages.LobbyStageMessages.DeckLockMessages;
-using RPC.Packets.PlayerToLobbyMessages.LobbyStageMessages.FinishCustomizingMessages;
-using RPC.Packets.PlayerToLobbyMessages.LobbyStageMessages.MatchmakingMessages;
-using SharedLogicUtils.CustomModels;
 using SharedLogicUtils.source.Services.Query;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using System.Collections.Concurrent;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.Utils;
 using CancellationToken = ClientNetworking.Models.Matchmaking.CancellationToken;
+using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 
 namespace RainierClientSDK.source.Matchmaking
 {

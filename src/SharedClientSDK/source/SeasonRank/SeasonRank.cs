@@ -8,7 +8,6 @@ using RainierClientSDK.Inventory;
 using RainierClientSDK.Query;
 using RainierClientSDK.source.Inventory.Deck;
 using RainierClientSDK.source.Query;
-using RainierItems;
 using SharedLogicUtils;
 using SharedLogicUtils.CompendiumLoader;
 using SharedLogicUtils.Config;

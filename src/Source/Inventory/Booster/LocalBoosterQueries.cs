@@ -14,7 +14,6 @@ using SharedLogicUtils.source.Services.Query.Contexts;
 using SharedLogicUtils.source.Services.Query.Responses;
 using SharedLogicUtils.Utils;
 using SharedLogicUtils.source.Booster;
-using SharedLogicUtils.source.Game.State;
 
 namespace RainierClientSDK.source.Inventory.Booster
 {

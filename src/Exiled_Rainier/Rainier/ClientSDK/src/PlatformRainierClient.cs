@@ -1,15 +1,10 @@
-using BuildAndBattleFeature.Source.Service;
 using ClientNetworking;
 using ClientNetworking.Models.Account;
 using ClientNetworking.Models.GameServer;
-using ClientNetworking.Models.Registration;
-using ClientNetworking.Util;
 using MockPlatformSDK;
-using RainierClientSDK.BulkLoader;
 using RainierClientSDK.Inventory;
 using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.Query;
-using RainierClientSDK.source.Initialization;
 using RainierClientSDK.source.Matchmaking;
 using RainierClientSDK.source.TimeProviderImplementation;
 using SharedLogicUtils.Config;
@@ -32,11 +27,9 @@ using System.Collections.ObjectModel;
 using SharedLogicUtils.source.DataTypes;
 using RainierClientSDK.source.Commerce;
 using RainierClientSDK.source.Commerce.Implementations;
-using RainierClientSDK.source.Progression.ServerSide;
 using RainierClientSDK.source.Wallet;
 using RainierClientSDK.source.Wallet.Implementations;
 using LANNOLIX.RainierSDK.BuildAndBattleFeature.Service;
-using LANNOLIX.RainierSDK.BuildAndBattleFeature.Service.DataModel;
 using RainierClientSDK.source.SeasonRank;
 using RainierClientSDK.source.Gift;
 using RainierClientSDK.source.Quest;
@@ -345,7 +338,7 @@ namespace RainierClientSDK
 
                 codeCardRedemptionService = new MockCodeCardRedemptionService(MockClient);
 
-                ConfigLoader = new Config.LocalConfigLoader(Path.Combine(localStorageDirectory, "config-cache-mock"), isCacheCheckEnabled: true);
+                ConfigLoader = new Config.LocalConfigLoader(Path.Combine(localStorageDirectory, "config-cache-mock"), useCache: true);
                 compendiumLoader = new CompendiumLoader.RainierCompendiumLoader(ConfigLoader);
                 serviceQuery = new MockQuery();
                 analyticsQuery = new ClientAnalyticsQuery(serviceQuery);
@@ -383,7 +376,7 @@ namespace RainierClientSDK
                 inventoryService = new PlatformInventoryService(Client, compendiumLoader);
                 serviceQuery = new PlatformQuery(Client);
                 analyticsQuery = new ClientAnalyticsQuery(serviceQuery);
-                ICompendiumLoader compendiumMismatchDataLoader = new CompendiumLoader.RainierCompendiumMismatchLoader(ConfigLoader);
+                ICompendiumMismatchLoader compendiumMismatchDataLoader = new CompendiumLoader.RainierCompendiumMismatchLoader(ConfigLoader);
                 collectionService = new PlatformCollectionService(logger, compendiumMismatchDataLoader, analyticsQuery);
 
                 commerceService = new CommerceService(new PlatformCommerceService(Client, Path.Combine(localStorageDirectory, "idempotency-keys")));

@@ -120,7 +120,7 @@ namespace RainierClientSDK.Inventory
                 {
                     return deckQueries.Setup(
                         inventoryConfig, configLoader, onError,
-                        bySchools: false, byPriority: false, force: true);
+                        false, false, true);
                 }));
 
                 tasks.Add(Task.Run(() =>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using ClientNetworking.Command;
 using SharedLogicUtils.DataTypes;
 
 namespace RainierClientSDK.Inventory {

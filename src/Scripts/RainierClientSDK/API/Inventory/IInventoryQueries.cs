@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ClientNetworking.Models.Inventory;
-using CompendiumInventory.Rainier;
 using RainierClientSDK.source.Inventory.Booster;
 using RainierClientSDK.source.Inventory.Deck;
 using RainierClientSDK.source.Inventory.Outfit;

@@ -17,7 +17,7 @@ namespace RainierClientSDK.Inventory {
         Task<GetInventoryResponse> GetInventoryAsync(Action<ErrorResponse> onError);
         Task<ICompendiumLoader> GetCompendiumAsync(Action<ErrorResponse> onError, bool forceUpdate = false);
         ICompendiumLoader compendiumLoader { get; }
-        Task<bool> UpdateCollectionAsync(CollectionData data, Action<ErrorResponse> onError);
+        Task<bool> UpdateCollectionAsync(CollectionData data, Action<ErrorResponse> onError = null);
         Task<bool> DeleteCollectionAsync(string collectionID, Action<ErrorResponse> onError);
     }
 }

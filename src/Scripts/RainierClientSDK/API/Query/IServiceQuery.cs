@@ -11,7 +11,7 @@ namespace RainierClientSDK.Query {
     public interface IServiceQuery {
         Task<Dictionary<CurrencyType, long>> GetCurrencyAsync(System.Action<ErrorResponse> onError);
         Task<long> OverWriteUserDataAsync<T>(string key, T data, System.Action<ErrorResponse> onError);
-        Task<R> SelectQueryAsync<C, R>(C context, System.Action<ErrorResponse> onError) where C : RainierContext;
+        Task<R> SelectQueryAsync<C, R>(C context, System.Action<ErrorResponse> onServiceError = null) where C : RainierContext;
         Task<CollectionsResponse<R>> SelectQueryAsyncWithCollections<C, R>(C context, System.Action<ErrorResponse> onError)
             where C : RainierContext
             where R : RainierResponse;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Collections.Generic;
 using ClientNetworking;
-using ClientNetworking.Utils;
 using System.Threading.Tasks;
 using SharedLogicUtils.CompendiumLoader;
 using SharedLogicUtils.DataTypes;

@@ -3,7 +3,6 @@ using RainierClientSDK.Inventory;
 using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.Query;
 using RainierClientSDK.source.Query;
-using RainierItems;
 using SharedLogicUtils.CompendiumLoader;
 using SharedLogicUtils.Config;
 using SharedLogicUtils.DataTypes;

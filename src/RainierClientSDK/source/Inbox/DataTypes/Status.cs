@@ -1,0 +1,9 @@
+namespace RainierClientSDK.source.Inbox.DataTypes
+{
+    public enum Status
+    {
+        SUCCESS,
+        ERROR,
+        UNINITIALIZED
+    }
+}

@@ -1,0 +1,8 @@
+namespace SharedLogicUtils.source.DataTypes.ServerAnalytics
+{
+    // Where granted experience comes from.
+    public enum ProgressionSource
+    {
+        EXPANSION,
+    }
+}

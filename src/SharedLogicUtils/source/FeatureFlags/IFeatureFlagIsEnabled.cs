@@ -1,0 +1,7 @@
+namespace SharedLogicUtils.source.FeatureFlags
+{
+    public interface IFeatureFlagIsEnabled
+    {
+        bool IsFeatureEnabled(string featureName);
+    }
+}

@@ -1,0 +1,9 @@
+namespace SharedLogicUtils.source.LearningLab
+{
+    public enum LessonStatus
+    {
+        NotStarted,
+        InProgress,
+        Completed,
+    }
+}

@@ -1,0 +1,7 @@
+namespace SharedLogicUtils.source.Logging
+{
+    public interface ILogger
+    {
+        void Log(string message, LogFlag flag = LogFlag.Info);
+    }
+}

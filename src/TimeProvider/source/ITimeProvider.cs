@@ -1,0 +1,9 @@
+using System;
+
+namespace TimeProvider.source
+{
+    public interface ITimeProvider
+    {
+        DateTime UtcNowTimeTraveled { get; }
+    }
+}
