@@ -113,7 +113,7 @@ namespace RainierClientSDK.source.ExpansionChallenge
 				onError(response);
 			});
 
-			madePurchase = purchaseResult.purchaseStatus == PurchaseStatus.PURCHASED.ToString();
+			madePurchase = purchaseResult.purchaseStatus == PurchaseStatus.PAID.ToString();
 
 			
 			// early return w/ insufficient funds?
@@ -536,7 +536,7 @@ namespace RainierClientSDK.source.ExpansionChallenge
 				onError(response);
 			});
 
-			madePurchase = purchaseResult.purchaseStatus == PurchaseStatus.PURCHASED.ToString();
+			madePurchase = purchaseResult.purchaseStatus == PurchaseStatus.PAID.ToString();
 
 			// early return; no messaging if this was a failed purchase as the purchasing system handles that.
 			if (!madePurchase)

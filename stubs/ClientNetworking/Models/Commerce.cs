@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace ClientNetworking.Models.Commerce
 {
-    // InProgress/Failed, PAID/DENIED/PENDING and PURCHASED/INSUFFICIENT_FUNDS come from different versions; all are compared as strings.
+    // InProgress/Failed, PAID/DENIED/PENDING and INSUFFICIENT_FUNDS come from different versions; all are compared as strings.
     public enum PurchaseStatus
     {
         InProgress,
@@ -12,7 +12,6 @@ namespace ClientNetworking.Models.Commerce
         PAID,
         DENIED,
         PENDING,
-        PURCHASED,
         INSUFFICIENT_FUNDS,
     }
 
