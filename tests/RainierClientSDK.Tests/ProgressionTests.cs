@@ -250,7 +250,7 @@ namespace RainierClientSDK.Tests
         }
 
         // Expansion challenge: the player is at level 3 of "expansion-1"; each tier's free reward can be redeemed once
-        // the tier is reached, and only once. Records the context of the last redeem request.
+        // the tier is reached, and only once. Returns the contexts of the redeem requests.
         private static List<JObject> RegisterExpansionServer(bool hasChallengePass = false)
         {
             var redeemRequests = new List<JObject>();
