@@ -1,0 +1,357 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using ClientNetworking;
+using ClientNetworking.Models.Friend;
+using ClientNetworking.Models.Leaderboard;
+using ClientNetworking.Models.Matchmaking;
+using MatchLogic;
+using RainierClientSDK.source.Friend;
+using RainierClientSDK.source.Friend.Implementations;
+using RainierClientSDK.source.Leaderboard;
+using RainierClientSDK.source.Matchmaking;
+using RainierClientSDK.source.SeasonRank;
+using SharedLogicUtils.DataTypes;
+using SharedLogicUtils.source.Logging.Implementations;
+using SharedLogicUtils.source.Services.Query.Contexts;
+using Xunit;
+using FriendInfo = RainierClientSDK.source.Friend.FriendInfo;
+using SignedAccountId = ClientNetworking.Models.SignedAccountId;
+
+namespace RainierClientSDK.Tests
+{
+    // The Friend facade holds the service of account A (this device); account B is the game on another device,
+    // with its own PlatformFriendService over its own client.
+    public class SocialTests
+    {
+        private static readonly Action<ErrorResponse> NoError = error => Assert.Fail(error.ToString());
+
+        [Fact]
+        public async Task TwoPlatformAccountsBecomeFriends()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            IClient b = await TestPlatform.ConnectAsync("install-b");
+            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            PlatformFriendService bFriends = OtherDevice(b);
+            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
+            bFriends.FriendRequestReceived += (s, n) => received.TrySetResult(n);
+            TaskCompletionSource<FriendRequestAcceptedNotification> accepted = Source<FriendRequestAcceptedNotification>();
+            Friend.helper.FriendRequestAccepted += (s, n) => accepted.TrySetResult(n);
+            TaskCompletionSource<FriendOnlineStatusNotification> status = Source<FriendOnlineStatusNotification>();
+            Friend.helper.FriendOnlineStatusChanged += (s, n) => status.TrySetResult(n);
+
+            Assert.Equal(HttpStatusCode.OK, await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, NoError));
+            Assert.Equal(FriendRequestType.Outgoing, Friend.helper.requests[b.AccountId].requestType);
+            Assert.Equal(a.AccountId, (await Within(received)).ptcsAccountId);
+            Assert.Equal(FriendRequestType.Incoming, bFriends.requests[a.AccountId].requestType);
+
+            Assert.True(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, NoError));
+            Assert.Equal(b.AccountId, (await Within(accepted)).ptcsAccountId);
+            Assert.True((await Within(status)).online);
+
+            Assert.Empty(Friend.helper.requests);
+            Assert.Equal("install-b", Friend.helper.friends[b.AccountId].screenName);
+            Assert.Equal(FriendRequestType.None, Friend.helper.friends[b.AccountId].requestType);
+            Assert.True(Friend.helper.GetFriendOnlineStatus(b.AccountId));
+            Assert.Empty(bFriends.requests);
+            Assert.Equal("install-a", bFriends.friends[a.AccountId].screenName);
+            Assert.Equal(FriendRequestType.None, bFriends.friends[a.AccountId].requestType);
+            // a request already handled is not accepted twice
+            Assert.False(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, NoError));
+        }
+
+        [Fact]
+        public async Task FriendAndRequestListsCarryProfileKeysAndSignedIds()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            IClient b = await TestPlatform.ConnectAsync("install-b");
+            IClient c = await TestPlatform.ConnectAsync("install-c");
+            InProcessPlatform.SetProfileData(b.AccountId, "season-rank", "{\"exp\":120}");
+            InProcessPlatform.SetProfileData(c.AccountId, "player-prestige", "3");
+            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            await BecomeFriendsAsync(a, b, OtherDevice(b));
+
+            TaskCompletionSource<bool> friendsUpdated = Source<bool>();
+            Friend.helper.FriendsCacheUpdated += () => friendsUpdated.TrySetResult(true);
+            Friend.helper.RequestGetAllFriendsOverWebsocket(Friend.ProfileKeys);
+            await Within(friendsUpdated);
+            FriendInfo friend = Friend.helper.friends[b.AccountId];
+            Assert.True(friend.TryGetKey("season-rank", out SeasonRankKey rank));
+            Assert.Equal(120u, rank.exp);
+            Assert.False(friend.TryGetKey("player-prestige", out int _));
+            Assert.Equal(b.AccountId, friend.signedAccountId.accountId);
+
+            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
+            Friend.helper.FriendRequestReceived += (s, n) => received.TrySetResult(n);
+            Assert.Equal(HttpStatusCode.OK, await OtherDevice(c).SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, NoError));
+            await Within(received);
+            IReadOnlyDictionary<string, FriendInfo> requests = await Friend.helper.GetAllRequestsAsync(Friend.ProfileKeys, NoError);
+            Assert.Equal(FriendRequestType.Incoming, requests[c.AccountId].requestType);
+            Assert.True(requests[c.AccountId].TryGetKey("player-prestige", out int prestige));
+            Assert.Equal(3, prestige);
+            // the signed id the notification brought survives the refresh
+            Assert.Equal(c.AccountId, requests[c.AccountId].signedAccountId.accountId);
+
+            var errors = new List<ErrorResponse>();
+            await Friend.helper.GetAllRequestsAsync(new List<string> { "player-prestige", "player-prestige" }, errors.Add);
+            Assert.Equal(42046, Assert.Single(errors).FirstError.code);
+            Assert.Equal("3", Friend.helper.requests[c.AccountId].profileInfo["player-prestige"]);
+        }
+
+        [Fact]
+        public async Task RejectedRequestLeavesBothRequestLists()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            IClient b = await TestPlatform.ConnectAsync("install-b");
+            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            PlatformFriendService bFriends = OtherDevice(b);
+            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
+            bFriends.FriendRequestReceived += (s, n) => received.TrySetResult(n);
+            TaskCompletionSource<FriendRequestRejectedNotification> rejected = Source<FriendRequestRejectedNotification>();
+            Friend.helper.FriendRequestRejected += (s, n) => rejected.TrySetResult(n);
+
+            await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, NoError);
+            await Within(received);
+            Assert.True(await bFriends.RejectFriendRequestAsync(a.AccountId, NoError));
+
+            Assert.Equal(b.AccountId, (await Within(rejected)).ptcsAccountId);
+            Assert.Empty(Friend.helper.requests);
+            Assert.Empty(Friend.helper.friends);
+            Assert.Empty(bFriends.requests);
+        }
+
+        [Fact]
+        public async Task BlockedAccountCannotRequestUntilUnblocked()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            IClient b = await TestPlatform.ConnectAsync("install-b");
+            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            PlatformFriendService bFriends = OtherDevice(b);
+            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
+            Friend.helper.FriendRequestReceived += (s, n) => received.TrySetResult(n);
+            await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, NoError);
+            await Within(received);
+
+            Assert.True(await Friend.helper.BlockFriendRequestAsync(b.AccountId, NoError));
+            Assert.Empty(Friend.helper.requests);
+            IReadOnlyDictionary<string, FriendInfo> blocked = await Friend.helper.GetBlockedAsync(NoError);
+            Assert.Equal("install-b", blocked[b.AccountId].screenName);
+            var errors = new List<ErrorResponse>();
+            Assert.Equal(HttpStatusCode.Forbidden, await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, errors.Add));
+            Assert.Equal(403, Assert.Single(errors).FirstError.code);
+
+            Assert.True(await Friend.helper.UnblockUserAsync(b.AccountId, NoError));
+            Assert.Equal(HttpStatusCode.OK, await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, NoError));
+            Assert.Contains(b.AccountId, (await Friend.helper.GetAllRequestsAsync(NoError)).Keys);
+        }
+
+        [Fact]
+        public async Task RemovedFriendLeavesBothFriendLists()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            IClient b = await TestPlatform.ConnectAsync("install-b");
+            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            PlatformFriendService bFriends = OtherDevice(b);
+            await BecomeFriendsAsync(a, b, bFriends);
+            TaskCompletionSource<bool> bUpdated = Source<bool>();
+            bFriends.FriendsCacheUpdated += () => bUpdated.TrySetResult(true);
+
+            Assert.True(await Friend.helper.RemoveFriendAsync(b.AccountId, NoError));
+
+            Assert.Empty(Friend.helper.friends);
+            await Within(bUpdated);
+            Assert.Empty(bFriends.friends);
+        }
+
+        [Fact]
+        public async Task FriendGoingOfflineIsNotified()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            IClient b = await TestPlatform.ConnectAsync("install-b");
+            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            await BecomeFriendsAsync(a, b, OtherDevice(b));
+            Assert.True(Friend.helper.GetFriendOnlineStatus(b.AccountId));
+            TaskCompletionSource<FriendOnlineStatusNotification> offline = Source<FriendOnlineStatusNotification>();
+            Friend.helper.FriendOnlineStatusChanged += (s, n) => offline.TrySetResult(n);
+
+            await b.DisconnectAsync();
+
+            FriendOnlineStatusNotification notification = await Within(offline);
+            Assert.Equal(b.AccountId, notification.ptcsAccountId);
+            Assert.False(notification.online);
+            Assert.False(Friend.helper.GetFriendOnlineStatus(b.AccountId));
+        }
+
+        [Fact]
+        public async Task DirectMatchInvitationFromFriendReadsBackOnFriendInfo()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            IClient b = await TestPlatform.ConnectAsync("install-b");
+            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            PlatformFriendService bFriends = OtherDevice(b);
+            await BecomeFriendsAsync(a, b, bFriends);
+            var bMatchMaker = new PlatformMatchMakerService(b, new NullLogger(), null);
+            TaskCompletionSource<DirectMatchInvitation> invited = Source<DirectMatchInvitation>();
+            bMatchMaker.onDirectMatchInvitation = invitation => invited.TrySetResult(invitation);
+            TaskCompletionSource<bool> friendsUpdated = Source<bool>();
+            Friend.helper.FriendsCacheUpdated += () => friendsUpdated.TrySetResult(true);
+            Friend.helper.RequestGetAllFriendsOverWebsocket(Friend.ProfileKeys);
+            await Within(friendsUpdated);
+            MatchMaker.Setup(new PlatformMatchMakerService(a, new NullLogger(), null));
+            SignedAccountId friendId = Friend.helper.friends[b.AccountId].signedAccountId;
+            try
+            {
+                MatchMaker.SendDirectMatch(new FriendDirectMatchContext { gameMode = GameMode.Ranked, deckID = "deck-a" }, friendId, gameId => { }, error => { });
+
+                DirectMatchInvitation received = await Within(invited);
+                FriendInfo proposer = bFriends.friends[received.sourceAccountId];
+                proposer.challengeRequest = received;
+                FriendDirectMatchContext context = proposer.GetFriendDirectMatchContext();
+
+                Assert.Equal(a.AccountId, proposer.id);
+                Assert.Equal(GameMode.Ranked, context.gameMode);
+                Assert.Equal(GameplayType.FRIEND, context.gameplayType);
+            }
+            finally
+            {
+                MatchMaker.CancelDirectMatch(friendId);
+                MatchMaker.Disconnect();
+                bMatchMaker.Destroy();
+            }
+        }
+
+        [Fact]
+        public async Task FailedFriendCallsReachOnError()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            var errors = new List<ErrorResponse>();
+
+            Assert.Equal(HttpStatusCode.NotFound, await Friend.helper.SendFriendRequestAsync(Guid.NewGuid().ToString(), "nobody", Friend.ProfileKeys, errors.Add));
+            Assert.Empty(Friend.helper.requests);
+            Assert.False(await Friend.helper.RemoveFriendAsync(Guid.NewGuid().ToString(), errors.Add));
+
+            Assert.Equal(new[] { 404, 404 }, errors.Select(e => e.FirstError.code));
+        }
+
+        [Fact]
+        public async Task MockFriendsKeepTheirOwnLists()
+        {
+            Friend.Setup(new MockFriendsQuery());
+            string incoming = Friend.helper.requests.Values.First(r => r.screenName == "Heatmoor").id;
+            string friend = Friend.helper.friends.Values.First(f => f.screenName == "Blaziken").id;
+
+            Assert.True(await Friend.helper.AcceptFriendRequestAsync(incoming, Friend.ProfileKeys, NoError));
+            Assert.True(await Friend.helper.RemoveFriendAsync(friend, NoError));
+            await Friend.helper.SendFriendRequestAsync(null, "blaziken", Friend.ProfileKeys, NoError);
+
+            Assert.Equal(FriendRequestType.None, Friend.helper.friends[incoming].requestType);
+            Assert.DoesNotContain(incoming, Friend.helper.requests.Keys);
+            Assert.DoesNotContain(friend, Friend.helper.friends.Keys);
+            Assert.Equal(FriendRequestType.Outgoing, Friend.helper.requests[friend].requestType);
+        }
+
+        [Fact]
+        public async Task LeaderboardScoresAreReadByRankRangeAndPlayers()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            string[] players = { "p1", "p2", "p3", "p4", a.AccountId };
+            long[] scores = { 500, 400, 300, 100, 200 };
+            for (int i = 0; i < players.Length; i++)
+            {
+                InProcessPlatform.SetLeaderboardScore("ranked", "s1", "gold", players[i], scores[i]);
+            }
+            Leaderboard.Setup(new LeaderboardService(a));
+
+            LeaderboardEntries page = await Leaderboard.helper.ReadScoresAsync("ranked", "gold", "s1", 1, 2, NoError);
+            LeaderboardEntries chosen = await Leaderboard.helper.ReadPlayerScoresAsync("ranked", "s1", new[] { "p1", a.AccountId }, NoError);
+            LeaderboardEntries around = await Leaderboard.helper.ReadScoresByRangeAsync("ranked", "s1", a.AccountId, 1, NoError);
+
+            Assert.Equal(new[] { "p2", "p3" }, page.entries.Select(e => e.accountId));
+            Assert.Equal(new[] { 1, 4 }, chosen.entries.OrderBy(e => e.rank).Select(e => e.rank));
+            Assert.Equal(new[] { "p3", a.AccountId, "p4" }, around.entries.Select(e => e.accountId));
+            Assert.Equal(new long[] { 300, 200, 100 }, around.entries.Select(e => e.score));
+        }
+
+        [Fact]
+        public async Task FailedLeaderboardReadReachesOnError()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await TestPlatform.ConnectAsync("install-a");
+            Leaderboard.Setup(new LeaderboardService(a));
+            var errors = new List<ErrorResponse>();
+
+            LeaderboardEntries entries = await Leaderboard.helper.ReadScoresAsync("no-such-board", null, "s1", 0, 10, errors.Add);
+
+            Assert.Null(entries);
+            Assert.Equal(404, Assert.Single(errors).FirstError.code);
+        }
+
+        // The other device's friend service, started as the set-up starts its own.
+        private static PlatformFriendService OtherDevice(IClient client)
+        {
+            var service = new PlatformFriendService(client, "ptcs-" + client.AccountId);
+            service.Setup();
+            return service;
+        }
+
+        // A (the Friend facade) asks, B accepts; returns once both have the friend and every status reply has arrived
+        // (A's accepted handler asks for B's status twice, B's accept asks for A's once).
+        private static async Task BecomeFriendsAsync(IClient a, IClient b, PlatformFriendService bFriends)
+        {
+            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
+            bFriends.FriendRequestReceived += (s, n) => received.TrySetResult(n);
+            TaskCompletionSource<bool> aStatus = Counted(2, out EventHandler<FriendOnlineStatusNotification> onAStatus);
+            Friend.helper.FriendOnlineStatusChanged += onAStatus;
+            TaskCompletionSource<bool> bStatus = Counted(1, out EventHandler<FriendOnlineStatusNotification> onBStatus);
+            bFriends.FriendOnlineStatusChanged += onBStatus;
+
+            await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, NoError);
+            await Within(received);
+            Assert.True(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, NoError));
+            await Within(aStatus);
+            await Within(bStatus);
+
+            Friend.helper.FriendOnlineStatusChanged -= onAStatus;
+            bFriends.FriendOnlineStatusChanged -= onBStatus;
+        }
+
+        private static TaskCompletionSource<bool> Counted(int count, out EventHandler<FriendOnlineStatusNotification> handler)
+        {
+            TaskCompletionSource<bool> source = Source<bool>();
+            int seen = 0;
+            handler = (s, n) =>
+            {
+                if (Interlocked.Increment(ref seen) == count)
+                {
+                    source.TrySetResult(true);
+                }
+            };
+            return source;
+        }
+
+        private static TaskCompletionSource<T> Source<T>()
+        {
+            return new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+
+        // Notifications arrive on the thread pool: wait for one, a few seconds at most.
+        private static async Task<T> Within<T>(TaskCompletionSource<T> source)
+        {
+            Assert.True(await Task.WhenAny(source.Task, Task.Delay(5000)) == source.Task, $"no {typeof(T).Name} arrived");
+            return await source.Task;
+        }
+    }
+}
