@@ -13,7 +13,7 @@ namespace RainierClientSDK.source.Player.Implementations
 {
 	public class MockPlayerQuery : IPlayerQuery
 	{
-		private PlayerProfileInfo cachedInfo;
+		private PlayerProfileInfo cachedInfo = new PlayerProfileInfo();
 
 		private readonly string localSaveDirectory = "";
 		private const string PLAYER_INFO_FILENAME = "mockPlayerInfo.json";
