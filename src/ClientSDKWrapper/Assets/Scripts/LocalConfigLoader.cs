@@ -297,7 +297,7 @@ namespace RainierClientSDK.Config
 
                 try
                 {
-                    if (TryGetUploadDocument(file, id, cachePath, serializerSettings, out uploadDocument))
+                    if (!TryGetUploadDocument(file, id, cachePath, serializerSettings, out uploadDocument))
                     {
                         continue;
                     }
