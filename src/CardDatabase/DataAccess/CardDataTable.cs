@@ -1,11 +1,7 @@
-using System.Collections.Generic;
-using Newtonsoft.Json.Linq;
-
 namespace CardDatabase.DataAccess
 {
-    // The card database table: one data record per card id.
+    // The card database table of a set (a binary config value); no caller reads a record yet.
     public class CardDataTable
     {
-        public Dictionary<string, JObject> cards = new Dictionary<string, JObject>();
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json;
 
@@ -7,11 +6,9 @@ namespace SharedLogicUtils.source.DeckValidation
     // Deck validation rules of a play format, shipped as a binary (UTF-8 JSON) config value.
     public static class RulesFormatValidationData
     {
+        // no caller reads a rule yet
         public class ValidationData
         {
-            public string formatId;
-            // card id -> most copies a deck of this format may hold
-            public Dictionary<string, int> maxCopiesByCard;
         }
 
         public static ValidationData GetValidationDataFromBytes(byte[] bytes)
