@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using ClientNetworking;
+using ClientNetworking.Models.Config;
+using RainierClientSDK.CompendiumLoader;
+using RainierClientSDK.Config;
+using RainierClientSDK.source.ContentLoader;
+using RainierClientSDK.source.ContentLoader.DataProviders;
+using RainierClientSDK.source.Query;
+using SharedLogicUtils.CompendiumLoader;
+using SharedLogicUtils.Config;
+using SharedLogicUtils.Config.Models;
+using SharedLogicUtils.DataTypes;
+using SharedLogicUtils.Loading;
+using SharedLogicUtils.source.DataTypes;
+using SharedLogicUtils.source.DataTypes.BattleBox;
+using SharedLogicUtils.source.FeatureFlags;
+using SharedLogicUtils.source.Permissions;
+using Xunit;
+
+namespace RainierClientSDK.Tests
+{
+    public class ConfigTests
+    {
+        private static readonly Action<ErrorResponse> Fail = error => Assert.Fail(error.ToString());
+
+        [Fact]
+        public async Task LocalSetupLoaderReadsTheShippedDocuments()
+        {
+            IConfigLoader loader = CreateLocalSetupLoader();
+            var missingErrors = new List<ErrorResponse>();
+
+            var manifest = await loader.GetValueAsync<Dictionary<string, string[]>>("set-manifest_0.0", "manifest", Fail);
+            Dictionary<string, DeckRecipe> decks = await QueryUtils.GetDeckDefinitionsAsync(loader, Fail);
+            var missing = await loader.GetValueAsync<Dictionary<string, string[]>>("no-such-document_0.0", "manifest", missingErrors.Add);
+
+            Assert.Equal(new[] { "swsh12-5", "sv1" }, manifest["sets"]);
+            Assert.Equal(56, decks["starter-redblue"].cards["ec_4"]);
+            Assert.Null(missing);
+            Assert.Equal(44001, missingErrors.Last().FirstError.code);
+        }
+
+        [Fact]
+        public async Task LocalRainierConfigLoaderTakesTheLatestEntryOfAKeyThatHasStarted()
+        {
+            RegisterLocalContentProfile();
+            string folder = TestPlatform.NewTempDirectory();
+            File.WriteAllText(Path.Combine(folder, "season_0.0.json"), @"{ ""id"": ""season_0.0"", ""values"": [
+                { ""keyName"": ""season"", ""content"": { ""name"": ""first"" } },
+                { ""keyName"": ""season"", ""content"": { ""name"": ""current"" }, ""dates"": { ""from"": ""2000-01-01T00:00:00Z"" } },
+                { ""keyName"": ""season"", ""content"": { ""name"": ""future"" }, ""dates"": { ""from"": ""2999-01-01T00:00:00Z"" } } ] }");
+            string previousDirectory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                var season = await LocalRainierConfigLoader.CreateWithTimeTraveling().GetValueAsync<Dictionary<string, string>>("season_0.0", "season", Fail);
+
+                Assert.Equal("current", season["name"]);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previousDirectory);
+            }
+        }
+
+        [Fact]
+        public async Task ContentLoaderFallsBackToTheDefault()
+        {
+            RegisterLocalContentProfile();
+
+            byte[] shipped = await ContentLoader.Load<byte[]>(new DataSourceContext("set-manifest_0.0.json"));
+            UploadDocument missing = await ContentLoader.Load(new DataSourceContext("no-such-file.json"), new UploadDocument { id = "fallback" });
+            string noDeserializer = await ContentLoader.Load(new DataSourceContext("set-manifest_0.0.json"), "fallback");
+
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "set-manifest_0.0.json")), shipped);
+            Assert.Equal("fallback", missing.id);
+            Assert.Equal("fallback", noDeserializer);
+        }
+
+        [Fact]
+        public async Task CompendiumOfTheShippedDocumentsMapsKeysToGuidsAndBack()
+        {
+            IConfigLoader loader = CreateLocalSetupLoader();
+            var compendium = new RainierCompendiumLoader(loader);
+
+            bool loaded = await compendium.LoadCompendiums(false, Fail);
+            compendium.TryGetGuid("swsh12-5_111", out string cardGuid);
+            compendium.TryGetKey(cardGuid, out string cardKey);
+            ItemData booster = compendium.CreateItemData("bst_swsh12-5", 2);
+            ItemData sleeve = compendium.CreateItemData("cs_tcgl-default_redblue", 1);
+
+            Assert.True(loaded);
+            Assert.Equal("00000001-0000-0000-0000-000000000111", cardGuid);
+            Assert.Equal("swsh12-5_111", cardKey);
+            Assert.Equal((ItemData.ItemType.Booster, "00000003-0000-0000-0000-000000000001", 2), (booster.itemType, booster.serviceId, booster.amount));
+            Assert.Equal(ItemData.ItemType.CosmeticSleeves, sleeve.itemType);
+
+            // the shipped documents agree: the starter deck and the battle box hold compendium items only
+            DeckRecipe deck = (await QueryUtils.GetDeckDefinitionsAsync(loader, Fail)).Values.Single();
+            BattleBox box = await loader.GetValueAsync<BattleBox>("bb_swsh12-5_0.0", "battlebox", Fail);
+            Assert.All(deck.cards.Keys.Concat(box.battleBoxes.SelectMany(b => b.cards)), card => Assert.True(compendium.TryGetGuid("card-compendium", card, out _), card));
+            Assert.All(new[] { deck.coinId, deck.deckBoxId, deck.sleeveId }, item => Assert.True(compendium.TryGetGuid("deck-customization-compendium_0.0", item, out _), item));
+        }
+
+        [Fact]
+        public async Task MockSetupLoaderMergesTheEntriesOfItsCacheFolderThatAreInTheirWindow()
+        {
+            string cacheFolder = Path.Combine(TestPlatform.NewTempDirectory(), "config-cache-mock");
+            IConfigLoader loader = new LocalConfigLoader(cacheFolder, useCache: true);
+            File.WriteAllText(Path.Combine(cacheFolder, "booster-compendium_0.0.json"), @"{ ""id"": ""booster-compendium_0.0"", ""values"": [
+                { ""keyName"": ""compendium"", ""content"": { ""bst_a"": ""00000003-0000-0000-0000-00000000000a"" } },
+                { ""keyName"": ""compendium"", ""content"": { ""bst_b"": ""00000003-0000-0000-0000-00000000000b"" }, ""dates"": { ""from"": ""2001-01-01T00:00:00Z"" } },
+                { ""keyName"": ""compendium"", ""content"": { ""bst_c"": ""00000003-0000-0000-0000-00000000000c"" }, ""dates"": { ""to"": ""2000-01-01T00:00:00Z"" } } ] }");
+
+            var compendium = await loader.GetValueAsync<Dictionary<string, string>>("booster-compendium_0.0", "compendium", Fail);
+
+            Assert.Equal(new[] { "bst_a", "bst_b" }, compendium.Keys.OrderBy(k => k));
+        }
+
+        [Fact]
+        public async Task MockSetupLoaderReportsADocumentWithoutValuesAndAMissingDocument()
+        {
+            string cacheFolder = Path.Combine(TestPlatform.NewTempDirectory(), "config-cache-mock");
+            var loader = new LocalConfigLoader(cacheFolder, useCache: true);
+            File.WriteAllText(Path.Combine(cacheFolder, "empty_0.0.json"), @"{ ""id"": ""empty_0.0"" }");
+            var rawErrors = new List<ErrorResponse>();
+            var emptyErrors = new List<ErrorResponse>();
+            var missingErrors = new List<ErrorResponse>();
+
+            UploadDocument raw = loader.GetRawConfigDoc("empty_0.0", rawErrors.Add);
+            var empty = await loader.GetValueAsync<Dictionary<string, string>>("empty_0.0", "compendium", emptyErrors.Add);
+            var missing = await loader.GetValueAsync<Dictionary<string, string>>("no-such-document_0.0", "compendium", missingErrors.Add);
+
+            Assert.Equal("empty_0.0", raw.id);
+            Assert.Equal(ErrorCode.ParsingError, rawErrors.Single().FirstError.code);
+            Assert.Null(empty);
+            Assert.Equal(ErrorCode.ParsingError, emptyErrors.First().FirstError.code);
+            Assert.Null(missing);
+            Assert.Equal(ErrorCode.DocumentNotFound, missingErrors.First().FirstError.code);
+        }
+
+        [Fact]
+        public async Task PlatformSetupDownloadsFlagsPermissionsAndMismatches()
+        {
+            InProcessPlatform.Reset();
+            InProcessPlatform.SetConfigDocument("feature-flags_0.0", Values("flags", @"{ ""BoardResync"": true, ""CollectionGuidRemapping"": false }"));
+            InProcessPlatform.SetConfigDocument("compendium-mismatches_0.0", Values("valuesKey",
+                @"{ ""00000001-0000-0000-0000-000000000999"": { ""goodGuid"": ""00000001-0000-0000-0000-000000000111"" } }"));
+            IClient client = await TestPlatform.ConnectAsync("config-platform-1");
+            IConfigLoader loader = new PlatformConfigLoader(client, Path.Combine(TestPlatform.NewTempDirectory(), "config-cache"), null);
+            FeatureFlagService flags = new ConfigFeatureFlagService(loader, null);
+            PermissionsService permissions = new ConfigPermissionsService(loader, null, ConfigPermissionsService.DefaultPermissionMaps);
+            ICompendiumMismatchLoader mismatches = new RainierCompendiumMismatchLoader(loader);
+            var permissionErrors = new List<ErrorResponse>();
+
+            await flags.DownloadFeatureFlagsAsync(Fail);
+            await permissions.DownloadPermissionsAsync(permissionErrors.Add);
+            await mismatches.LoadMismatchDictionaryIfNecessary();
+            mismatches.TryGetValue("00000001-0000-0000-0000-000000000999", out var mismatch);
+
+            Assert.True(flags.IsFeatureEnabled("BoardResync"));
+            Assert.False(flags.IsFeatureEnabled("CollectionGuidRemapping"));
+            Assert.Equal((int)ErrorMessageType.ConfigServiceNoDocs, permissionErrors.Last().FirstError.code);
+            Assert.Equal("00000001-0000-0000-0000-000000000111", mismatch.goodGuid);
+        }
+
+        [Fact]
+        public async Task PlatformLoaderReusesItsDiskCopyUntilTheRevisionChanges()
+        {
+            InProcessPlatform.Reset();
+            InProcessPlatform.SetConfigDocument("set-manifest_0.0", Values("manifest", @"{ ""sets"": [ ""swsh12-5"" ] }"));
+            InProcessPlatform.SetConfigDocument("starter-decks_0.0", Values("decks", @"[ { ""id"": ""starter"", ""cards"": { ""ec_4"": 60 } } ]"));
+            IClient client = await TestPlatform.ConnectAsync("config-platform-2");
+            string cacheFolder = Path.Combine(TestPlatform.NewTempDirectory(), "config-cache");
+            var missingErrors = new List<ErrorResponse>();
+
+            await new PlatformConfigLoader(client, cacheFolder, null).GetValueAsync<Dictionary<string, string[]>>("set-manifest_0.0", "manifest", Fail);
+            // mark the disk copy: a loader that reuses it reads the mark
+            string diskCopy = Path.Combine(cacheFolder, "set-manifest_0.0.json");
+            File.WriteAllText(diskCopy, File.ReadAllText(diskCopy).Replace("swsh12-5", "from-disk"));
+            var reused = await new PlatformConfigLoader(client, cacheFolder, null).GetValueAsync<Dictionary<string, string[]>>("set-manifest_0.0", "manifest", Fail);
+            InProcessPlatform.SetConfigDocument("set-manifest_0.0", Values("manifest", @"{ ""sets"": [ ""swsh12-5"", ""sv1"" ] }"));
+            var updated = await new PlatformConfigLoader(client, cacheFolder, null).GetValueAsync<Dictionary<string, string[]>>("set-manifest_0.0", "manifest", Fail);
+            var decks = await new PlatformConfigLoader(client, cacheFolder, null).GetValuesAsync<DeckRecipe[]>(
+                new List<string> { "starter-decks_0.0", "no-such-document_0.0" }, "decks", missingErrors.Add);
+
+            Assert.Equal(new[] { "from-disk" }, reused["sets"]);
+            Assert.Equal(new[] { "swsh12-5", "sv1" }, updated["sets"]);
+            Assert.Equal(60, decks["starter-decks_0.0"].Single().cards["ec_4"]);
+            Assert.False(decks.ContainsKey("no-such-document_0.0"));
+            Assert.Contains("no-such-document_0.0", missingErrors.Single().FirstError.message);
+        }
+
+        // The local set-up's loader, with the content rules LocalRainierClient.Setup registers.
+        private static IConfigLoader CreateLocalSetupLoader()
+        {
+            IConfigLoader loader = LocalRainierConfigLoader.CreateWithoutTimeTraveling();
+            RegisterLocalContentProfile();
+            return loader;
+        }
+
+        private static void RegisterLocalContentProfile()
+        {
+            var profile = new LocalContentLoaderConfigurationProfile(null);
+            profile.RegisterContentLoaderRules();
+            profile.RegisterContentLoaderDeserializers();
+        }
+
+        private static Dictionary<string, ConfigDocumentValue> Values(string keyName, string json)
+        {
+            return new Dictionary<string, ConfigDocumentValue> { [keyName] = new ConfigDocumentValue { contentType = "application/json", contentString = json } };
+        }
+    }
+}
