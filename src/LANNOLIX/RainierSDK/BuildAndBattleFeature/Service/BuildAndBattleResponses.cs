@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.Services.Query.Responses;
 
 namespace LANNOLIX.RainierSDK.BuildAndBattleFeature.Service
@@ -20,9 +18,7 @@ namespace LANNOLIX.RainierSDK.BuildAndBattleFeature.Service
     {
     }
 
-    // Reward items of finished runs (unclaimed, or just claimed).
     public class BuildAndBattleItemsResponse : RainierResponse
     {
-        public List<ItemData> items;
     }
 }
