@@ -27,6 +27,7 @@ namespace ClientNetworking
             public readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>();
             public readonly Dictionary<string, string> accountIdsByInstall = new Dictionary<string, string>();
             public readonly Dictionary<string, Func<string, string>> queryHandlers = new Dictionary<string, Func<string, string>>();
+            public readonly Dictionary<string, Func<string, List<PlayerCollection>>> queryCollections = new Dictionary<string, Func<string, List<PlayerCollection>>>();
             public readonly Dictionary<string, ConfigDocumentGetResponse> configDocuments = new Dictionary<string, ConfigDocumentGetResponse>();
             public readonly Dictionary<string, List<LeaderboardEntry>> leaderboards = new Dictionary<string, List<LeaderboardEntry>>();
             public readonly List<KeyValuePair<string, string>> metrics = new List<KeyValuePair<string, string>>();
@@ -99,6 +100,16 @@ namespace ClientNetworking
             lock (Sync)
             {
                 state.queryHandlers[queryId] = handler;
+            }
+        }
+
+        // A query that also grants collections: grantedCollections answers the context JSON with them.
+        public static void RegisterQueryHandler(string queryId, Func<string, string> handler, Func<string, List<PlayerCollection>> grantedCollections)
+        {
+            lock (Sync)
+            {
+                state.queryHandlers[queryId] = handler;
+                state.queryCollections[queryId] = grantedCollections;
             }
         }
 
@@ -296,6 +307,7 @@ namespace ClientNetworking
         internal static QueryResponse Query(string accountId, string queryId, string contextJson)
         {
             Func<string, string> handler;
+            Func<string, List<PlayerCollection>> grantedCollections;
             lock (Sync)
             {
                 GetAccount(accountId);
@@ -303,8 +315,9 @@ namespace ClientNetworking
                 {
                     throw new PlatformException(HttpStatusCode.NotFound, $"no handler for query '{queryId}'");
                 }
+                state.queryCollections.TryGetValue(queryId, out grantedCollections);
             }
-            return new QueryResponse { result = handler(contextJson), collections = new List<PlayerCollection>() };
+            return new QueryResponse { result = handler(contextJson), collections = grantedCollections?.Invoke(contextJson) ?? new List<PlayerCollection>() };
         }
 
         // Inventory, collections and card dex
