@@ -103,12 +103,13 @@ namespace MockPlatformSDK
             OnPlayerList?.Invoke(null, new MockPlayerList { players = players });
         }
 
+        // A player is never proposed a match with themselves.
         public void SendRequestMatch(string gameType, string opponentID)
         {
             MockPlatformClient requested;
             lock (Lock)
             {
-                if (lobby != gameType || !Clients.TryGetValue(opponentID, out requested) || requested.lobby != gameType)
+                if (opponentID == accountId || lobby != gameType || !Clients.TryGetValue(opponentID, out requested) || requested.lobby != gameType)
                 {
                     return;
                 }
