@@ -280,6 +280,19 @@ namespace ClientNetworking
             }
         }
 
+        // Seeding member: the server turns down the account's queued search (the stand-in never denies one by itself).
+        public static void DenyMatchmaking(string accountId, int errorCode, string message)
+        {
+            lock (Sync)
+            {
+                foreach (QueuedClient queued in state.matchmakingQueue.Where(q => q.client.AccountId == accountId).ToList())
+                {
+                    state.matchmakingQueue.Remove(queued);
+                    Push(new[] { queued.client }, c => c.OnMatchmakingDenied, new MatchmakingDenied { errorCode = errorCode, message = message });
+                }
+            }
+        }
+
         // The proposer's context is shared with the invited account as it is; the stand-in signs nothing.
         internal static void ProposeDirectMatch(InProcessClient client, ProposeDirectMatch proposal)
         {
