@@ -1,0 +1,327 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using ClientNetworking;
+using ClientNetworking.Models;
+using ClientNetworking.Models.GameServer;
+using ClientNetworking.Models.Matchmaking;
+using MatchLogic;
+using MockPlatformSDK;
+using Newtonsoft.Json;
+using RainierClientSDK.source.Matchmaking;
+using SharedLogicUtils.source.Logging.Implementations;
+using SharedLogicUtils.source.Services.Query.Contexts;
+using SharedLogicUtils.source.Services.Query.Responses;
+using Xunit;
+using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
+
+namespace RainierClientSDK.Tests
+{
+    // The game's MatchMaker facade over the services the set-ups create: MockMatchMakerService over the mock
+    // platform, PlatformMatchMakerService over the stand-in platform. The other player is a second client in this process.
+    public class MatchmakingTests : IAsyncLifetime
+    {
+        private readonly List<IClient> clients = new List<IClient>();
+        private readonly List<MockPlatformClient> mockClients = new List<MockPlatformClient>();
+        private readonly List<IMatchMakerService> otherServices = new List<IMatchMakerService>();
+
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        public async Task DisposeAsync()
+        {
+            MatchMaker.Disconnect();
+            MatchMaker.onCancelMatchmakeTimeout = null;
+            MatchMaker.onReceiveMatchCreatedTimeout = null;
+            MatchMaker.onDirectMatchInvitation = null;
+            MatchMaker.onDirectMatchCancellation = null;
+            MatchMaker.onDirectMatchTimeout = null;
+            otherServices.ForEach(service => service.Destroy());
+            mockClients.ForEach(client => client.Disconnect());
+            foreach (IClient client in clients)
+            {
+                await client.DisconnectAsync();
+            }
+            MatchService.handleMessages = false;
+        }
+
+        [Fact]
+        public async Task MockClientsInOneLobbyAreMatched()
+        {
+            // as LocalRainierClient.Setup(useMock: true): the mock client logs in and the account id is kept
+            var game = new LocalRainierClient();
+            new ClientHandler(game);
+            MockPlatformClient mockA = await LoginMockAsync("mm-mock-a", id => game.AccountID = id);
+            MockPlatformClient mockB = await LoginMockAsync("mm-mock-b", id => { });
+            MockPlatformClient mockC = await LoginMockAsync("mm-mock-c", id => { });
+            var serviceB = new MockMatchMakerService(mockB);
+            var serviceC = new MockMatchMakerService(mockC);
+            otherServices.AddRange(new[] { serviceB, serviceC });
+            var joinedB = NewSource<string>();
+            serviceB.onJoinGame = (ticket, _) => joinedB.TrySetResult(ticket);
+            serviceB.EnterMatchmaking(Search(GameMode.Ranked));
+            serviceC.EnterMatchmaking(Search(GameMode.Standard));
+
+            MatchMaker.Setup(new MockMatchMakerService(mockA));
+            var joinedA = NewSource<string>();
+            MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), ticket => joinedA.TrySetResult(ticket), FailWith(joinedA));
+
+            string ticketA = await Within(joinedA);
+            Assert.Equal(await Within(joinedB), ticketA);
+            Assert.False(MatchMaker.InMatchmaking);
+            Assert.True(serviceC.InMatchmaking);
+            serviceC.RequestCancelMatchmaking();
+        }
+
+        [Fact]
+        public async Task PlatformClientsInTheQueueAreMatched()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("mm-plat-a");
+            IClient b = await ConnectAsync("mm-plat-b");
+            SetupPlatformMatchMaker(a, new MatchMakerTimerSettings());
+            var joinedA = NewSource<string>();
+            MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), gameId => joinedA.TrySetResult(gameId), FailWith(joinedA));
+
+            JoinGame gameB = await BeginMatchmakingAsync(b);
+            string gameIdA = await Within(joinedA);
+
+            Assert.Equal(await JoinAsync(b, gameB), gameIdA);
+            Assert.Equal(gameIdA, MatchService._gameID);
+        }
+
+        [Fact]
+        public async Task DirectMatchFromAFriendIsReceivedAndAccepted()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("mm-dm-a");
+            IClient b = await ConnectAsync("mm-dm-b");
+            await MakeFriendsAsync(a, b);
+            SetupPlatformMatchMaker(b, new MatchMakerTimerSettings());
+            var invited = NewSource<DirectMatchInvitation>();
+            MatchMaker.onDirectMatchInvitation = invitation => invited.TrySetResult(invitation);
+            var gameA = NewSource<JoinGame>();
+            a.OnJoinGame = (sdk, game) => gameA.TrySetResult(game);
+
+            // the proposer's client sends what PlatformMatchMakerService.SendProposeDirectMatch sends
+            var proposal = new FriendDirectMatchContext { gameplayType = GameplayType.FRIEND, gameMode = GameMode.Ranked, deckID = "deck-a", matchTime = 600f, useAutoSelect = false, useMatchTimer = true };
+            a.SendProposeDirectMatch(new ProposeDirectMatch(0, new SignedAccountId { accountId = b.AccountId }, proposal.ToByteArray()));
+            DirectMatchInvitation received = await Within(invited);
+            Assert.Same(received, MatchMaker.pendingDirectMatchInvitations[a.AccountId]);
+
+            var acceptance = new FriendDirectMatchContext { deckID = "deck-b", matchTime = 1200f, useAutoSelect = true };
+            var joinedB = NewSource<string>();
+            MatchMaker.AcceptDirectMatchInvitation(acceptance, new SignedAccountId { accountId = a.AccountId }, gameId => joinedB.TrySetResult(gameId), FailWith(joinedB), FailWith(joinedB));
+            string gameIdB = await Within(joinedB);
+
+            Assert.Equal(await JoinAsync(a, await Within(gameA)), gameIdB);
+            Assert.Equal(GameMode.Ranked, acceptance.gameMode);
+            Assert.Equal(600f, acceptance.matchTime);
+            Assert.False(acceptance.useAutoSelect);
+            Assert.True(acceptance.useMatchTimer);
+            Assert.Equal(received.mmToken, acceptance.inviteGuid);
+            Assert.Equal(GameplayType.FRIEND, MatchMaker.Settings.gameplayType);
+            Assert.Empty(MatchMaker.pendingDirectMatchInvitations);
+        }
+
+        [Fact]
+        public async Task EnteringTwiceKeepsTheFirstSearch()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("mm-twice-a");
+            IClient b = await ConnectAsync("mm-twice-b");
+            SetupPlatformMatchMaker(a, new MatchMakerTimerSettings());
+            var joined = NewSource<string>();
+            MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), gameId => joined.TrySetResult(gameId), FailWith(joined));
+            long transactionId = MatchMaker.Settings.matchTransactionID;
+
+            MatchMaker.EnterMatchmaking(Search(GameMode.Standard), gameId => joined.TrySetResult(gameId), FailWith(joined));
+            Assert.Equal(transactionId, MatchMaker.Settings.matchTransactionID);
+            Assert.Equal(GameMode.Ranked, MatchMaker.Settings.gameMode);
+
+            JoinGame gameB = await BeginMatchmakingAsync(b);
+            Assert.Equal(await JoinAsync(b, gameB), await Within(joined));
+        }
+
+        [Fact]
+        public async Task CancelledSearchEndsAndCancellingAgainIsRefused()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("mm-cancel-a");
+            SetupPlatformMatchMaker(a, new MatchMakerTimerSettings());
+            var errors = new List<ErrorResponse>();
+            MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), null, error => { lock (errors) { errors.Add(error); } });
+
+            MatchMaker.RequestCancelMatchmaking();
+            Assert.True(await Until(() => { lock (errors) { return errors.Count == 1; } }));
+            Assert.Equal(42066, errors[0].FirstError.code);
+            Assert.False(MatchMaker.InMatchmaking);
+
+            MatchMaker.RequestCancelMatchmaking();
+            Assert.Equal(42065, errors[1].FirstError.code);
+        }
+
+        [Fact]
+        public async Task DeniedSearchEndsWithTheServersError()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("mm-denied-a");
+            SetupPlatformMatchMaker(a, new MatchMakerTimerSettings());
+            var cancelled = NewSource<ErrorResponse>();
+            MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), null, error => cancelled.TrySetResult(error));
+
+            InProcessPlatform.DenyMatchmaking(a.AccountId, 16100, JsonConvert.SerializeObject(new RainierResponse { error = 42070, message = "deck-1 is not legal in Ranked" }));
+            ErrorResponse error = await Within(cancelled);
+
+            Assert.Equal(42070, error.FirstError.code);
+            Assert.Equal("deck-1 is not legal in Ranked", error.FirstError.message);
+            Assert.False(MatchMaker.InMatchmaking);
+        }
+
+        [Fact]
+        public async Task JoinedMatchWithoutMatchCreatedTimesOutAndRequeues()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("mm-requeue-a");
+            IClient b = await ConnectAsync("mm-requeue-b");
+            SetupPlatformMatchMaker(a, new MatchMakerTimerSettings(receiveMatchCreateTimeoutMilliseconds: 300, intervalMilliseconds: 50));
+            var timedOut = NewSource<ErrorResponse>();
+            MatchMaker.onReceiveMatchCreatedTimeout = error => timedOut.TrySetResult(error);
+            var gameIds = new List<string>();
+            MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), gameId => { lock (gameIds) { gameIds.Add(gameId); } }, FailWith(timedOut));
+
+            await BeginMatchmakingAsync(b);
+            // the game server, which sends MatchCreated, is not part of the stand-in
+            Assert.Equal(42066, (await Within(timedOut)).FirstError.code);
+            await BeginMatchmakingAsync(b);
+
+            Assert.True(await Until(() => { lock (gameIds) { return gameIds.Count == 2; } }));
+            Assert.NotEqual(gameIds[0], gameIds[1]);
+        }
+
+        [Fact]
+        public async Task DirectMatchNotAcceptedInTimeIsCancelledForTheFriend()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("mm-dm-timeout-a");
+            IClient b = await ConnectAsync("mm-dm-timeout-b");
+            await MakeFriendsAsync(a, b);
+            var serviceB = new PlatformMatchMakerService(b, new NullLogger(), new MatchMakerTimerSettings());
+            otherServices.Add(serviceB);
+            var invited = NewSource<DirectMatchInvitation>();
+            var withdrawn = NewSource<ClientNetworking.Models.Matchmaking.CancellationToken>();
+            serviceB.onDirectMatchInvitation = invitation => invited.TrySetResult(invitation);
+            serviceB.onDirectMatchCancellation = token => withdrawn.TrySetResult(token);
+            SetupPlatformMatchMaker(a, new MatchMakerTimerSettings(directMatchTimeoutMilliseconds: 500, intervalMilliseconds: 50));
+            var timedOut = NewSource<ErrorResponse>();
+            MatchMaker.onDirectMatchTimeout = error => timedOut.TrySetResult(error);
+            var cancelled = NewSource<ErrorResponse>();
+
+            MatchMaker.SendDirectMatch(new FriendDirectMatchContext { gameMode = GameMode.Ranked, deckID = "deck-a" }, new SignedAccountId { accountId = b.AccountId },
+                null, error => cancelled.TrySetResult(error));
+            DirectMatchInvitation received = await Within(invited);
+            Assert.Equal(a.AccountId, received.sourceAccountId);
+            Assert.Equal(GameMode.Ranked, MatchSharedContext.FromBytes(received.sharedContext).gameMode);
+            Assert.True(serviceB.pendingDirectMatchInvitations.ContainsKey(a.AccountId));
+
+            Assert.Equal(42039, (await Within(timedOut)).FirstError.code);
+            Assert.Equal(42066, (await Within(cancelled)).FirstError.code);
+            Assert.Equal(received.mmToken, (await Within(withdrawn)).mmToken);
+            Assert.Empty(serviceB.pendingDirectMatchInvitations);
+            Assert.False(MatchMaker.InMatchmaking);
+        }
+
+        [Fact]
+        public async Task InvitationIsDroppedWhenTheFriendGoesOffline()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("mm-offline-a");
+            IClient b = await ConnectAsync("mm-offline-b");
+            await MakeFriendsAsync(a, b);
+            SetupPlatformMatchMaker(b, new MatchMakerTimerSettings());
+            var invited = NewSource<DirectMatchInvitation>();
+            MatchMaker.onDirectMatchInvitation = invitation => invited.TrySetResult(invitation);
+            a.SendProposeDirectMatch(new ProposeDirectMatch(0, new SignedAccountId { accountId = b.AccountId }, new FriendDirectMatchContext { gameMode = GameMode.Ranked }.ToByteArray()));
+            await Within(invited);
+            Assert.True(MatchMaker.pendingDirectMatchInvitations.ContainsKey(a.AccountId));
+
+            await a.DisconnectAsync();
+
+            Assert.True(await Until(() => MatchMaker.pendingDirectMatchInvitations.Count == 0));
+        }
+
+        // as PlatformRainierClient.Setup with a stage: the matchmaker over the connected client, handed to the facade
+        private static void SetupPlatformMatchMaker(IClient client, MatchMakerTimerSettings timerSettings)
+        {
+            MatchMaker.Setup(new PlatformMatchMakerService(client, new NullLogger(), timerSettings));
+        }
+
+        private async Task<IClient> ConnectAsync(string installId)
+        {
+            IClient client = await TestPlatform.ConnectAsync(installId);
+            clients.Add(client);
+            return client;
+        }
+
+        private async Task<MockPlatformClient> LoginMockAsync(string installId, Action<string> onLogin)
+        {
+            var client = new MockPlatformClient();
+            mockClients.Add(client);
+            await client.Login(installId, (sdk, id) => onLogin(id));
+            return client;
+        }
+
+        private static async Task MakeFriendsAsync(IClient a, IClient b)
+        {
+            await a.SendFriendRequestAsync(null, b.AccountId, "b", null, null, (sdk, response, error) => Assert.Fail(error.ToString()));
+            await b.AcceptFriendRequestAsync(null, a.AccountId, null, null, (sdk, response, error) => Assert.Fail(error.ToString()));
+        }
+
+        // The other player's client queues as any game client does and hears of the game it is paired into.
+        private static async Task<JoinGame> BeginMatchmakingAsync(IClient client)
+        {
+            var game = NewSource<JoinGame>();
+            client.OnJoinGame = (sdk, joinGame) => game.TrySetResult(joinGame);
+            client.SendBeginMatchmaking(7, Search(GameMode.Ranked).ToByteArray());
+            return await Within(game);
+        }
+
+        private static async Task<string> JoinAsync(IClient client, JoinGame game)
+        {
+            string gameId = null;
+            await client.JoinGameAsync(new JoinGameRequest(game.ticket, null), (sdk, response) => gameId = response.gameId, (sdk, response, error) => Assert.Fail(error.ToString()));
+            return gameId;
+        }
+
+        private static MatchmakingContext Search(GameMode gameMode)
+        {
+            return new MatchmakingContext { gameplayType = GameplayType.FreeMatch, gameMode = gameMode, lobbyCode = "", deckID = "deck-1" };
+        }
+
+        private static TaskCompletionSource<T> NewSource<T>()
+        {
+            return new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+
+        private static Action<ErrorResponse> FailWith<T>(TaskCompletionSource<T> source)
+        {
+            return error => source.TrySetException(new Exception(error.ToString()));
+        }
+
+        private static async Task<T> Within<T>(TaskCompletionSource<T> source)
+        {
+            Task first = await Task.WhenAny(source.Task, Task.Delay(TimeSpan.FromSeconds(15)));
+            Assert.True(first == source.Task, "the callback did not come");
+            return await source.Task;
+        }
+
+        private static async Task<bool> Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 300 && !condition(); i++)
+            {
+                await Task.Delay(50);
+            }
+            return condition();
+        }
+    }
+}
