@@ -139,7 +139,7 @@ namespace RainierClientSDK
                 {
                     case MessageType.UpdatePlayerCustomizations:
                         LogMsg("OfflineAdapter receive UpdatePlayerCustomizations\n" + serverMessage.Print(), state, serverMessage.operationID, serverMessage.messageID, playerId);
-                        PlayerSettings settings = newPlayerSettings != null ? newPlayerSettings : serverMessage.GetValue<PlayerSettings>();
+                        PlayerSettings settings = newPlayerSettings != null ? newPlayerSettings : serverMessage.GetValue<PlayerCustomizationsPayload>().PlayerSettings;
                         UpdateCustomizations(state, settings, playerId, serverMessage.messageID);
                         if (opponentSettings != null)
                         {

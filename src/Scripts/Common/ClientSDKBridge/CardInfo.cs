@@ -339,7 +339,7 @@ namespace RainierClientSDK
                 //Update data that relies on being WITHOUT a game pos (hand card data)
                 if( isMyCard && isMyTurn )
                 {
-                    if(pos == BoardPos.Hand || pos == BoardPos.Limbo)
+                    if(MatchUtils.IsHand(pos) || pos == BoardPos.Limbo)
                     {
                         UpdateProperties( matchInfo.stateInformation );
                         UpdateAllActions(matchInfo);

@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using MatchLogic;
+using RainierClientSDK.Inventory;
+using RainierClientSDK.Inventory.Models;
+using RainierClientSDK.source.ContentLoader;
+using RainierClientSDK.source.Matchmaking;
+using SharedLogicUtils.source.Services.Query.Contexts;
+using SharedSDKUtils;
+using Xunit;
+using PlayerFacade = RainierClientSDK.source.Player.Player;
+
+namespace RainierClientSDK.Tests
+{
+    // An offline match against the OfflineAI bot, played through the facades the game calls after LocalRainierClient
+    // has set the SDK up: MatchMaker -> OfflineClient -> OfflineMessageHandler -> OfflineAdapter and back through
+    // MatchService's handlers, heard through the MatchService callbacks.
+    public class OfflineMatchTests : IDisposable
+    {
+        private const string Sparkmouse = "swsh12-5_111";
+        private const string LightningEnergy = "ec_4";
+        private const string Emberpup = "sv1-002";
+        private const string FireEnergy = "ec_2";
+
+        private readonly MatchEvents events = new MatchEvents();
+        private ClientHandler handler;
+
+        public void Dispose()
+        {
+            OfflineAdapter.GetBot()?.StopAI();
+            handler?.Disconnect();
+        }
+
+        [Fact]
+        public async Task PlaysAMatchAgainstTheBotFromMatchCreatedToGameOver()
+        {
+            await SetUpOfflineAsync();
+
+            MatchCreated created = await EnterMatchAsync();
+
+            Assert.True(created.offlineMatch);
+            Assert.Equal(new[] { "LocalPlayer", OfflineAI.AccountID }, created.players.Select(player => player.playerId));
+            Assert.Equal(new[] { 53, 53 }, created.players.Select(player => player.deckSize));
+            MatchUserOperations.MatchReadyUp();
+            await ChooseActiveAsync();
+            MatchInfo match = MatchService.GetMatchInfo();
+            await events.Next<MatchOperationResult>(result => match.myPlayerInfo.isMyTurn && match.GetRoundCount() == 1);
+
+            CardInfo basic = CardInfo.GetAllCardInfos().First(card => card.isMyCard && card.placeableBoardPos.Contains(BoardPos.P1All5Benched));
+            MatchUserOperations.PlaceCard(basic.entityID, BoardPos.P1All5Benched);
+            await events.Next<MatchOperationResult>(result => result.playerOperation.operationType == OperationType.PLACE_CARD);
+            Assert.Equal(BoardPos.p1Bench, basic.currentPos);
+            MatchUserOperations.EndTurn();
+            MatchOperationResult botEndsItsTurn = await events.Next<MatchOperationResult>(result =>
+                result.playerOperation.accountID == OfflineAI.AccountID && result.playerOperation.operationType == OperationType.END_TURN);
+            Assert.Equal(OperationStatus.ChooseDefinition, botEndsItsTurn.operationStatus);
+            Assert.Contains(match.GetMatchEntities(BoardPos.p2Active), entity => ((CardEntity)entity).cardSourceID == Emberpup);
+            MatchUserOperations.Concede();
+            MatchOperationResult last = await events.Next<MatchOperationResult>(result => result.operationStatus == OperationStatus.Success);
+
+            Assert.Contains(last.actionModifications, delta => delta is EndGameModification end && end.winner == 2);
+            Assert.True(match.gameOver);
+            Assert.Equal(2, match.winner);
+        }
+
+        // LocalRainierClient.Setup offline, as the game starts the SDK. Until its commerce part runs (MockCommerceService
+        // looks for a ShopOfferings folder, issue 15) Setup stops there, after it has joined the match classes; the
+        // content loader profile it registers at its end is then registered here the same way.
+        private async Task SetUpOfflineAsync()
+        {
+            handler = new ClientHandler(new LocalRainierClient());
+            try
+            {
+                await handler.Setup(false, "offline-install", null, null, null, null, null, default, null, null,
+                    TestPlatform.NewTempDirectory(), InventoryConfig.AllTrue(), null, "en", 0, null, null, null, null, null,
+                    new MatchMakerTimerSettings(), null);
+            }
+            catch (DirectoryNotFoundException)
+            {
+                var profile = new LocalContentLoaderConfigurationProfile(null);
+                profile.RegisterContentLoaderRules();
+                profile.RegisterContentLoaderDeserializers();
+            }
+            MatchService.receiveMatchCreated = (matchId, created) => events.Add(created);
+            MatchService.receiveMatchOperationResult = (matchId, result, deltas) => events.Add(result);
+            MatchService.receivePlayerSelection = (matchId, selection) => events.Add(selection);
+            MatchService.receiveOpponentSelection = (matchId, selection) => events.Add(selection);
+            MatchService.receiveMatchError = (matchId, error) => events.Add(new MatchError(error));
+            MatchService.receiveMatchCatchUp = (matchId, catchUp) => events.Add(catchUp);
+        }
+
+        // The player's active deck holds enough Basics that one is left in hand after choosing the active card;
+        // the bot is given its deck as the game gives it.
+        private async Task<MatchCreated> EnterMatchAsync()
+        {
+            var deck = new DeckInfo { deckName = "Sparks", cards = { [Sparkmouse] = 56, [LightningEnergy] = 4 } };
+            InventoryService.deck.UpdateCollection(deck, error => Assert.Fail(error.ToString()));
+            await PlayerFacade.SetActiveDeckAsync(GameMode.local_pvp, deck.collectionID, error => Assert.Fail(error.ToString()));
+            OfflineAdapter.SetOpponentCustomization(new PlayerSettings
+            {
+                name = "Professor",
+                deckInfo = new DeckInfo { deckName = "Embers", cards = { [Emberpup] = 4, [FireEnergy] = 56 } },
+            });
+
+            MatchMaker.EnterMatchmaking(new MatchmakingContext { gameMode = GameMode.local_pvp, deckID = deck.collectionID },
+                gameId => { }, error => events.Add(new MatchError(error.ToString())));
+            return await events.Next<MatchCreated>();
+        }
+
+        // Both players choose their active card; the player picks the first Basic offered.
+        private async Task ChooseActiveAsync()
+        {
+            PlayerSelection choose = await events.Next<PlayerSelection>();
+            var group = ((EntitySelection)choose.variableSelection).selectionGroups[0];
+            group.selectedOptions.Add(group.validOptions[0].cardAddress);
+            MatchUserOperations.SelectInput(choose);
+            await events.Next<OpponentSelectionInfo>();
+        }
+
+        private sealed class MatchError
+        {
+            public readonly string Text;
+
+            public MatchError(string text)
+            {
+                Text = text;
+            }
+        }
+
+        // What the callbacks heard, in order; Next waits for the first event after the previous one matched.
+        private sealed class MatchEvents
+        {
+            private readonly List<object> heard = new List<object>();
+            private int next;
+
+            public void Add(object heardEvent)
+            {
+                lock (heard)
+                {
+                    heard.Add(heardEvent);
+                }
+            }
+
+            public async Task<T> Next<T>(Func<T, bool> matches = null, int timeoutMs = 30000)
+            {
+                DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+                while (DateTime.UtcNow < deadline)
+                {
+                    lock (heard)
+                    {
+                        for (; next < heard.Count; next++)
+                        {
+                            if (heard[next] is T found && (matches == null || matches(found)))
+                            {
+                                next++;
+                                return found;
+                            }
+                        }
+                    }
+                    await Task.Delay(20);
+                }
+                lock (heard)
+                {
+                    throw new TimeoutException($"no {typeof(T).Name} within {timeoutMs} ms; heard: {string.Join(", ", heard.Select(Describe))}");
+                }
+            }
+
+            private static string Describe(object heardEvent)
+            {
+                switch (heardEvent)
+                {
+                    case MatchOperationResult result:
+                        return $"result #{result.messageIndex} {result.playerOperation?.operationType} by {result.playerOperation?.accountID} {result.operationStatus}";
+                    case MatchError error:
+                        return "error " + error.Text;
+                    default:
+                        return heardEvent.GetType().Name;
+                }
+            }
+        }
+    }
+}
