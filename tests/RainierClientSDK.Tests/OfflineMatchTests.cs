@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using ClientNetworking.Models.GameServer;
 using MatchLogic;
 using RainierClientSDK.Inventory;
 using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.source.ContentLoader;
 using RainierClientSDK.source.Matchmaking;
 using SharedLogicUtils.source.Services.Query.Contexts;
+using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 using SharedSDKUtils;
 using Xunit;
 using PlayerFacade = RainierClientSDK.source.Player.Player;
@@ -66,6 +68,97 @@ namespace RainierClientSDK.Tests
             Assert.Equal(2, match.winner);
         }
 
+        [Fact]
+        public async Task CancellingOfflineMatchmakingReachesTheGame()
+        {
+            await SetUpOfflineAsync();
+            var cancelled = new List<ErrorResponse>();
+
+            MatchMaker.EnterMatchmaking(new MatchmakingContext { gameMode = GameMode.local_pvp }, gameId => { }, cancelled.Add);
+            bool wasMatchmaking = MatchMaker.InMatchmaking;
+            MatchMaker.RequestCancelMatchmaking();
+
+            Assert.True(wasMatchmaking);
+            Assert.False(MatchMaker.InMatchmaking);
+            Assert.Equal((42066, "Matchmaking canceled"), (cancelled.Single().FirstError.code, cancelled.Single().FirstError.message));
+        }
+
+        [Fact]
+        public async Task AnOperationTheRulesRefuseIsReportedAndChangesNothing()
+        {
+            await SetUpOfflineAsync();
+            await EnterMatchAsync();
+            await ChooseActiveAsync();
+            MatchInfo match = MatchService.GetMatchInfo();
+            await events.Next<MatchOperationResult>(result => match.myPlayerInfo.isMyTurn && match.GetRoundCount() == 1);
+            CardEntity active = match.GetBoardState().p1Active;
+            CardInfo basic = CardInfo.GetAllCardInfos().First(card => card.isMyCard && card.currentPos == BoardPos.p1Hand && card.cardSourceID == Sparkmouse);
+
+            Assert.False(MatchUserOperations.CanPlaceCard(basic.entityID, BoardPos.P1ActiveCenter));
+            MatchUserOperations.PlaceCard(basic.entityID, BoardPos.P1ActiveCenter);
+            MatchError refused = await events.Next<MatchError>();
+
+            Assert.Contains("Error while queueing Player", refused.Text);
+            Assert.Equal(BoardPos.p1Hand, basic.currentPos);
+            Assert.Same(active, match.GetBoardState().p1Active);
+        }
+
+        [Fact]
+        public async Task ASelectionOfTwoCardsForTheActiveSpotIsRefused()
+        {
+            await SetUpOfflineAsync();
+            await EnterMatchAsync();
+            PlayerSelection choose = await events.Next<PlayerSelection>();
+            MatchInfo match = MatchService.GetMatchInfo();
+            var group = ((EntitySelection)choose.variableSelection).selectionGroups[0];
+
+            group.selectedOptions.AddRange(group.validOptions.Take(2).Select(option => option.cardAddress));
+            MatchUserOperations.SelectInput(choose);
+            MatchError refused = await events.Next<MatchError>();
+
+            Assert.Contains("Selection Failed Validate", refused.Text);
+            Assert.Null(match.GetBoardState().p1Active);
+        }
+
+        // While the player chooses the active card nothing else is under way: the connection then delivers the
+        // server's next two results in the wrong order.
+        [Fact]
+        public async Task AResultAheadOfTheNextIndexWaitsInTheQueueForTheMissingOne()
+        {
+            await SetUpOfflineAsync();
+            await EnterMatchAsync();
+            await events.Next<PlayerSelection>();
+            MatchInfo match = MatchService.GetMatchInfo();
+            int index = match.currentMessageIndex;
+
+            Deliver(match, MessageType.MATCH_OPERATION, Result(match, index + 2));
+            Deliver(match, MessageType.MATCH_OPERATION, Result(match, index + 1));
+            MatchOperationResult first = await events.Next<MatchOperationResult>();
+            MatchOperationResult second = await events.Next<MatchOperationResult>();
+
+            Assert.Equal(new[] { index + 1, index + 2 }, new[] { first.messageIndex, second.messageIndex });
+            Assert.Equal(index + 2, match.currentMessageIndex);
+        }
+
+        [Fact]
+        public async Task CatchUpResyncsOnlyAMatchThatIsBehind()
+        {
+            await SetUpOfflineAsync();
+            await EnterMatchAsync();
+            await events.Next<PlayerSelection>();
+            MatchInfo match = MatchService.GetMatchInfo();
+            int index = match.currentMessageIndex;
+
+            Deliver(match, MessageType.BOARD_STATE_MATCH_CATCH_UP, new CatchUpData { messageIndex = index, operationId = "in-sync", operationStatus = OperationStatus.ChooseDefinition });
+            Deliver(match, MessageType.BOARD_STATE_MATCH_CATCH_UP, new CatchUpData { messageIndex = index + 5, operationId = "server-op", operationStatus = OperationStatus.Waiting });
+            CatchUpData caughtUp = await events.Next<CatchUpData>();
+
+            Assert.Equal("server-op", caughtUp.operationId);
+            Assert.Equal(index + 5, match.currentMessageIndex);
+            Assert.Equal("server-op", match.currentOperationId);
+            Assert.Equal(OperationStatus.Waiting, match.currentOperationStatus);
+        }
+
         // LocalRainierClient.Setup offline, as the game starts the SDK. Until its commerce part runs (MockCommerceService
         // looks for a ShopOfferings folder, issue 15) Setup stops there, after it has joined the match classes; the
         // content loader profile it registers at its end is then registered here the same way.
@@ -118,6 +211,24 @@ namespace RainierClientSDK.Tests
             group.selectedOptions.Add(group.validOptions[0].cardAddress);
             MatchUserOperations.SelectInput(choose);
             await events.Next<OpponentSelectionInfo>();
+        }
+
+        // A server message as the connection hands it to MatchService.
+        private void Deliver(MatchInfo match, MessageType messageType, object payload)
+        {
+            var message = new ServerMessage(messageType, payload, OfflineAI.AccountID, match.currentOperationId, match.matchID);
+            handler.RainierClient.OfflineClient.OnPlayerMessage(null, new PlayerMessage { message = ServerMessage.GetJsonBytes(message) });
+        }
+
+        private static MatchOperationResult Result(MatchInfo match, int messageIndex)
+        {
+            return new MatchOperationResult
+            {
+                operationID = match.currentOperationId,
+                messageIndex = messageIndex,
+                operationStatus = OperationStatus.ChooseDefinition,
+                playerOperation = new PlayerOperation(OperationType.NULL, match.matchID, "", accountID: "SERVER"),
+            };
         }
 
         private sealed class MatchError
