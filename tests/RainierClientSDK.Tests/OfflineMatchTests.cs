@@ -10,9 +10,9 @@ using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.source.ContentLoader;
 using RainierClientSDK.source.Matchmaking;
 using SharedLogicUtils.source.Services.Query.Contexts;
-using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 using SharedSDKUtils;
 using Xunit;
+using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 using PlayerFacade = RainierClientSDK.source.Player.Player;
 
 namespace RainierClientSDK.Tests
@@ -45,6 +45,7 @@ namespace RainierClientSDK.Tests
 
             Assert.True(created.offlineMatch);
             Assert.Equal(new[] { "LocalPlayer", OfflineAI.AccountID }, created.players.Select(player => player.playerId));
+            // 60 cards less the opening hand (HandSize 7 in gameData.json)
             Assert.Equal(new[] { 53, 53 }, created.players.Select(player => player.deckSize));
             MatchUserOperations.MatchReadyUp();
             await ChooseActiveAsync();
@@ -59,7 +60,8 @@ namespace RainierClientSDK.Tests
             MatchOperationResult botEndsItsTurn = await events.Next<MatchOperationResult>(result =>
                 result.playerOperation.accountID == OfflineAI.AccountID && result.playerOperation.operationType == OperationType.END_TURN);
             Assert.Equal(OperationStatus.ChooseDefinition, botEndsItsTurn.operationStatus);
-            Assert.Contains(match.GetMatchEntities(BoardPos.p2Active), entity => ((CardEntity)entity).cardSourceID == Emberpup);
+            var botActive = (CardEntity)match.GetMatchEntities(BoardPos.p2Active).Single();
+            Assert.Equal((Emberpup, 1), (botActive.cardSourceID, botActive.attachedEnergy.Count));
             MatchUserOperations.Concede();
             MatchOperationResult last = await events.Next<MatchOperationResult>(result => result.operationStatus == OperationStatus.Success);
 
