@@ -66,8 +66,37 @@ namespace ClientNetworking
             }
         }
 
-        // Pays the offerings from the wallet and grants their contents. A purchase repeated with the same idempotency key
-        // answers as the first did. The engine response carries the outcome as the game's shop engine reports it.
+        // While purchases are held they are taken but not settled, as while a payment goes through: they answer InProgress
+        // and their invoice stays PENDING. Releasing settles the held purchases in order.
+        public static void HoldPurchases(bool hold)
+        {
+            lock (Sync)
+            {
+                state.holdPurchases = hold;
+                if (!hold)
+                {
+                    foreach (HeldPurchase held in state.heldPurchases)
+                    {
+                        PurchaseShopOfferingsResponse settled = Settle(held.account, held.purchases, held.invoiceId);
+                        if (held.idempotencyKey != null)
+                        {
+                            held.account.purchasesByIdempotencyKey[held.idempotencyKey] = settled;
+                        }
+                    }
+                    state.heldPurchases.Clear();
+                }
+            }
+        }
+
+        private sealed class HeldPurchase
+        {
+            public Account account;
+            public List<PurchaseRequestDatum> purchases;
+            public string idempotencyKey;
+            public string invoiceId;
+        }
+
+        // A purchase repeated with the same idempotency key answers as the first did.
         internal static PurchaseShopOfferingsResponse Purchase(string accountId, List<PurchaseRequestDatum> purchases, string idempotencyKey)
         {
             lock (Sync)
@@ -78,6 +107,32 @@ namespace ClientNetworking
                     return earlier;
                 }
 
+                PurchaseShopOfferingsResponse response;
+                if (state.holdPurchases)
+                {
+                    response = new PurchaseShopOfferingsResponse { invoiceId = Guid.NewGuid().ToString(), purchaseStatus = PurchaseStatus.InProgress, message = "in progress", invalidShopOfferings = new List<string>() };
+                    response.engineResponse = JsonConvert.SerializeObject(new { purchaseStatus = response.purchaseStatus.ToString(), response.invoiceId, response.message });
+                    state.invoiceStatuses[response.invoiceId] = "PENDING";
+                    state.heldPurchases.Add(new HeldPurchase { account = account, purchases = purchases, idempotencyKey = idempotencyKey, invoiceId = response.invoiceId });
+                }
+                else
+                {
+                    response = Settle(account, purchases, Guid.NewGuid().ToString());
+                }
+                if (idempotencyKey != null)
+                {
+                    account.purchasesByIdempotencyKey[idempotencyKey] = response;
+                }
+                return response;
+            }
+        }
+
+        // Pays the offerings from the wallet and grants their contents. The engine response carries the outcome as the
+        // game's shop engine reports it.
+        private static PurchaseShopOfferingsResponse Settle(Account account, List<PurchaseRequestDatum> purchases, string invoiceId)
+        {
+            lock (Sync)
+            {
                 DateTime now = Now;
                 List<string> invalid = purchases.Where(p => !state.offerings.TryGetValue(p.shopOfferingId, out ShopOfferingInfo o) || !OnSale(o, now) || p.quantity <= 0
                         || o.limited && account.purchaseCounts.GetValueOrDefault(p.shopOfferingId) + p.quantity > o.limitCount)
@@ -131,7 +186,7 @@ namespace ClientNetworking
 
                 var response = new PurchaseShopOfferingsResponse
                 {
-                    invoiceId = Guid.NewGuid().ToString(),
+                    invoiceId = invoiceId,
                     purchaseStatus = status,
                     message = message,
                     invalidShopOfferings = invalid
@@ -145,10 +200,6 @@ namespace ClientNetworking
                     missingFunds
                 });
                 state.invoiceStatuses[response.invoiceId] = status == PurchaseStatus.PAID ? "SUCCEEDED" : "FAILED";
-                if (idempotencyKey != null)
-                {
-                    account.purchasesByIdempotencyKey[idempotencyKey] = response;
-                }
                 return response;
             }
         }

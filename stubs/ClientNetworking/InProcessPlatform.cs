@@ -32,6 +32,8 @@ namespace ClientNetworking
             public readonly List<KeyValuePair<string, string>> metrics = new List<KeyValuePair<string, string>>();
             public readonly Dictionary<string, ShopOfferingInfo> offerings = new Dictionary<string, ShopOfferingInfo>();
             public readonly Dictionary<string, string> invoiceStatuses = new Dictionary<string, string>();
+            public bool holdPurchases;
+            public readonly List<HeldPurchase> heldPurchases = new List<HeldPurchase>();
             public readonly Dictionary<string, CouponRedeemData> coupons = new Dictionary<string, CouponRedeemData>();
             public readonly HashSet<string> consumedCoupons = new HashSet<string>();
             public readonly List<QueuedClient> matchmakingQueue = new List<QueuedClient>();

@@ -87,7 +87,7 @@ namespace ClientNetworking.Models.Commerce
 
     public class GetInvoiceStatusResponse
     {
-        // SUCCEEDED or FAILED
+        // PENDING, SUCCEEDED or FAILED
         public string status;
     }
 
