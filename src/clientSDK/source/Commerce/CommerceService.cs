@@ -87,7 +87,7 @@ namespace RainierClientSDK.source.Commerce
             purchaseResponse = await Commerce.PurchaseCatalogAsync(offerings, actionGroupType, onError);
             if (!Query.QueryUtils.CheckHasErrors(purchaseResponse, onError))
             {
-                if (purchaseResponse.purchaseStatus != PurchaseStatus.PENDING.ToString())
+                if (purchaseResponse.purchaseStatus == PurchaseStatus.PAID.ToString())
                 {
                     OnPurchaseSuccess(offerings);
                 }
