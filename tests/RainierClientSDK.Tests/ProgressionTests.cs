@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ClientNetworking;
@@ -9,13 +8,8 @@ using ClientNetworking.Models.Config;
 using MatchLogic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RainierClientSDK.CompendiumLoader;
-using RainierClientSDK.Config;
 using RainierClientSDK.Inventory;
 using RainierClientSDK.Inventory.Models;
-using RainierClientSDK.Query;
-using RainierClientSDK.source.Commerce;
-using RainierClientSDK.source.Commerce.Implementations;
 using RainierClientSDK.source.EndGameStats;
 using RainierClientSDK.source.ExpansionChallenge;
 using RainierClientSDK.source.Gift;
@@ -25,12 +19,10 @@ using RainierClientSDK.source.Prestige;
 using RainierClientSDK.source.Quest;
 using RainierClientSDK.source.SeasonRank;
 using RainierClientSDK.source.Wallet;
-using RainierClientSDK.source.Wallet.Implementations;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.DataTypes.Analytics;
 using SharedLogicUtils.source.DataTypes.ExpansionChallenge;
-using SharedLogicUtils.source.FeatureFlags;
 using SharedLogicUtils.source.Logging.Implementations;
 using SharedLogicUtils.source.Services.Query.Responses;
 using Xunit;
@@ -53,27 +45,15 @@ namespace RainierClientSDK.Tests
         private static async Task<Joined> JoinAsync(string installId)
         {
             SeedCardSetDocuments();
-            IClient client = await TestPlatform.ConnectAsync(installId);
-            string storage = TestPlatform.NewTempDirectory();
-            var logger = new NullLogger();
+            TestPlatform.Services services = await TestPlatform.CreateServicesAsync(installId, TestPlatform.NewTempDirectory());
 
-            var configLoader = new PlatformConfigLoader(client, Path.Combine(storage, "config-cache"), logger);
-            var featureFlags = new ConfigFeatureFlagService(configLoader, logger);
-            var compendiumLoader = new RainierCompendiumLoader(configLoader);
-            IServiceQuery serviceQuery = new PlatformQuery(client);
-            var commerceService = new CommerceService(new PlatformCommerceService(client, Path.Combine(storage, "idempotency-keys")));
-            var wallet = new WalletService(new PlatformWallet(serviceQuery, featureFlags));
-            var ownedItems = new OwnedItemsHelper(compendiumLoader, wallet, logger);
-            // the inventory set-up loads the compendiums (PlatformInventoryService.GetCompendiumAsync)
-            await compendiumLoader.LoadCompendiums(false, null);
+            Quest.Setup(services.serviceQuery, services.wallet, services.featureFlags);
+            Prestige.Setup(services.serviceQuery, services.wallet);
+            ExpansionChallenge.Setup(services.serviceQuery, services.configLoader, services.compendiumLoader, services.commerceService, services.ownedItems);
+            PlayerStats.Setup(services.serviceQuery, services.wallet);
+            await Gift.Setup(services.serviceQuery, services.ownedItems);
 
-            Quest.Setup(serviceQuery, wallet, featureFlags);
-            Prestige.Setup(serviceQuery, wallet);
-            ExpansionChallenge.Setup(serviceQuery, configLoader, compendiumLoader, commerceService, ownedItems);
-            PlayerStats.Setup(serviceQuery, wallet);
-            await Gift.Setup(serviceQuery, ownedItems);
-
-            return new Joined { client = client, wallet = wallet, ownedItems = ownedItems };
+            return new Joined { client = services.client, wallet = services.wallet, ownedItems = services.ownedItems };
         }
 
         // One card set "s1" with two cards, and one deck definition document.
