@@ -13,7 +13,6 @@ namespace SharedLogicUtils.DataTypes
         private const string METADATA_TAG = "outfit";
         // Reported by FromData for an item it cannot place; the outfit is still usable.
         private const int ERROR_CODE_UNKNOWN_ITEM = 45099;
-        private const int ERROR_CODE_NOT_AN_OUTFIT = 45098;
 
         public static readonly IEnumerable<AvatarCustomizationType> REQUIRED_CUSTOMIZATION_TYPES = new[]
         {
@@ -84,8 +83,7 @@ namespace SharedLogicUtils.DataTypes
             string[] metadataParts = (data.metadata ?? string.Empty).Split(',');
             if (metadataParts[0] != METADATA_TAG)
             {
-                onError?.Invoke(ErrorResponseUtils.GetErrorResponse(ERROR_CODE_NOT_AN_OUTFIT,
-                    $"collection '{data.id}' is not an outfit (metadata '{data.metadata}')"));
+                // another kind of collection (a deck...): the outfit collection skips it
                 return null;
             }
 
