@@ -41,13 +41,6 @@ namespace RainierClientSDK.Tests
         private const string BattleBox = "00000004-0000-0000-0000-000000000001";
         private const string Sleeve = "00000005-0000-0000-0000-000000000001";
 
-        private static readonly string[] ShippedDocuments =
-        {
-            "set-manifest_0.0", "swsh12-5-compendium_0.0", "sv1-compendium_0.0", "avatar-compendium_0.0", "booster-compendium_0.0",
-            "battle-box-compendium_0.0", "deck-customization-compendium_0.0", "bst_swsh12-5_0.0", "bb_swsh12-5_0.0",
-            "deck-definition-manifest_0.0", "starter-decks_0.0", "feature-flags_0.0", "permissions_0.0", "compendium-mismatches_0.0",
-        };
-
         private static void Fail(ErrorResponse error) => Assert.Fail(error.ToString());
 
         // Owned items
@@ -56,7 +49,7 @@ namespace RainierClientSDK.Tests
         public async Task OwnedItemsAreSortedByKindCachedAtSetUpAndFetchedAgain()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await SetUpOnPlatformAsync("inventory-owned", new Dictionary<string, int>
+            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-owned", new Dictionary<string, int>
             {
                 [Card111] = 3, [HairRedFemale] = 1, [Booster] = 2, [BattleBox] = 1, [Sleeve] = 1,
             });
@@ -104,7 +97,7 @@ namespace RainierClientSDK.Tests
                 });
             });
 
-            await SetUpOnPlatformAsync("inventory-repair", new Dictionary<string, int> { [Card111] = 1, [oldGuid] = 2, [lostGuid] = 1 });
+            await TestPlatform.SetUpPlatformAsync("inventory-repair", new Dictionary<string, int> { [Card111] = 1, [oldGuid] = 2, [lostGuid] = 1 });
             var cards = new Dictionary<string, int>();
             InventoryService.GetCachedOwnedCards(ref cards);
 
@@ -132,7 +125,7 @@ namespace RainierClientSDK.Tests
                         .ToList(),
                 });
             });
-            await SetUpOnPlatformAsync("inventory-booster", new Dictionary<string, int> { [Booster] = 2, [Card111] = 1 });
+            await TestPlatform.SetUpPlatformAsync("inventory-booster", new Dictionary<string, int> { [Booster] = 2, [Card111] = 1 });
 
             BoosterOpenResponse opened = await InventoryService.OpenBoosterAsync_V_0_5(
                 new BoosterContext { packQuantity = new Dictionary<string, int> { ["bst_swsh12-5"] = 1 } }, Fail);
@@ -164,7 +157,7 @@ namespace RainierClientSDK.Tests
                         .ToList(),
                 });
             });
-            await SetUpOnPlatformAsync("inventory-battle-box", new Dictionary<string, int> { [BattleBox] = 1 });
+            await TestPlatform.SetUpPlatformAsync("inventory-battle-box", new Dictionary<string, int> { [BattleBox] = 1 });
 
             await InventoryService.OpenBattleBoxAsync_V_1_1(new BattleBoxContext { boxes = new Dictionary<string, int> { ["bb_swsh12-5"] = 1 } }, Fail);
             var cards = new Dictionary<string, int>();
@@ -184,7 +177,7 @@ namespace RainierClientSDK.Tests
             bool battleBoxQueried = false;
             InProcessPlatform.RegisterQueryHandler("booster-setup-open-battle-box", json => { battleBoxQueried = true; return "{}"; });
             InProcessPlatform.RegisterQueryHandler("booster-setup-open-booster", json => "{\"error\":42060,\"message\":\"no booster left\"}");
-            await SetUpOnPlatformAsync("inventory-booster-refused", new Dictionary<string, int> { [Booster] = 1, [BattleBox] = 1 });
+            await TestPlatform.SetUpPlatformAsync("inventory-booster-refused", new Dictionary<string, int> { [Booster] = 1, [BattleBox] = 1 });
             var boxErrors = new List<ErrorResponse>();
             var boosterErrors = new List<ErrorResponse>();
 
@@ -232,7 +225,7 @@ namespace RainierClientSDK.Tests
         {
             InProcessPlatform.Reset();
             Func<JObject> sent = RegisterDustServer(new Dictionary<string, int> { ["swsh12-5_111"] = 4, ["ec_4"] = 10 });
-            await SetUpOnPlatformAsync("inventory-dust", new Dictionary<string, int> { [Card111] = 4, [Ec4] = 10 },
+            await TestPlatform.SetUpPlatformAsync("inventory-dust", new Dictionary<string, int> { [Card111] = 4, [Ec4] = 10 },
                 accountId => InProcessPlatform.SeedWallet(accountId, "DustSpark", 10));
             ReadOnlyDictionary<CurrencyType, long> wallet = null;
             Commerce.OnCurrencyUpdated = currencies => wallet = currencies;
@@ -257,7 +250,7 @@ namespace RainierClientSDK.Tests
             InProcessPlatform.RegisterQueryHandler("dust-all-items-v-0-1", json => ++dustAllCalls > 1
                 ? "{\"error\":42061,\"message\":\"nothing to dust\"}"
                 : JsonConvert.SerializeObject(new DustResponse { results = new List<DustResult> { new DustResult { clientId = "ec_4", howManyTurnedToDust = 2 } } }));
-            await SetUpOnPlatformAsync("inventory-dust-errors", new Dictionary<string, int> { [Ec4] = 3 });
+            await TestPlatform.SetUpPlatformAsync("inventory-dust-errors", new Dictionary<string, int> { [Ec4] = 3 });
             var errors = new List<ErrorResponse>();
             var allErrors = new List<ErrorResponse>();
 
@@ -278,7 +271,7 @@ namespace RainierClientSDK.Tests
         public async Task ADeckIsCreatedUpdatedAndDeletedOnThePlatform()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await SetUpOnPlatformAsync("inventory-deck");
+            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-deck");
             var created = new List<CollectionData>();
             var updated = new List<(CollectionData previous, CollectionData updated)>();
             InventoryService.CollectionService.OnCollectionCreated += created.Add;
@@ -316,7 +309,7 @@ namespace RainierClientSDK.Tests
         public async Task ADeckWithACardTheCompendiumDoesNotKnowIsNotSaved()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await SetUpOnPlatformAsync("inventory-deck-unknown");
+            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-deck-unknown");
             var deck = new DeckInfo { deckName = "Fire", cards = new Dictionary<string, int> { ["ec_4"] = 60 } };
             InventoryService.deck.UpdateCollection(deck, Fail);
             await InventoryService.deck.SaveCollectionsAsync(Fail);
@@ -336,7 +329,7 @@ namespace RainierClientSDK.Tests
         public async Task ADeckIsAddedFromItsDefinition()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await SetUpOnPlatformAsync("inventory-deck-definition");
+            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-deck-definition");
             var created = new List<CollectionData>();
             InventoryService.CollectionService.OnCollectionCreated += created.Add;
             var errors = new List<ErrorResponse>();
@@ -362,7 +355,7 @@ namespace RainierClientSDK.Tests
         public async Task ASecondSetUpReadsTheSavedDecksAndOutfitsAndTheLook()
         {
             InProcessPlatform.Reset();
-            await SetUpOnPlatformAsync("inventory-reread", new Dictionary<string, int> { [HairRedFemale] = 1 });
+            await TestPlatform.SetUpPlatformAsync("inventory-reread", new Dictionary<string, int> { [HairRedFemale] = 1 });
             await InventoryService.AddDeckToCollectionFromDefinitionAsync("starter-redblue", "My starter", Fail);
             var outfit = new SharedLogicUtils.DataTypes.Outfit { id = "Party", look = AvatarLookType.FEMALE };
             outfit.customizations[AvatarCustomizationType.HairStyle] = "av_f_HairStyle_red";
@@ -370,7 +363,7 @@ namespace RainierClientSDK.Tests
             await InventoryService.outfits.SaveCollectionsAsync(Fail);
             await InventoryService.SetLookAsync(AvatarLookType.FEMALE, Fail);
 
-            await SetUpOnPlatformAsync("inventory-reread");
+            await TestPlatform.SetUpPlatformAsync("inventory-reread");
             var decks = new Dictionary<string, DeckInfo>();
             InventoryService.deck.GetCachedCollections(ref decks);
 
@@ -385,7 +378,7 @@ namespace RainierClientSDK.Tests
         public async Task AnOutfitIsCleanedSavedAndWornWithTheLookSet()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await SetUpOnPlatformAsync("inventory-outfit", new Dictionary<string, int> { [HairRedFemale] = 1, [HairBlueMale] = 1 });
+            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-outfit", new Dictionary<string, int> { [HairRedFemale] = 1, [HairBlueMale] = 1 });
             // a male hair style on a female outfit is replaced by an owned female one
             var outfit = new SharedLogicUtils.DataTypes.Outfit { id = "Party", look = AvatarLookType.FEMALE };
             outfit.customizations[AvatarCustomizationType.HairStyle] = "av_m_HairStyle_blue";
@@ -409,7 +402,7 @@ namespace RainierClientSDK.Tests
         public async Task ASecondOutfitOfTheSameLookIsRefused()
         {
             InProcessPlatform.Reset();
-            await SetUpOnPlatformAsync("inventory-outfit-twice", new Dictionary<string, int> { [HairRedFemale] = 1 });
+            await TestPlatform.SetUpPlatformAsync("inventory-outfit-twice", new Dictionary<string, int> { [HairRedFemale] = 1 });
             InventoryService.outfits.UpdateCollection(new SharedLogicUtils.DataTypes.Outfit { id = "First", look = AvatarLookType.FEMALE }, Fail);
             var errors = new List<ErrorResponse>();
 
@@ -444,40 +437,6 @@ namespace RainierClientSDK.Tests
             Assert.Equal(("Fire", 60), (created.name, created.items["ec_4"]));
             Assert.Equal((59, 1), (updated.items["ec_4"], ((DeckInfo)new DeckInfo().FromData(updated, Fail)).IterationCount));
             Assert.Empty(decks);
-        }
-
-        // Joins the platform set-up as the game does (ClientHandler.Setup with PlatformRainierClient on the stand-in platform),
-        // after seeding the shipped config documents, the account's owned items (guid -> count) and whatever else seed does.
-        private static async Task<PlatformRainierClient> SetUpOnPlatformAsync(string installId, Dictionary<string, int> owned = null, Action<string> seed = null)
-        {
-            SeedShippedDocuments();
-            InProcessPlatform.RegisterQueryHandler("account-setup-grant-new-account-items", json => "{\"error\":0}");
-            string accountId = InProcessPlatform.RegisterAccount(installId);
-            foreach (KeyValuePair<string, int> item in owned ?? new Dictionary<string, int>())
-            {
-                InProcessPlatform.GrantItem(accountId, item.Key, item.Value);
-            }
-            seed?.Invoke(accountId);
-
-            var rainier = new PlatformRainierClient();
-            bool success = await new ClientHandler(rainier).Setup(false, installId, null, null, null, null, null,
-                new ClientSetupContext("tests", "1.0", "1.0", ""), new InProcessStage(), "local", TestPlatform.NewTempDirectory(),
-                InventoryConfig.AllTrue(), "idfv", "en", 0, "sku", "device", "type", "os", "session", new MatchMakerTimerSettings(), new NullLogger(),
-                onError: error => { });
-            Assert.True(success);
-            return rainier;
-        }
-
-        // The shipped local documents, served by the stand-in platform.
-        private static void SeedShippedDocuments()
-        {
-            foreach (string id in ShippedDocuments)
-            {
-                JObject document = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, id + ".json")));
-                InProcessPlatform.SetConfigDocument(id, document["values"].ToDictionary(
-                    value => (string)value["keyName"],
-                    value => new ConfigDocumentValue { contentType = "application/json", contentString = value["content"].ToString(Formatting.None) }));
-            }
         }
 
         // The inventory of the local set-up, joined as LocalRainierClient.Setup joins it.

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ClientNetworking.Models.GameServer;
 using MatchLogic;
 using RainierClientSDK.Inventory;
 using RainierClientSDK.Inventory.Models;
-using RainierClientSDK.source.ContentLoader;
 using RainierClientSDK.source.Matchmaking;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using SharedSDKUtils;
@@ -161,24 +159,13 @@ namespace RainierClientSDK.Tests
             Assert.Equal(OperationStatus.Waiting, match.currentOperationStatus);
         }
 
-        // LocalRainierClient.Setup offline, as the game starts the SDK. Until its commerce part runs (MockCommerceService
-        // looks for a ShopOfferings folder, issue 15) Setup stops there, after it has joined the match classes; the
-        // content loader profile it registers at its end is then registered here the same way.
+        // LocalRainierClient.Setup offline, as the game starts the SDK.
         private async Task SetUpOfflineAsync()
         {
             handler = new ClientHandler(new LocalRainierClient());
-            try
-            {
-                await handler.Setup(false, "offline-install", null, null, null, null, null, default, null, null,
-                    TestPlatform.NewTempDirectory(), InventoryConfig.AllTrue(), null, "en", 0, null, null, null, null, null,
-                    new MatchMakerTimerSettings(), null);
-            }
-            catch (DirectoryNotFoundException)
-            {
-                var profile = new LocalContentLoaderConfigurationProfile(null);
-                profile.RegisterContentLoaderRules();
-                profile.RegisterContentLoaderDeserializers();
-            }
+            await handler.Setup(false, "offline-install", null, null, null, null, null, default, null, null,
+                TestPlatform.NewTempDirectory(), InventoryConfig.AllTrue(), null, "en", 0, null, null, null, null, null,
+                new MatchMakerTimerSettings(), null);
             MatchService.receiveMatchCreated = (matchId, created) => events.Add(created);
             MatchService.receiveMatchOperationResult = (matchId, result, deltas) => events.Add(result);
             MatchService.receivePlayerSelection = (matchId, selection) => events.Add(selection);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using ClientNetworking;
 using ClientNetworking.Models.Commerce;
@@ -17,6 +16,7 @@ using RainierClientSDK.Inventory;
 using RainierClientSDK.Query;
 using RainierClientSDK.source.BuildAndBattle.Implementations;
 using RainierClientSDK.source.CardDex;
+using RainierClientSDK.source.Commerce;
 using RainierClientSDK.source.ClientAnalytics;
 using RainierClientSDK.source.Consent;
 using RainierClientSDK.source.Inbox;
@@ -245,25 +245,29 @@ namespace RainierClientSDK.Tests
             await Eventually(() => InProcessPlatform.ViewedCardDexIds(online.Client.AccountId).Contains(CardA));
         }
 
+        // The platform set-up hosts the research missions service; the game reaches it through the host.
         [Fact]
         public async Task ResearchMissionsLoadFromConfigAdvanceAndGrantRewards()
         {
-            Online online = await Online.ConnectAsync("missions-1", withCatalogue: true);
-            SetDocument("research-missions_0.0", new Dictionary<string, string> { ["group-a"] = "[\"rm-1_0.0\",\"rm-2_0.0\"]" });
-            SetDocument("rm-1_0.0", new Dictionary<string, string> { ["mission"] = "{}" });
-            SetDocument("rm-2_0.0", new Dictionary<string, string> { ["mission"] = "{}" });
+            const string card = "swsh12-5_111";
+            InProcessPlatform.Reset();
             var completed = new HashSet<string> { "rm-1_0.0" };
-            InProcessPlatform.RegisterQueryHandler("research-missions-get-mission-progress", json =>
-                JsonConvert.SerializeObject(Payload(json).Where(completed.Contains).Select(id => new { MissionId = id })));
-            InProcessPlatform.RegisterQueryHandler("research-missions-advance-missions-to-completed", json =>
-                JsonConvert.SerializeObject(Payload(json).Where(completed.Add).ToList()));
-            InProcessPlatform.RegisterQueryHandler("research-missions-grant-completed-mission-rewards", json =>
-                new JObject
-                {
-                    ["completedMissionRewards"] = new JObject(Payload(json).Where(completed.Contains).Select(id => new JProperty(id,
-                        new JArray(new JObject { ["itemType"] = "Card", ["clientId"] = CardA, ["amount"] = 1 }, new JObject { ["itemType"] = "SoftCurrency", ["amount"] = 25 }))))
-                }.ToString());
-            Host(new ServerBackedResearchMissionProgressService(online.ServiceQuery, online.Wallet, online.OwnedItems, online.ConfigLoader, online.Logger));
+            await TestPlatform.SetUpPlatformAsync("missions-1", seed: account =>
+            {
+                SetDocument("research-missions_0.0", new Dictionary<string, string> { ["group-a"] = "[\"rm-1_0.0\",\"rm-2_0.0\"]" });
+                SetDocument("rm-1_0.0", new Dictionary<string, string> { ["mission"] = "{}" });
+                SetDocument("rm-2_0.0", new Dictionary<string, string> { ["mission"] = "{}" });
+                InProcessPlatform.RegisterQueryHandler("research-missions-get-mission-progress", json =>
+                    JsonConvert.SerializeObject(Payload(json).Where(completed.Contains).Select(id => new { MissionId = id })));
+                InProcessPlatform.RegisterQueryHandler("research-missions-advance-missions-to-completed", json =>
+                    JsonConvert.SerializeObject(Payload(json).Where(completed.Add).ToList()));
+                InProcessPlatform.RegisterQueryHandler("research-missions-grant-completed-mission-rewards", json =>
+                    new JObject
+                    {
+                        ["completedMissionRewards"] = new JObject(Payload(json).Where(completed.Contains).Select(id => new JProperty(id,
+                            new JArray(new JObject { ["itemType"] = "Card", ["clientId"] = card, ["amount"] = 1 }, new JObject { ["itemType"] = "SoftCurrency", ["amount"] = 25 }))))
+                    }.ToString());
+            });
             IResearchMissionProgressService missions = ResearchMissionsServiceHost.HostedService;
             var both = new HashSet<string> { "rm-1_0.0", "rm-2_0.0" };
 
@@ -272,6 +276,9 @@ namespace RainierClientSDK.Tests
             var advanced = await missions.AdvanceMissionsToCompletedState(both);
             var progressAfter = await missions.GetMissionProgress(both);
             var rewards = await missions.GrantRewardsForCompletedMissions(both);
+            var cards = new Dictionary<string, int>();
+            InventoryService.GetCachedOwnedCards(ref cards);
+            ClientHandler.instance.Disconnect();
 
             Assert.Equal("group-a", groups.Single().GroupId);
             Assert.Equal(new[] { "rm-1_0.0", "rm-2_0.0" }, groups.Single().Missions.Select(m => m.MissionId));
@@ -279,8 +286,8 @@ namespace RainierClientSDK.Tests
             Assert.Equal(new[] { "rm-2_0.0" }, advanced);
             Assert.Equal(both, progressAfter.Keys.ToHashSet());
             Assert.Equal(both, rewards.Select(r => r.claimedMissionId).ToHashSet());
-            Assert.Equal(2, Cards(online)[CardA]);
-            Assert.Equal(50, online.Wallet.currency[CurrencyType.SoftCurrency]);
+            Assert.Equal(2, cards[card]);
+            Assert.Equal(50, Commerce.GetCachedCurrency()[CurrencyType.SoftCurrency]);
         }
 
         [Fact]
@@ -530,10 +537,6 @@ namespace RainierClientSDK.Tests
 
         private static string RainierContextTypeName(string contextJson) =>
             ((SharedLogicUtils.source.Services.Query.Contexts.RainierContext.RainierContextType)(int)JObject.Parse(contextJson)["queryType"]).ToString();
-
-        // ResearchMissionsServiceHost.Host is internal: the set-up's own call, made the same way.
-        private static void Host(IResearchMissionProgressService service) =>
-            typeof(ResearchMissionsServiceHost).GetMethod("Host", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { service });
 
         private static async Task Eventually(Func<bool> condition)
         {

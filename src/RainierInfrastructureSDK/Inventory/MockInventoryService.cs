@@ -46,7 +46,7 @@ public class MockInventoryService : IInventoryService
 
     public Task<ICompendiumLoader> GetCompendiumAsync(System.Action<ErrorResponse> onError, bool forceUpdate = false)
     {
-        throw new System.NotImplementedException();
+        return Task.FromResult(compendiumLoader);
     }
 
     public ICompendiumLoader compendiumLoader { get; }

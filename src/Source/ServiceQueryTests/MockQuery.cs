@@ -59,7 +59,7 @@ namespace RainierClientSDK.Query
 					42009,
 					"the mock server cannot handle select queries. Please use a real server.")
             );
-            return null;
+            return Task.FromResult(default(R));
         }
 
         public async Task<CollectionsResponse<R>> SelectQueryAsyncWithCollections<C, R>(C context, Action<ErrorResponse> onError)

@@ -285,7 +285,7 @@ namespace RainierClientSDK
                 }
             }
 
-            string localStorageDirectoryForPlayer = Path.Combine(localStorageDirectory, AccountID);
+            string localStorageDirectoryForPlayer = Path.Combine(localStorageDirectory, AccountID ?? InstallID);
 
             if (useMock)
             {

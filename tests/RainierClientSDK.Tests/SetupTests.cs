@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using ClientNetworking;
+using RainierClientSDK.Inventory;
+using RainierClientSDK.Inventory.Models;
+using RainierClientSDK.source.Commerce;
+using RainierClientSDK.source.Friend;
+using RainierClientSDK.source.Matchmaking;
+using SharedLogicUtils.source.Logging.Implementations;
+using SharedLogicUtils.source.Services.Query.Contexts;
+using Xunit;
+using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
+
+namespace RainierClientSDK.Tests
+{
+    // ClientHandler.Setup with each set-up the game can choose, as the game starts the SDK.
+    public class SetupTests
+    {
+        private static async Task<(ClientHandler handler, bool success, List<ErrorResponse> errors)> SetUpAsync(IRainierClient rainier, bool useMock, IStage stage,
+            string localStorageDirectory = null)
+        {
+            var errors = new List<ErrorResponse>();
+            var handler = new ClientHandler(rainier);
+            bool success = await handler.Setup(useMock, "setup-install", null, null, null, null, null,
+                new ClientSetupContext("tests", "1.0", "1.0", ""), stage, "local", localStorageDirectory ?? TestPlatform.NewTempDirectory(), InventoryConfig.AllTrue(),
+                "idfv", "en", 0, "sku", "device", "type", "os", "session", new MatchMakerTimerSettings(), new NullLogger(), null, errors.Add);
+            return (handler, success, errors);
+        }
+
+        [Fact]
+        public async Task LocalOfflineSetUpIsReadyWithTheOfflineMatchMakerAndTheShippedShop()
+        {
+            var (handler, success, errors) = await SetUpAsync(new LocalRainierClient(), false, null);
+
+            Assert.True(success);
+            Assert.Empty(errors);
+            Assert.Equal((ClientHandler.ClientStatus.READY, true, "LocalPlayer"), (handler.status, handler.IsConnected, handler.accountID));
+            Assert.Equal(2, Commerce.GetCachedShopOfferings().Count);
+            MatchMaker.EnterMatchmaking(new MatchmakingContext(), gameId => { }, error => { });
+            Assert.True(MatchMaker.InMatchmaking);
+            handler.Disconnect();
+            Assert.False(handler.IsConnected);
+        }
+
+        [Fact]
+        public async Task LocalMockSetUpLogsIntoTheMockPlatform()
+        {
+            var (handler, success, errors) = await SetUpAsync(new LocalRainierClient(), true, null);
+
+            Assert.True(success);
+            Assert.Equal((ClientHandler.ClientStatus.READY, true), (handler.status, handler.IsConnected));
+            string mockAccount = null;
+            await new MockPlatformSDK.MockPlatformClient().Login("setup-install", (client, id) => mockAccount = id);
+            Assert.Equal(mockAccount, handler.accountID);
+            Assert.Equal("LocalPlayer{setup-install}", ProfileService.GetPlayerName());
+            handler.Disconnect();
+        }
+
+        [Fact]
+        public async Task PlatformSetUpOnAStageIsReadyWithTheAccountOfThePlatform()
+        {
+            InProcessPlatform.Reset();
+            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("setup-install");
+
+            Assert.Equal((ClientHandler.ClientStatus.READY, true), (rainier.Status, rainier.IsConnected));
+            Assert.Equal(InProcessPlatform.RegisterAccount("setup-install"), ClientHandler.instance.accountID);
+            Assert.Equal(InventoryStatus.READY, InventoryService.status);
+            await ClientHandler.instance.RefreshAccessToken("new-token", error => Assert.Fail(error.ToString()));
+            Assert.Equal(NetworkStatus.CONNECTED, ClientHandler.instance.PlatformClient.Status);
+            ClientHandler.instance.Disconnect();
+            Assert.False(rainier.IsConnected);
+        }
+
+        // Without a stage the set-up runs on the Mock* services. Their MockQuery refuses every query by design (42009),
+        // which the inventory set-up counts as blocking: the set-up ends FAILED, with the mock services in place.
+        [Fact]
+        public async Task PlatformSetUpWithoutAStageRunsInTheMockEnvironment()
+        {
+            // the mock environment reads its config documents from the config-cache-mock folder of the game's storage
+            string storage = TestPlatform.NewTempDirectory();
+            Directory.CreateDirectory(Path.Combine(storage, "config-cache-mock"));
+            foreach (string document in Directory.GetFiles(AppContext.BaseDirectory, "*_0.0.json"))
+            {
+                File.Copy(document, Path.Combine(storage, "config-cache-mock", Path.GetFileName(document)));
+            }
+            var (handler, success, errors) = await SetUpAsync(new PlatformRainierClient(), true, null, storage);
+
+            Assert.False(success);
+            Assert.Equal((ClientHandler.ClientStatus.FAILED, true), (handler.status, handler.IsConnected));
+            string mockAccount = null;
+            await new MockPlatformSDK.MockPlatformClient().Login("setup-install", (client, id) => mockAccount = id);
+            Assert.Equal(mockAccount, handler.accountID);
+            Assert.Contains(Friend.helper.friends.Values, friend => friend.screenName == "Blaziken");
+            handler.Disconnect();
+        }
+
+        // The set-up tolerates the inventory errors it lists as non-blocking; any other one fails it.
+        [Fact]
+        public async Task ABlockingInventoryErrorFailsThePlatformSetUpAndANonBlockingOneDoesNot()
+        {
+            InProcessPlatform.Reset();
+            PlatformRainierClient tolerated = await TestPlatform.SetUpPlatformAsync("setup-install", seed: account =>
+                InProcessPlatform.RegisterQueryHandler("account-setup-grant-new-account-items", json => "{\"error\":42025,\"message\":\"grants pending\"}"));
+            tolerated.Disconnect();
+            PlatformRainierClient failed = await TestPlatform.SetUpPlatformAsync("setup-install", seed: account =>
+                InProcessPlatform.RegisterQueryHandler("account-setup-grant-new-account-items", json => "{\"error\":42010,\"message\":\"no grants\"}"));
+            failed.Disconnect();
+
+            Assert.Equal(ClientHandler.ClientStatus.READY, tolerated.Status);
+            Assert.Equal(ClientHandler.ClientStatus.FAILED, failed.Status);
+        }
+
+        [Fact]
+        public async Task PlatformSetUpSwitchesToTheOfflineBotAndBack()
+        {
+            InProcessPlatform.Reset();
+            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("setup-install");
+            var offline = new List<ErrorResponse>();
+            var online = new TaskCompletionSource<ErrorResponse>();
+
+            Assert.True(await ClientHandler.instance.SwitchOffline(true, new MatchMakerTimerSettings()));
+            MatchMaker.EnterMatchmaking(new MatchmakingContext(), gameId => { }, offline.Add);
+            MatchMaker.RequestCancelMatchmaking();
+            Assert.True(await ClientHandler.instance.SwitchOffline(false, new MatchMakerTimerSettings()));
+            MatchMaker.EnterMatchmaking(new MatchmakingContext(), gameId => { }, error => online.TrySetResult(error));
+            // only a search queued on the platform can be denied by it
+            InProcessPlatform.DenyMatchmaking(rainier.AccountID, 16100, "{\"error\":42070,\"message\":\"denied\"}");
+            ErrorResponse denied = await online.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            ClientHandler.instance.Disconnect();
+
+            Assert.Equal(42066, offline.Single().FirstError.code);
+            Assert.Equal(42070, denied.FirstError.code);
+            Assert.False(rainier.UseOffline);
+        }
+
+        // Exceptions raised inside the platform client library reach the platform as a metric with the client's state.
+        [Fact]
+        public async Task ExceptionsOfThePlatformLibraryAreCountedAsMetrics()
+        {
+            InProcessPlatform.Reset();
+            await TestPlatform.SetUpPlatformAsync("setup-install");
+
+            ClientHandler.OnException("boom", "ClientNetworking.InProcessClient.Call (at InProcessClient.cs:10)");
+            ClientHandler.OnException("ignored", "RainierClientSDK.MatchService.Update (at MatchService.cs:1)");
+            SharedLogicUtils.source.Services.Metrics.Increment("concede", "idx:3");
+            ClientHandler.instance.Disconnect();
+
+            Assert.Contains(new KeyValuePair<string, string>("net.exception", "boom @ClientNetworking.InProcessClient.Call"), InProcessPlatform.Metrics);
+            Assert.DoesNotContain(InProcessPlatform.Metrics, metric => metric.Value.StartsWith("ignored"));
+            Assert.Contains(new KeyValuePair<string, string>("concede", "idx:3"), InProcessPlatform.Metrics);
+        }
+    }
+}
