@@ -79,10 +79,8 @@ namespace ClientNetworking
 
     public class ClientBuilder
     {
-        private string clientVersion;
-
         // In-process there is no transport: the stage, logger, access key, device, user agent,
-        // WebSocket settings and session fields configure nothing.
+        // WebSocket settings, session fields and client version configure nothing.
         public ClientBuilder WithStage(IStage stage) => this;
 
         public ClientBuilder WithLogger(IClientLogger logger) => this;
@@ -99,15 +97,11 @@ namespace ClientNetworking
 
         public ClientBuilder WithSessionField(string key, string value) => this;
 
-        public ClientBuilder WithClientVersion(string clientVersion)
-        {
-            this.clientVersion = clientVersion;
-            return this;
-        }
+        public ClientBuilder WithClientVersion(string clientVersion) => this;
 
         public IClient Build(string installId)
         {
-            return new InProcessClient(installId, clientVersion);
+            return new InProcessClient(installId);
         }
     }
 }

@@ -62,7 +62,6 @@ namespace ClientNetworking
         Task GetProfileDataAsync(List<string> keys, ResponseHandler<ProfileDataGetResponse> responseHandler = null, ErrorHandler errorHandler = null);
         Task GetUserDataAsync(string key, ResponseHandler<DataStoreItem> responseHandler = null, ErrorHandler errorHandler = null);
         Task OverWriteUserData(DataStoreItem item, ResponseHandler<DataStoreItem> responseHandler = null, ErrorHandler errorHandler = null);
-        Task QueryAsync(string queryId, byte[] gameContext, ResponseHandler<QueryResponse> responseHandler = null, ErrorHandler errorHandler = null);
         Task QueryAsyncWithJsonContext<T>(string queryId, T gameContext, ResponseHandler<QueryResponse> responseHandler = null, ErrorHandler errorHandler = null);
 
         Task GetWalletAsync(ResponseHandler<GetWalletResponse> responseHandler = null, ErrorHandler errorHandler = null);

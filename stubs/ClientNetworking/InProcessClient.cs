@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using ClientNetworking.Models;
 using ClientNetworking.Models.Account;
@@ -26,14 +25,11 @@ namespace ClientNetworking
     {
         private readonly string installId;
 
-        internal InProcessClient(string installId, string clientVersion)
+        internal InProcessClient(string installId)
         {
             this.installId = installId;
-            ClientVersion = clientVersion;
             ClientId = Guid.NewGuid().ToString();
         }
-
-        internal string ClientVersion { get; }
 
         public string AccountId { get; private set; }
         public StudioJwt StudioAccessToken { get; private set; }
@@ -136,11 +132,8 @@ namespace ClientNetworking
         public Task OverWriteUserData(DataStoreItem item, ResponseHandler<DataStoreItem> responseHandler = null, ErrorHandler errorHandler = null) =>
             Call(() => InProcessPlatform.OverwriteUserData(AccountId, item), responseHandler, errorHandler);
 
-        public Task QueryAsync(string queryId, byte[] gameContext, ResponseHandler<QueryResponse> responseHandler = null, ErrorHandler errorHandler = null) =>
-            Call(() => InProcessPlatform.Query(AccountId, queryId, Encoding.UTF8.GetString(gameContext)), responseHandler, errorHandler);
-
         public Task QueryAsyncWithJsonContext<T>(string queryId, T gameContext, ResponseHandler<QueryResponse> responseHandler = null, ErrorHandler errorHandler = null) =>
-            QueryAsync(queryId, Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(gameContext)), responseHandler, errorHandler);
+            Call(() => InProcessPlatform.Query(AccountId, queryId, JsonConvert.SerializeObject(gameContext)), responseHandler, errorHandler);
 
         // Commerce
 

@@ -249,7 +249,7 @@ namespace ClientNetworking
                 GetAccount(accountId);
                 return new VerifyCouponsResponse
                 {
-                    couponStatuses = request.couponCodes.Select(c => new CouponStatusData { couponCode = c, validationStatus = CouponStatus(c) }).ToList()
+                    couponStatuses = request.couponCodes.Select(c => new CouponStatusData { validationStatus = CouponStatus(c) }).ToList()
                 };
             }
         }

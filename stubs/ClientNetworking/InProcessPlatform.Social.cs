@@ -303,8 +303,7 @@ namespace ClientNetworking
                 string mmToken = Guid.NewGuid().ToString();
                 state.proposals[mmToken] = new DirectMatchProposal { proposer = client, targetAccountId = target.id };
                 Push(new[] { client }, c => c.OnSignedMatchContext, new SignedMatchContext { mmToken = mmToken });
-                var invitation = new DirectMatchInvitation(account.id, mmToken, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), client.ClientVersion,
-                    (long)state.timeTravelOffset.TotalSeconds, proposal.context, null);
+                var invitation = new DirectMatchInvitation(account.id, mmToken, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), null, 0, proposal.context, null);
                 Push(target.clients, c => c.OnDirectMatchInvitation, invitation);
             }
         }

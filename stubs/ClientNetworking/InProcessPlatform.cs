@@ -359,14 +359,13 @@ namespace ClientNetworking
             }
         }
 
+        // The callers read nothing of the listing but its success.
         internal static ListCollectionsResponse ListCollections(string accountId)
         {
             lock (Sync)
             {
-                return new ListCollectionsResponse
-                {
-                    collections = GetAccount(accountId).collections.Values.Select(c => new CollectionInfo { collectionId = c.collectionId }).ToList()
-                };
+                GetAccount(accountId);
+                return new ListCollectionsResponse();
             }
         }
 

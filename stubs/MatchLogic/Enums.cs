@@ -75,7 +75,7 @@ namespace MatchLogic
     // Each value is the letter that stands for one unit of that energy in energy strings ("LLC").
     public enum EnergyType
     {
-        Colorless = 'C', Grass = 'G', Fire = 'R', Water = 'W', Lightning = 'L', Psychic = 'P', Fighting = 'F', Darkness = 'D', Metal = 'M',
+        Colorless = 'C', Grass = 'G', Fire = 'R', Water = 'W', Lightning = 'L', Fighting = 'F',
     }
 
     public enum EntityCategory { Bench }

@@ -15,17 +15,11 @@ namespace MatchLogic
     {
     }
 
+    // The plain rules read nothing of the state an engine method is asked in.
     public class StateInformation
     {
-        public MatchOperation operation;
-        public MatchEventType? triggerEvent;
-        public MatchAction currentAction;
-
         public StateInformation(MatchOperation operation, MatchEventType? triggerEvent = null, MatchAction currentAction = null)
         {
-            this.operation = operation;
-            this.triggerEvent = triggerEvent;
-            this.currentAction = currentAction;
         }
     }
 
@@ -417,7 +411,6 @@ namespace MatchLogic
 
     public class MetaDataDelta
     {
-        public string entityID;
         public MetaDataKey metaDataKey;
         // Whole numbers are longs.
         public object value;
@@ -434,7 +427,7 @@ namespace MatchLogic
         public SetMetaDataModification(MatchOperation operation, MatchEntity entity, MetaDataKey key, object value)
             : base(operation, $"{key} of {entity.ToLogString()} = {value}", new[] { entity })
         {
-            setMetaDataDeltas.Add(new MetaDataDelta { entityID = entity.entityID, metaDataKey = key, value = value is int number ? (long)number : value });
+            setMetaDataDeltas.Add(new MetaDataDelta { metaDataKey = key, value = value is int number ? (long)number : value });
         }
     }
 

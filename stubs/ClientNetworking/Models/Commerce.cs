@@ -4,14 +4,13 @@ using System.Collections.Generic;
 
 namespace ClientNetworking.Models.Commerce
 {
-    // InProgress/Failed, PAID/DENIED/PENDING and INSUFFICIENT_FUNDS come from different versions; all are compared as strings.
+    // InProgress/Failed, PAID/DENIED and INSUFFICIENT_FUNDS come from different versions; all are compared as strings.
     public enum PurchaseStatus
     {
         InProgress,
         Failed,
         PAID,
         DENIED,
-        PENDING,
         INSUFFICIENT_FUNDS,
     }
 
@@ -53,13 +52,11 @@ namespace ClientNetworking.Models.Commerce
 
     public class PurchaseCountInfo
     {
-        public string accountId;
         public string shopOfferingId;
         public int purchaseCount;
 
         public PurchaseCountInfo(string accountId, string shopOfferingId, int purchaseCount)
         {
-            this.accountId = accountId;
             this.shopOfferingId = shopOfferingId;
             this.purchaseCount = purchaseCount;
         }

@@ -20,7 +20,6 @@ namespace ClientNetworking.Models.Commerce.Coupon
 
     public class CouponStatusData
     {
-        public string couponCode;
         // valid, invalid, consumed or noOfferAssigned
         public string validationStatus;
     }

@@ -16,15 +16,14 @@ namespace ClientNetworking.Models.GameServer
         public byte[] message;
     }
 
+    // The in-process platform checks no signed match context.
     public class JoinGameRequest
     {
         public string ticket;
-        public SignedMatchContext context;
 
         public JoinGameRequest(string ticket, SignedMatchContext context)
         {
             this.ticket = ticket;
-            this.context = context;
         }
     }
 

@@ -14,12 +14,6 @@ namespace ClientNetworking.Models.Inventory
 
     public class ListCollectionsResponse
     {
-        public List<CollectionInfo> collections;
-    }
-
-    public class CollectionInfo
-    {
-        public string collectionId;
     }
 
     public class GetCollectionResponse

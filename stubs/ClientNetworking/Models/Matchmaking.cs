@@ -33,40 +33,33 @@ namespace ClientNetworking.Models.Matchmaking
 
     public class ProposeDirectMatch
     {
-        public long txid;
         public SignedAccountId targetAccountId;
         public byte[] context;
 
         public ProposeDirectMatch(long txid, SignedAccountId targetAccountId, byte[] context)
         {
-            this.txid = txid;
             this.targetAccountId = targetAccountId;
             this.context = context;
         }
     }
 
+    // The in-process platform keeps the proposer's context only.
     public class AcceptDirectMatch
     {
-        public long txid;
         public DirectMatchInvitation invitation;
-        public byte[] context;
 
         public AcceptDirectMatch(long txid, DirectMatchInvitation invitation, byte[] context)
         {
-            this.txid = txid;
             this.invitation = invitation;
-            this.context = context;
         }
     }
 
     public class CancelDirectMatch
     {
-        public SignedAccountId targetAccountId;
         public SignedMatchContext signedMatchContext;
 
         public CancelDirectMatch(SignedAccountId targetAccountId, SignedMatchContext signedMatchContext)
         {
-            this.targetAccountId = targetAccountId;
             this.signedMatchContext = signedMatchContext;
         }
     }
@@ -77,20 +70,15 @@ namespace ClientNetworking.Models.Matchmaking
         public string mmToken;
         // unix milliseconds
         public long issuedAt;
-        public string clientVersion;
-        public long timeOffsetSeconds;
         public byte[] sharedContext;
-        public byte[] signature;
 
+        // The in-process platform keeps no client version, time offset or signature.
         public DirectMatchInvitation(string sourceAccountId, string mmToken, long issuedAt, string clientVersion, long timeOffsetSeconds, byte[] sharedContext, byte[] signature)
         {
             this.sourceAccountId = sourceAccountId;
             this.mmToken = mmToken;
             this.issuedAt = issuedAt;
-            this.clientVersion = clientVersion;
-            this.timeOffsetSeconds = timeOffsetSeconds;
             this.sharedContext = sharedContext;
-            this.signature = signature;
         }
     }
 }
