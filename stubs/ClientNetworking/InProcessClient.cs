@@ -201,10 +201,10 @@ namespace ClientNetworking
             Call(() => InProcessPlatform.SendFriendRequest(AccountId, ptcsAccountGuid), responseHandler, errorHandler);
 
         public Task AcceptFriendRequestAsync(string externalToken, string ptcsAccountGuid, List<string> profileKeys, ResponseHandler<FriendOperationResponse> responseHandler = null, ErrorHandler errorHandler = null) =>
-            Call(() => InProcessPlatform.AcceptFriendRequest(AccountId, ptcsAccountGuid), responseHandler, errorHandler);
+            Call(() => InProcessPlatform.AnswerFriendRequest(AccountId, ptcsAccountGuid, true), responseHandler, errorHandler);
 
         public Task RejectFriendRequestAsync(string externalToken, string ptcsAccountGuid, ResponseHandler<FriendOperationResponse> responseHandler = null, ErrorHandler errorHandler = null) =>
-            Call(() => InProcessPlatform.RejectFriendRequest(AccountId, ptcsAccountGuid), responseHandler, errorHandler);
+            Call(() => InProcessPlatform.AnswerFriendRequest(AccountId, ptcsAccountGuid, false), responseHandler, errorHandler);
 
         public Task BlockFriendRequestAsync(string externalToken, string ptcsAccountGuid, ResponseHandler<FriendOperationResponse> responseHandler = null, ErrorHandler errorHandler = null) =>
             Call(() => InProcessPlatform.BlockFriendRequest(AccountId, ptcsAccountGuid), responseHandler, errorHandler);

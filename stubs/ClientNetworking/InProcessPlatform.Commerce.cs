@@ -284,16 +284,8 @@ namespace ClientNetworking
             var collections = new List<PlayerCollection>();
             foreach (PlayerCollection granted in grants.grantedCollections ?? new List<PlayerCollection>())
             {
-                var collection = new GetCollectionResponse
-                {
-                    collectionId = Guid.NewGuid().ToString(),
-                    name = granted.name,
-                    metadata = granted.metadata,
-                    serverAuthoritativeMetadata = granted.serverAuthoritativeMetadata,
-                    version = 1,
-                    items = granted.items.Select(i => new CountedItem { hi = i.hi, lo = i.lo, count = i.count }).ToList()
-                };
-                account.collections[collection.collectionId] = collection;
+                GetCollectionResponse collection = AddCollection(account, granted.name, granted.metadata, granted.serverAuthoritativeMetadata,
+                    granted.items.Select(i => new CountedItem { hi = i.hi, lo = i.lo, count = i.count }).ToList());
                 collections.Add(new PlayerCollection { id = collection.collectionId, name = granted.name, metadata = granted.metadata, serverAuthoritativeMetadata = granted.serverAuthoritativeMetadata, items = granted.items });
             }
             return new CouponRedeemData { grantedItems = grants.grantedItems, grantedCurrency = grants.grantedCurrency, grantedCollections = collections };

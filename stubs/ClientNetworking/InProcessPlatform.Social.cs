@@ -115,7 +115,8 @@ namespace ClientNetworking
             }
         }
 
-        internal static FriendOperationResponse AcceptFriendRequest(string accountId, string requesterId)
+        // Accepting makes the two accounts friends; the requester hears the answer either way.
+        internal static FriendOperationResponse AnswerFriendRequest(string accountId, string requesterId, bool accept)
         {
             lock (Sync)
             {
@@ -126,27 +127,16 @@ namespace ClientNetworking
                 }
                 Account requester = FindAccount(requesterId);
                 requester.outgoingRequests.Remove(account.id);
+                if (!accept)
+                {
+                    Push(requester.clients, c => c.OnFriendRequestRejected, new FriendRequestRejectedNotification { ptcsAccountId = account.id });
+                    return new FriendOperationResponse { message = "friend request rejected" };
+                }
                 account.friends.Add(requester.id);
                 requester.friends.Add(account.id);
                 Push(requester.clients, c => c.OnFriendRequestAccepted,
                     new FriendRequestAcceptedNotification { ptcsAccountId = account.id, screenName = account.screenName, signedAccountId = Signed(account) });
                 return new FriendOperationResponse { message = "friend request accepted" };
-            }
-        }
-
-        internal static FriendOperationResponse RejectFriendRequest(string accountId, string requesterId)
-        {
-            lock (Sync)
-            {
-                Account account = GetAccount(accountId);
-                if (!account.incomingRequests.Remove(requesterId))
-                {
-                    return new FriendOperationResponse { message = "friend request already handled" };
-                }
-                Account requester = FindAccount(requesterId);
-                requester.outgoingRequests.Remove(account.id);
-                Push(requester.clients, c => c.OnFriendRequestRejected, new FriendRequestRejectedNotification { ptcsAccountId = account.id });
-                return new FriendOperationResponse { message = "friend request rejected" };
             }
         }
 

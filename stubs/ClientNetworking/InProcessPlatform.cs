@@ -389,10 +389,15 @@ namespace ClientNetworking
         {
             lock (Sync)
             {
-                var collection = new GetCollectionResponse { collectionId = Guid.NewGuid().ToString(), name = request.name, metadata = request.metadata, version = 1, items = Copy(request.items) };
-                GetAccount(accountId).collections[collection.collectionId] = collection;
-                return new CollectionResponse { collectionId = collection.collectionId };
+                return new CollectionResponse { collectionId = AddCollection(GetAccount(accountId), request.name, request.metadata, null, Copy(request.items)).collectionId };
             }
+        }
+
+        private static GetCollectionResponse AddCollection(Account account, string name, string metadata, string serverAuthoritativeMetadata, List<CountedItem> items)
+        {
+            var collection = new GetCollectionResponse { collectionId = Guid.NewGuid().ToString(), name = name, metadata = metadata, serverAuthoritativeMetadata = serverAuthoritativeMetadata, version = 1, items = items };
+            account.collections[collection.collectionId] = collection;
+            return collection;
         }
 
         internal static CollectionResponse UpdateCollection(string accountId, UpdateCollectionRequest request)

@@ -107,11 +107,9 @@ namespace MatchLogic
             }
         }
 
-        internal IEnumerable<CardEntity> RootCards()
-        {
-            var zones = Enumerable.Range(0, Sides.GetLength(0)).SelectMany(i => new[] { Sides[i, 0], Sides[i, 1] }).Select(Zone).Where(zone => zone != null);
-            return zones.SelectMany(zone => zone).Concat(new[] { p1Active, p2Active, stadium }).Where(card => card != null);
-        }
+        private IEnumerable<List<CardEntity>> Zones() => Sides.Cast<BoardPos>().Select(Zone).Where(zone => zone != null);
+
+        internal IEnumerable<CardEntity> RootCards() => Zones().SelectMany(zone => zone).Concat(new[] { p1Active, p2Active, stadium }).Where(card => card != null);
 
         internal List<CardEntity> AllCards()
         {
@@ -232,10 +230,9 @@ namespace MatchLogic
                 card.attachedTools.RemoveAll(attached => entityIDs.Contains(attached.entityID));
                 card.attachedPokemon.RemoveAll(attached => entityIDs.Contains(attached.entityID));
             }
-            for (var i = 0; i < Sides.GetLength(0); i++)
+            foreach (var zone in Zones())
             {
-                Zone(Sides[i, 0])?.RemoveAll(card => card != null && entityIDs.Contains(card.entityID));
-                Zone(Sides[i, 1])?.RemoveAll(card => card != null && entityIDs.Contains(card.entityID));
+                zone.RemoveAll(card => card != null && entityIDs.Contains(card.entityID));
             }
             p1Active = p1Active != null && entityIDs.Contains(p1Active.entityID) ? null : p1Active;
             p2Active = p2Active != null && entityIDs.Contains(p2Active.entityID) ? null : p2Active;
