@@ -82,7 +82,7 @@ namespace ClientNetworking
 
         private static DateTime Now => DateTime.UtcNow + TimeTravelOffset;
 
-        // Creates the install's account on first use; the account id is what every seeding member takes.
+        // Creates the install's account on first use; the per-account seeding members take the account id.
         public static string RegisterAccount(string installId)
         {
             lock (Sync)

@@ -1,5 +1,4 @@
-// Stand-in for the card game's rules engine (MatchLogic): the process-wide card and game data caches,
-// their interface adapters, and the card data reloader.
+// Stand-in for the card game's rules engine (MatchLogic): the card and game data caches, their adapters and the card data reloader.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -60,10 +60,8 @@ namespace MatchLogic
     {
     }
 
-    // One card as the card data gives it, e.g.
-    // {"cardSourceID":"sv1-001","cardName":"Sparkmouse","cardFormat":"Pokemon","cardStage":"Basic","hp":60,"energyType":"Lightning",
-    //  "weakness":"Fighting","retreatCost":1,"actions":[{"actionName":"Zap","energyCost":"LC","damage":20}]};
-    // an energy card: {"cardSourceID":"sve-004","cardName":"Lightning Energy","cardFormat":"BasicEnergy","energyType":"Lightning"}.
+    // One card of the card data, e.g. {"cardSourceID":"sv1-001","cardName":"Sparkmouse","cardFormat":"Pokemon","cardStage":"Basic",
+    // "hp":60,"energyType":"Lightning","weakness":"Fighting","actions":[{"actionName":"Zap","energyCost":"LC","damage":20}]}.
     public class CardSource
     {
         public string cardSourceID;
@@ -109,7 +107,7 @@ namespace MatchLogic
     }
 
     // gameData.json: {"rules":{"local_pvp":[{"ruleName":"BenchLimit","value":5}, ...]},"actions":{"local_pvp":[<MatchAction>, ...]}}
-    // Rules the plain rules read: BenchLimit (5), EnergyLimit (energy attachments a turn, 1), SupporterLimit (1), HandSize (7).
+    // Rules read by name: BenchLimit (5), EnergyLimit (energy attachments a turn, 1), SupporterLimit (1), HandSize (7).
     public class GameData
     {
         public Dictionary<GameMode, List<GameRule>> rules = new Dictionary<GameMode, List<GameRule>>();

@@ -1,5 +1,4 @@
-// Stand-in for the card game's rules engine (MatchLogic): status effects. The plain rules apply none; the types
-// carry what an applied effect holds so the client's effect readers work on whatever a board brings.
+// Stand-in for the card game's rules engine (MatchLogic): status effects, as a board carries them (the plain rules apply none).
 using System.Collections.Generic;
 
 namespace MatchLogic

@@ -1,5 +1,4 @@
-// Stand-in for the card game's rules engine (MatchLogic): its service logger, which buffers log lines until
-// Flush hands those at or above the client's level to the client's log callback.
+// Stand-in for the card game's rules engine (MatchLogic): its service logger, critical error logger and metrics hook.
 using System;
 using System.Collections.Generic;
 
@@ -11,6 +10,7 @@ namespace MatchLogic
         void Flush();
     }
 
+    // Buffers the lines at or above the client's level until Flush hands them to the client's callback.
     public static class RainierServiceLogger
     {
         // Same-meaning spellings share a value; the order is the severity.

@@ -1,14 +1,14 @@
-// Stand-in for the card game's rules engine (MatchLogic): the plain rules. Set-up (shuffle, deal, each player
-// chooses an active Basic, prizes), a draw at each turn's start, then on one's turn: play a Basic to the bench
-// (or the empty active spot), play a stadium, attach one energy (and tools), evolve, attack with the active card
-// once its energy cost is met (the attack ends the turn), end the turn; concede at any time. A knocked-out card
-// gives a prize; the game ends on the last prize, on a player left without an active card, or on a concession.
+// Stand-in for the card game's rules engine (MatchLogic): the plain rules a match runs by.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace MatchLogic
 {
+    // Set-up: deal, each player chooses an active Basic, prizes. Each turn starts with a draw; then the player may play
+    // Basics and a stadium, attach one energy (and tools), evolve, attack with the active card once its energy cost is
+    // met (which ends the turn), or end the turn; concede at any time. A knock-out gives prizes; the game ends on the
+    // last prize, on a player left without an active card, or on a concession.
     internal static class MatchRules
     {
         private const string ChooseActive = "ChooseActive";
@@ -333,8 +333,7 @@ namespace MatchLogic
         }
 
         // The start of the match: shuffles, then deals each player an opening hand holding a Basic Pokemon; player 1 will
-        // go first.
-        // The client counts the decks after the deal, so the dealt cards come from no position it tracks.
+        // go first. The client counts the decks after the deal, so the dealt cards come from no position it tracks.
         internal static void Deal(MatchOperation operation)
         {
             var board = operation.workingBoard;

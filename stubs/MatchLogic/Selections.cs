@@ -1,5 +1,4 @@
-// Stand-in for the card game's rules engine (MatchLogic): the choices the engine asks of a player, and the
-// messages that carry them to the client.
+// Stand-in for the card game's rules engine (MatchLogic): the choices asked of a player and the messages that carry them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
