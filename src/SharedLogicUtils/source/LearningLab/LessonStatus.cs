@@ -2,8 +2,6 @@ namespace SharedLogicUtils.source.LearningLab
 {
     public enum LessonStatus
     {
-        NotStarted,
         InProgress,
-        Completed,
     }
 }

@@ -1,9 +1,8 @@
 namespace SharedLogicUtils.source.DataTypes.ExpansionChallenge
 {
-    // The reward track of a tier: the free one, or the one the challenge pass unlocks.
+    // The reward track of a tier.
     public enum TierRewardType
     {
         FREE,
-        PASS,
     }
 }

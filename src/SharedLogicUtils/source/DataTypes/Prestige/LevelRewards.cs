@@ -1,9 +1,7 @@
 namespace SharedLogicUtils.source.DataTypes.Prestige
 {
-    // A reward granted at a prestige level.
+    // A reward granted at a prestige level; the client hands the server's list on as it is.
     public class LevelRewards
     {
-        public string itemId;
-        public int amount;
     }
 }
