@@ -23,8 +23,8 @@ namespace SharedLogicUtils.source.Services.Query.Responses
         public List<QuestSlotDefinition> updatedQuestSlots;
     }
 
-    public class RerollQuestResponse : RainierResponse
+    // the same answer as GetActiveQuestsResponse: the quest slots after the reroll
+    public class RerollQuestResponse : GetActiveQuestsResponse
     {
-        public List<QuestSlotDefinition> updatedQuestSlots;
     }
 }
