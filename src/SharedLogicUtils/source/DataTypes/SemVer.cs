@@ -18,10 +18,6 @@ namespace SharedLogicUtils.source.DataTypes
 
         public int CompareTo(SemVer other)
         {
-            if (other == null)
-            {
-                return 1;
-            }
             if (major != other.major)
             {
                 return major.CompareTo(other.major);
@@ -31,11 +27,6 @@ namespace SharedLogicUtils.source.DataTypes
                 return minor.CompareTo(other.minor);
             }
             return patch.CompareTo(other.patch);
-        }
-
-        public override string ToString()
-        {
-            return $"{major}.{minor}.{patch}";
         }
     }
 }

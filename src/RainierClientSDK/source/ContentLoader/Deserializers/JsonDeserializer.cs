@@ -9,7 +9,7 @@ namespace RainierClientSDK.source.ContentLoader.Deserializers
     {
         private readonly JsonSerializerSettings _settings;
 
-        public JsonDeserializer(JsonSerializerSettings settings = null)
+        public JsonDeserializer(JsonSerializerSettings settings)
         {
             _settings = settings;
         }
