@@ -6,11 +6,11 @@ using MatchLogic;
 using Newtonsoft.Json.Linq;
 using RainierClientSDK.Query;
 using RainierClientSDK.source.CardInfo;
-using RainierClientSDK.source.ContentLoader;
 using RainierClientSDK.source.Game;
 using RainierClientSDK.source.OfflineMatch;
 using SharedSDKUtils;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 using CardInfoFacade = RainierClientSDK.source.CardInfo.CardInfo;
 
 namespace RainierClientSDK.Tests
@@ -30,7 +30,7 @@ namespace RainierClientSDK.Tests
         {
             RegisterLocalContent();
 
-            var cards = await new LocalCardInfoQueries().GetCardDataAsync(new List<string> { "swsh12-5_111", "ec_4" }, error => Assert.Fail(error.ToString()));
+            var cards = await new LocalCardInfoQueries().GetCardDataAsync(new List<string> { "swsh12-5_111", "ec_4" }, Fail);
 
             CardSource basic = cards.Single(card => card.cardSourceID == "swsh12-5_111");
             Assert.Equal(2, cards.Count);
@@ -45,7 +45,7 @@ namespace RainierClientSDK.Tests
         {
             RegisterLocalContent();
 
-            GameDataCacheMessage gameData = await new LocalGameDataQueries().GetGameDataAsync(new BoardEntity(GameMode.Ranked, false), error => Assert.Fail(error.ToString()));
+            GameDataCacheMessage gameData = await new LocalGameDataQueries().GetGameDataAsync(new BoardEntity(GameMode.Ranked, false), Fail);
 
             Assert.Equal(5, gameData.gameRules.Single(rule => rule.ruleName == "BenchLimit").value);
             Assert.All(gameData.gameRules, rule => Assert.Equal(GameMode.local_pvp, rule.gameMode));
@@ -60,9 +60,9 @@ namespace RainierClientSDK.Tests
                 ["error"] = 0,
                 ["cardData"] = new JArray(JObject.Parse(json)["cardIDs"].Select(id => Catalogue[(string)id])).ToString(),
             }.ToString());
-            CardInfoFacade.Setup(new PlatformQuery(await TestPlatform.ConnectAsync("card-data-1")));
+            CardInfoFacade.Setup(new PlatformQuery(await ConnectAsync("card-data-1")));
 
-            var cards = await CardInfoFacade.GetCardDataAsync(new List<string> { "sv2-010" }, error => Assert.Fail(error.ToString()));
+            var cards = await CardInfoFacade.GetCardDataAsync(new List<string> { "sv2-010" }, Fail);
 
             Assert.Equal("Tidefin", cards.Single().cardName);
             Assert.Equal(30, cards.Single().actions.Single().damage);
@@ -81,9 +81,9 @@ namespace RainierClientSDK.Tests
                     ["gameActions"] = new JArray(new JObject { ["actionGuid"] = "retreat", ["actionName"] = "Retreat", ["actionType"] = "Move" }),
                 }.ToString(),
             }.ToString());
-            Game.Setup(new PlatformQuery(await TestPlatform.ConnectAsync("game-data-1")));
+            Game.Setup(new PlatformQuery(await ConnectAsync("game-data-1")));
 
-            GameDataCacheMessage gameData = await Game.GetGameDataAsync(new BoardEntity(GameMode.Ranked, false), error => Assert.Fail(error.ToString()));
+            GameDataCacheMessage gameData = await Game.GetGameDataAsync(new BoardEntity(GameMode.Ranked, false), Fail);
 
             Assert.Equal((GameMode.Ranked, "BenchLimit", 3), (gameData.gameRules.Single().gameMode, gameData.gameRules.Single().ruleName, gameData.gameRules.Single().value));
             Assert.Equal(ActionType.Move, gameData.gameActions.Single().actionType);
@@ -103,20 +103,12 @@ namespace RainierClientSDK.Tests
                     ["deckInfo"] = new JObject { ["id"] = "bot-deck", ["cards"] = new JObject { ["sv2-010"] = 20, ["sve-003"] = 40 } },
                 },
             }.ToString());
-            var queries = new OfflineMatchQueries(new PlatformQuery(await TestPlatform.ConnectAsync("bot-1")));
+            var queries = new OfflineMatchQueries(new PlatformQuery(await ConnectAsync("bot-1")));
 
-            PlayerSettings settings = await queries.GetAICustomizations(GameMode.Ranked, error => Assert.Fail(error.ToString()));
+            PlayerSettings settings = await queries.GetAICustomizations(GameMode.Ranked, Fail);
 
             Assert.Equal(GameMode.Ranked, settings.gameMode);
             Assert.Equal(60, settings.deckInfo.cards.Values.Sum());
-        }
-
-        // As LocalRainierClient.Setup registers it.
-        private static void RegisterLocalContent()
-        {
-            var profile = new LocalContentLoaderConfigurationProfile(null);
-            profile.RegisterContentLoaderRules();
-            profile.RegisterContentLoaderDeserializers();
         }
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ClientNetworking;
-using ClientNetworking.Models.Config;
 using RainierClientSDK.CompendiumLoader;
 using RainierClientSDK.Config;
 using RainierClientSDK.source.ContentLoader;
@@ -20,13 +19,12 @@ using SharedLogicUtils.source.DataTypes.BattleBox;
 using SharedLogicUtils.source.FeatureFlags;
 using SharedLogicUtils.source.Permissions;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 
 namespace RainierClientSDK.Tests
 {
     public class ConfigTests
     {
-        private static readonly Action<ErrorResponse> Fail = error => Assert.Fail(error.ToString());
-
         [Fact]
         public async Task LocalSetupLoaderReadsTheShippedDocuments()
         {
@@ -46,8 +44,8 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task LocalRainierConfigLoaderTakesTheLatestEntryOfAKeyThatHasStarted()
         {
-            RegisterLocalContentProfile();
-            string folder = TestPlatform.NewTempDirectory();
+            RegisterLocalContent();
+            string folder = NewTempDirectory();
             File.WriteAllText(Path.Combine(folder, "season_0.0.json"), @"{ ""id"": ""season_0.0"", ""values"": [
                 { ""keyName"": ""season"", ""content"": { ""name"": ""first"" } },
                 { ""keyName"": ""season"", ""content"": { ""name"": ""current"" }, ""dates"": { ""from"": ""2000-01-01T00:00:00Z"" } },
@@ -69,7 +67,7 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task ContentLoaderFallsBackToTheDefault()
         {
-            RegisterLocalContentProfile();
+            RegisterLocalContent();
 
             byte[] shipped = await ContentLoader.Load<byte[]>(new DataSourceContext("set-manifest_0.0.json"));
             UploadDocument missing = await ContentLoader.Load(new DataSourceContext("no-such-file.json"), new UploadDocument { id = "fallback" });
@@ -93,9 +91,9 @@ namespace RainierClientSDK.Tests
             ItemData sleeve = compendium.CreateItemData("cs_tcgl-default_redblue", 1);
 
             Assert.True(loaded);
-            Assert.Equal("00000001-0000-0000-0000-000000000111", cardGuid);
+            Assert.Equal(Card111Guid, cardGuid);
             Assert.Equal("swsh12-5_111", cardKey);
-            Assert.Equal((ItemData.ItemType.Booster, "00000003-0000-0000-0000-000000000001", 2), (booster.itemType, booster.serviceId, booster.amount));
+            Assert.Equal((ItemData.ItemType.Booster, BoosterGuid, 2), (booster.itemType, booster.serviceId, booster.amount));
             Assert.Equal(ItemData.ItemType.CosmeticSleeves, sleeve.itemType);
 
             // the shipped documents agree: the starter deck and the battle box hold compendium items only
@@ -108,7 +106,7 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task MockSetupLoaderMergesTheEntriesOfItsCacheFolderThatAreInTheirWindow()
         {
-            string cacheFolder = Path.Combine(TestPlatform.NewTempDirectory(), "config-cache-mock");
+            string cacheFolder = Path.Combine(NewTempDirectory(), "config-cache-mock");
             IConfigLoader loader = new LocalConfigLoader(cacheFolder, useCache: true);
             File.WriteAllText(Path.Combine(cacheFolder, "booster-compendium_0.0.json"), @"{ ""id"": ""booster-compendium_0.0"", ""values"": [
                 { ""keyName"": ""compendium"", ""content"": { ""bst_a"": ""00000003-0000-0000-0000-00000000000a"" } },
@@ -123,7 +121,7 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task MockSetupLoaderReportsADocumentWithoutValuesAndAMissingDocument()
         {
-            string cacheFolder = Path.Combine(TestPlatform.NewTempDirectory(), "config-cache-mock");
+            string cacheFolder = Path.Combine(NewTempDirectory(), "config-cache-mock");
             var loader = new LocalConfigLoader(cacheFolder, useCache: true);
             File.WriteAllText(Path.Combine(cacheFolder, "empty_0.0.json"), @"{ ""id"": ""empty_0.0"" }");
             var rawErrors = new List<ErrorResponse>();
@@ -146,11 +144,11 @@ namespace RainierClientSDK.Tests
         public async Task PlatformSetupDownloadsFlagsPermissionsAndMismatches()
         {
             InProcessPlatform.Reset();
-            InProcessPlatform.SetConfigDocument("feature-flags_0.0", Values("flags", @"{ ""BoardResync"": true, ""CollectionGuidRemapping"": false }"));
-            InProcessPlatform.SetConfigDocument("compendium-mismatches_0.0", Values("valuesKey",
-                @"{ ""00000001-0000-0000-0000-000000000999"": { ""goodGuid"": ""00000001-0000-0000-0000-000000000111"" } }"));
-            IClient client = await TestPlatform.ConnectAsync("config-platform-1");
-            IConfigLoader loader = new PlatformConfigLoader(client, Path.Combine(TestPlatform.NewTempDirectory(), "config-cache"), null);
+            SetDocument("feature-flags_0.0", "flags", @"{ ""BoardResync"": true, ""CollectionGuidRemapping"": false }");
+            SetDocument("compendium-mismatches_0.0", "valuesKey",
+                @"{ ""00000001-0000-0000-0000-000000000999"": { ""goodGuid"": ""00000001-0000-0000-0000-000000000111"" } }");
+            IClient client = await ConnectAsync("config-platform-1");
+            IConfigLoader loader = new PlatformConfigLoader(client, Path.Combine(NewTempDirectory(), "config-cache"), null);
             FeatureFlagService flags = new ConfigFeatureFlagService(loader, null);
             PermissionsService permissions = new ConfigPermissionsService(loader, null, ConfigPermissionsService.DefaultPermissionMaps);
             ICompendiumMismatchLoader mismatches = new RainierCompendiumMismatchLoader(loader);
@@ -164,17 +162,17 @@ namespace RainierClientSDK.Tests
             Assert.True(flags.IsFeatureEnabled("BoardResync"));
             Assert.False(flags.IsFeatureEnabled("CollectionGuidRemapping"));
             Assert.Equal((int)ErrorMessageType.ConfigServiceNoDocs, permissionErrors.Last().FirstError.code);
-            Assert.Equal("00000001-0000-0000-0000-000000000111", mismatch.goodGuid);
+            Assert.Equal(Card111Guid, mismatch.goodGuid);
         }
 
         [Fact]
         public async Task PlatformLoaderReusesItsDiskCopyUntilTheRevisionChanges()
         {
             InProcessPlatform.Reset();
-            InProcessPlatform.SetConfigDocument("set-manifest_0.0", Values("manifest", @"{ ""sets"": [ ""swsh12-5"" ] }"));
-            InProcessPlatform.SetConfigDocument("starter-decks_0.0", Values("decks", @"[ { ""id"": ""starter"", ""cards"": { ""ec_4"": 60 } } ]"));
-            IClient client = await TestPlatform.ConnectAsync("config-platform-2");
-            string cacheFolder = Path.Combine(TestPlatform.NewTempDirectory(), "config-cache");
+            SetDocument("set-manifest_0.0", "manifest", @"{ ""sets"": [ ""swsh12-5"" ] }");
+            SetDocument("starter-decks_0.0", "decks", @"[ { ""id"": ""starter"", ""cards"": { ""ec_4"": 60 } } ]");
+            IClient client = await ConnectAsync("config-platform-2");
+            string cacheFolder = Path.Combine(NewTempDirectory(), "config-cache");
             var missingErrors = new List<ErrorResponse>();
 
             await new PlatformConfigLoader(client, cacheFolder, null).GetValueAsync<Dictionary<string, string[]>>("set-manifest_0.0", "manifest", Fail);
@@ -182,7 +180,7 @@ namespace RainierClientSDK.Tests
             string diskCopy = Path.Combine(cacheFolder, "set-manifest_0.0.json");
             File.WriteAllText(diskCopy, File.ReadAllText(diskCopy).Replace("swsh12-5", "from-disk"));
             var reused = await new PlatformConfigLoader(client, cacheFolder, null).GetValueAsync<Dictionary<string, string[]>>("set-manifest_0.0", "manifest", Fail);
-            InProcessPlatform.SetConfigDocument("set-manifest_0.0", Values("manifest", @"{ ""sets"": [ ""swsh12-5"", ""sv1"" ] }"));
+            SetDocument("set-manifest_0.0", "manifest", @"{ ""sets"": [ ""swsh12-5"", ""sv1"" ] }");
             var updated = await new PlatformConfigLoader(client, cacheFolder, null).GetValueAsync<Dictionary<string, string[]>>("set-manifest_0.0", "manifest", Fail);
             var decks = await new PlatformConfigLoader(client, cacheFolder, null).GetValuesAsync<DeckRecipe[]>(
                 new List<string> { "starter-decks_0.0", "no-such-document_0.0" }, "decks", missingErrors.Add);
@@ -198,20 +196,8 @@ namespace RainierClientSDK.Tests
         private static IConfigLoader CreateLocalSetupLoader()
         {
             IConfigLoader loader = LocalRainierConfigLoader.CreateWithoutTimeTraveling();
-            RegisterLocalContentProfile();
+            RegisterLocalContent();
             return loader;
-        }
-
-        private static void RegisterLocalContentProfile()
-        {
-            var profile = new LocalContentLoaderConfigurationProfile(null);
-            profile.RegisterContentLoaderRules();
-            profile.RegisterContentLoaderDeserializers();
-        }
-
-        private static Dictionary<string, ConfigDocumentValue> Values(string keyName, string json)
-        {
-            return new Dictionary<string, ConfigDocumentValue> { [keyName] = new ConfigDocumentValue { contentType = "application/json", contentString = json } };
         }
     }
 }

@@ -5,28 +5,24 @@ using System.Threading.Tasks;
 using ClientNetworking;
 using ClientNetworking.Models.Commerce;
 using ClientNetworking.Models.Commerce.Coupon;
-using ClientNetworking.Models.Config;
 using Newtonsoft.Json;
-using RainierClientSDK.Inventory.Models;
+using RainierClientSDK.Inventory;
 using RainierClientSDK.source.CodeCardRedemption;
 using RainierClientSDK.source.CodeCardRedemption.DataTypes;
 using RainierClientSDK.source.Commerce;
-using RainierClientSDK.source.Matchmaking;
 using RainierClientSDK.source.Utils;
+using RainierClientSDK.source.Wallet;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.DataTypes.Analytics;
-using SharedLogicUtils.source.Logging.Implementations;
 using SharedLogicUtils.source.Services.Query.Responses;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 
 namespace RainierClientSDK.Tests
 {
     public class EconomyTests
     {
-        private const string CardGuid = "5d0c3a9e-7b1f-4c2d-8e6a-0f1e2d3c4b01";
-        private const string BoosterGuid = "5d0c3a9e-7b1f-4c2d-8e6a-0f1e2d3c4b02";
-
         // What the Commerce facade's callbacks told the game.
         private sealed class Heard
         {
@@ -46,32 +42,7 @@ namespace RainierClientSDK.Tests
             return heard;
         }
 
-        // The platform set-up's services handed to Commerce and CodeCardRedemption as PlatformRainierClient.Setup does.
-        private static async Task<TestPlatform.Services> JoinAsync(string installId, string localStorageDirectory = null)
-        {
-            TestPlatform.Services services = await TestPlatform.CreateServicesAsync(installId, localStorageDirectory ?? TestPlatform.NewTempDirectory());
-            await Commerce.Setup(services.commerceService, services.wallet, services.ownedItems);
-            await Commerce.GetShopOfferingsAsync(Fail);
-            CodeCardRedemption.Setup(services.codeCardRedemptionService, services.wallet, services.configLoader, services.compendiumLoader);
-            return services;
-        }
-
-        // One card set with one card, and a booster compendium with one booster.
-        private static void SeedCompendiums()
-        {
-            SetDocument("set-manifest_0.0", "manifest", new { sets = new[] { "s1" } });
-            SetDocument("s1-compendium_0.0", "compendium", new Dictionary<string, string> { ["card-1"] = CardGuid });
-            SetDocument("booster-compendium_0.0", "compendium", new Dictionary<string, string> { ["booster-1"] = BoosterGuid });
-        }
-
-        private static void SetDocument(string docId, string key, object value)
-        {
-            InProcessPlatform.SetConfigDocument(docId, new Dictionary<string, ConfigDocumentValue>
-            {
-                [key] = new ConfigDocumentValue { contentType = "application/json", contentString = JsonConvert.SerializeObject(value) }
-            });
-        }
-
+        // An offering of three shipped boosters.
         private static void AddOffering(string id, long hardCurrencyPrice, bool limited = false, int limitCount = 0)
         {
             InProcessPlatform.AddShopOffering(new ShopOfferingInfo
@@ -87,30 +58,11 @@ namespace RainierClientSDK.Tests
             });
         }
 
-        private static Dictionary<string, int> Boosters(TestPlatform.Services services)
-        {
-            Dictionary<string, int> boosters = null;
-            services.ownedItems.GetCachedBoosters(ref boosters);
-            return boosters;
-        }
-
-        private static Dictionary<string, int> Cards(TestPlatform.Services services)
-        {
-            Dictionary<string, int> cards = null;
-            services.ownedItems.GetCachedCards(ref cards);
-            return cards;
-        }
-
         private static async Task<Dictionary<string, int>> PurchaseCountsAsync(params string[] offeringIds)
         {
             BatchPurchaseCountsResponse counts = await Commerce.CommerceService.Commerce.GetPurchaseCountsAsync(
                 new BatchPurchaseCountsRequest { shopOfferingIds = offeringIds.ToList() }, Fail);
             return counts.purchaseCounts.ToDictionary(c => c.shopOfferingId, c => c.purchaseCount);
-        }
-
-        private static void Fail(ErrorResponse error)
-        {
-            Assert.Fail(error.ToString());
         }
 
         // Wallet
@@ -119,16 +71,17 @@ namespace RainierClientSDK.Tests
         public async Task PlatformWalletIsCachedAndFollowsThePlatformWithCallbacks()
         {
             InProcessPlatform.Reset();
-            string account = InProcessPlatform.RegisterAccount("wallet");
-            InProcessPlatform.SeedWallet(account, "HardCurrency", 500);
-            InProcessPlatform.SeedWallet(account, "SoftCurrency", 200);
-            await JoinAsync("wallet");
+            PlatformRainierClient rainier = await SetUpPlatformAsync("wallet", seed: account =>
+            {
+                InProcessPlatform.SeedWallet(account, "HardCurrency", 500);
+                InProcessPlatform.SeedWallet(account, "SoftCurrency", 200);
+            });
 
             Assert.Equal(500, Commerce.GetCachedCurrency()[CurrencyType.HardCurrency]);
             Assert.Equal(200, Commerce.GetCachedCurrency()[CurrencyType.SoftCurrency]);
 
-            InProcessPlatform.SeedWallet(account, "HardCurrency", 400);
-            InProcessPlatform.SeedWallet(account, "SoftCurrency", 260);
+            InProcessPlatform.SeedWallet(rainier.AccountID, "HardCurrency", 400);
+            InProcessPlatform.SeedWallet(rainier.AccountID, "SoftCurrency", 260);
             Heard heard = Listen();
             Assert.Equal(500, Commerce.GetCachedCurrency()[CurrencyType.HardCurrency]);
 
@@ -141,6 +94,8 @@ namespace RainierClientSDK.Tests
             Assert.Equal(1, heard.updated);
         }
 
+        // The wallet's first read, as Commerce.Setup makes it (in the whole set-up the inventory download also sets the wallet,
+        // from the platform's own amounts, at the same time).
         [Fact]
         public async Task DustSparkBecomesSoftCurrencyOnlyWhenTheConversionFlagIsOn()
         {
@@ -153,22 +108,23 @@ namespace RainierClientSDK.Tests
                 conversions++;
                 return JsonConvert.SerializeObject(dustSpark * 10);
             });
-            foreach (string installId in new[] { "flag-off", "flag-on" })
+            Action<string> seedWallet = account =>
             {
-                string account = InProcessPlatform.RegisterAccount(installId);
                 InProcessPlatform.SeedWallet(account, "SoftCurrency", 100);
                 InProcessPlatform.SeedWallet(account, "DustSpark", dustSpark);
-            }
+            };
 
-            await JoinAsync("flag-off");
-            Assert.Equal(100, Commerce.GetCachedCurrency()[CurrencyType.SoftCurrency]);
-            Assert.Equal(dustSpark, Commerce.GetCachedCurrency()[CurrencyType.DustSpark]);
-            Assert.Equal(0, conversions);
+            WalletService flagOff = (await CreateServicesAsync("flag-off", seedWallet)).wallet;
+            await flagOff.GetCurrencyAsync(Fail);
+            WalletService flagOn = (await CreateServicesAsync("flag-on", account =>
+            {
+                seedWallet(account);
+                SetDocument("feature-flags_0.0", "flags", "{\"ConvertSoftCurrencyToHardCurrency\":true}");
+            })).wallet;
+            await flagOn.GetCurrencyAsync(Fail);
 
-            SetDocument("feature-flags_0.0", "flags", new Dictionary<string, bool> { ["ConvertSoftCurrencyToHardCurrency"] = true });
-            await JoinAsync("flag-on");
-            Assert.Equal(400, Commerce.GetCachedCurrency()[CurrencyType.SoftCurrency]);
-            Assert.Equal(0, Commerce.GetCachedCurrency()[CurrencyType.DustSpark]);
+            Assert.Equal((100, dustSpark), (flagOff.currency[CurrencyType.SoftCurrency], flagOff.currency[CurrencyType.DustSpark]));
+            Assert.Equal((400, 0), (flagOn.currency[CurrencyType.SoftCurrency], flagOn.currency[CurrencyType.DustSpark]));
             Assert.Equal(1, conversions);
         }
 
@@ -178,11 +134,8 @@ namespace RainierClientSDK.Tests
         public async Task PlatformPurchaseIsPaidFromTheWalletAndGrantsItsItems()
         {
             InProcessPlatform.Reset();
-            SeedCompendiums();
             AddOffering("booster-bundle", 100);
-            string account = InProcessPlatform.RegisterAccount("purchase");
-            InProcessPlatform.SeedWallet(account, "HardCurrency", 500);
-            TestPlatform.Services services = await JoinAsync("purchase");
+            await SetUpPlatformAsync("purchase", seed: account => InProcessPlatform.SeedWallet(account, "HardCurrency", 500));
             Heard heard = Listen();
 
             Assert.True(Commerce.TryGetCachedShopOffering("booster-bundle", out RainierShopOffering offering));
@@ -194,7 +147,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal("PAID", result.purchaseStatus);
             Assert.Equal(300, Commerce.GetCachedCurrency()[CurrencyType.HardCurrency]);
             Assert.Equal(new[] { (CurrencyType.HardCurrency, -200L) }, heard.decremented);
-            Assert.Equal(6, Boosters(services)["booster-1"]);
+            Assert.Equal(6, Cached(InventoryService.GetCachedBoosters)["bst_swsh12-5"]);
             Assert.Equal(2, Assert.Single(heard.purchased).quantity);
             // the platform took the same
             Assert.Equal(300, (await Commerce.GetCurrencyAsync(Fail))[CurrencyType.HardCurrency]);
@@ -205,12 +158,9 @@ namespace RainierClientSDK.Tests
         public async Task RefusedPurchasesLeaveWalletItemsAndCountsAlone()
         {
             InProcessPlatform.Reset();
-            SeedCompendiums();
             AddOffering("booster-bundle", 100);
             AddOffering("limited-bundle", 10, limited: true, limitCount: 1);
-            string account = InProcessPlatform.RegisterAccount("refused");
-            InProcessPlatform.SeedWallet(account, "HardCurrency", 150);
-            TestPlatform.Services services = await JoinAsync("refused");
+            await SetUpPlatformAsync("refused", seed: account => InProcessPlatform.SeedWallet(account, "HardCurrency", 150));
             Heard heard = Listen();
             var errors = new List<ErrorResponse>();
 
@@ -230,7 +180,7 @@ namespace RainierClientSDK.Tests
             Assert.Null(heard.purchased);
             Assert.Empty(heard.decremented);
             Assert.Equal(150, Commerce.GetCachedCurrency()[CurrencyType.HardCurrency]);
-            Assert.Empty(Boosters(services));
+            Assert.Empty(Cached(InventoryService.GetCachedBoosters));
             Assert.Equal(150, (await Commerce.GetCurrencyAsync(Fail))[CurrencyType.HardCurrency]);
             Assert.Empty(await PurchaseCountsAsync("booster-bundle", "limited-bundle"));
         }
@@ -241,12 +191,10 @@ namespace RainierClientSDK.Tests
         public async Task PurchaseInProgressIsPaidOnceAfterARestart()
         {
             InProcessPlatform.Reset();
-            SeedCompendiums();
             AddOffering("booster-bundle", 100);
-            string account = InProcessPlatform.RegisterAccount("restart");
-            InProcessPlatform.SeedWallet(account, "HardCurrency", 500);
-            string localStorageDirectory = TestPlatform.NewTempDirectory();
-            TestPlatform.Services first = await JoinAsync("restart", localStorageDirectory);
+            string localStorageDirectory = NewTempDirectory();
+            await SetUpPlatformAsync("restart", seed: account => InProcessPlatform.SeedWallet(account, "HardCurrency", 500),
+                localStorageDirectory: localStorageDirectory);
             Heard heard = Listen();
             var bundle = new Dictionary<string, int> { ["booster-bundle"] = 1 };
 
@@ -256,15 +204,15 @@ namespace RainierClientSDK.Tests
             Assert.Equal("InProgress", unsettled.purchaseStatus);
             Assert.Null(heard.purchased);
             Assert.Equal(500, Commerce.GetCachedCurrency()[CurrencyType.HardCurrency]);
-            Assert.Empty(Boosters(first));
+            Assert.Empty(Cached(InventoryService.GetCachedBoosters));
 
-            TestPlatform.Services second = await JoinAsync("restart", localStorageDirectory);
+            await SetUpPlatformAsync("restart", localStorageDirectory: localStorageDirectory);
             InProcessPlatform.HoldPurchases(false);
             RainierPurchaseShopOfferingsResponse settled = await Commerce.PurchaseAsync(bundle, ActionGroupType.None, Fail);
 
             Assert.Equal("PAID", settled.purchaseStatus);
             Assert.Equal(400, Commerce.GetCachedCurrency()[CurrencyType.HardCurrency]);
-            Assert.Equal(3, Boosters(second)["booster-1"]);
+            Assert.Equal(3, Cached(InventoryService.GetCachedBoosters)["bst_swsh12-5"]);
             Assert.Equal(400, (await Commerce.GetCurrencyAsync(Fail))[CurrencyType.HardCurrency]);
             Assert.Equal(1, (await PurchaseCountsAsync("booster-bundle"))["booster-bundle"]);
 
@@ -277,10 +225,7 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task LocalMockSetUpSellsTheShippedOfferingsFromTheMockWallet()
         {
-            var handler = new ClientHandler(new LocalRainierClient());
-            await handler.Setup(true, "economy-mock", null, null, null, null, null, new ClientSetupContext("tests", "1.0", "1.0", ""),
-                null, "local", TestPlatform.NewTempDirectory(), new InventoryConfig(), "idfv", "en", 0, "sku",
-                "device", "type", "os", "session", new MatchMakerTimerSettings(), new NullLogger(), null, Fail);
+            await SetUpAsync(new LocalRainierClient(), "economy-mock", true, onError: Fail);
             Heard heard = Listen();
 
             Assert.Equal(99999, Commerce.GetCachedCurrency()[CurrencyType.HardCurrency]);
@@ -295,7 +240,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal(new[] { (CurrencyType.HardCurrency, -100L) }, heard.decremented);
             Assert.Equal("soft-currency-pack", Assert.Single(heard.purchased).shopOfferingId);
             Assert.Equal(1, (await PurchaseCountsAsync("soft-currency-pack"))["soft-currency-pack"]);
-            handler.Disconnect();
+            ClientHandler.instance.Disconnect();
         }
 
         // Code cards
@@ -304,16 +249,13 @@ namespace RainierClientSDK.Tests
         public async Task CouponIsVerifiedThenRedeemedIntoTheCaches()
         {
             InProcessPlatform.Reset();
-            SeedCompendiums();
-            CountedItem card = InventoryServiceUtils.GuidToCountedItem(CardGuid, 2);
+            CountedItem card = InventoryServiceUtils.GuidToCountedItem(Card111Guid, 2);
             InProcessPlatform.AddCoupon("WELCOME", new CouponRedeemData
             {
                 grantedItems = new List<PlayerItem> { new PlayerItem { hi = card.hi, lo = card.lo, count = card.count } },
                 grantedCurrency = new List<PlayerCurrency> { new PlayerCurrency { name = "SoftCurrency", count = 150 } }
             });
-            string account = InProcessPlatform.RegisterAccount("coupon");
-            InProcessPlatform.SeedWallet(account, "SoftCurrency", 100);
-            TestPlatform.Services services = await JoinAsync("coupon");
+            await SetUpPlatformAsync("coupon", seed: account => InProcessPlatform.SeedWallet(account, "SoftCurrency", 100));
             Heard heard = Listen();
 
             VerifyResponse verified = await CodeCardRedemption.VerifyCodeCards(new VerifyCouponsRequest { couponCodes = new List<string> { "WELCOME", "NOPE" } }, error => Assert.Fail(error.ToString()));
@@ -324,7 +266,7 @@ namespace RainierClientSDK.Tests
             RedeemResponse redeemed = await CodeCardRedemption.RedeemCodeCards(new RedeemCouponsRequest { couponCodes = new List<string> { "WELCOME" } }, error => Assert.Fail(error.ToString()));
 
             Assert.Equal(Status.Success, redeemed.status);
-            Assert.Equal(2, Cards(services)["card-1"]);
+            Assert.Equal(2, Cached(InventoryService.GetCachedOwnedCards)["swsh12-5_111"]);
             Assert.Equal(250, Commerce.GetCachedCurrency()[CurrencyType.SoftCurrency]);
             Assert.Equal(new[] { (CurrencyType.SoftCurrency, 150L) }, heard.incremented);
             Assert.True(CodeCardRedemption.TryGetCurrencyDifferenceSinceRedemption(CurrencyType.SoftCurrency, out long diff, out long oldValue, out long newValue));
@@ -334,7 +276,7 @@ namespace RainierClientSDK.Tests
             CouponRedeemData granted = Assert.Single(redeemed.successResponse.redeemCouponResults);
             PlayerItem grantedCard = Assert.Single(granted.grantedItems);
             ItemData cardData = CodeCardRedemption.TryGetItemDataFromHiLo(grantedCard.hi, grantedCard.lo, grantedCard.count, Fail).itemData;
-            Assert.Equal((ItemData.ItemType.Card, "card-1", 2), (cardData.itemType, cardData.clientId, cardData.amount));
+            Assert.Equal((ItemData.ItemType.Card, "swsh12-5_111", 2), (cardData.itemType, cardData.clientId, cardData.amount));
             ItemData currencyData = CodeCardRedemption.GetCurrencyItemData("SoftCurrency", 150);
             Assert.Equal((ItemData.ItemType.SoftCurrency, 150), (currencyData.itemType, currencyData.amount));
 
@@ -346,10 +288,7 @@ namespace RainierClientSDK.Tests
         public async Task InvalidCouponIsReportedAndGrantsNothing()
         {
             InProcessPlatform.Reset();
-            SeedCompendiums();
-            string account = InProcessPlatform.RegisterAccount("coupon-invalid");
-            InProcessPlatform.SeedWallet(account, "SoftCurrency", 100);
-            TestPlatform.Services services = await JoinAsync("coupon-invalid");
+            await SetUpPlatformAsync("coupon-invalid", seed: account => InProcessPlatform.SeedWallet(account, "SoftCurrency", 100));
             Heard heard = Listen();
             var errors = new List<ClientNetworking.Models.ErrorResponse>();
 
@@ -357,7 +296,7 @@ namespace RainierClientSDK.Tests
 
             Assert.Equal(Status.Fail_ErrorResponse, redeemed.status);
             Assert.Contains("NOPE", Assert.Single(errors).ToString());
-            Assert.Empty(Cards(services));
+            Assert.Empty(Cached(InventoryService.GetCachedOwnedCards));
             Assert.Empty(heard.incremented);
             Assert.Equal(100, Commerce.GetCachedCurrency()[CurrencyType.SoftCurrency]);
             Assert.False(CodeCardRedemption.TryGetCurrencyDifferenceSinceRedemption(CurrencyType.SoftCurrency, out _, out _, out _));

@@ -1,29 +1,25 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ClientNetworking;
-using ClientNetworking.Models.Config;
 using ClientNetworking.Models.Inventory;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RainierClientSDK.Inventory;
-using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.Query;
 using RainierClientSDK.source.Commerce;
 using RainierClientSDK.source.Inventory.Outfit;
-using RainierClientSDK.source.Matchmaking;
 using RainierClientSDK.source.Utils;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.DataTypes.Analytics;
-using SharedLogicUtils.source.Logging.Implementations;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using SharedLogicUtils.source.Services.Query.Responses;
 using SharedSDKUtils;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 
 namespace RainierClientSDK.Tests
 {
@@ -31,48 +27,27 @@ namespace RainierClientSDK.Tests
     // joined as PlatformRainierClient.Setup (stand-in platform) and LocalRainierClient.Setup join it.
     public class InventoryTests
     {
-        // guids of the shipped compendiums
-        private const string Card111 = "00000001-0000-0000-0000-000000000111";
-        private const string Ec4 = "00000001-0000-0000-0000-000000000004";
-        private const string Sv1002 = "00000001-0000-0000-0001-000000000002";
-        private const string HairRedFemale = "00000002-0000-0000-0000-000000000001";
-        private const string HairBlueMale = "00000002-0000-0000-0000-000000000002";
-        private const string Booster = "00000003-0000-0000-0000-000000000001";
-        private const string BattleBox = "00000004-0000-0000-0000-000000000001";
-        private const string Sleeve = "00000005-0000-0000-0000-000000000001";
-
-        private static void Fail(ErrorResponse error) => Assert.Fail(error.ToString());
-
         // Owned items
 
         [Fact]
         public async Task OwnedItemsAreSortedByKindCachedAtSetUpAndFetchedAgain()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-owned", new Dictionary<string, int>
+            PlatformRainierClient rainier = await SetUpPlatformAsync("inventory-owned", new Dictionary<string, int>
             {
-                [Card111] = 3, [HairRedFemale] = 1, [Booster] = 2, [BattleBox] = 1, [Sleeve] = 1,
+                [Card111Guid] = 3, [HairRedFemaleGuid] = 1, [BoosterGuid] = 2, [BattleBoxGuid] = 1, [SleeveGuid] = 1,
             });
-            InProcessPlatform.GrantItem(rainier.AccountID, Sv1002, 2);
-            var cached = new Dictionary<string, int>();
-            var outfitItems = new Dictionary<string, int>();
-            var boosters = new Dictionary<string, int>();
-            var battleBoxes = new Dictionary<string, int>();
-            var customizations = new Dictionary<string, int>();
+            InProcessPlatform.GrantItem(rainier.AccountID, Sv1002Guid, 2);
 
-            InventoryService.GetCachedOwnedCards(ref cached);
-            InventoryService.GetCachedOwnedOutfitItems(ref outfitItems);
-            InventoryService.GetCachedBoosters(ref boosters);
-            InventoryService.GetCachedBattleBoxes(ref battleBoxes);
-            InventoryService.GetCachedDeckCustomizations(ref customizations);
+            Dictionary<string, int> cached = Cached(InventoryService.GetCachedOwnedCards);
             Dictionary<string, int> fetched = await InventoryService.GetOwnedCardsAsync(new Dictionary<string, int>(), Fail);
 
             Assert.Equal(InventoryStatus.READY, InventoryService.status);
             Assert.Equal(new Dictionary<string, int> { ["swsh12-5_111"] = 3 }, cached);
-            Assert.Equal(new Dictionary<string, int> { ["av_f_HairStyle_red"] = 1 }, outfitItems);
-            Assert.Equal(new Dictionary<string, int> { ["bst_swsh12-5"] = 2 }, boosters);
-            Assert.Equal(new Dictionary<string, int> { ["bb_swsh12-5"] = 1 }, battleBoxes);
-            Assert.Equal(new Dictionary<string, int> { ["cs_tcgl-default_redblue"] = 1 }, customizations);
+            Assert.Equal(new Dictionary<string, int> { ["av_f_HairStyle_red"] = 1 }, Cached(InventoryService.GetCachedOwnedOutfitItems));
+            Assert.Equal(new Dictionary<string, int> { ["bst_swsh12-5"] = 2 }, Cached(InventoryService.GetCachedBoosters));
+            Assert.Equal(new Dictionary<string, int> { ["bb_swsh12-5"] = 1 }, Cached(InventoryService.GetCachedBattleBoxes));
+            Assert.Equal(new Dictionary<string, int> { ["cs_tcgl-default_redblue"] = 1 }, Cached(InventoryService.GetCachedDeckCustomizations));
             Assert.Equal(1, InventoryService.GetDeckCustomizationCount("cs_tcgl-default_redblue"));
             Assert.Equal(new Dictionary<string, int> { ["swsh12-5_111"] = 3, ["sv1-002"] = 2 }, fetched);
         }
@@ -88,7 +63,7 @@ namespace RainierClientSDK.Tests
             {
                 sent = JObject.Parse(json);
                 // the server knows the new guid of one of them
-                var newGuids = new Dictionary<string, string> { [oldGuid] = Card111 };
+                var newGuids = new Dictionary<string, string> { [oldGuid] = Card111Guid };
                 var items = sent["itemsToRepair"].ToObject<Dictionary<string, int>>();
                 return JsonConvert.SerializeObject(new InventoryRepairResponse
                 {
@@ -97,12 +72,10 @@ namespace RainierClientSDK.Tests
                 });
             });
 
-            await TestPlatform.SetUpPlatformAsync("inventory-repair", new Dictionary<string, int> { [Card111] = 1, [oldGuid] = 2, [lostGuid] = 1 });
-            var cards = new Dictionary<string, int>();
-            InventoryService.GetCachedOwnedCards(ref cards);
+            await SetUpPlatformAsync("inventory-repair", new Dictionary<string, int> { [Card111Guid] = 1, [oldGuid] = 2, [lostGuid] = 1 });
 
             Assert.Equal(new Dictionary<string, int> { [oldGuid] = 2, [lostGuid] = 1 }, sent["itemsToRepair"].ToObject<Dictionary<string, int>>());
-            Assert.Equal(new Dictionary<string, int> { ["swsh12-5_111"] = 3 }, cards);
+            Assert.Equal(new Dictionary<string, int> { ["swsh12-5_111"] = 3 }, Cached(InventoryService.GetCachedOwnedCards));
         }
 
         // Boosters and battle boxes
@@ -125,19 +98,15 @@ namespace RainierClientSDK.Tests
                         .ToList(),
                 });
             });
-            await TestPlatform.SetUpPlatformAsync("inventory-booster", new Dictionary<string, int> { [Booster] = 2, [Card111] = 1 });
+            await SetUpPlatformAsync("inventory-booster", new Dictionary<string, int> { [BoosterGuid] = 2, [Card111Guid] = 1 });
 
             BoosterOpenResponse opened = await InventoryService.OpenBoosterAsync_V_0_5(
                 new BoosterContext { packQuantity = new Dictionary<string, int> { ["bst_swsh12-5"] = 1 } }, Fail);
-            var cards = new Dictionary<string, int>();
-            var boosters = new Dictionary<string, int>();
-            InventoryService.GetCachedOwnedCards(ref cards);
-            InventoryService.GetCachedBoosters(ref boosters);
 
             Assert.Equal(new[] { "swsh12-5-compendium_0.0", "sv1-compendium_0.0" }, sent["compendiumConfigs"].ToObject<string[]>());
             Assert.Equal(new[] { "swsh12-5_111", "ec_4" }, Assert.Single(opened.boosters).cards);
-            Assert.Equal(new Dictionary<string, int> { ["swsh12-5_111"] = 2, ["ec_4"] = 1 }, cards);
-            Assert.Equal(new Dictionary<string, int> { ["bst_swsh12-5"] = 1 }, boosters);
+            Assert.Equal(new Dictionary<string, int> { ["swsh12-5_111"] = 2, ["ec_4"] = 1 }, Cached(InventoryService.GetCachedOwnedCards));
+            Assert.Equal(new Dictionary<string, int> { ["bst_swsh12-5"] = 1 }, Cached(InventoryService.GetCachedBoosters));
         }
 
         [Fact]
@@ -157,17 +126,13 @@ namespace RainierClientSDK.Tests
                         .ToList(),
                 });
             });
-            await TestPlatform.SetUpPlatformAsync("inventory-battle-box", new Dictionary<string, int> { [BattleBox] = 1 });
+            await SetUpPlatformAsync("inventory-battle-box", new Dictionary<string, int> { [BattleBoxGuid] = 1 });
 
             await InventoryService.OpenBattleBoxAsync_V_1_1(new BattleBoxContext { boxes = new Dictionary<string, int> { ["bb_swsh12-5"] = 1 } }, Fail);
-            var cards = new Dictionary<string, int>();
-            var boxes = new Dictionary<string, int>();
-            InventoryService.GetCachedOwnedCards(ref cards);
-            InventoryService.GetCachedBattleBoxes(ref boxes);
 
             Assert.Equal(new[] { "bb_swsh12-5_0.0" }, sent["battleBoxConfigs"].ToObject<string[]>());
-            Assert.Equal(new Dictionary<string, int> { ["sv1-002"] = 1, ["swsh12-5_111"] = 1, ["ec_4"] = 1 }, cards);
-            Assert.Equal(new Dictionary<string, int> { ["bb_swsh12-5"] = 0 }, boxes);
+            Assert.Equal(new Dictionary<string, int> { ["sv1-002"] = 1, ["swsh12-5_111"] = 1, ["ec_4"] = 1 }, Cached(InventoryService.GetCachedOwnedCards));
+            Assert.Equal(new Dictionary<string, int> { ["bb_swsh12-5"] = 0 }, Cached(InventoryService.GetCachedBattleBoxes));
         }
 
         [Fact]
@@ -177,7 +142,7 @@ namespace RainierClientSDK.Tests
             bool battleBoxQueried = false;
             InProcessPlatform.RegisterQueryHandler("booster-setup-open-battle-box", json => { battleBoxQueried = true; return "{}"; });
             InProcessPlatform.RegisterQueryHandler("booster-setup-open-booster", json => "{\"error\":42060,\"message\":\"no booster left\"}");
-            await TestPlatform.SetUpPlatformAsync("inventory-booster-refused", new Dictionary<string, int> { [Booster] = 1, [BattleBox] = 1 });
+            await SetUpPlatformAsync("inventory-booster-refused", new Dictionary<string, int> { [BoosterGuid] = 1, [BattleBoxGuid] = 1 });
             var boxErrors = new List<ErrorResponse>();
             var boosterErrors = new List<ErrorResponse>();
 
@@ -185,20 +150,14 @@ namespace RainierClientSDK.Tests
                 new BattleBoxContext { boxes = new Dictionary<string, int> { ["bb_nope"] = 1 } }, boxErrors.Add);
             BoosterOpenResponse booster = await InventoryService.OpenBoosterAsync_V_0_5(
                 new BoosterContext { packQuantity = new Dictionary<string, int> { ["bst_swsh12-5"] = 1 } }, boosterErrors.Add);
-            var cards = new Dictionary<string, int>();
-            var boosters = new Dictionary<string, int>();
-            var boxes = new Dictionary<string, int>();
-            InventoryService.GetCachedOwnedCards(ref cards);
-            InventoryService.GetCachedBoosters(ref boosters);
-            InventoryService.GetCachedBattleBoxes(ref boxes);
 
             Assert.Null(box);
             Assert.False(battleBoxQueried);
             Assert.Equal(44002, boxErrors.Last().FirstError.code);
             Assert.Equal((42060, "no booster left"), (Assert.Single(boosterErrors).FirstError.code, booster.message));
-            Assert.Empty(cards);
-            Assert.Equal(new Dictionary<string, int> { ["bst_swsh12-5"] = 1 }, boosters);
-            Assert.Equal(new Dictionary<string, int> { ["bb_swsh12-5"] = 1 }, boxes);
+            Assert.Empty(Cached(InventoryService.GetCachedOwnedCards));
+            Assert.Equal(new Dictionary<string, int> { ["bst_swsh12-5"] = 1 }, Cached(InventoryService.GetCachedBoosters));
+            Assert.Equal(new Dictionary<string, int> { ["bb_swsh12-5"] = 1 }, Cached(InventoryService.GetCachedBattleBoxes));
         }
 
         // Dust
@@ -225,18 +184,16 @@ namespace RainierClientSDK.Tests
         {
             InProcessPlatform.Reset();
             Func<JObject> sent = RegisterDustServer(new Dictionary<string, int> { ["swsh12-5_111"] = 4, ["ec_4"] = 10 });
-            await TestPlatform.SetUpPlatformAsync("inventory-dust", new Dictionary<string, int> { [Card111] = 4, [Ec4] = 10 },
+            await SetUpPlatformAsync("inventory-dust", new Dictionary<string, int> { [Card111Guid] = 4, [Ec4Guid] = 10 },
                 accountId => InProcessPlatform.SeedWallet(accountId, "DustSpark", 10));
             ReadOnlyDictionary<CurrencyType, long> wallet = null;
             Commerce.OnCurrencyUpdated = currencies => wallet = currencies;
 
             DustResponse dusted = await InventoryService.DustItemsAsync(new List<string> { "swsh12-5_111", "EC_4" }, ActionGroupType.None, Fail);
-            var cards = new Dictionary<string, int>();
-            InventoryService.GetCachedOwnedCards(ref cards);
 
             Assert.Equal("swsh12-5,sv1", (string)sent()["meta"]);
             Assert.Equal(new[] { ("swsh12-5_111", 3, 5L), ("EC_4", 9, 5L) }, dusted.results.Select(r => (r.clientId, r.howManyTurnedToDust, r.currencyRewarded)));
-            Assert.Equal(new Dictionary<string, int> { ["swsh12-5_111"] = 1, ["ec_4"] = 1 }, cards);
+            Assert.Equal(new Dictionary<string, int> { ["swsh12-5_111"] = 1, ["ec_4"] = 1 }, Cached(InventoryService.GetCachedOwnedCards));
             Assert.Equal(10 + 5 * 3 + 5 * 9, wallet[CurrencyType.DustSpark]);
         }
 
@@ -250,7 +207,7 @@ namespace RainierClientSDK.Tests
             InProcessPlatform.RegisterQueryHandler("dust-all-items-v-0-1", json => ++dustAllCalls > 1
                 ? "{\"error\":42061,\"message\":\"nothing to dust\"}"
                 : JsonConvert.SerializeObject(new DustResponse { results = new List<DustResult> { new DustResult { clientId = "ec_4", howManyTurnedToDust = 2 } } }));
-            await TestPlatform.SetUpPlatformAsync("inventory-dust-errors", new Dictionary<string, int> { [Ec4] = 3 });
+            await SetUpPlatformAsync("inventory-dust-errors", new Dictionary<string, int> { [Ec4Guid] = 3 });
             var errors = new List<ErrorResponse>();
             var allErrors = new List<ErrorResponse>();
 
@@ -271,7 +228,7 @@ namespace RainierClientSDK.Tests
         public async Task ADeckIsCreatedUpdatedAndDeletedOnThePlatform()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-deck");
+            PlatformRainierClient rainier = await SetUpPlatformAsync("inventory-deck");
             var created = new List<CollectionData>();
             var updated = new List<(CollectionData previous, CollectionData updated)>();
             InventoryService.CollectionService.OnCollectionCreated += created.Add;
@@ -295,10 +252,10 @@ namespace RainierClientSDK.Tests
 
             Assert.True(createdSaved && updatedSaved && deletedSaved);
             Assert.Equal(("Fire", "deck,cn_tcgl-default_redblue_mtl,db_tcgl-default_redblue,cs_tcgl-default_redblue,,,0,False,False"), (onPlatform.name, onPlatform.metadata));
-            Assert.Equal(new Dictionary<string, int> { [Card111] = 4, [Ec4] = 56 }, Items(onPlatform));
+            Assert.Equal(new Dictionary<string, int> { [Card111Guid] = 4, [Ec4Guid] = 56 }, Items(onPlatform));
             Assert.Equal(onPlatform.collectionId, Assert.Single(created).id);
             Assert.Equal(onPlatform.collectionId, updatedOnPlatform.collectionId);
-            Assert.Equal(new Dictionary<string, int> { [Card111] = 4, [Ec4] = 55, [Sv1002] = 1 }, Items(updatedOnPlatform));
+            Assert.Equal(new Dictionary<string, int> { [Card111Guid] = 4, [Ec4Guid] = 55, [Sv1002Guid] = 1 }, Items(updatedOnPlatform));
             Assert.EndsWith(",1,False,False", updatedOnPlatform.metadata);
             Assert.Equal((56, 55), (Assert.Single(updated).previous.items["ec_4"], updated[0].updated.items["ec_4"]));
             Assert.Empty(await PlatformCollectionsAsync(rainier.Client));
@@ -309,7 +266,7 @@ namespace RainierClientSDK.Tests
         public async Task ADeckWithACardTheCompendiumDoesNotKnowIsNotSaved()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-deck-unknown");
+            PlatformRainierClient rainier = await SetUpPlatformAsync("inventory-deck-unknown");
             var deck = new DeckInfo { deckName = "Fire", cards = new Dictionary<string, int> { ["ec_4"] = 60 } };
             InventoryService.deck.UpdateCollection(deck, Fail);
             await InventoryService.deck.SaveCollectionsAsync(Fail);
@@ -322,14 +279,14 @@ namespace RainierClientSDK.Tests
             Assert.False(saved);
             Assert.Equal(ErrorResponse.ERROR_CODE_BUILD_REQUEST_ITEM_FAILURE, Assert.Single(errors).FirstError.code);
             Assert.True(InventoryService.deck.IsCollectionDirty(deck.collectionID));
-            Assert.Equal(new Dictionary<string, int> { [Ec4] = 60 }, Items(Assert.Single(await PlatformCollectionsAsync(rainier.Client))));
+            Assert.Equal(new Dictionary<string, int> { [Ec4Guid] = 60 }, Items(Assert.Single(await PlatformCollectionsAsync(rainier.Client))));
         }
 
         [Fact]
         public async Task ADeckIsAddedFromItsDefinition()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-deck-definition");
+            PlatformRainierClient rainier = await SetUpPlatformAsync("inventory-deck-definition");
             var created = new List<CollectionData>();
             InventoryService.CollectionService.OnCollectionCreated += created.Add;
             var errors = new List<ErrorResponse>();
@@ -343,7 +300,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal((onPlatform.collectionId, "My starter", "starter-redblue", "Purchase"), (added.id, added.deckName, added.deckDefinitionID, added.CreationSource));
             Assert.Equal(onPlatform.collectionId, Assert.Single(created).id);
             Assert.Equal("deck,cn_tcgl-default_redblue_mtl,db_tcgl-default_redblue,cs_tcgl-default_redblue,starter-redblue,Purchase,0,False,False", onPlatform.metadata);
-            Assert.Equal(new Dictionary<string, int> { [Card111] = 4, [Ec4] = 56 }, Items(onPlatform));
+            Assert.Equal(new Dictionary<string, int> { [Card111Guid] = 4, [Ec4Guid] = 56 }, Items(onPlatform));
             // the other form only caches the deck, to be saved with the others
             Assert.True(InventoryService.deck.IsCollectionDirty(cached.collectionID));
             Assert.Equal(60, cached.cards.Values.Sum());
@@ -355,7 +312,7 @@ namespace RainierClientSDK.Tests
         public async Task ASecondSetUpReadsTheSavedDecksAndOutfitsAndTheLook()
         {
             InProcessPlatform.Reset();
-            await TestPlatform.SetUpPlatformAsync("inventory-reread", new Dictionary<string, int> { [HairRedFemale] = 1 });
+            await SetUpPlatformAsync("inventory-reread", new Dictionary<string, int> { [HairRedFemaleGuid] = 1 });
             await InventoryService.AddDeckToCollectionFromDefinitionAsync("starter-redblue", "My starter", Fail);
             var outfit = new SharedLogicUtils.DataTypes.Outfit { id = "Party", look = AvatarLookType.FEMALE };
             outfit.customizations[AvatarCustomizationType.HairStyle] = "av_f_HairStyle_red";
@@ -363,7 +320,7 @@ namespace RainierClientSDK.Tests
             await InventoryService.outfits.SaveCollectionsAsync(Fail);
             await InventoryService.SetLookAsync(AvatarLookType.FEMALE, Fail);
 
-            await TestPlatform.SetUpPlatformAsync("inventory-reread");
+            await SetUpPlatformAsync("inventory-reread");
             var decks = new Dictionary<string, DeckInfo>();
             InventoryService.deck.GetCachedCollections(ref decks);
 
@@ -378,7 +335,7 @@ namespace RainierClientSDK.Tests
         public async Task AnOutfitIsCleanedSavedAndWornWithTheLookSet()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("inventory-outfit", new Dictionary<string, int> { [HairRedFemale] = 1, [HairBlueMale] = 1 });
+            PlatformRainierClient rainier = await SetUpPlatformAsync("inventory-outfit", new Dictionary<string, int> { [HairRedFemaleGuid] = 1, [HairBlueMaleGuid] = 1 });
             // a male hair style on a female outfit is replaced by an owned female one
             var outfit = new SharedLogicUtils.DataTypes.Outfit { id = "Party", look = AvatarLookType.FEMALE };
             outfit.customizations[AvatarCustomizationType.HairStyle] = "av_m_HairStyle_blue";
@@ -393,7 +350,7 @@ namespace RainierClientSDK.Tests
             Assert.True(saved && randomized);
             Assert.Equal("av_f_HairStyle_red", InventoryService.currentOutfit.customizations[AvatarCustomizationType.HairStyle]);
             Assert.Equal(("Party", "outfit,FEMALE"), (onPlatform.name, onPlatform.metadata));
-            Assert.Equal(new Dictionary<string, int> { [HairRedFemale] = 1 }, Items(onPlatform));
+            Assert.Equal(new Dictionary<string, int> { [HairRedFemaleGuid] = 1 }, Items(onPlatform));
             Assert.Equal((AvatarLookType.FEMALE, true), (InventoryService.userAvatarSettings.currentLook, InventoryService.userAvatarSettings.hasRandomizedAvatar));
             Assert.Equal((AvatarLookType.FEMALE, true), (stored.currentLook, stored.hasRandomizedAvatar));
         }
@@ -402,7 +359,7 @@ namespace RainierClientSDK.Tests
         public async Task ASecondOutfitOfTheSameLookIsRefused()
         {
             InProcessPlatform.Reset();
-            await TestPlatform.SetUpPlatformAsync("inventory-outfit-twice", new Dictionary<string, int> { [HairRedFemale] = 1 });
+            await SetUpPlatformAsync("inventory-outfit-twice", new Dictionary<string, int> { [HairRedFemaleGuid] = 1 });
             InventoryService.outfits.UpdateCollection(new SharedLogicUtils.DataTypes.Outfit { id = "First", look = AvatarLookType.FEMALE }, Fail);
             var errors = new List<ErrorResponse>();
 
@@ -419,7 +376,7 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task LocallyADeckIsCreatedUpdatedAndDeletedInTheMockCollections()
         {
-            SetUpLocally(TestPlatform.NewTempDirectory());
+            await SetUpAsync(new LocalRainierClient(), "inventory-local", false);
             var deck = new DeckInfo { deckName = "Fire", cards = new Dictionary<string, int> { ["ec_4"] = 60 } };
 
             InventoryService.deck.UpdateCollection(deck, Fail);
@@ -437,15 +394,6 @@ namespace RainierClientSDK.Tests
             Assert.Equal(("Fire", 60), (created.name, created.items["ec_4"]));
             Assert.Equal((59, 1), (updated.items["ec_4"], ((DeckInfo)new DeckInfo().FromData(updated, Fail)).IterationCount));
             Assert.Empty(decks);
-        }
-
-        // The inventory of the local set-up, joined as LocalRainierClient.Setup joins it.
-        private static void SetUpLocally(string localStorageDirectory)
-        {
-            var mockInventoryService = new MockInventoryService();
-            ICollectionService mockCollectionService = new MockCollectionService();
-            var localInventoryQuery = new LocalInventoryQueries(mockInventoryService, mockCollectionService, Path.Combine(localStorageDirectory, "LocalPlayer"), new NullLogger());
-            InventoryService.Setup(localInventoryQuery);
         }
 
         private static async Task<List<GetCollectionResponse>> PlatformCollectionsAsync(IClient client)

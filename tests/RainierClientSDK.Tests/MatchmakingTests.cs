@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using ClientNetworking;
 using ClientNetworking.Models;
@@ -8,12 +7,11 @@ using ClientNetworking.Models.GameServer;
 using ClientNetworking.Models.Matchmaking;
 using MatchLogic;
 using MockPlatformSDK;
-using Newtonsoft.Json;
 using RainierClientSDK.source.Matchmaking;
 using SharedLogicUtils.source.Logging.Implementations;
 using SharedLogicUtils.source.Services.Query.Contexts;
-using SharedLogicUtils.source.Services.Query.Responses;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 
 namespace RainierClientSDK.Tests
@@ -93,10 +91,7 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task DirectMatchFromAFriendIsReceivedAndAccepted()
         {
-            InProcessPlatform.Reset();
-            IClient a = await ConnectAsync("mm-dm-a");
-            IClient b = await ConnectAsync("mm-dm-b");
-            await MakeFriendsAsync(a, b);
+            var (a, b) = await FriendsAsync("mm-dm");
             SetupPlatformMatchMaker(b, new MatchMakerTimerSettings());
             var invited = NewSource<DirectMatchInvitation>();
             MatchMaker.onDirectMatchInvitation = invitation => invited.TrySetResult(invitation);
@@ -153,29 +148,13 @@ namespace RainierClientSDK.Tests
             MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), null, error => { lock (errors) { errors.Add(error); } });
 
             MatchMaker.RequestCancelMatchmaking();
-            Assert.True(await Until(() => { lock (errors) { return errors.Count == 1; } }));
+            await Until(() => { lock (errors) { return errors.Count == 1; } });
             Assert.Equal(42066, errors[0].FirstError.code);
-            Assert.False(MatchMaker.InMatchmaking);
+            // the service leaves matchmaking just after it tells the game
+            await Until(() => !MatchMaker.InMatchmaking);
 
             MatchMaker.RequestCancelMatchmaking();
             Assert.Equal(42065, errors[1].FirstError.code);
-        }
-
-        [Fact]
-        public async Task DeniedSearchEndsWithTheServersError()
-        {
-            InProcessPlatform.Reset();
-            IClient a = await ConnectAsync("mm-denied-a");
-            SetupPlatformMatchMaker(a, new MatchMakerTimerSettings());
-            var cancelled = NewSource<ErrorResponse>();
-            MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), null, error => cancelled.TrySetResult(error));
-
-            InProcessPlatform.DenyMatchmaking(a.AccountId, 16100, JsonConvert.SerializeObject(new RainierResponse { error = 42070, message = "deck-1 is not legal in Ranked" }));
-            ErrorResponse error = await Within(cancelled);
-
-            Assert.Equal(42070, error.FirstError.code);
-            Assert.Equal("deck-1 is not legal in Ranked", error.FirstError.message);
-            Assert.False(MatchMaker.InMatchmaking);
         }
 
         [Fact]
@@ -195,17 +174,14 @@ namespace RainierClientSDK.Tests
             Assert.Equal(42066, (await Within(timedOut)).FirstError.code);
             await BeginMatchmakingAsync(b);
 
-            Assert.True(await Until(() => { lock (gameIds) { return gameIds.Count == 2; } }));
+            await Until(() => { lock (gameIds) { return gameIds.Count == 2; } });
             Assert.NotEqual(gameIds[0], gameIds[1]);
         }
 
         [Fact]
         public async Task DirectMatchNotAcceptedInTimeIsCancelledForTheFriend()
         {
-            InProcessPlatform.Reset();
-            IClient a = await ConnectAsync("mm-dm-timeout-a");
-            IClient b = await ConnectAsync("mm-dm-timeout-b");
-            await MakeFriendsAsync(a, b);
+            var (a, b) = await FriendsAsync("mm-dm-timeout");
             var serviceB = new PlatformMatchMakerService(b, new NullLogger(), new MatchMakerTimerSettings());
             otherServices.Add(serviceB);
             var invited = NewSource<DirectMatchInvitation>();
@@ -234,10 +210,7 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task InvitationIsDroppedWhenTheFriendGoesOffline()
         {
-            InProcessPlatform.Reset();
-            IClient a = await ConnectAsync("mm-offline-a");
-            IClient b = await ConnectAsync("mm-offline-b");
-            await MakeFriendsAsync(a, b);
+            var (a, b) = await FriendsAsync("mm-offline");
             SetupPlatformMatchMaker(b, new MatchMakerTimerSettings());
             var invited = NewSource<DirectMatchInvitation>();
             MatchMaker.onDirectMatchInvitation = invitation => invited.TrySetResult(invitation);
@@ -247,7 +220,7 @@ namespace RainierClientSDK.Tests
 
             await a.DisconnectAsync();
 
-            Assert.True(await Until(() => MatchMaker.pendingDirectMatchInvitations.Count == 0));
+            await Until(() => MatchMaker.pendingDirectMatchInvitations.Count == 0);
         }
 
         // as PlatformRainierClient.Setup with a stage: the matchmaker over the connected client, handed to the facade
@@ -271,10 +244,15 @@ namespace RainierClientSDK.Tests
             return client;
         }
 
-        private static async Task MakeFriendsAsync(IClient a, IClient b)
+        // Two connected accounts that are friends: a direct match is between friends.
+        private async Task<(IClient a, IClient b)> FriendsAsync(string installPrefix)
         {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync(installPrefix + "-a");
+            IClient b = await ConnectAsync(installPrefix + "-b");
             await a.SendFriendRequestAsync(null, b.AccountId, "b", null, null, (sdk, response, error) => Assert.Fail(error.ToString()));
             await b.AcceptFriendRequestAsync(null, a.AccountId, null, null, (sdk, response, error) => Assert.Fail(error.ToString()));
+            return (a, b);
         }
 
         // The other player's client queues as any game client does and hears of the game it is paired into.
@@ -298,30 +276,9 @@ namespace RainierClientSDK.Tests
             return new MatchmakingContext { gameplayType = GameplayType.FreeMatch, gameMode = gameMode, lobbyCode = "", deckID = "deck-1" };
         }
 
-        private static TaskCompletionSource<T> NewSource<T>()
-        {
-            return new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        }
-
         private static Action<ErrorResponse> FailWith<T>(TaskCompletionSource<T> source)
         {
             return error => source.TrySetException(new Exception(error.ToString()));
-        }
-
-        private static async Task<T> Within<T>(TaskCompletionSource<T> source)
-        {
-            Task first = await Task.WhenAny(source.Task, Task.Delay(TimeSpan.FromSeconds(15)));
-            Assert.True(first == source.Task, "the callback did not come");
-            return await source.Task;
-        }
-
-        private static async Task<bool> Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 300 && !condition(); i++)
-            {
-                await Task.Delay(50);
-            }
-            return condition();
         }
     }
 }

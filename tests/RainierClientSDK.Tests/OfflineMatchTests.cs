@@ -5,11 +5,11 @@ using System.Threading.Tasks;
 using ClientNetworking.Models.GameServer;
 using MatchLogic;
 using RainierClientSDK.Inventory;
-using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.source.Matchmaking;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using SharedSDKUtils;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 using PlayerFacade = RainierClientSDK.source.Player.Player;
 
@@ -162,10 +162,8 @@ namespace RainierClientSDK.Tests
         // LocalRainierClient.Setup offline, as the game starts the SDK.
         private async Task SetUpOfflineAsync()
         {
-            handler = new ClientHandler(new LocalRainierClient());
-            await handler.Setup(false, "offline-install", null, null, null, null, null, default, null, null,
-                TestPlatform.NewTempDirectory(), InventoryConfig.AllTrue(), null, "en", 0, null, null, null, null, null,
-                new MatchMakerTimerSettings(), null);
+            await SetUpAsync(new LocalRainierClient(), "offline-install", false);
+            handler = ClientHandler.instance;
             MatchService.receiveMatchCreated = (matchId, created) => events.Add(created);
             MatchService.receiveMatchOperationResult = (matchId, result, deltas) => events.Add(result);
             MatchService.receivePlayerSelection = (matchId, selection) => events.Add(selection);
@@ -179,8 +177,8 @@ namespace RainierClientSDK.Tests
         private async Task<MatchCreated> EnterMatchAsync()
         {
             var deck = new DeckInfo { deckName = "Sparks", cards = { [Sparkmouse] = 56, [LightningEnergy] = 4 } };
-            InventoryService.deck.UpdateCollection(deck, error => Assert.Fail(error.ToString()));
-            await PlayerFacade.SetActiveDeckAsync(GameMode.local_pvp, deck.collectionID, error => Assert.Fail(error.ToString()));
+            InventoryService.deck.UpdateCollection(deck, Fail);
+            await PlayerFacade.SetActiveDeckAsync(GameMode.local_pvp, deck.collectionID, Fail);
             OfflineAdapter.SetOpponentCustomization(new PlayerSettings
             {
                 name = "Professor",

@@ -8,6 +8,7 @@ using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using SharedLogicUtils.source.Services.Query.Responses;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 
 namespace RainierClientSDK.Tests
 {
@@ -19,10 +20,10 @@ namespace RainierClientSDK.Tests
             InProcessPlatform.Reset();
             InProcessPlatform.RegisterQueryHandler("season-rank-get-info", json =>
                 new JObject { ["error"] = 0, ["message"] = "season " + JObject.Parse(json)["season"] }.ToString());
-            IServiceQuery query = new PlatformQuery(await TestPlatform.ConnectAsync("pq-1"));
+            IServiceQuery query = new PlatformQuery(await ConnectAsync("pq-1"));
 
             RainierResponse response = await query.SelectQueryAsync<SeasonRankContext, RainierResponse>(
-                new SeasonRankContext("season-rank-get-info") { season = 7 }, error => Assert.Fail(error.ToString()));
+                new SeasonRankContext("season-rank-get-info") { season = 7 }, Fail);
 
             Assert.Equal("season 7", response.message);
         }
@@ -31,7 +32,7 @@ namespace RainierClientSDK.Tests
         public async Task UnregisteredQueryReachesOnError()
         {
             InProcessPlatform.Reset();
-            IServiceQuery query = new PlatformQuery(await TestPlatform.ConnectAsync("pq-2"));
+            IServiceQuery query = new PlatformQuery(await ConnectAsync("pq-2"));
             var errors = new List<ErrorResponse>();
 
             RainierResponse response = await query.SelectQueryAsync<RainierContext, RainierResponse>(new RainierContext("no-such-query"), errors.Add);
@@ -44,13 +45,13 @@ namespace RainierClientSDK.Tests
         public async Task UserDataWrittenIsReadBackAndWalletIsRead()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("pq-3");
+            IClient client = await ConnectAsync("pq-3");
             InProcessPlatform.SeedWallet(client.AccountId, "SoftCurrency", 250);
             IServiceQuery query = new PlatformQuery(client);
 
-            long version = await query.OverWriteUserDataAsync("news", new List<string> { "a", "b" }, error => Assert.Fail(error.ToString()));
-            List<string> read = await query.GetUserDataAsync<List<string>>("news", error => Assert.Fail(error.ToString()));
-            Dictionary<CurrencyType, long> currency = await query.GetCurrencyAsync(error => Assert.Fail(error.ToString()));
+            long version = await query.OverWriteUserDataAsync("news", new List<string> { "a", "b" }, Fail);
+            List<string> read = await query.GetUserDataAsync<List<string>>("news", Fail);
+            Dictionary<CurrencyType, long> currency = await query.GetCurrencyAsync(Fail);
 
             Assert.True(version >= 0);
             Assert.Equal(new[] { "a", "b" }, read);

@@ -5,36 +5,24 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ClientNetworking;
-using ClientNetworking.Models.Config;
 using MatchLogic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RainierClientSDK.CompendiumLoader;
-using RainierClientSDK.Config;
 using RainierClientSDK.Inventory;
-using RainierClientSDK.Inventory.Models;
-using RainierClientSDK.Query;
-using RainierClientSDK.source.ClientAnalytics;
 using RainierClientSDK.source.FTUEReset;
-using RainierClientSDK.source.Inventory.Deck;
 using RainierClientSDK.source.LocalizationDebug;
-using RainierClientSDK.source.Matchmaking;
 using RainierClientSDK.source.Player;
 using RainierClientSDK.source.Player.Implementations;
 using RainierClientSDK.source.SeasonRank;
-using RainierClientSDK.source.Wallet;
-using RainierClientSDK.source.Wallet.Implementations;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.DataTypes.Analytics;
-using SharedLogicUtils.source.FeatureFlags;
-using SharedLogicUtils.source.Logging;
-using SharedLogicUtils.source.Logging.Implementations;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using SharedLogicUtils.source.Services.Query.Responses;
 using SharedLogicUtils.source.Services.Query.Responses.Admin;
 using TimeProvider.source;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 
 namespace RainierClientSDK.Tests
 {
@@ -42,26 +30,19 @@ namespace RainierClientSDK.Tests
     // joined as LocalRainierClient.Setup / PlatformRainierClient.Setup join them.
     public class PlayerTests
     {
-        private const string CardGuid = "6f0c2a1e-0000-4000-8000-000000000001";
-        private const string BoosterGuid = "6f0c2a1e-0000-4000-8000-000000000002";
-
-        private static void Fail(ErrorResponse error) => Assert.Fail(error.ToString());
-
         // Player on the platform
 
         [Fact]
         public async Task PlatformPlayerInfoIsReadFromTheProfile()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("player-info");
-            InProcessPlatform.SetProfileData(client.AccountId, "player", JsonConvert.SerializeObject(new
+            await SetUpPlatformAsync("player-info", seed: account => InProcessPlatform.SetProfileData(account, "player", JsonConvert.SerializeObject(new
             {
                 activeDeckIDs = new Dictionary<string, string> { { "Ranked", "deck-9" } },
                 ftueCheckpoint = 12,
                 ftueVersion = "2.1",
                 preferredLocale = "de"
-            }));
-            JoinPlatformPlayer(client);
+            })));
 
             PlayerProfileInfo info = await Player.GetPlayerInfoAsync(Fail);
 
@@ -77,7 +58,6 @@ namespace RainierClientSDK.Tests
         public async Task PlatformActiveDeckIsSetThenUnset()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("player-deck");
             var serverDecks = new Dictionary<GameMode, string>();
             InProcessPlatform.RegisterQueryHandler("player-setup-set-active-deck", json =>
             {
@@ -90,7 +70,7 @@ namespace RainierClientSDK.Tests
                 serverDecks.Remove(JsonConvert.DeserializeObject<PlayerContext>(json).gameModeForDeck);
                 return "{\"error\":0}";
             });
-            JoinPlatformPlayer(client);
+            await SetUpPlatformAsync("player-deck");
 
             PlayerProfileInfo set = await Player.SetActiveDeckAsync(GameMode.Constructed, "deck-c", Fail);
 
@@ -110,7 +90,6 @@ namespace RainierClientSDK.Tests
         public async Task PlatformFtueCheckpointIsStoredAndTheVersionRead()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("player-ftue");
             int serverCheckpoint = 0;
             var queried = new List<string>();
             Func<string, string> setCheckpoint = json =>
@@ -124,7 +103,7 @@ namespace RainierClientSDK.Tests
             InProcessPlatform.RegisterQueryHandler("player-setup-set-ftue-checkpoint-and-quest", setCheckpoint);
             InProcessPlatform.RegisterQueryHandler("player-setup-get-ftue-version", json =>
                 JsonConvert.SerializeObject(new FTUEVersionResponse("2.0", serverCheckpoint)));
-            JoinPlatformPlayer(client);
+            await SetUpPlatformAsync("player-ftue");
 
             Assert.Equal(3, await Player.SetFTUECheckpointAsync(3, 40, null, true, Fail));
             Assert.Equal(3, await Player.SetFTUECheckpointAsync(2, 5, null, false, Fail));
@@ -140,7 +119,6 @@ namespace RainierClientSDK.Tests
         public async Task PlatformPreferredLocaleIsSetAndARefusedOneKept()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("player-locale");
             InProcessPlatform.RegisterQueryHandler("set-preferred-locale", json =>
             {
                 string locale = JsonConvert.DeserializeObject<PlayerContext>(json).localeToSet;
@@ -148,7 +126,7 @@ namespace RainierClientSDK.Tests
                     ? JsonConvert.SerializeObject(new PlayerInfoQueryResponse { locale = locale })
                     : JsonConvert.SerializeObject(new PlayerInfoQueryResponse { error = 42101, message = $"unsupported locale '{locale}'" });
             });
-            JoinPlatformPlayer(client);
+            await SetUpPlatformAsync("player-locale");
             var errors = new List<ErrorResponse>();
 
             Assert.Equal("fr", await Player.SetPreferredLocaleAsync("fr", Fail));
@@ -162,12 +140,11 @@ namespace RainierClientSDK.Tests
         public async Task PlatformPlayerQueryErrorsReachOnError()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("player-errors");
             InProcessPlatform.RegisterQueryHandler("player-setup-set-active-deck", json =>
                 JsonConvert.DeserializeObject<PlayerContext>(json).deckToSetActive.StartsWith("deck-")
                     ? "{\"error\":0}"
                     : "{\"error\":42100,\"message\":\"not one of the player's decks\"}");
-            JoinPlatformPlayer(client);
+            await SetUpPlatformAsync("player-errors");
             var errors = new List<ErrorResponse>();
 
             await Player.SetActiveDeckAsync(GameMode.Ranked, "deck-1", Fail);
@@ -187,7 +164,7 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task MockProfileIsKeptOnDiskAcrossANewQuery()
         {
-            string playerDirectory = Path.Combine(TestPlatform.NewTempDirectory(), "mock-account");
+            string playerDirectory = Path.Combine(NewTempDirectory(), "mock-account");
             Player.Setup(new MockPlayerQuery(playerDirectory));
 
             await Player.SetActiveDeckAsync(GameMode.Constructed, "deck-c", Fail);
@@ -207,7 +184,7 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task MockProfileFileThatDoesNotFitReachesOnError()
         {
-            string playerDirectory = TestPlatform.NewTempDirectory();
+            string playerDirectory = NewTempDirectory();
             File.WriteAllText(Path.Combine(playerDirectory, "mockPlayerInfo.json"), "{\"activeDeckIDs\":5}");
             Player.Setup(new MockPlayerQuery(playerDirectory));
             var errors = new List<ErrorResponse>();
@@ -240,7 +217,6 @@ namespace RainierClientSDK.Tests
         public async Task SeasonRankInfoEloAndExpDeltaComeFromTheServer()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("season-info");
             var rank = new SeasonRankQueryResponse
             {
                 exp = 340, highestExp = 410, currentSeason = 3, wins = 7, losses = 2, seasonMatches = 9,
@@ -255,7 +231,7 @@ namespace RainierClientSDK.Tests
                 rank.previousMatchExpDelta = 0;
                 return JsonConvert.SerializeObject(rank);
             });
-            await JoinPlatformSeasonRankAsync(client);
+            await SetUpPlatformAsync("season-info");
 
             await SeasonRank.UpdateSeasonRankInfoAsync(Fail);
 
@@ -276,8 +252,6 @@ namespace RainierClientSDK.Tests
         public async Task SeasonRankPrizeClaimReturnsTheGrantsAndAddsTheItems()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("season-claim");
-            SeedItemConfigs();
             InProcessPlatform.RegisterQueryHandler("season-rank-get-season-rank-info", json =>
                 JsonConvert.SerializeObject(new SeasonRankQueryResponse { currentSeason = 3, competitiveElo = new Dictionary<GameMode, uint>() }));
             InProcessPlatform.RegisterQueryHandler("season-rank-setup-claim-rewards-v-1-0", json =>
@@ -285,31 +259,28 @@ namespace RainierClientSDK.Tests
                 JObject context = JObject.Parse(json);
                 uint season = (uint)context["season"];
                 string[] configs = ((string)context["meta"]).Split(',');
-                if (!configs.Contains("a1-compendium_0.0") || !configs.Contains("starter-decks_0.0"))
+                if (!configs.Contains("swsh12-5-compendium_0.0") || !configs.Contains("starter-decks_0.0"))
                 {
                     return "{\"error\":42103,\"message\":\"the configs of the rewards are missing\"}";
                 }
                 return JsonConvert.SerializeObject(new SeasonRankClaimResponse
                 {
                     grantedCurrencies = new Dictionary<CurrencyType, long> { { CurrencyType.SoftCurrency, 100 * season } },
-                    grantedItems = new Dictionary<string, int> { { "a1-001", 2 }, { "bst-a1", 1 } },
+                    grantedItems = new Dictionary<string, int> { { "swsh12-5_111", 2 }, { "bst_swsh12-5", 1 } },
                     claimedPrizes_V_1_0 = new List<string> { $"season-{season}-tier-1" }
                 });
             });
-            OwnedItemsHelper ownedItems = await JoinPlatformSeasonRankAsync(client);
+            await SetUpPlatformAsync("season-claim");
             await SeasonRank.UpdateSeasonRankInfoAsync(Fail);
 
             ReadOnlyCollection<ItemData> granted = await SeasonRank.ClaimPrizesAsync(ActionGroupType.None, Fail);
 
             Assert.Contains(granted, i => i.itemType == ItemData.ItemType.SoftCurrency && i.amount == 300);
-            Assert.Contains(granted, i => i.itemType == ItemData.ItemType.Card && i.clientId == "a1-001" && i.serviceId == CardGuid && i.amount == 2);
-            Assert.Contains(granted, i => i.itemType == ItemData.ItemType.Booster && i.clientId == "bst-a1" && i.amount == 1);
+            Assert.Contains(granted, i => i.itemType == ItemData.ItemType.Card && i.clientId == "swsh12-5_111" && i.serviceId == Card111Guid && i.amount == 2);
+            Assert.Contains(granted, i => i.itemType == ItemData.ItemType.Booster && i.clientId == "bst_swsh12-5" && i.amount == 1);
             Assert.Equal(3, granted.Count);
-            Dictionary<string, int> cards = null, boosters = null;
-            ownedItems.GetCachedCards(ref cards);
-            ownedItems.GetCachedBoosters(ref boosters);
-            Assert.Equal(2, cards["a1-001"]);
-            Assert.Equal(1, boosters["bst-a1"]);
+            Assert.Equal(2, Cached(InventoryService.GetCachedOwnedCards)["swsh12-5_111"]);
+            Assert.Equal(1, Cached(InventoryService.GetCachedBoosters)["bst_swsh12-5"]);
             Assert.Equal(new[] { "season-3-tier-1" }, SeasonRank.claimedPrizes);
         }
 
@@ -317,8 +288,6 @@ namespace RainierClientSDK.Tests
         public async Task SeasonEndStartsTheNewSeasonAndGrantsItsRewards()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("season-end");
-            SeedItemConfigs();
             InProcessPlatform.RegisterQueryHandler("season-rewards-get-v-1-0", json =>
             {
                 uint season = (uint)JObject.Parse(json)["season"];
@@ -327,19 +296,17 @@ namespace RainierClientSDK.Tests
                     currentSeason = season + 1,
                     newSeasonExp = 100,
                     competitiveElo = new Dictionary<GameMode, uint> { { GameMode.Ranked, 1550 } },
-                    grantedItems = new List<ItemData> { new ItemData { clientId = "bst-a1", amount = 2, itemType = ItemData.ItemType.Booster } }
+                    grantedItems = new List<ItemData> { new ItemData { clientId = "bst_swsh12-5", amount = 2, itemType = ItemData.ItemType.Booster } }
                 });
             });
-            OwnedItemsHelper ownedItems = await JoinPlatformSeasonRankAsync(client);
+            await SetUpPlatformAsync("season-end");
 
             SeasonRewardsResponse_V_1_0 rewards = await SeasonRank.HasSeasonEnded(ActionGroupType.None, Fail);
 
             Assert.Equal(1u, rewards.currentSeason);
             Assert.Equal((1u, 100u, 100u), (SeasonRank.seasonIndex, SeasonRank.exp, SeasonRank.highestExp));
             Assert.Equal(1550u, SeasonRank.GetCachedCompetitiveEloForMode(GameMode.Ranked));
-            Dictionary<string, int> boosters = null;
-            ownedItems.GetCachedBoosters(ref boosters);
-            Assert.Equal(2, boosters["bst-a1"]);
+            Assert.Equal(2, Cached(InventoryService.GetCachedBoosters)["bst_swsh12-5"]);
         }
 
         // FTUE reset, localization debug
@@ -348,7 +315,6 @@ namespace RainierClientSDK.Tests
         public async Task FtueResetIsDoneOnceAndARefusalReachesOnError()
         {
             InProcessPlatform.Reset();
-            IClient client = await TestPlatform.ConnectAsync("ftue-reset");
             bool wasReset = false;
             InProcessPlatform.RegisterQueryHandler("reset-ftue", json =>
             {
@@ -358,7 +324,7 @@ namespace RainierClientSDK.Tests
                 wasReset = true;
                 return answer;
             });
-            FTUEReset.Setup(new FTUEResetQuery(new PlatformQuery(client)));
+            await SetUpPlatformAsync("ftue-reset");
             var errors = new List<ErrorResponse>();
 
             ResetFTUEResponse first = await FTUEReset.ResetFTUEIfNeeded(Fail);
@@ -387,7 +353,7 @@ namespace RainierClientSDK.Tests
         public async Task ProfileServiceKeepsThePlayerNameOfTheInstall()
         {
             InProcessPlatform.Reset();
-            ClientHandler handler = await SetUpOnPlatformAsync("profile-name");
+            PlatformRainierClient rainier = await SetUpPlatformAsync("profile-name");
 
             Assert.True(ProfileService.SetPlayerName("Ash", error => Assert.Fail(error.ToString())));
             // a profile value cut short keeps the decks read before the fault
@@ -395,14 +361,14 @@ namespace RainierClientSDK.Tests
 
             Assert.Equal("Ash{profile-name}", ProfileService.GetPlayerName());
             Assert.Equal("deck-1", Assert.Single(decks).Value);
-            handler.Disconnect();
+            rainier.Disconnect();
         }
 
         [Fact]
         public async Task ServiceInfoGivesThePlatformTimeTravelOffset()
         {
             InProcessPlatform.Reset();
-            ClientHandler handler = await SetUpOnPlatformAsync("service-info");
+            PlatformRainierClient rainier = await SetUpPlatformAsync("service-info");
             InProcessPlatform.TimeTravelOffset = TimeSpan.FromHours(2);
             try
             {
@@ -414,64 +380,8 @@ namespace RainierClientSDK.Tests
             finally
             {
                 DateTimeProvider.EnvironmentTimeOffsetSeconds = 0;
-                handler.Disconnect();
+                rainier.Disconnect();
             }
-        }
-
-        // Joins as PlatformRainierClient.Setup does with a stage.
-
-        private static void JoinPlatformPlayer(IClient client)
-        {
-            IServiceQuery serviceQuery = new PlatformQuery(client);
-            IPlayerQuery playerQuery = new PlatformPlayerQuery(client, serviceQuery);
-            Player.Setup(playerQuery);
-        }
-
-        private static async Task<OwnedItemsHelper> JoinPlatformSeasonRankAsync(IClient client)
-        {
-            ILogger logger = new NullLogger();
-            string storage = TestPlatform.NewTempDirectory();
-            string storageForPlayer = Path.Combine(storage, client.AccountId);
-            var configLoader = new PlatformConfigLoader(client, Path.Combine(storage, "config-cache"), logger);
-            var featureFlagService = new ConfigFeatureFlagService(configLoader, logger);
-            var compendiumLoader = new RainierCompendiumLoader(configLoader);
-            IInventoryService inventoryService = new PlatformInventoryService(client, compendiumLoader);
-            IServiceQuery serviceQuery = new PlatformQuery(client);
-            var analyticsQuery = new ClientAnalyticsQuery(serviceQuery);
-            ICollectionService collectionService = new PlatformCollectionService(logger, new RainierCompendiumMismatchLoader(configLoader), analyticsQuery);
-            var wallet = new WalletService(new PlatformWallet(serviceQuery, featureFlagService));
-            var ownedItemsHelper = new OwnedItemsHelper(compendiumLoader, wallet, logger);
-            var deckQueries = new DeckQueries(inventoryService, collectionService, ownedItemsHelper, storageForPlayer, logger);
-            // the set-up's inventory start loads the compendiums the grants are looked up in
-            await compendiumLoader.LoadCompendiums(false, null);
-            await SeasonRank.Setup(serviceQuery, configLoader, compendiumLoader, ownedItemsHelper, deckQueries.deck);
-            return ownedItemsHelper;
-        }
-
-        // One card set with one card, one booster, one deck-definition document.
-        private static void SeedItemConfigs()
-        {
-            SetConfig("set-manifest_0.0", "manifest", "{\"sets\":[\"a1\"]}");
-            SetConfig("a1-compendium_0.0", "compendium", "{\"a1-001\":\"" + CardGuid + "\"}");
-            SetConfig("booster-compendium_0.0", "compendium", "{\"bst-a1\":\"" + BoosterGuid + "\"}");
-            SetConfig("deck-definition-manifest_0.0", "decks", "{\"starter\":[\"starter-decks_0.0\"]}");
-        }
-
-        private static void SetConfig(string docId, string key, string json)
-        {
-            InProcessPlatform.SetConfigDocument(docId, new Dictionary<string, ConfigDocumentValue>
-            {
-                { key, new ConfigDocumentValue { contentType = "application/json", contentString = json } }
-            });
-        }
-
-        private static async Task<ClientHandler> SetUpOnPlatformAsync(string installId)
-        {
-            var handler = new ClientHandler(new PlatformRainierClient());
-            await handler.Setup(false, installId, null, null, null, null, null, new ClientSetupContext("tests", "1.0", "1.0", ""),
-                new InProcessStage(), "local", TestPlatform.NewTempDirectory(), new InventoryConfig(), "idfv", "en", 0, "sku",
-                "device", "type", "os", "session", new MatchMakerTimerSettings(), new NullLogger());
-            return handler;
         }
     }
 }

@@ -4,85 +4,34 @@ using System.Linq;
 using System.Threading.Tasks;
 using ClientNetworking;
 using ClientNetworking.Models.Commerce;
-using ClientNetworking.Models.Config;
 using MatchLogic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RainierClientSDK.Inventory;
-using RainierClientSDK.Inventory.Models;
+using RainierClientSDK.source.Commerce;
 using RainierClientSDK.source.EndGameStats;
 using RainierClientSDK.source.ExpansionChallenge;
 using RainierClientSDK.source.Gift;
-using RainierClientSDK.source.Matchmaking;
 using RainierClientSDK.source.PlayerStats;
 using RainierClientSDK.source.Prestige;
 using RainierClientSDK.source.Quest;
 using RainierClientSDK.source.SeasonRank;
-using RainierClientSDK.source.Wallet;
 using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.DataTypes.Analytics;
 using SharedLogicUtils.source.DataTypes.ExpansionChallenge;
-using SharedLogicUtils.source.Logging.Implementations;
 using SharedLogicUtils.source.Services.Query.Responses;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 
 namespace RainierClientSDK.Tests
 {
+    // Quests, prestige, expansion challenge, player stats, gifts and end-game stats after the platform set-up.
     public class ProgressionTests
     {
-        private const string Card1Guid = "0b7f6a52-3c1e-4d7a-9f00-1a2b3c4d5e01";
-        private const string Card2Guid = "0b7f6a52-3c1e-4d7a-9f00-1a2b3c4d5e02";
+        private static Dictionary<string, int> OwnedCards() => Cached(InventoryService.GetCachedOwnedCards);
 
-        // The services the progression facades take, made and handed over as PlatformRainierClient.Setup does on a stage.
-        private sealed class Joined
-        {
-            public IClient client;
-            public WalletService wallet;
-            public OwnedItemsHelper ownedItems;
-        }
-
-        private static async Task<Joined> JoinAsync(string installId)
-        {
-            SeedCardSetDocuments();
-            TestPlatform.Services services = await TestPlatform.CreateServicesAsync(installId, TestPlatform.NewTempDirectory());
-
-            Quest.Setup(services.serviceQuery, services.wallet, services.featureFlags);
-            Prestige.Setup(services.serviceQuery, services.wallet);
-            ExpansionChallenge.Setup(services.serviceQuery, services.configLoader, services.compendiumLoader, services.commerceService, services.ownedItems);
-            PlayerStats.Setup(services.serviceQuery, services.wallet);
-            await Gift.Setup(services.serviceQuery, services.ownedItems);
-
-            return new Joined { client = services.client, wallet = services.wallet, ownedItems = services.ownedItems };
-        }
-
-        // One card set "s1" with two cards, and one deck definition document.
-        private static void SeedCardSetDocuments()
-        {
-            SetDocument("set-manifest_0.0", "manifest", new { sets = new[] { "s1" } });
-            SetDocument("s1-compendium_0.0", "compendium", new Dictionary<string, string> { ["card-1"] = Card1Guid, ["card-2"] = Card2Guid });
-            SetDocument("deck-definition-manifest_0.0", "decks", new { s1 = new[] { "s1-decks_0.0" } });
-        }
-
-        private static void SetDocument(string docId, string key, object value)
-        {
-            InProcessPlatform.SetConfigDocument(docId, new Dictionary<string, ConfigDocumentValue>
-            {
-                [key] = new ConfigDocumentValue { contentType = "application/json", contentString = JsonConvert.SerializeObject(value) }
-            });
-        }
-
-        private static Dictionary<string, int> OwnedCards(Joined joined)
-        {
-            Dictionary<string, int> cards = null;
-            joined.ownedItems.GetCachedCards(ref cards);
-            return cards;
-        }
-
-        private static void Fail(ErrorResponse error)
-        {
-            Assert.Fail(error.ToString());
-        }
+        private static long Wallet(CurrencyType currency) => Commerce.GetCachedCurrency()[currency];
 
         private static JObject Ok()
         {
@@ -100,7 +49,7 @@ namespace RainierClientSDK.Tests
         }
 
         // Quests: two slots; completing the active quest of a slot pays its reward and puts the next quest in its place.
-        private static List<string> RegisterQuestServer()
+        private static void RegisterQuestServer()
         {
             var active = new List<string> { "win-3", "play-5" };
             var rewards = new Dictionary<string, long> { ["win-3"] = 50, ["play-5"] = 20 };
@@ -125,7 +74,6 @@ namespace RainierClientSDK.Tests
                 answer["questSlotDefinitions"] = Slots(active);
                 return answer.ToString();
             });
-            return active;
         }
 
         [Fact]
@@ -133,16 +81,14 @@ namespace RainierClientSDK.Tests
         {
             InProcessPlatform.Reset();
             RegisterQuestServer();
-            Joined joined = await JoinAsync("progression-quest");
-            InProcessPlatform.SeedWallet(joined.client.AccountId, "SoftCurrency", 100);
-            await joined.wallet.GetCurrencyAsync(Fail);
+            await SetUpPlatformAsync("progression-quest", seed: account => InProcessPlatform.SeedWallet(account, "SoftCurrency", 100));
 
             var read = await Quest.GetActiveQuestSlotsAsync(Fail);
             var completed = await Quest.CompleteQuestAsync("win-3", ActionGroupType.None, Fail);
 
             Assert.Equal(new[] { "win-3", "play-5" }, read.updatedQuestSlots.Select(s => s.quests[0].id));
             Assert.Equal(CompleteQuestResponse.Status.Success, completed.status);
-            Assert.Equal(150, joined.wallet.currency[CurrencyType.SoftCurrency]);
+            Assert.Equal(150, Wallet(CurrencyType.SoftCurrency));
             Assert.Equal(new[] { "win-3-next", "play-5" }, Quest.GetCachedQuestSlots().Select(s => s.quests[0].id));
         }
 
@@ -151,9 +97,7 @@ namespace RainierClientSDK.Tests
         {
             InProcessPlatform.Reset();
             RegisterQuestServer();
-            Joined joined = await JoinAsync("progression-quest-refused");
-            InProcessPlatform.SeedWallet(joined.client.AccountId, "SoftCurrency", 100);
-            await joined.wallet.GetCurrencyAsync(Fail);
+            await SetUpPlatformAsync("progression-quest-refused", seed: account => InProcessPlatform.SeedWallet(account, "SoftCurrency", 100));
             await Quest.GetActiveQuestSlotsAsync(Fail);
             var errors = new List<ErrorResponse>();
 
@@ -162,7 +106,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal(CompleteQuestResponse.Status.QueryError, completed.status);
             Assert.Equal("quest 'not-active' is not active", completed.message);
             Assert.Equal(42070, Assert.Single(errors).FirstError.code);
-            Assert.Equal(100, joined.wallet.currency[CurrencyType.SoftCurrency]);
+            Assert.Equal(100, Wallet(CurrencyType.SoftCurrency));
             Assert.Equal(new[] { "win-3", "play-5" }, Quest.GetCachedQuestSlots().Select(s => s.quests[0].id));
         }
 
@@ -185,7 +129,7 @@ namespace RainierClientSDK.Tests
                 level = pendingLevel;
                 JObject answer = Info();
                 answer["currencyGranted"] = new JObject { ["SoftCurrency"] = 100 * gained };
-                answer["NewRewards"] = new JObject { [level.ToString()] = new JArray(new JObject { ["itemId"] = "card-1", ["amount"] = 1 }) };
+                answer["NewRewards"] = new JObject { [level.ToString()] = new JArray(new JObject { ["itemId"] = "swsh12-5_111", ["amount"] = 1 }) };
                 return answer.ToString();
             });
         }
@@ -195,7 +139,7 @@ namespace RainierClientSDK.Tests
         {
             InProcessPlatform.Reset();
             RegisterPrestigeServer();
-            Joined joined = await JoinAsync("progression-prestige");
+            await SetUpPlatformAsync("progression-prestige");
 
             PrestigeQuery.PrestigeInfo info = await Prestige.GetPrestigeInfoAsync(Fail, forceUpdate: true);
             PrestigeQuery.PrestigeInfo finalized = await Prestige.FinalizeClaimPrestigeInfoAsync(ActionGroupType.None, Fail);
@@ -203,7 +147,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal((3u, 4u), (info.CurrentLevel, info.PendingLevel));
             Assert.Equal((4u, 4u), (finalized.CurrentLevel, finalized.PendingLevel));
             Assert.Equal(4u, Prestige.GetCachedInfo().CurrentLevel);
-            Assert.Equal(100, joined.wallet.currency[CurrencyType.SoftCurrency]);
+            Assert.Equal(100, Wallet(CurrencyType.SoftCurrency));
         }
 
         [Fact]
@@ -216,7 +160,7 @@ namespace RainierClientSDK.Tests
                 answer["CurrentLevel"] = 3;
                 return answer.ToString();
             });
-            Joined joined = await JoinAsync("progression-prestige-failed");
+            await SetUpPlatformAsync("progression-prestige-failed");
             await Prestige.GetPrestigeInfoAsync(Fail, forceUpdate: true);
             var errors = new List<ErrorResponse>();
 
@@ -226,7 +170,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal(3u, finalized.CurrentLevel);
             Assert.Contains(errors, e => e.FirstError.code == 50000);
             Assert.Equal(42027, errors.Last().FirstError.code);
-            Assert.False(joined.wallet.currency.ContainsKey(CurrencyType.SoftCurrency));
+            Assert.Equal(0, Wallet(CurrencyType.SoftCurrency));
         }
 
         // Expansion challenge: the player is at level 3 of "expansion-1"; each tier's free reward can be redeemed once
@@ -237,8 +181,8 @@ namespace RainierClientSDK.Tests
             var redeemed = new HashSet<int>();
             var freeRewards = new Dictionary<int, Dictionary<string, long>>
             {
-                [2] = new Dictionary<string, long> { ["card-2"] = 3 },
-                [5] = new Dictionary<string, long> { ["card-1"] = 1 }
+                [2] = new Dictionary<string, long> { ["ec_4"] = 3 },
+                [5] = new Dictionary<string, long> { ["swsh12-5_111"] = 1 }
             };
             JObject Profile()
             {
@@ -279,7 +223,7 @@ namespace RainierClientSDK.Tests
         {
             InProcessPlatform.Reset();
             List<JObject> redeemRequests = RegisterExpansionServer();
-            Joined joined = await JoinAsync("progression-expansion");
+            await SetUpPlatformAsync("progression-expansion");
 
             var profile = await ExpansionChallenge.GetExpansionChallengeProfileData(Fail);
             var redeemed = await ExpansionChallenge.RedeemTierRewardsForExpansionChallenge("expansion-1", 2, TierRewardType.FREE, Fail);
@@ -287,11 +231,11 @@ namespace RainierClientSDK.Tests
             Assert.Equal(("expansion-1", 3), (profile.profileData.currentExpansionChallengeId, profile.profileData.currentLevel));
             Assert.Equal(RedeemExpansionResult.Status.Success, redeemed.status);
             ItemData item = Assert.Single(redeemed.redeemedItemData);
-            Assert.Equal(("card-2", 3, ItemData.ItemType.Card, Card2Guid), (item.clientId, item.amount, item.itemType, item.serviceId));
-            Assert.Equal(3, OwnedCards(joined)["card-2"]);
+            Assert.Equal(("ec_4", 3, ItemData.ItemType.Card, Ec4Guid), (item.clientId, item.amount, item.itemType, item.serviceId));
+            Assert.Equal(3, OwnedCards()["ec_4"]);
             // the request names the card sets and deck definitions read from config
-            Assert.Equal(new[] { "s1" }, redeemRequests[0]["cardSets"].ToObject<string[]>());
-            Assert.Equal(new[] { "s1-decks_0.0" }, redeemRequests[0]["deckDefinitionConfigs"].ToObject<string[]>());
+            Assert.Equal(new[] { "swsh12-5", "sv1" }, redeemRequests[0]["cardSets"].ToObject<string[]>());
+            Assert.Equal(new[] { "starter-decks_0.0" }, redeemRequests[0]["deckDefinitionConfigs"].ToObject<string[]>());
         }
 
         [Fact]
@@ -299,7 +243,7 @@ namespace RainierClientSDK.Tests
         {
             InProcessPlatform.Reset();
             RegisterExpansionServer();
-            Joined joined = await JoinAsync("progression-expansion-refused");
+            await SetUpPlatformAsync("progression-expansion-refused");
             await ExpansionChallenge.RedeemTierRewardsForExpansionChallenge("expansion-1", 2, TierRewardType.FREE, Fail);
             var errors = new List<ErrorResponse>();
 
@@ -310,8 +254,8 @@ namespace RainierClientSDK.Tests
             Assert.Equal(RedeemExpansionResult.Status.CouldNotRedeem, notReached.status);
             Assert.Empty(again.redeemedItemData);
             Assert.Equal(new[] { 42068, 42069 }, errors.Select(e => e.FirstError.code));
-            Assert.Equal(3, OwnedCards(joined)["card-2"]);
-            Assert.False(OwnedCards(joined).ContainsKey("card-1"));
+            Assert.Equal(3, OwnedCards()["ec_4"]);
+            Assert.False(OwnedCards().ContainsKey("swsh12-5_111"));
         }
 
         [Fact]
@@ -319,7 +263,7 @@ namespace RainierClientSDK.Tests
         {
             InProcessPlatform.Reset();
             RegisterExpansionServer();
-            SetDocument("expansion-1", "data", new ExpansionChallengeData
+            SetDocument("expansion-1", "data", JsonConvert.SerializeObject(new ExpansionChallengeData
             {
                 expansionId = "expansion-1",
                 expansionPassItemId = "pro-pass",
@@ -327,7 +271,7 @@ namespace RainierClientSDK.Tests
                 tierUnlockItemId = "tier-unlock",
                 maxFreeTierLevel = 10,
                 expansionTiers = new List<Dictionary<string, int>>()
-            });
+            }));
             InProcessPlatform.AddShopOffering(new ShopOfferingInfo
             {
                 shopOfferingId = "pro-pass",
@@ -335,17 +279,16 @@ namespace RainierClientSDK.Tests
                 offerEndsOn = DateTime.UtcNow.AddDays(1),
                 priceData = "{\"HardCurrency\":\"500\"}"
             });
-            Joined joined = await JoinAsync("progression-pro-pass");
-            InProcessPlatform.SeedWallet(joined.client.AccountId, "HardCurrency", 300);
+            PlatformRainierClient rainier = await SetUpPlatformAsync("progression-pro-pass", seed: account => InProcessPlatform.SeedWallet(account, "HardCurrency", 300));
 
             var tooPoor = await ExpansionChallenge.PurchaseProExpansionPass(Fail, false, ActionGroupType.None);
-            InProcessPlatform.SeedWallet(joined.client.AccountId, "HardCurrency", 800);
+            InProcessPlatform.SeedWallet(rainier.AccountID, "HardCurrency", 800);
             var bought = await ExpansionChallenge.PurchaseProExpansionPass(Fail, false, ActionGroupType.None);
 
             Assert.Equal(PurchaseProExpansionResult.Status.InsufficientFunds, tooPoor.status);
             Assert.Equal(200, tooPoor.missingFunds[CurrencyType.HardCurrency]);
             Assert.Equal(PurchaseProExpansionResult.Status.Success, bought.status);
-            Assert.Equal(300, (await joined.wallet.GetCurrencyAsync(Fail))[CurrencyType.HardCurrency]);
+            Assert.Equal(300, (await Commerce.GetCurrencyAsync(Fail))[CurrencyType.HardCurrency]);
         }
 
         [Fact]
@@ -373,7 +316,7 @@ namespace RainierClientSDK.Tests
                 answer["trackedStats"] = new JObject { ["statistics"] = new JObject { ["wins"] = winsByMode[mode] } };
                 return answer.ToString();
             });
-            Joined joined = await JoinAsync("progression-stats");
+            await SetUpPlatformAsync("progression-stats");
 
             int seen = await PlayerStats.GetPendingMatchCurrencyAsync(Fail);
             int claimed = await PlayerStats.FinalizeClaimPendingSoftCurrencyAsync(ActionGroupType.None, Fail);
@@ -381,7 +324,7 @@ namespace RainierClientSDK.Tests
             var stats = await PlayerStats.GetPlayerStatsAsync(GameplayType.FreeMatch, GameMode.Constructed, Fail);
 
             Assert.Equal((30, 30, 0), (seen, claimed, left));
-            Assert.Equal(30, joined.wallet.currency[CurrencyType.SoftCurrency]);
+            Assert.Equal(30, Wallet(CurrencyType.SoftCurrency));
             Assert.Equal(7, stats.statistics["wins"]);
         }
 
@@ -392,7 +335,7 @@ namespace RainierClientSDK.Tests
             var claimed = new List<string> { "launch-gift" };
             var giftItems = new Dictionary<string, ItemData[]>
             {
-                ["welcome"] = new[] { new ItemData { clientId = "card-1", amount = 2, itemType = ItemData.ItemType.Card } }
+                ["welcome"] = new[] { new ItemData { clientId = "swsh12-5_111", amount = 2, itemType = ItemData.ItemType.Card } }
             };
             InProcessPlatform.RegisterQueryHandler("gift-setup-claim-v-1-0", json =>
             {
@@ -407,16 +350,16 @@ namespace RainierClientSDK.Tests
                 answer["claimedGifts_V_1_0"] = JArray.FromObject(claimed);
                 return answer.ToString();
             });
-            Joined joined = await JoinAsync("progression-gift");
-            InProcessPlatform.SetProfileData(joined.client.AccountId, "gifts", "{\"claimedGiftValues_V_1_0\":[\"launch-gift\"]}");
+            await SetUpPlatformAsync("progression-gift", seed: account =>
+                InProcessPlatform.SetProfileData(account, "gifts", "{\"claimedGiftValues_V_1_0\":[\"launch-gift\"]}"));
 
             await Gift.UpdateGiftInfoAsync(Fail);
             var before = Gift.claimedGifts_V_1_0.ToList();
             var gifts = await Gift.ClaimGiftsAsync("welcome", ActionGroupType.None, Fail);
 
             Assert.Equal(new[] { "launch-gift" }, before);
-            Assert.Equal(("card-1", 2), (Assert.Single(gifts).clientId, gifts[0].amount));
-            Assert.Equal(2, OwnedCards(joined)["card-1"]);
+            Assert.Equal(("swsh12-5_111", 2), (Assert.Single(gifts).clientId, gifts[0].amount));
+            Assert.Equal(2, OwnedCards()["swsh12-5_111"]);
             Assert.Equal(new[] { "launch-gift", "welcome" }, Gift.claimedGifts_V_1_0);
         }
 
@@ -444,19 +387,14 @@ namespace RainierClientSDK.Tests
                 answer["exp"] = seasonExp;
                 return answer.ToString();
             });
-            var handler = new ClientHandler(new PlatformRainierClient());
-            // the set-up's other services report what the stand-in platform lacks (feature flags, card sets...): not this test's concern
-            await handler.Setup(false, "progression-end-game", null, (success, message) => { }, status => { }, log => { }, null,
-                new ClientSetupContext("group", "1.0", "1.0", "tests"), new InProcessStage(), "region", TestPlatform.NewTempDirectory(),
-                new InventoryConfig(), "idfv", "en", 1, "sku", "device", "type", "os", "session", new MatchMakerTimerSettings(), new NullLogger(),
-                onError: error => { });
+            PlatformRainierClient rainier = await SetUpPlatformAsync("progression-end-game");
             // the match just played raised both
             prestigeLevel = 2;
             seasonExp = 1200;
 
             string matchID = await EndGameStats.GetActiveMatchIDAsync(Fail);
             EndGameStatsResponse stats = await EndGameStats.GetEndGameStatsAsync(matchID, Fail);
-            handler.Disconnect();
+            rainier.Disconnect();
 
             Assert.Equal("stats of match-7", stats.message);
             Assert.Equal(2u, Prestige.GetCachedInfo().CurrentLevel);

@@ -5,13 +5,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using ClientNetworking;
 using RainierClientSDK.Inventory;
-using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.source.Commerce;
 using RainierClientSDK.source.Friend;
 using RainierClientSDK.source.Matchmaking;
-using SharedLogicUtils.source.Logging.Implementations;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 
 namespace RainierClientSDK.Tests
@@ -19,21 +18,12 @@ namespace RainierClientSDK.Tests
     // ClientHandler.Setup with each set-up the game can choose, as the game starts the SDK.
     public class SetupTests
     {
-        private static async Task<(ClientHandler handler, bool success, List<ErrorResponse> errors)> SetUpAsync(IRainierClient rainier, bool useMock, IStage stage,
-            string localStorageDirectory = null)
-        {
-            var errors = new List<ErrorResponse>();
-            var handler = new ClientHandler(rainier);
-            bool success = await handler.Setup(useMock, "setup-install", null, null, null, null, null,
-                new ClientSetupContext("tests", "1.0", "1.0", ""), stage, "local", localStorageDirectory ?? TestPlatform.NewTempDirectory(), InventoryConfig.AllTrue(),
-                "idfv", "en", 0, "sku", "device", "type", "os", "session", new MatchMakerTimerSettings(), new NullLogger(), null, errors.Add);
-            return (handler, success, errors);
-        }
-
         [Fact]
         public async Task LocalOfflineSetUpIsReadyWithTheOfflineMatchMakerAndTheShippedShop()
         {
-            var (handler, success, errors) = await SetUpAsync(new LocalRainierClient(), false, null);
+            var errors = new List<ErrorResponse>();
+            bool success = await SetUpAsync(new LocalRainierClient(), "setup-install", false, onError: errors.Add);
+            ClientHandler handler = ClientHandler.instance;
 
             Assert.True(success);
             Assert.Empty(errors);
@@ -48,7 +38,8 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task LocalMockSetUpLogsIntoTheMockPlatform()
         {
-            var (handler, success, errors) = await SetUpAsync(new LocalRainierClient(), true, null);
+            bool success = await SetUpAsync(new LocalRainierClient(), "setup-install", true);
+            ClientHandler handler = ClientHandler.instance;
 
             Assert.True(success);
             Assert.Equal((ClientHandler.ClientStatus.READY, true), (handler.status, handler.IsConnected));
@@ -63,12 +54,12 @@ namespace RainierClientSDK.Tests
         public async Task PlatformSetUpOnAStageIsReadyWithTheAccountOfThePlatform()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("setup-install");
+            PlatformRainierClient rainier = await SetUpPlatformAsync("setup-install");
 
             Assert.Equal((ClientHandler.ClientStatus.READY, true), (rainier.Status, rainier.IsConnected));
             Assert.Equal(InProcessPlatform.RegisterAccount("setup-install"), ClientHandler.instance.accountID);
             Assert.Equal(InventoryStatus.READY, InventoryService.status);
-            await ClientHandler.instance.RefreshAccessToken("new-token", error => Assert.Fail(error.ToString()));
+            await ClientHandler.instance.RefreshAccessToken("new-token", Fail);
             Assert.Equal(NetworkStatus.CONNECTED, ClientHandler.instance.PlatformClient.Status);
             ClientHandler.instance.Disconnect();
             Assert.False(rainier.IsConnected);
@@ -80,13 +71,14 @@ namespace RainierClientSDK.Tests
         public async Task PlatformSetUpWithoutAStageRunsInTheMockEnvironment()
         {
             // the mock environment reads its config documents from the config-cache-mock folder of the game's storage
-            string storage = TestPlatform.NewTempDirectory();
+            string storage = NewTempDirectory();
             Directory.CreateDirectory(Path.Combine(storage, "config-cache-mock"));
             foreach (string document in Directory.GetFiles(AppContext.BaseDirectory, "*_0.0.json"))
             {
                 File.Copy(document, Path.Combine(storage, "config-cache-mock", Path.GetFileName(document)));
             }
-            var (handler, success, errors) = await SetUpAsync(new PlatformRainierClient(), true, null, storage);
+            bool success = await SetUpAsync(new PlatformRainierClient(), "setup-install", true, localStorageDirectory: storage);
+            ClientHandler handler = ClientHandler.instance;
 
             Assert.False(success);
             Assert.Equal((ClientHandler.ClientStatus.FAILED, true), (handler.status, handler.IsConnected));
@@ -102,10 +94,10 @@ namespace RainierClientSDK.Tests
         public async Task ABlockingInventoryErrorFailsThePlatformSetUpAndANonBlockingOneDoesNot()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient tolerated = await TestPlatform.SetUpPlatformAsync("setup-install", seed: account =>
+            PlatformRainierClient tolerated = await SetUpPlatformAsync("setup-install", seed: account =>
                 InProcessPlatform.RegisterQueryHandler("account-setup-grant-new-account-items", json => "{\"error\":42025,\"message\":\"grants pending\"}"));
             tolerated.Disconnect();
-            PlatformRainierClient failed = await TestPlatform.SetUpPlatformAsync("setup-install", seed: account =>
+            PlatformRainierClient failed = await SetUpPlatformAsync("setup-install", seed: account =>
                 InProcessPlatform.RegisterQueryHandler("account-setup-grant-new-account-items", json => "{\"error\":42010,\"message\":\"no grants\"}"));
             failed.Disconnect();
 
@@ -117,9 +109,9 @@ namespace RainierClientSDK.Tests
         public async Task PlatformSetUpSwitchesToTheOfflineBotAndBack()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await TestPlatform.SetUpPlatformAsync("setup-install");
+            PlatformRainierClient rainier = await SetUpPlatformAsync("setup-install");
             var offline = new List<ErrorResponse>();
-            var online = new TaskCompletionSource<ErrorResponse>();
+            var online = NewSource<ErrorResponse>();
 
             Assert.True(await ClientHandler.instance.SwitchOffline(true, new MatchMakerTimerSettings()));
             MatchMaker.EnterMatchmaking(new MatchmakingContext(), gameId => { }, offline.Add);
@@ -128,11 +120,12 @@ namespace RainierClientSDK.Tests
             MatchMaker.EnterMatchmaking(new MatchmakingContext(), gameId => { }, error => online.TrySetResult(error));
             // only a search queued on the platform can be denied by it
             InProcessPlatform.DenyMatchmaking(rainier.AccountID, 16100, "{\"error\":42070,\"message\":\"denied\"}");
-            ErrorResponse denied = await online.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            ErrorResponse denied = await Within(online);
+            await Until(() => !MatchMaker.InMatchmaking);
             ClientHandler.instance.Disconnect();
 
             Assert.Equal(42066, offline.Single().FirstError.code);
-            Assert.Equal(42070, denied.FirstError.code);
+            Assert.Equal((42070, "denied"), (denied.FirstError.code, denied.FirstError.message));
             Assert.False(rainier.UseOffline);
         }
 
@@ -141,7 +134,7 @@ namespace RainierClientSDK.Tests
         public async Task ExceptionsOfThePlatformLibraryAreCountedAsMetrics()
         {
             InProcessPlatform.Reset();
-            await TestPlatform.SetUpPlatformAsync("setup-install");
+            await SetUpPlatformAsync("setup-install");
 
             ClientHandler.OnException("boom", "ClientNetworking.InProcessClient.Call (at InProcessClient.cs:10)");
             ClientHandler.OnException("ignored", "RainierClientSDK.MatchService.Update (at MatchService.cs:1)");

@@ -18,6 +18,7 @@ using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.Logging.Implementations;
 using SharedLogicUtils.source.Services.Query.Contexts;
 using Xunit;
+using static RainierClientSDK.Tests.TestPlatform;
 using FriendInfo = RainierClientSDK.source.Friend.FriendInfo;
 using SignedAccountId = ClientNetworking.Models.SignedAccountId;
 
@@ -27,70 +28,52 @@ namespace RainierClientSDK.Tests
     // with its own PlatformFriendService over its own client.
     public class SocialTests
     {
-        private static readonly Action<ErrorResponse> NoError = error => Assert.Fail(error.ToString());
-
         [Fact]
         public async Task TwoPlatformAccountsBecomeFriends()
         {
-            InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
-            IClient b = await TestPlatform.ConnectAsync("install-b");
-            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
-            PlatformFriendService bFriends = OtherDevice(b);
-            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
-            bFriends.FriendRequestReceived += (s, n) => received.TrySetResult(n);
-            TaskCompletionSource<FriendRequestAcceptedNotification> accepted = Source<FriendRequestAcceptedNotification>();
-            Friend.helper.FriendRequestAccepted += (s, n) => accepted.TrySetResult(n);
-            TaskCompletionSource<FriendOnlineStatusNotification> status = Source<FriendOnlineStatusNotification>();
-            Friend.helper.FriendOnlineStatusChanged += (s, n) => status.TrySetResult(n);
+            var (a, b, bFriends) = await TwoDevicesAsync();
+            var received = Next<FriendRequestReceivedNotification>(handler => bFriends.FriendRequestReceived += handler);
+            var accepted = Next<FriendRequestAcceptedNotification>(handler => Friend.helper.FriendRequestAccepted += handler);
+            var status = Next<FriendOnlineStatusNotification>(handler => Friend.helper.FriendOnlineStatusChanged += handler);
 
-            Assert.Equal(HttpStatusCode.OK, await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, NoError));
+            Assert.Equal(HttpStatusCode.OK, await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, Fail));
             Assert.Equal(FriendRequestType.Outgoing, Friend.helper.requests[b.AccountId].requestType);
             Assert.Equal(a.AccountId, (await Within(received)).ptcsAccountId);
             Assert.Equal(FriendRequestType.Incoming, bFriends.requests[a.AccountId].requestType);
 
-            Assert.True(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, NoError));
+            Assert.True(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, Fail));
             Assert.Equal(b.AccountId, (await Within(accepted)).ptcsAccountId);
             Assert.True((await Within(status)).online);
 
             Assert.Empty(Friend.helper.requests);
-            Assert.Equal("install-b", Friend.helper.friends[b.AccountId].screenName);
-            Assert.Equal(FriendRequestType.None, Friend.helper.friends[b.AccountId].requestType);
+            Assert.Equal(("install-b", FriendRequestType.None), (Friend.helper.friends[b.AccountId].screenName, Friend.helper.friends[b.AccountId].requestType));
             Assert.True(Friend.helper.GetFriendOnlineStatus(b.AccountId));
             Assert.Empty(bFriends.requests);
-            Assert.Equal("install-a", bFriends.friends[a.AccountId].screenName);
-            Assert.Equal(FriendRequestType.None, bFriends.friends[a.AccountId].requestType);
+            Assert.Equal(("install-a", FriendRequestType.None), (bFriends.friends[a.AccountId].screenName, bFriends.friends[a.AccountId].requestType));
             // a request already handled is not accepted twice
-            Assert.False(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, NoError));
+            Assert.False(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, Fail));
         }
 
         [Fact]
         public async Task FriendAndRequestListsCarryProfileKeysAndSignedIds()
         {
-            InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
-            IClient b = await TestPlatform.ConnectAsync("install-b");
-            IClient c = await TestPlatform.ConnectAsync("install-c");
+            var (a, b, bFriends) = await TwoDevicesAsync();
+            IClient c = await ConnectAsync("install-c");
             InProcessPlatform.SetProfileData(b.AccountId, "season-rank", "{\"exp\":120}");
             InProcessPlatform.SetProfileData(c.AccountId, "player-prestige", "3");
-            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
-            await BecomeFriendsAsync(a, b, OtherDevice(b));
+            await BecomeFriendsAsync(a, b, bFriends);
 
-            TaskCompletionSource<bool> friendsUpdated = Source<bool>();
-            Friend.helper.FriendsCacheUpdated += () => friendsUpdated.TrySetResult(true);
-            Friend.helper.RequestGetAllFriendsOverWebsocket(Friend.ProfileKeys);
-            await Within(friendsUpdated);
+            await RefreshFriendsAsync();
             FriendInfo friend = Friend.helper.friends[b.AccountId];
             Assert.True(friend.TryGetKey("season-rank", out SeasonRankKey rank));
             Assert.Equal(120u, rank.exp);
             Assert.False(friend.TryGetKey("player-prestige", out int _));
             Assert.Equal(b.AccountId, friend.signedAccountId.accountId);
 
-            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
-            Friend.helper.FriendRequestReceived += (s, n) => received.TrySetResult(n);
-            Assert.Equal(HttpStatusCode.OK, await OtherDevice(c).SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, NoError));
+            var received = Next<FriendRequestReceivedNotification>(handler => Friend.helper.FriendRequestReceived += handler);
+            Assert.Equal(HttpStatusCode.OK, await OtherDevice(c).SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, Fail));
             await Within(received);
-            IReadOnlyDictionary<string, FriendInfo> requests = await Friend.helper.GetAllRequestsAsync(Friend.ProfileKeys, NoError);
+            IReadOnlyDictionary<string, FriendInfo> requests = await Friend.helper.GetAllRequestsAsync(Friend.ProfileKeys, Fail);
             Assert.Equal(FriendRequestType.Incoming, requests[c.AccountId].requestType);
             Assert.True(requests[c.AccountId].TryGetKey("player-prestige", out int prestige));
             Assert.Equal(3, prestige);
@@ -106,19 +89,13 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task RejectedRequestLeavesBothRequestLists()
         {
-            InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
-            IClient b = await TestPlatform.ConnectAsync("install-b");
-            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
-            PlatformFriendService bFriends = OtherDevice(b);
-            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
-            bFriends.FriendRequestReceived += (s, n) => received.TrySetResult(n);
-            TaskCompletionSource<FriendRequestRejectedNotification> rejected = Source<FriendRequestRejectedNotification>();
-            Friend.helper.FriendRequestRejected += (s, n) => rejected.TrySetResult(n);
+            var (a, b, bFriends) = await TwoDevicesAsync();
+            var received = Next<FriendRequestReceivedNotification>(handler => bFriends.FriendRequestReceived += handler);
+            var rejected = Next<FriendRequestRejectedNotification>(handler => Friend.helper.FriendRequestRejected += handler);
 
-            await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, NoError);
+            await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, Fail);
             await Within(received);
-            Assert.True(await bFriends.RejectFriendRequestAsync(a.AccountId, NoError));
+            Assert.True(await bFriends.RejectFriendRequestAsync(a.AccountId, Fail));
 
             Assert.Equal(b.AccountId, (await Within(rejected)).ptcsAccountId);
             Assert.Empty(Friend.helper.requests);
@@ -129,42 +106,33 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task BlockedAccountCannotRequestUntilUnblocked()
         {
-            InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
-            IClient b = await TestPlatform.ConnectAsync("install-b");
-            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
-            PlatformFriendService bFriends = OtherDevice(b);
-            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
-            Friend.helper.FriendRequestReceived += (s, n) => received.TrySetResult(n);
-            await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, NoError);
+            var (a, b, bFriends) = await TwoDevicesAsync();
+            var received = Next<FriendRequestReceivedNotification>(handler => Friend.helper.FriendRequestReceived += handler);
+            await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, Fail);
             await Within(received);
 
-            Assert.True(await Friend.helper.BlockFriendRequestAsync(b.AccountId, NoError));
+            Assert.True(await Friend.helper.BlockFriendRequestAsync(b.AccountId, Fail));
             Assert.Empty(Friend.helper.requests);
-            IReadOnlyDictionary<string, FriendInfo> blocked = await Friend.helper.GetBlockedAsync(NoError);
+            IReadOnlyDictionary<string, FriendInfo> blocked = await Friend.helper.GetBlockedAsync(Fail);
             Assert.Equal("install-b", blocked[b.AccountId].screenName);
             var errors = new List<ErrorResponse>();
             Assert.Equal(HttpStatusCode.Forbidden, await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, errors.Add));
             Assert.Equal(403, Assert.Single(errors).FirstError.code);
 
-            Assert.True(await Friend.helper.UnblockUserAsync(b.AccountId, NoError));
-            Assert.Equal(HttpStatusCode.OK, await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, NoError));
-            Assert.Contains(b.AccountId, (await Friend.helper.GetAllRequestsAsync(NoError)).Keys);
+            Assert.True(await Friend.helper.UnblockUserAsync(b.AccountId, Fail));
+            Assert.Equal(HttpStatusCode.OK, await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, Fail));
+            Assert.Contains(b.AccountId, (await Friend.helper.GetAllRequestsAsync(Fail)).Keys);
         }
 
         [Fact]
         public async Task RemovedFriendLeavesBothFriendLists()
         {
-            InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
-            IClient b = await TestPlatform.ConnectAsync("install-b");
-            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
-            PlatformFriendService bFriends = OtherDevice(b);
+            var (a, b, bFriends) = await TwoDevicesAsync();
             await BecomeFriendsAsync(a, b, bFriends);
-            TaskCompletionSource<bool> bUpdated = Source<bool>();
+            var bUpdated = NewSource<bool>();
             bFriends.FriendsCacheUpdated += () => bUpdated.TrySetResult(true);
 
-            Assert.True(await Friend.helper.RemoveFriendAsync(b.AccountId, NoError));
+            Assert.True(await Friend.helper.RemoveFriendAsync(b.AccountId, Fail));
 
             Assert.Empty(Friend.helper.friends);
             await Within(bUpdated);
@@ -174,39 +142,27 @@ namespace RainierClientSDK.Tests
         [Fact]
         public async Task FriendGoingOfflineIsNotified()
         {
-            InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
-            IClient b = await TestPlatform.ConnectAsync("install-b");
-            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
-            await BecomeFriendsAsync(a, b, OtherDevice(b));
+            var (a, b, bFriends) = await TwoDevicesAsync();
+            await BecomeFriendsAsync(a, b, bFriends);
             Assert.True(Friend.helper.GetFriendOnlineStatus(b.AccountId));
-            TaskCompletionSource<FriendOnlineStatusNotification> offline = Source<FriendOnlineStatusNotification>();
-            Friend.helper.FriendOnlineStatusChanged += (s, n) => offline.TrySetResult(n);
+            var offline = Next<FriendOnlineStatusNotification>(handler => Friend.helper.FriendOnlineStatusChanged += handler);
 
             await b.DisconnectAsync();
 
             FriendOnlineStatusNotification notification = await Within(offline);
-            Assert.Equal(b.AccountId, notification.ptcsAccountId);
-            Assert.False(notification.online);
+            Assert.Equal((b.AccountId, false), (notification.ptcsAccountId, notification.online));
             Assert.False(Friend.helper.GetFriendOnlineStatus(b.AccountId));
         }
 
         [Fact]
         public async Task DirectMatchInvitationFromFriendReadsBackOnFriendInfo()
         {
-            InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
-            IClient b = await TestPlatform.ConnectAsync("install-b");
-            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
-            PlatformFriendService bFriends = OtherDevice(b);
+            var (a, b, bFriends) = await TwoDevicesAsync();
             await BecomeFriendsAsync(a, b, bFriends);
             var bMatchMaker = new PlatformMatchMakerService(b, new NullLogger(), null);
-            TaskCompletionSource<DirectMatchInvitation> invited = Source<DirectMatchInvitation>();
+            var invited = NewSource<DirectMatchInvitation>();
             bMatchMaker.onDirectMatchInvitation = invitation => invited.TrySetResult(invitation);
-            TaskCompletionSource<bool> friendsUpdated = Source<bool>();
-            Friend.helper.FriendsCacheUpdated += () => friendsUpdated.TrySetResult(true);
-            Friend.helper.RequestGetAllFriendsOverWebsocket(Friend.ProfileKeys);
-            await Within(friendsUpdated);
+            await RefreshFriendsAsync();
             MatchMaker.Setup(new PlatformMatchMakerService(a, new NullLogger(), null));
             SignedAccountId friendId = Friend.helper.friends[b.AccountId].signedAccountId;
             try
@@ -219,8 +175,7 @@ namespace RainierClientSDK.Tests
                 FriendDirectMatchContext context = proposer.GetFriendDirectMatchContext();
 
                 Assert.Equal(a.AccountId, proposer.id);
-                Assert.Equal(GameMode.Ranked, context.gameMode);
-                Assert.Equal(GameplayType.FRIEND, context.gameplayType);
+                Assert.Equal((GameMode.Ranked, GameplayType.FRIEND), (context.gameMode, context.gameplayType));
             }
             finally
             {
@@ -234,8 +189,7 @@ namespace RainierClientSDK.Tests
         public async Task FailedFriendCallsReachOnError()
         {
             InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
-            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            Friend.Setup(new PlatformFriendService(await ConnectAsync("install-a"), "ptcs-a"));
             var errors = new List<ErrorResponse>();
 
             Assert.Equal(HttpStatusCode.NotFound, await Friend.helper.SendFriendRequestAsync(Guid.NewGuid().ToString(), "nobody", Friend.ProfileKeys, errors.Add));
@@ -252,9 +206,9 @@ namespace RainierClientSDK.Tests
             string incoming = Friend.helper.requests.Values.First(r => r.screenName == "Heatmoor").id;
             string friend = Friend.helper.friends.Values.First(f => f.screenName == "Blaziken").id;
 
-            Assert.True(await Friend.helper.AcceptFriendRequestAsync(incoming, Friend.ProfileKeys, NoError));
-            Assert.True(await Friend.helper.RemoveFriendAsync(friend, NoError));
-            await Friend.helper.SendFriendRequestAsync(null, "blaziken", Friend.ProfileKeys, NoError);
+            Assert.True(await Friend.helper.AcceptFriendRequestAsync(incoming, Friend.ProfileKeys, Fail));
+            Assert.True(await Friend.helper.RemoveFriendAsync(friend, Fail));
+            await Friend.helper.SendFriendRequestAsync(null, "blaziken", Friend.ProfileKeys, Fail);
 
             Assert.Equal(FriendRequestType.None, Friend.helper.friends[incoming].requestType);
             Assert.DoesNotContain(incoming, Friend.helper.requests.Keys);
@@ -266,7 +220,7 @@ namespace RainierClientSDK.Tests
         public async Task LeaderboardScoresAreReadByRankRangeAndPlayers()
         {
             InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
+            IClient a = await ConnectAsync("install-a");
             string[] players = { "p1", "p2", "p3", "p4", a.AccountId };
             long[] scores = { 500, 400, 300, 100, 200 };
             for (int i = 0; i < players.Length; i++)
@@ -275,9 +229,9 @@ namespace RainierClientSDK.Tests
             }
             Leaderboard.Setup(new LeaderboardService(a));
 
-            LeaderboardEntries page = await Leaderboard.helper.ReadScoresAsync("ranked", "gold", "s1", 1, 2, NoError);
-            LeaderboardEntries chosen = await Leaderboard.helper.ReadPlayerScoresAsync("ranked", "s1", new[] { "p1", a.AccountId }, NoError);
-            LeaderboardEntries around = await Leaderboard.helper.ReadScoresByRangeAsync("ranked", "s1", a.AccountId, 1, NoError);
+            LeaderboardEntries page = await Leaderboard.helper.ReadScoresAsync("ranked", "gold", "s1", 1, 2, Fail);
+            LeaderboardEntries chosen = await Leaderboard.helper.ReadPlayerScoresAsync("ranked", "s1", new[] { "p1", a.AccountId }, Fail);
+            LeaderboardEntries around = await Leaderboard.helper.ReadScoresByRangeAsync("ranked", "s1", a.AccountId, 1, Fail);
 
             Assert.Equal(new[] { "p2", "p3" }, page.entries.Select(e => e.accountId));
             Assert.Equal(new[] { 1, 4 }, chosen.entries.OrderBy(e => e.rank).Select(e => e.rank));
@@ -289,14 +243,23 @@ namespace RainierClientSDK.Tests
         public async Task FailedLeaderboardReadReachesOnError()
         {
             InProcessPlatform.Reset();
-            IClient a = await TestPlatform.ConnectAsync("install-a");
-            Leaderboard.Setup(new LeaderboardService(a));
+            Leaderboard.Setup(new LeaderboardService(await ConnectAsync("install-a")));
             var errors = new List<ErrorResponse>();
 
             LeaderboardEntries entries = await Leaderboard.helper.ReadScoresAsync("no-such-board", null, "s1", 0, 10, errors.Add);
 
             Assert.Null(entries);
             Assert.Equal(404, Assert.Single(errors).FirstError.code);
+        }
+
+        // A on this device, the Friend facade's service joined as the set-up joins it; B on another device.
+        private static async Task<(IClient a, IClient b, PlatformFriendService bFriends)> TwoDevicesAsync()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("install-a");
+            IClient b = await ConnectAsync("install-b");
+            Friend.Setup(new PlatformFriendService(a, "ptcs-a"));
+            return (a, b, OtherDevice(b));
         }
 
         // The other device's friend service, started as the set-up starts its own.
@@ -311,16 +274,15 @@ namespace RainierClientSDK.Tests
         // (A's accepted handler asks for B's status twice, B's accept asks for A's once).
         private static async Task BecomeFriendsAsync(IClient a, IClient b, PlatformFriendService bFriends)
         {
-            TaskCompletionSource<FriendRequestReceivedNotification> received = Source<FriendRequestReceivedNotification>();
-            bFriends.FriendRequestReceived += (s, n) => received.TrySetResult(n);
+            var received = Next<FriendRequestReceivedNotification>(handler => bFriends.FriendRequestReceived += handler);
             TaskCompletionSource<bool> aStatus = Counted(2, out EventHandler<FriendOnlineStatusNotification> onAStatus);
             Friend.helper.FriendOnlineStatusChanged += onAStatus;
             TaskCompletionSource<bool> bStatus = Counted(1, out EventHandler<FriendOnlineStatusNotification> onBStatus);
             bFriends.FriendOnlineStatusChanged += onBStatus;
 
-            await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, NoError);
+            await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, Fail);
             await Within(received);
-            Assert.True(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, NoError));
+            Assert.True(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, Fail));
             await Within(aStatus);
             await Within(bStatus);
 
@@ -328,11 +290,28 @@ namespace RainierClientSDK.Tests
             bFriends.FriendOnlineStatusChanged -= onBStatus;
         }
 
+        // A's friend list read again over the websocket, as the game refreshes it.
+        private static async Task RefreshFriendsAsync()
+        {
+            var updated = NewSource<bool>();
+            Friend.helper.FriendsCacheUpdated += () => updated.TrySetResult(true);
+            Friend.helper.RequestGetAllFriendsOverWebsocket(Friend.ProfileKeys);
+            await Within(updated);
+        }
+
+        // The first notification an event raises from now on.
+        private static TaskCompletionSource<T> Next<T>(Action<EventHandler<T>> subscribe)
+        {
+            var source = NewSource<T>();
+            subscribe((sender, notification) => source.TrySetResult(notification));
+            return source;
+        }
+
         private static TaskCompletionSource<bool> Counted(int count, out EventHandler<FriendOnlineStatusNotification> handler)
         {
-            TaskCompletionSource<bool> source = Source<bool>();
+            var source = NewSource<bool>();
             int seen = 0;
-            handler = (s, n) =>
+            handler = (sender, notification) =>
             {
                 if (Interlocked.Increment(ref seen) == count)
                 {
@@ -340,18 +319,6 @@ namespace RainierClientSDK.Tests
                 }
             };
             return source;
-        }
-
-        private static TaskCompletionSource<T> Source<T>()
-        {
-            return new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        }
-
-        // Notifications arrive on the thread pool: wait for one, a few seconds at most.
-        private static async Task<T> Within<T>(TaskCompletionSource<T> source)
-        {
-            Assert.True(await Task.WhenAny(source.Task, Task.Delay(5000)) == source.Task, $"no {typeof(T).Name} arrived");
-            return await source.Task;
         }
     }
 }

@@ -13,23 +13,31 @@ using RainierClientSDK.Inventory;
 using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.Query;
 using RainierClientSDK.source.ClientAnalytics;
-using RainierClientSDK.source.CodeCardRedemption;
-using RainierClientSDK.source.CodeCardRedemption.Implementations;
-using RainierClientSDK.source.Commerce;
-using RainierClientSDK.source.Commerce.Implementations;
+using RainierClientSDK.source.ContentLoader;
 using RainierClientSDK.source.Inventory.Deck;
 using RainierClientSDK.source.Matchmaking;
 using RainierClientSDK.source.Wallet;
 using RainierClientSDK.source.Wallet.Implementations;
 using SharedLogicUtils.source.FeatureFlags;
-using SharedLogicUtils.source.Logging;
 using SharedLogicUtils.source.Logging.Implementations;
+using Xunit;
+using ErrorResponse = SharedLogicUtils.DataTypes.ErrorResponse;
 
 namespace RainierClientSDK.Tests
 {
-    // Joins a platform client to the in-process stand-in platform the way PlatformRainierClient.Setup does.
+    // What the tests share: the game's set-ups over the in-process stand-in platform, the shipped catalogue, waiting.
     public static class TestPlatform
     {
+        // guids of the shipped compendiums
+        public const string Card111Guid = "00000001-0000-0000-0000-000000000111";
+        public const string Ec4Guid = "00000001-0000-0000-0000-000000000004";
+        public const string Sv1002Guid = "00000001-0000-0000-0001-000000000002";
+        public const string HairRedFemaleGuid = "00000002-0000-0000-0000-000000000001";
+        public const string HairBlueMaleGuid = "00000002-0000-0000-0000-000000000002";
+        public const string BoosterGuid = "00000003-0000-0000-0000-000000000001";
+        public const string BattleBoxGuid = "00000004-0000-0000-0000-000000000001";
+        public const string SleeveGuid = "00000005-0000-0000-0000-000000000001";
+
         private static readonly string[] ShippedDocuments =
         {
             "set-manifest_0.0", "swsh12-5-compendium_0.0", "sv1-compendium_0.0", "avatar-compendium_0.0", "booster-compendium_0.0",
@@ -37,6 +45,44 @@ namespace RainierClientSDK.Tests
             "deck-definition-manifest_0.0", "starter-decks_0.0", "feature-flags_0.0", "permissions_0.0", "compendium-mismatches_0.0",
         };
 
+        private static readonly TimeSpan Patience = TimeSpan.FromSeconds(10);
+
+        public static void Fail(ErrorResponse error) => Assert.Fail(error.ToString());
+
+        public static TaskCompletionSource<T> NewSource<T>() => new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        // Callbacks and notifications arrive on the thread pool: wait for one, a few seconds at most.
+        public static Task<T> Within<T>(TaskCompletionSource<T> source) => source.Task.WaitAsync(Patience);
+
+        public static async Task Until(Func<bool> condition)
+        {
+            DateTime deadline = DateTime.UtcNow + Patience;
+            while (!condition() && DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(20);
+            }
+            Assert.True(condition(), "not reached in time");
+        }
+
+        public delegate void CacheReader(ref Dictionary<string, int> items);
+
+        // What one of the game's GetCached... calls fills in.
+        public static Dictionary<string, int> Cached(CacheReader read)
+        {
+            var items = new Dictionary<string, int>();
+            read(ref items);
+            return items;
+        }
+
+        public static void SetDocument(string docId, string key, string json)
+        {
+            InProcessPlatform.SetConfigDocument(docId, new Dictionary<string, ConfigDocumentValue>
+            {
+                [key] = new ConfigDocumentValue { contentType = "application/json", contentString = json }
+            });
+        }
+
+        // A connected IClient on the stand-in platform, joined as PlatformRainierClient.Setup joins its own.
         public static async Task<IClient> ConnectAsync(string installId)
         {
             IClient client = new ClientBuilder().WithStage(new InProcessStage()).Build(installId);
@@ -52,55 +98,19 @@ namespace RainierClientSDK.Tests
             return path;
         }
 
-        // The services PlatformRainierClient.Setup creates on a stage, before it hands them to the facades.
-        public sealed class Services
+        // ClientHandler.Setup as the game calls it; ClientHandler.instance is the handler.
+        public static Task<bool> SetUpAsync(IRainierClient rainier, string installId, bool useMock, IStage stage = null, string localStorageDirectory = null,
+            Action<ErrorResponse> onError = null)
         {
-            public IClient client;
-            public PlatformConfigLoader configLoader;
-            public ConfigFeatureFlagService featureFlags;
-            public RainierCompendiumLoader compendiumLoader;
-            public IServiceQuery serviceQuery;
-            public CommerceService commerceService;
-            public WalletService wallet;
-            public OwnedItemsHelper ownedItems;
-            public DeckQueries deckQueries;
-            public ICodeCardRedemptionService codeCardRedemptionService;
+            return new ClientHandler(rainier).Setup(useMock, installId, null, null, null, null, null, new ClientSetupContext("tests", "1.0", "1.0", ""),
+                stage, "local", localStorageDirectory ?? NewTempDirectory(), InventoryConfig.AllTrue(), "idfv", "en", 0, "sku", "device", "type", "os",
+                "session", new MatchMakerTimerSettings(), new NullLogger(), null, onError);
         }
 
-        // Made in PlatformRainierClient.Setup's order over localStorageDirectory; the compendiums are loaded as the
-        // inventory set-up loads them (PlatformInventoryService.GetCompendiumAsync).
-        public static async Task<Services> CreateServicesAsync(string installId, string localStorageDirectory)
-        {
-            IClient client = await ConnectAsync(installId);
-            var logger = new NullLogger();
-
-            var configLoader = new PlatformConfigLoader(client, Path.Combine(localStorageDirectory, "config-cache"), logger);
-            var featureFlags = new ConfigFeatureFlagService(configLoader, logger);
-            await featureFlags.DownloadFeatureFlagsAsync(null);
-            var compendiumLoader = new RainierCompendiumLoader(configLoader);
-            var inventoryService = new PlatformInventoryService(client, compendiumLoader);
-            IServiceQuery serviceQuery = new PlatformQuery(client);
-            var analyticsQuery = new ClientAnalyticsQuery(serviceQuery);
-            var collectionService = new PlatformCollectionService(logger, new RainierCompendiumMismatchLoader(configLoader), analyticsQuery);
-            var commerceService = new CommerceService(new PlatformCommerceService(client, Path.Combine(localStorageDirectory, "idempotency-keys")));
-            var wallet = new WalletService(new PlatformWallet(serviceQuery, featureFlags));
-            var ownedItems = new OwnedItemsHelper(compendiumLoader, wallet, logger);
-            var deckQueries = new DeckQueries(inventoryService, collectionService, ownedItems, Path.Combine(localStorageDirectory, client.AccountId), logger);
-            var codeCardRedemptionService = new PlatformCodeCardRedemptionService(client, compendiumLoader, ownedItems, wallet, deckQueries.deck, logger);
-            await inventoryService.GetCompendiumAsync(null, false);
-
-            return new Services
-            {
-                client = client, configLoader = configLoader, featureFlags = featureFlags, compendiumLoader = compendiumLoader,
-                serviceQuery = serviceQuery, commerceService = commerceService, wallet = wallet, ownedItems = ownedItems,
-                deckQueries = deckQueries, codeCardRedemptionService = codeCardRedemptionService
-            };
-        }
-
-        // Joins the platform set-up as the game does (ClientHandler.Setup with PlatformRainierClient on the stand-in platform),
-        // after seeding the shipped config documents, the account's owned items (guid -> count) and whatever else seed does.
+        // The game's set-up with PlatformRainierClient on the stand-in platform, after seeding the shipped config documents,
+        // the account's owned items (guid -> count) and whatever else seed does with the account id.
         public static async Task<PlatformRainierClient> SetUpPlatformAsync(string installId, Dictionary<string, int> owned = null, Action<string> seed = null,
-            Action<SharedLogicUtils.DataTypes.ErrorResponse> onError = null)
+            string localStorageDirectory = null, Action<ErrorResponse> onError = null)
         {
             SeedShippedDocuments();
             InProcessPlatform.RegisterQueryHandler("account-setup-grant-new-account-items", json => "{\"error\":0}");
@@ -113,11 +123,56 @@ namespace RainierClientSDK.Tests
             seed?.Invoke(accountId);
 
             var rainier = new PlatformRainierClient();
-            await new ClientHandler(rainier).Setup(false, installId, null, null, null, null, null,
-                new ClientSetupContext("tests", "1.0", "1.0", ""), new InProcessStage(), "local", NewTempDirectory(),
-                InventoryConfig.AllTrue(), "idfv", "en", 0, "sku", "device", "type", "os", "session", new MatchMakerTimerSettings(), new NullLogger(),
-                onError: onError ?? (error => { }));
+            await SetUpAsync(rainier, installId, false, new InProcessStage(), localStorageDirectory, onError ?? (error => { }));
             return rainier;
+        }
+
+        // The services PlatformRainierClient.Setup creates on a stage over the shipped documents (and what seed adds), for what
+        // the game builds on them (its inbox service) or the set-up would run alongside other parts (the wallet's first read);
+        // made in the set-up's order, the compendiums loaded as the inventory set-up loads them.
+        public sealed class Services
+        {
+            public IServiceQuery serviceQuery;
+            public PlatformConfigLoader configLoader;
+            public RainierCompendiumLoader compendiumLoader;
+            public WalletService wallet;
+            public OwnedItemsHelper ownedItems;
+            public DeckCollection deck;
+        }
+
+        public static async Task<Services> CreateServicesAsync(string installId, Action<string> seed = null)
+        {
+            SeedShippedDocuments();
+            seed?.Invoke(InProcessPlatform.RegisterAccount(installId));
+            IClient client = await ConnectAsync(installId);
+            string localStorageDirectory = NewTempDirectory();
+            var logger = new NullLogger();
+
+            var configLoader = new PlatformConfigLoader(client, Path.Combine(localStorageDirectory, "config-cache"), logger);
+            var featureFlags = new ConfigFeatureFlagService(configLoader, logger);
+            await featureFlags.DownloadFeatureFlagsAsync(null);
+            var compendiumLoader = new RainierCompendiumLoader(configLoader);
+            var inventoryService = new PlatformInventoryService(client, compendiumLoader);
+            IServiceQuery serviceQuery = new PlatformQuery(client);
+            var collectionService = new PlatformCollectionService(logger, new RainierCompendiumMismatchLoader(configLoader), new ClientAnalyticsQuery(serviceQuery));
+            var wallet = new WalletService(new PlatformWallet(serviceQuery, featureFlags));
+            var ownedItems = new OwnedItemsHelper(compendiumLoader, wallet, logger);
+            var deckQueries = new DeckQueries(inventoryService, collectionService, ownedItems, Path.Combine(localStorageDirectory, client.AccountId), logger);
+            await inventoryService.GetCompendiumAsync(Fail, false);
+
+            return new Services
+            {
+                serviceQuery = serviceQuery, configLoader = configLoader, compendiumLoader = compendiumLoader, wallet = wallet, ownedItems = ownedItems,
+                deck = deckQueries.deck
+            };
+        }
+
+        // The content rules LocalRainierClient.Setup registers.
+        public static void RegisterLocalContent()
+        {
+            var profile = new LocalContentLoaderConfigurationProfile(null);
+            profile.RegisterContentLoaderRules();
+            profile.RegisterContentLoaderDeserializers();
         }
 
         // The shipped local documents, served by the stand-in platform.
