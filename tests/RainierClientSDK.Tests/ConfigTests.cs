@@ -23,6 +23,7 @@ using static RainierClientSDK.Tests.TestPlatform;
 
 namespace RainierClientSDK.Tests
 {
+    // Config documents (local, mock cache folder, platform), feature flags, permissions, compendiums and content loading.
     public class ConfigTests
     {
         [Fact]

@@ -21,6 +21,7 @@ using static RainierClientSDK.Tests.TestPlatform;
 
 namespace RainierClientSDK.Tests
 {
+    // Wallet, shop and code cards through the Commerce and CodeCardRedemption facades after the set-ups.
     public class EconomyTests
     {
         // What the Commerce facade's callbacks told the game.
@@ -258,12 +259,12 @@ namespace RainierClientSDK.Tests
             await SetUpPlatformAsync("coupon", seed: account => InProcessPlatform.SeedWallet(account, "SoftCurrency", 100));
             Heard heard = Listen();
 
-            VerifyResponse verified = await CodeCardRedemption.VerifyCodeCards(new VerifyCouponsRequest { couponCodes = new List<string> { "WELCOME", "NOPE" } }, error => Assert.Fail(error.ToString()));
+            VerifyResponse verified = await CodeCardRedemption.VerifyCodeCards(new VerifyCouponsRequest { couponCodes = new List<string> { "WELCOME", "NOPE" } }, Fail);
 
             Assert.Equal(Status.Success, verified.status);
             Assert.Equal(new[] { VerifyResponse.Validation.Valid, VerifyResponse.Validation.Invalid }, verified.successResponse.couponStatuses.Select(verified.GetValidationStatus));
 
-            RedeemResponse redeemed = await CodeCardRedemption.RedeemCodeCards(new RedeemCouponsRequest { couponCodes = new List<string> { "WELCOME" } }, error => Assert.Fail(error.ToString()));
+            RedeemResponse redeemed = await CodeCardRedemption.RedeemCodeCards(new RedeemCouponsRequest { couponCodes = new List<string> { "WELCOME" } }, Fail);
 
             Assert.Equal(Status.Success, redeemed.status);
             Assert.Equal(2, Cached(InventoryService.GetCachedOwnedCards)["swsh12-5_111"]);

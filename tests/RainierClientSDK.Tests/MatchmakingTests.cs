@@ -72,7 +72,7 @@ namespace RainierClientSDK.Tests
         }
 
         [Fact]
-        public async Task PlatformClientsInTheQueueAreMatched()
+        public async Task PlatformClientsInTheQueueAreMatchedOnTheFirstSearch()
         {
             InProcessPlatform.Reset();
             IClient a = await ConnectAsync("mm-plat-a");
@@ -80,6 +80,11 @@ namespace RainierClientSDK.Tests
             SetupPlatformMatchMaker(a, new MatchMakerTimerSettings());
             var joinedA = NewSource<string>();
             MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), gameId => joinedA.TrySetResult(gameId), FailWith(joinedA));
+            long transactionId = MatchMaker.Settings.matchTransactionID;
+
+            // entering again while searching keeps the first search
+            MatchMaker.EnterMatchmaking(Search(GameMode.Standard), gameId => joinedA.TrySetResult(gameId), FailWith(joinedA));
+            Assert.Equal((transactionId, GameMode.Ranked), (MatchMaker.Settings.matchTransactionID, MatchMaker.Settings.gameMode));
 
             JoinGame gameB = await BeginMatchmakingAsync(b);
             string gameIdA = await Within(joinedA);
@@ -117,25 +122,6 @@ namespace RainierClientSDK.Tests
             Assert.Equal(received.mmToken, acceptance.inviteGuid);
             Assert.Equal(GameplayType.FRIEND, MatchMaker.Settings.gameplayType);
             Assert.Empty(MatchMaker.pendingDirectMatchInvitations);
-        }
-
-        [Fact]
-        public async Task EnteringTwiceKeepsTheFirstSearch()
-        {
-            InProcessPlatform.Reset();
-            IClient a = await ConnectAsync("mm-twice-a");
-            IClient b = await ConnectAsync("mm-twice-b");
-            SetupPlatformMatchMaker(a, new MatchMakerTimerSettings());
-            var joined = NewSource<string>();
-            MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), gameId => joined.TrySetResult(gameId), FailWith(joined));
-            long transactionId = MatchMaker.Settings.matchTransactionID;
-
-            MatchMaker.EnterMatchmaking(Search(GameMode.Standard), gameId => joined.TrySetResult(gameId), FailWith(joined));
-            Assert.Equal(transactionId, MatchMaker.Settings.matchTransactionID);
-            Assert.Equal(GameMode.Ranked, MatchMaker.Settings.gameMode);
-
-            JoinGame gameB = await BeginMatchmakingAsync(b);
-            Assert.Equal(await JoinAsync(b, gameB), await Within(joined));
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace RainierClientSDK.Tests
             Inbox.Setup(service);
             var errors = new List<ErrorResponse>();
 
-            InboxResponse latest = await Inbox.LatestInboxMessagesAsync(null, error => Assert.Fail(error.ToString()));
+            InboxResponse latest = await Inbox.LatestInboxMessagesAsync(null, Fail);
             InboxServiceResponse claim = await Inbox.ClaimInboxRewards(latest.GetInboxData()[1], errors.Add);
 
             Assert.Equal(new[] { "m1", "m2", "m3" }, latest.GetInboxData().Select(m => m.messageId));

@@ -12,6 +12,7 @@ using static RainierClientSDK.Tests.TestPlatform;
 
 namespace RainierClientSDK.Tests
 {
+    // PlatformQuery, which every platform query of the SDK goes through: typed answers, refusals, user data, wallet.
     public class PlatformQueryTests
     {
         [Fact]

@@ -355,7 +355,7 @@ namespace RainierClientSDK.Tests
             InProcessPlatform.Reset();
             PlatformRainierClient rainier = await SetUpPlatformAsync("profile-name");
 
-            Assert.True(ProfileService.SetPlayerName("Ash", error => Assert.Fail(error.ToString())));
+            Assert.True(ProfileService.SetPlayerName("Ash", Fail));
             // a profile value cut short keeps the decks read before the fault
             Dictionary<string, string> decks = ProfileService.DeserializeActiveDecks("{\"Ranked\":\"deck-1\",");
 

@@ -175,7 +175,7 @@ namespace RainierClientSDK.Tests
 
         // Expansion challenge: the player is at level 3 of "expansion-1"; each tier's free reward can be redeemed once
         // the tier is reached, and only once. Returns the contexts of the redeem requests.
-        private static List<JObject> RegisterExpansionServer(bool hasChallengePass = false)
+        private static List<JObject> RegisterExpansionServer()
         {
             var redeemRequests = new List<JObject>();
             var redeemed = new HashSet<int>();
@@ -192,7 +192,7 @@ namespace RainierClientSDK.Tests
                     ["currentExpansionChallengeId"] = "expansion-1",
                     ["currentLevel"] = 3,
                     ["expansionChallengeTotalXP"] = 250,
-                    ["hasChallengePass"] = hasChallengePass,
+                    ["hasChallengePass"] = false,
                     ["xpPerLevel"] = 100
                 };
                 return answer;

@@ -43,9 +43,7 @@ namespace RainierClientSDK.Tests
 
             Assert.True(success);
             Assert.Equal((ClientHandler.ClientStatus.READY, true), (handler.status, handler.IsConnected));
-            string mockAccount = null;
-            await new MockPlatformSDK.MockPlatformClient().Login("setup-install", (client, id) => mockAccount = id);
-            Assert.Equal(mockAccount, handler.accountID);
+            Assert.Equal(await MockAccountAsync("setup-install"), handler.accountID);
             Assert.Equal("LocalPlayer{setup-install}", ProfileService.GetPlayerName());
             handler.Disconnect();
         }
@@ -60,7 +58,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal(InProcessPlatform.RegisterAccount("setup-install"), ClientHandler.instance.accountID);
             Assert.Equal(InventoryStatus.READY, InventoryService.status);
             await ClientHandler.instance.RefreshAccessToken("new-token", Fail);
-            Assert.Equal(NetworkStatus.CONNECTED, ClientHandler.instance.PlatformClient.Status);
+            Assert.True(rainier.IsConnected);
             ClientHandler.instance.Disconnect();
             Assert.False(rainier.IsConnected);
         }
@@ -82,9 +80,7 @@ namespace RainierClientSDK.Tests
 
             Assert.False(success);
             Assert.Equal((ClientHandler.ClientStatus.FAILED, true), (handler.status, handler.IsConnected));
-            string mockAccount = null;
-            await new MockPlatformSDK.MockPlatformClient().Login("setup-install", (client, id) => mockAccount = id);
-            Assert.Equal(mockAccount, handler.accountID);
+            Assert.Equal(await MockAccountAsync("setup-install"), handler.accountID);
             Assert.Contains(Friend.helper.friends.Values, friend => friend.screenName == "Blaziken");
             handler.Disconnect();
         }
@@ -144,6 +140,14 @@ namespace RainierClientSDK.Tests
             Assert.Contains(new KeyValuePair<string, string>("net.exception", "boom @ClientNetworking.InProcessClient.Call"), InProcessPlatform.Metrics);
             Assert.DoesNotContain(InProcessPlatform.Metrics, metric => metric.Value.StartsWith("ignored"));
             Assert.Contains(new KeyValuePair<string, string>("concede", "idx:3"), InProcessPlatform.Metrics);
+        }
+
+        // The account the mock platform gives an install.
+        private static async Task<string> MockAccountAsync(string installId)
+        {
+            string accountId = null;
+            await new MockPlatformSDK.MockPlatformClient().Login(installId, (client, id) => accountId = id);
+            return accountId;
         }
     }
 }

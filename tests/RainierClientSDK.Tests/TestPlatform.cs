@@ -49,6 +49,8 @@ namespace RainierClientSDK.Tests
 
         public static void Fail(ErrorResponse error) => Assert.Fail(error.ToString());
 
+        public static void Fail(ClientNetworking.Models.ErrorResponse error) => Assert.Fail(error.ToString());
+
         public static TaskCompletionSource<T> NewSource<T>() => new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         // Callbacks and notifications arrive on the thread pool: wait for one, a few seconds at most.
