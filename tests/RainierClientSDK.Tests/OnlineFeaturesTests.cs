@@ -51,10 +51,10 @@ namespace RainierClientSDK.Tests
                 ["gift-7"] = new JArray(
                     new JObject { ["itemType"] = "Soft", ["amount"] = 100 },
                     new JObject { ["itemType"] = "Hard", ["amount"] = 5 },
+                    new JObject { ["itemType"] = "Referee", ["amount"] = 7 },
                     new JObject { ["clientId"] = "swsh12-5_111", ["amount"] = 2 },
                     new JObject { ["clientId"] = "bst_swsh12-5", ["amount"] = 3 },
-                    new JObject { ["clientId"] = "cs_tcgl-default_redblue", ["amount"] = 1 },
-                    new JObject { ["itemType"] = "Referee", ["amount"] = 7 }),
+                    new JObject { ["clientId"] = "cs_tcgl-default_redblue", ["amount"] = 1 }),
             };
             JObject claimContext = null;
             InProcessPlatform.RegisterQueryHandler("redeem-inbox-item", json =>
@@ -80,7 +80,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal(new[] { "swsh12-5", "sv1" }, claimContext["setNames"].ToObject<string[]>());
             Assert.Equal(new[] { "starter-decks_0.0" }, claimContext["deckDefinitionConfigs"].ToObject<string[]>());
             Assert.Equal(new[] { ItemData.ItemType.Card, ItemData.ItemType.Booster, ItemData.ItemType.CosmeticSleeves },
-                claim.redeemedItemData[0].grantedItemData.Skip(2).Take(3).Select(item => item.itemType));
+                claim.redeemedItemData[0].grantedItemData.Skip(3).Select(item => item.itemType));
             Assert.Equal((100, 5, 7), (services.wallet.currency[CurrencyType.SoftCurrency], services.wallet.currency[CurrencyType.HardCurrency],
                 services.wallet.currency[CurrencyType.RefereeCurrency]));
             Assert.Equal(2, Cached(services.ownedItems.GetCachedCards)["swsh12-5_111"]);

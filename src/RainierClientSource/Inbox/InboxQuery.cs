@@ -175,7 +175,7 @@ namespace RainierClientSDK.source.Inbox
                 {
                     var itemData = inboxServiceResponse.grantedItemData[i];
 
-                    if (itemData.itemType == ItemData.ItemType.Soft || itemData.itemType == ItemData.ItemType.Hard || itemData.itemType == ItemData.ItemType.Trader)
+                    if (itemData.itemType == ItemData.ItemType.Soft || itemData.itemType == ItemData.ItemType.Hard || itemData.itemType == ItemData.ItemType.Trader || itemData.itemType == ItemData.ItemType.Referee)
                     {
                         continue;
                     }
