@@ -312,19 +312,24 @@ namespace RainierClientSDK.Tests
         public async Task ASecondSetUpReadsTheSavedDecksAndOutfitsAndTheLook()
         {
             InProcessPlatform.Reset();
-            await SetUpPlatformAsync("inventory-reread", new Dictionary<string, int> { [HairRedFemaleGuid] = 1 });
+            string folder = NewTempDirectory();
+            await SetUpPlatformAsync("inventory-reread", new Dictionary<string, int> { [HairRedFemaleGuid] = 1 }, localStorageDirectory: folder);
             await InventoryService.AddDeckToCollectionFromDefinitionAsync("starter-redblue", "My starter", Fail);
+            await InventoryService.AddDeckToCollectionFromDefinitionAsync("starter-redblue", "Second", Fail);
+            // an edit kept only on disk
+            InventoryService.deck.UpdateCollection(new DeckInfo { deckName = "Draft", cards = new Dictionary<string, int> { ["ec_4"] = 60 } }, Fail);
+            Assert.True(InventoryService.deck.WriteUnsavedCollectionsToDisk(Fail));
             var outfit = new SharedLogicUtils.DataTypes.Outfit { id = "Party", look = AvatarLookType.FEMALE };
             outfit.customizations[AvatarCustomizationType.HairStyle] = "av_f_HairStyle_red";
             InventoryService.outfits.UpdateCollection(outfit, Fail);
             await InventoryService.outfits.SaveCollectionsAsync(Fail);
             await InventoryService.SetLookAsync(AvatarLookType.FEMALE, Fail);
 
-            await SetUpPlatformAsync("inventory-reread");
+            await SetUpPlatformAsync("inventory-reread", localStorageDirectory: folder);
             var decks = new Dictionary<string, DeckInfo>();
             InventoryService.deck.GetCachedCollections(ref decks);
 
-            Assert.Equal(("My starter", 60), (Assert.Single(decks.Values).deckName, decks.Values.Single().cards.Values.Sum()));
+            Assert.Equal(new[] { ("Draft", 60), ("My starter", 60), ("Second", 60) }, decks.Values.Select(deck => (deck.deckName, deck.cards.Values.Sum())).OrderBy(deck => deck.deckName));
             Assert.Equal(AvatarLookType.FEMALE, InventoryService.userAvatarSettings.currentLook);
             Assert.Equal(("Party", "av_f_HairStyle_red"), (InventoryService.currentOutfit.id, InventoryService.currentOutfit.customizations[AvatarCustomizationType.HairStyle]));
         }

@@ -389,6 +389,12 @@ namespace RainierClientSDK.Tests
             Assert.False(await ReadNews.IsNewsReadAsync("news-43", Fail));
             // a new player has no read news yet: the platform answers "not found" once
             Assert.Equal(404, firstReadErrors.Last().FirstError.code);
+
+            // offline there is no user data to keep it in: reported, not thrown
+            await SetUpAsync(new LocalRainierClient(), "news-offline", false);
+            var offlineErrors = new List<ErrorResponse>();
+            Assert.False(await ReadNews.SetNewsItemReadAsync("news-42", offlineErrors.Add));
+            Assert.Equal(42009, offlineErrors.Last().FirstError.code);
         }
 
         private static InboxQuery NewInboxQuery(Services services) => new InboxQuery(services.serviceQuery, services.configLoader, services.ownedItems,

@@ -120,6 +120,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal(403, Assert.Single(errors).FirstError.code);
 
             Assert.True(await Friend.helper.UnblockUserAsync(b.AccountId, Fail));
+            Assert.Empty(await Friend.helper.GetBlockedAsync(Fail));
             Assert.Equal(HttpStatusCode.OK, await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, Fail));
             Assert.Contains(b.AccountId, (await Friend.helper.GetAllRequestsAsync(Fail)).Keys);
         }

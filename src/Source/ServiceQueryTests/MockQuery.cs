@@ -18,7 +18,7 @@ namespace RainierClientSDK.Query
 					42009,
 					"the mock server cannot handle currency. Please use a real server.")
             );
-            return null;
+            return Task.FromResult(default(Dictionary<CurrencyType, long>));
         }
 
         public Task<T> GetUserDataAsync<T>(string key, Action<ErrorResponse> onError)
@@ -38,7 +38,7 @@ namespace RainierClientSDK.Query
 					42009,
 					"the mock server cannot handle user data. Please use a real server.")
             );
-            return null;
+            return Task.FromResult(default(long));
         }
 
         public Task<T> GetProfileKeyAsync<T>(string key, Action<ErrorResponse> onError)
@@ -48,7 +48,7 @@ namespace RainierClientSDK.Query
 					42009,
 					"the mock server cannot handle profile key. Please use a real server.")
             );
-            return null;
+            return Task.FromResult(default(T));
         }
 
         public Task<R> SelectQueryAsync<C, R>(C context, Action<ErrorResponse> onError)

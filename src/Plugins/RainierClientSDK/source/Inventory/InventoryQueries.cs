@@ -120,7 +120,7 @@ namespace RainierClientSDK.Inventory
                 {
                     return deckQueries.Setup(
                         inventoryConfig, configLoader, onError,
-                        false, false, true);
+                        false, true, true);
                 }));
 
                 tasks.Add(Task.Run(() =>

@@ -263,6 +263,7 @@ namespace RainierClientSDK.source.Friend.Implementations
                 {
                     lock (CacheLock)
                     {
+                        blockedFriendsCache.Clear();
                         foreach (BlockedInfo info in message.blockedInfos)
                         {
                             FriendInfo blockedFriend = new FriendInfo {id = info.blockedAccountId, screenName = info.blockedScreenName};
