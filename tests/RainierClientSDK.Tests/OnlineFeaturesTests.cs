@@ -297,11 +297,11 @@ namespace RainierClientSDK.Tests
             InProcessPlatform.RegisterQueryHandler("get-lesson-progress", json => { lock (progress) { return JsonConvert.SerializeObject(new { LessonProgress = progress }); } });
             var learningLab = new LearningLabQueries(new PlatformQuery(await ConnectAsync("lab-1")));
 
-            learningLab.SetLessonProgress("lesson-attack", LessonStatus.InProgress);
+            learningLab.SetLessonProgress("lesson-attack", LessonStatus.Completed);
             await Within(stored);
             Dictionary<string, LessonStatus> read = await learningLab.GetLessonProgressAsync(Fail);
 
-            Assert.Equal(LessonStatus.InProgress, read.Single(p => p.Key == "lesson-attack").Value);
+            Assert.Equal(LessonStatus.Completed, read.Single(p => p.Key == "lesson-attack").Value);
         }
 
         [Fact]

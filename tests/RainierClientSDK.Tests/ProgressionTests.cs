@@ -20,6 +20,7 @@ using SharedLogicUtils.DataTypes;
 using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.DataTypes.Analytics;
 using SharedLogicUtils.source.DataTypes.ExpansionChallenge;
+using SharedLogicUtils.source.DataTypes.Prestige;
 using SharedLogicUtils.source.Services.Query.Responses;
 using Xunit;
 using static RainierClientSDK.Tests.TestPlatform;
@@ -120,16 +121,17 @@ namespace RainierClientSDK.Tests
                 answer["CurrentLevel"] = level;
                 answer["PendingLevel"] = pendingLevel;
                 answer["TotalExperience"] = 100 * pendingLevel;
+                answer["NewRewards"] = new JObject { [pendingLevel.ToString()] = new JArray(new JObject { ["itemId"] = "swsh12-5_111", ["amount"] = 1 }) };
                 return answer;
             }
             InProcessPlatform.RegisterQueryHandler("prestige-setup-get-info", json => Info().ToString());
+            InProcessPlatform.RegisterQueryHandler("prestige-calculate-experience-and-rewards", json => Info().ToString());
             InProcessPlatform.RegisterQueryHandler("prestige-finalize-prestige-update", json =>
             {
                 uint gained = pendingLevel - level;
                 level = pendingLevel;
                 JObject answer = Info();
                 answer["currencyGranted"] = new JObject { ["SoftCurrency"] = 100 * gained };
-                answer["NewRewards"] = new JObject { [level.ToString()] = new JArray(new JObject { ["itemId"] = "swsh12-5_111", ["amount"] = 1 }) };
                 return answer.ToString();
             });
         }
@@ -142,9 +144,11 @@ namespace RainierClientSDK.Tests
             await SetUpPlatformAsync("progression-prestige");
 
             PrestigeQuery.PrestigeInfo info = await Prestige.GetPrestigeInfoAsync(Fail, forceUpdate: true);
+            LevelRewards reward = Assert.Single((await Prestige.CalculateExperienceAndRewardsAsync(Fail))[4]);
             PrestigeQuery.PrestigeInfo finalized = await Prestige.FinalizeClaimPrestigeInfoAsync(ActionGroupType.None, Fail);
 
             Assert.Equal((3u, 4u), (info.CurrentLevel, info.PendingLevel));
+            Assert.Equal(("swsh12-5_111", 1), (reward.itemId, reward.amount));
             Assert.Equal((4u, 4u), (finalized.CurrentLevel, finalized.PendingLevel));
             Assert.Equal(4u, Prestige.GetCachedInfo().CurrentLevel);
             Assert.Equal(100, Wallet(CurrencyType.SoftCurrency));
@@ -226,8 +230,9 @@ namespace RainierClientSDK.Tests
             await SetUpPlatformAsync("progression-expansion");
 
             var profile = await ExpansionChallenge.GetExpansionChallengeProfileData(Fail);
-            var redeemed = await ExpansionChallenge.RedeemTierRewardsForExpansionChallenge("expansion-1", 2, TierRewardType.FREE, Fail);
+            var redeemed = await ExpansionChallenge.RedeemTierRewardsForExpansionChallenge("expansion-1", 2, TierRewardType.PASS, Fail);
 
+            Assert.Equal(1, (int)redeemRequests[0]["tierTrack"]);
             Assert.Equal(("expansion-1", 3), (profile.profileData.currentExpansionChallengeId, profile.profileData.currentLevel));
             Assert.Equal(RedeemExpansionResult.Status.Success, redeemed.status);
             ItemData item = Assert.Single(redeemed.redeemedItemData);

@@ -52,9 +52,12 @@ namespace RainierClientSDK.Tests
         public async Task PlatformSetUpOnAStageIsReadyWithTheAccountOfThePlatform()
         {
             InProcessPlatform.Reset();
-            PlatformRainierClient rainier = await SetUpPlatformAsync("setup-install");
+            PlatformRainierClient rainier = await SetUpPlatformAsync("setup-install",
+                seed: account => SetDocument("permissions_0.0", "permissions", @"{ ""Trade"": true, ""Chat"": false }"));
 
             Assert.Equal((ClientHandler.ClientStatus.READY, true), (rainier.Status, rainier.IsConnected));
+            Assert.Equal((true, false, false), (ClientHandler.instance.PermissionsService.HasPermission("Trade"),
+                ClientHandler.instance.PermissionsService.HasPermission("Chat"), ClientHandler.instance.PermissionsService.HasPermission("Unknown")));
             Assert.Equal(InProcessPlatform.RegisterAccount("setup-install"), ClientHandler.instance.accountID);
             Assert.Equal(InventoryStatus.READY, InventoryService.status);
             await ClientHandler.instance.RefreshAccessToken("new-token", Fail);

@@ -2,6 +2,8 @@ namespace SharedLogicUtils.source.LearningLab
 {
     public enum LessonStatus
     {
+        NotStarted,
         InProgress,
+        Completed,
     }
 }

@@ -7,8 +7,8 @@ using SharedLogicUtils.source.Logging;
 
 namespace SharedLogicUtils.source.Permissions
 {
-    // Permissions from the config document "permissions_0.0", key "permissions": {"<permission>": true|false, ...};
-    // a missing document reports through onError. No caller reads a permission yet, so they are only logged.
+    // Permissions from the config document "permissions_0.0", key "permissions": {"<permission>": true|false, ...},
+    // laid over the defaults it is constructed with; until a download succeeds the defaults apply.
     public class ConfigPermissionsService : PermissionsService
     {
         private const string DOCUMENT_ID = "permissions_0.0";
@@ -19,17 +19,36 @@ namespace SharedLogicUtils.source.Permissions
 
         private readonly IConfigLoader configLoader;
         private readonly ILogger logger;
+        private readonly IReadOnlyDictionary<string, bool> defaultPermissions;
 
         public ConfigPermissionsService(IConfigLoader configLoader, ILogger logger, IReadOnlyDictionary<string, bool> permissionMaps)
         {
             this.configLoader = configLoader;
             this.logger = logger;
+            defaultPermissions = permissionMaps;
+            SetPermissionMap(permissionMaps);
         }
 
         public override async Task DownloadPermissionsAsync(Action<ErrorResponse> onError)
         {
-            var permissions = await configLoader.GetValueAsync<Dictionary<string, bool>>(DOCUMENT_ID, PERMISSIONS_KEY, onError);
-            logger?.Log(permissions == null ? $"no permissions in '{DOCUMENT_ID}'" : $"permissions: {string.Join(", ", permissions)}", LogFlag.Config);
+            var downloaded = await configLoader.GetValueAsync<Dictionary<string, bool>>(DOCUMENT_ID, PERMISSIONS_KEY, onError);
+            if (downloaded == null)
+            {
+                logger?.Log($"no permissions in '{DOCUMENT_ID}', keeping the current ones", LogFlag.Config);
+                return;
+            }
+
+            var permissions = new Dictionary<string, bool>();
+            foreach (KeyValuePair<string, bool> permission in defaultPermissions)
+            {
+                permissions[permission.Key] = permission.Value;
+            }
+            foreach (KeyValuePair<string, bool> permission in downloaded)
+            {
+                permissions[permission.Key] = permission.Value;
+            }
+            SetPermissionMap(permissions);
+            logger?.Log($"permissions: {string.Join(", ", permissions)}", LogFlag.Config);
         }
     }
 }

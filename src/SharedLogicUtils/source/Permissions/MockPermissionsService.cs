@@ -5,11 +5,15 @@ using SharedLogicUtils.DataTypes;
 
 namespace SharedLogicUtils.source.Permissions
 {
-    // The mock and local set-ups have no permissions document: there is nothing to download.
+    // The permissions it is constructed with (none: nothing granted); there is nothing to download.
     public class MockPermissionsService : PermissionsService
     {
         public MockPermissionsService(IReadOnlyDictionary<string, bool> permissionMap = null)
         {
+            if (permissionMap != null)
+            {
+                SetPermissionMap(permissionMap);
+            }
         }
 
         public override Task DownloadPermissionsAsync(Action<ErrorResponse> onError)

@@ -1,8 +1,9 @@
 namespace SharedLogicUtils.source.DataTypes.ExpansionChallenge
 {
-    // The reward track of a tier.
+    // The reward track of a tier: the free one, or the one the challenge pass unlocks.
     public enum TierRewardType
     {
         FREE,
+        PASS,
     }
 }

@@ -1,7 +1,9 @@
 namespace SharedLogicUtils.source.DataTypes.Prestige
 {
-    // A reward granted at a prestige level; the client hands the server's list on as it is.
+    // A reward granted at a prestige level.
     public class LevelRewards
     {
+        public string itemId;
+        public int amount;
     }
 }
