@@ -55,7 +55,7 @@ namespace MatchLogic
     public enum OperationStatus
     {
         Waiting, HasUpdates, Complete, Error,
-        Success, Choose, ChooseDefinition, Revise, BadAction, Select, OperationStatus_INPROGRESS,
+        Success, Choose, ChooseDefinition, Revise, BadAction, Select, OperationStatus_INPROGRESS = ChooseDefinition,
     }
 
     public enum ActionType

@@ -190,12 +190,14 @@ namespace RainierClientSDK.Tests
             return await events.Next<MatchCreated>();
         }
 
-        // Both players choose their active card; the player picks the first Basic offered.
+        // Both players choose their active card; the player previews the first Basic offered, then picks it.
         private async Task ChooseActiveAsync()
         {
             PlayerSelection choose = await events.Next<PlayerSelection>();
             var group = ((EntitySelection)choose.variableSelection).selectionGroups[0];
             group.selectedOptions.Add(group.validOptions[0].cardAddress);
+            MatchUserOperations.SendInputUpdate(choose);
+            Assert.Equal(OperationStatus.OperationStatus_INPROGRESS, (await events.Next<MatchOperationResult>()).operationStatus);
             MatchUserOperations.SelectInput(choose);
             await events.Next<OpponentSelectionInfo>();
         }
