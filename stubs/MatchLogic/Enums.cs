@@ -51,7 +51,8 @@ namespace MatchLogic
 
     // Server side: Waiting (queued), HasUpdates (a selection is pending), Complete, Error.
     // Client side (MatchOperationResult.operationStatus): ChooseDefinition = the recipient is to act or choose,
-    // Choose = the opponent is choosing, Waiting = the opponent's turn, Success = the game is over.
+    // Choose = the opponent is choosing, Waiting = the opponent's turn, Success = the game is over;
+    // OperationStatus_INPROGRESS is ChooseDefinition, the status on which the client keeps an open selection.
     public enum OperationStatus
     {
         Waiting, HasUpdates, Complete, Error,

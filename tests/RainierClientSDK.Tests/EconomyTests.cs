@@ -115,13 +115,13 @@ namespace RainierClientSDK.Tests
                 InProcessPlatform.SeedWallet(account, "DustSpark", dustSpark);
             };
 
-            WalletService flagOff = (await CreateServicesAsync("flag-off", seedWallet)).wallet;
+            WalletService flagOff = await CreateWalletAsync("flag-off", seedWallet);
             await flagOff.GetCurrencyAsync(Fail);
-            WalletService flagOn = (await CreateServicesAsync("flag-on", account =>
+            WalletService flagOn = await CreateWalletAsync("flag-on", account =>
             {
                 seedWallet(account);
                 SetDocument("feature-flags_0.0", "flags", "{\"ConvertSoftCurrencyToHardCurrency\":true}");
-            })).wallet;
+            });
             await flagOn.GetCurrencyAsync(Fail);
 
             Assert.Equal((100, dustSpark), (flagOff.currency[CurrencyType.SoftCurrency], flagOff.currency[CurrencyType.DustSpark]));

@@ -26,7 +26,6 @@ using SharedLogicUtils.Loading;
 using SharedLogicUtils.source.CardDex;
 using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.LearningLab;
-using SharedLogicUtils.source.Logging.Implementations;
 using SharedLogicUtils.source.Services.Query.Responses;
 using Xunit;
 using static RainierClientSDK.Tests.TestPlatform;
@@ -44,13 +43,12 @@ namespace RainierClientSDK.Tests
         public async Task InboxReadsEveryPageAndAClaimReachesWalletAndOwnedItems()
         {
             InProcessPlatform.Reset();
-            Services services = await CreateServicesAsync("inbox-1");
             // items the server names without a type are placed by the compendiums
             var rewardsByMetadata = new Dictionary<string, JArray>
             {
                 ["gift-7"] = new JArray(
-                    new JObject { ["itemType"] = "Soft", ["amount"] = 100 },
-                    new JObject { ["itemType"] = "Hard", ["amount"] = 5 },
+                    new JObject { ["itemType"] = "Soft", ["amount"] = 150 },
+                    new JObject { ["itemType"] = "Hard", ["amount"] = 12 },
                     new JObject { ["itemType"] = "Referee", ["amount"] = 7 },
                     new JObject { ["clientId"] = "swsh12-5_111", ["amount"] = 2 },
                     new JObject { ["clientId"] = "bst_swsh12-5", ["amount"] = 3 },
@@ -64,7 +62,9 @@ namespace RainierClientSDK.Tests
                     .Select(item => new JObject { ["grantedItemData"] = rewardsByMetadata[(string)item.Value] }));
                 return new JObject { ["redeemedItemData"] = redeemed }.ToString();
             });
-            var service = new GameInboxService(NewInboxQuery(services));
+            await SetUpPlatformAsync("inbox-1");
+            // the game's inbox service hands its claims to the set-up's inbox query
+            var service = new GameInboxService(((PlatformRainierClient)ClientHandler.instance.RainierClient).InboxQuery);
             service.Pages[""] = Page("page-2", Message("m1", null), Message("m2", "gift-7"));
             service.Pages["page-2"] = Page(null, Message("m3", null));
             Inbox.Setup(service);
@@ -81,11 +81,11 @@ namespace RainierClientSDK.Tests
             Assert.Equal(new[] { "starter-decks_0.0" }, claimContext["deckDefinitionConfigs"].ToObject<string[]>());
             Assert.Equal(new[] { ItemData.ItemType.Card, ItemData.ItemType.Booster, ItemData.ItemType.CosmeticSleeves },
                 claim.redeemedItemData[0].grantedItemData.Skip(3).Select(item => item.itemType));
-            Assert.Equal((100, 5, 7), (services.wallet.currency[CurrencyType.SoftCurrency], services.wallet.currency[CurrencyType.HardCurrency],
-                services.wallet.currency[CurrencyType.RefereeCurrency]));
-            Assert.Equal(2, Cached(services.ownedItems.GetCachedCards)["swsh12-5_111"]);
-            Assert.Equal(3, Cached(services.ownedItems.GetCachedBoosters)["bst_swsh12-5"]);
-            Assert.Equal(1, Cached(services.ownedItems.GetCachedDeckCustomizations)["cs_tcgl-default_redblue"]);
+            Assert.Equal((150, 12, 7), (Commerce.GetCachedCurrency()[CurrencyType.SoftCurrency], Commerce.GetCachedCurrency()[CurrencyType.HardCurrency],
+                Commerce.GetCachedCurrency()[CurrencyType.RefereeCurrency]));
+            Assert.Equal(2, Cached(InventoryService.GetCachedOwnedCards)["swsh12-5_111"]);
+            Assert.Equal(3, Cached(InventoryService.GetCachedBoosters)["bst_swsh12-5"]);
+            Assert.Equal(1, Cached(InventoryService.GetCachedDeckCustomizations)["cs_tcgl-default_redblue"]);
         }
 
         [Fact]
@@ -98,7 +98,7 @@ namespace RainierClientSDK.Tests
             Assert.Equal(Status.UNINITIALIZED, (await Inbox.MarkMessageSeen("m1")).status);
 
             InProcessPlatform.Reset();
-            InboxQuery inboxQuery = NewInboxQuery(await CreateServicesAsync("inbox-2"));
+            InboxQuery inboxQuery = (await SetUpPlatformAsync("inbox-2")).InboxQuery;
             var service = new GameInboxService(inboxQuery) { Answer = new InboxResponse(ResponseType.MARK_SEEN) { errorResponse = new ClientNetworking.Models.ErrorResponse(404, "no message m1") } };
             Inbox.Setup(service);
             var inboxErrors = new List<ClientNetworking.Models.ErrorResponse>();
@@ -276,6 +276,28 @@ namespace RainierClientSDK.Tests
             Assert.Equal(("Run deck", 3, "BuildAndBattle"), (deck.deckName, deck.cards["swsh12-5_111"], deck.CreationSource));
         }
 
+        [Fact]
+        public async Task BuildAndBattleClaimPutsTheGrantedItemsInOwnedItemsAndTheWallet()
+        {
+            InProcessPlatform.Reset();
+            InProcessPlatform.RegisterQueryHandler("build-and-battle-end-run", json => "{}");
+            InProcessPlatform.RegisterQueryHandler("build-and-battle-claim-rewards-and-card-inventory", json => new JObject
+            {
+                ["items"] = new JArray(new JObject { ["clientId"] = "swsh12-5_111", ["amount"] = 1, ["itemType"] = "Card" }, new JObject { ["itemType"] = "Soft", ["amount"] = 75 })
+            }.ToString());
+            await SetUpPlatformAsync("bnb-2", new Dictionary<string, int> { [Card111Guid] = 2 });
+            var incremented = new List<(CurrencyType, long)>();
+            Commerce.OnCurrencyIncremented = (type, amount) => incremented.Add((type, amount));
+
+            await BuildAndBattle.Query.EndRun(Fail);
+            BuildAndBattleItemsResponse claimed = await BuildAndBattle.ClaimRewardsAndCardInventory(Fail);
+
+            Assert.Equal(2, claimed.items.Count);
+            Assert.Equal(3, Cached(InventoryService.GetCachedOwnedCards)["swsh12-5_111"]);
+            Assert.Equal(75, Commerce.GetCachedCurrency()[CurrencyType.SoftCurrency]);
+            Assert.Equal((CurrencyType.SoftCurrency, 75L), Assert.Single(incremented));
+        }
+
         // Learning lab, consent, analytics, news
 
         [Fact]
@@ -396,9 +418,6 @@ namespace RainierClientSDK.Tests
             Assert.False(await ReadNews.SetNewsItemReadAsync("news-42", offlineErrors.Add));
             Assert.Equal(42009, offlineErrors.Last().FirstError.code);
         }
-
-        private static InboxQuery NewInboxQuery(Services services) => new InboxQuery(services.serviceQuery, services.configLoader, services.ownedItems,
-            services.wallet, services.compendiumLoader, services.deck, new NullLogger());
 
         private static InboxResponse Page(string nextPaginationKey, params MessageInfo[] messages)
         {

@@ -7,14 +7,10 @@ using ClientNetworking;
 using ClientNetworking.Models.Config;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RainierClientSDK.CompendiumLoader;
 using RainierClientSDK.Config;
-using RainierClientSDK.Inventory;
 using RainierClientSDK.Inventory.Models;
 using RainierClientSDK.Query;
-using RainierClientSDK.source.ClientAnalytics;
 using RainierClientSDK.source.ContentLoader;
-using RainierClientSDK.source.Inventory.Deck;
 using RainierClientSDK.source.Matchmaking;
 using RainierClientSDK.source.Wallet;
 using RainierClientSDK.source.Wallet.Implementations;
@@ -129,44 +125,16 @@ namespace RainierClientSDK.Tests
             return rainier;
         }
 
-        // The services PlatformRainierClient.Setup creates on a stage over the shipped documents (and what seed adds), for what
-        // the game builds on them (its inbox service) or the set-up would run alongside other parts (the wallet's first read);
-        // made in the set-up's order, the compendiums loaded as the inventory set-up loads them.
-        public sealed class Services
-        {
-            public IServiceQuery serviceQuery;
-            public PlatformConfigLoader configLoader;
-            public RainierCompendiumLoader compendiumLoader;
-            public WalletService wallet;
-            public OwnedItemsHelper ownedItems;
-            public DeckCollection deck;
-        }
-
-        public static async Task<Services> CreateServicesAsync(string installId, Action<string> seed = null)
+        // The wallet PlatformRainierClient.Setup makes on a stage over the shipped documents (and what seed adds), read on its own:
+        // in the set-up the inventory set-up runs alongside its first read.
+        public static async Task<WalletService> CreateWalletAsync(string installId, Action<string> seed = null)
         {
             SeedShippedDocuments();
             seed?.Invoke(InProcessPlatform.RegisterAccount(installId));
             IClient client = await ConnectAsync(installId);
-            string localStorageDirectory = NewTempDirectory();
-            var logger = new NullLogger();
-
-            var configLoader = new PlatformConfigLoader(client, Path.Combine(localStorageDirectory, "config-cache"), logger);
-            var featureFlags = new ConfigFeatureFlagService(configLoader, logger);
+            var featureFlags = new ConfigFeatureFlagService(new PlatformConfigLoader(client, Path.Combine(NewTempDirectory(), "config-cache"), null), null);
             await featureFlags.DownloadFeatureFlagsAsync(null);
-            var compendiumLoader = new RainierCompendiumLoader(configLoader);
-            var inventoryService = new PlatformInventoryService(client, compendiumLoader);
-            IServiceQuery serviceQuery = new PlatformQuery(client);
-            var collectionService = new PlatformCollectionService(logger, new RainierCompendiumMismatchLoader(configLoader), new ClientAnalyticsQuery(serviceQuery));
-            var wallet = new WalletService(new PlatformWallet(serviceQuery, featureFlags));
-            var ownedItems = new OwnedItemsHelper(compendiumLoader, wallet, logger);
-            var deckQueries = new DeckQueries(inventoryService, collectionService, ownedItems, Path.Combine(localStorageDirectory, client.AccountId), logger);
-            await inventoryService.GetCompendiumAsync(Fail, false);
-
-            return new Services
-            {
-                serviceQuery = serviceQuery, configLoader = configLoader, compendiumLoader = compendiumLoader, wallet = wallet, ownedItems = ownedItems,
-                deck = deckQueries.deck
-            };
+            return new WalletService(new PlatformWallet(new PlatformQuery(client), featureFlags));
         }
 
         // The content rules LocalRainierClient.Setup registers.

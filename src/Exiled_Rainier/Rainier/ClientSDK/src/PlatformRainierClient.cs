@@ -100,6 +100,12 @@ namespace RainierClientSDK
         public PermissionsService PermissionsService { get; private set; }
 
         /// <summary>
+        /// Gets the inbox query that the game's inbox service hands its reward claims to.
+        /// </summary>
+        /// <value>The inbox query.</value>
+        public source.Inbox.InboxQuery InboxQuery { get; private set; }
+
+        /// <summary>
         /// Get the ClientTimeProvider for direct access to the ClientNetworking ClientTimeProvider.
         /// </summary>
         public ClientTimeProvider ClientTimeProvider { get; private set; }
@@ -488,6 +494,8 @@ namespace RainierClientSDK
             source.LocalizationDebug.LocalizationDebug.Setup(localizationDebugQuery);
 
             source.Leaderboard.Leaderboard.Setup(leaderboardService);
+
+            InboxQuery = new source.Inbox.InboxQuery(serviceQuery, ConfigLoader, ownedItemsHelper, wallet, compendiumLoader, deckQueries.deck, logger);
 
             ResearchMissionsServiceHost.Host(new ServerBackedResearchMissionProgressService(serviceQuery, wallet, ownedItemsHelper, ConfigLoader, logger));
 

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using SharedLogicUtils.source.DataTypes;
 using SharedLogicUtils.source.Services.Query.Responses;
 
 namespace LANNOLIX.RainierSDK.BuildAndBattleFeature.Service
@@ -18,7 +20,9 @@ namespace LANNOLIX.RainierSDK.BuildAndBattleFeature.Service
     {
     }
 
+    // The items a claim grants (or that are still to be claimed).
     public class BuildAndBattleItemsResponse : RainierResponse
     {
+        public List<ItemData> items;
     }
 }
