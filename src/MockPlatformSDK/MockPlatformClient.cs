@@ -25,12 +25,11 @@ namespace MockPlatformSDK
         public Action OnCancelMatchmaking;
 
         private string accountId;
-        private string playerName;
         private string lobby;
         private string gameId;
         private MockPlatformClient opponent;
 
-        private MockPlayerListItem PlayerListItem => new MockPlayerListItem { accountId = accountId, playerName = playerName };
+        private MockPlayerListItem PlayerListItem => new MockPlayerListItem { accountId = accountId };
 
         public Task Login(string installID, Action<IClient, string> onLogin)
         {
@@ -66,9 +65,9 @@ namespace MockPlatformSDK
             OnNetworkStatusChange?.Invoke(NetworkStatus.CLOSED);
         }
 
+        // no reader of the lobby's players shows a name, so the mock keeps none
         public void SetPlayerName(string playerName)
         {
-            this.playerName = playerName;
         }
 
         public void SendEnterMatchmaking(MatchmakingContext matchmakingContext)

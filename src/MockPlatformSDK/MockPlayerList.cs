@@ -11,6 +11,5 @@ namespace MockPlatformSDK
     public class MockPlayerListItem
     {
         public string accountId;
-        public string playerName;
     }
 }

@@ -20,7 +20,6 @@ namespace SharedSDKUtils
         public string operationID;
         public string accountID;
         public int messageIndex;
-        public ResultCode resultCode;
         public string data;
 
         public ServerMessage()
@@ -37,10 +36,10 @@ namespace SharedSDKUtils
             OverwriteDataWithNewObject(payload);
         }
 
+        // the result code first-commit callers pass is not kept: nothing reads it
         public ServerMessage(MessageType messageType, object payload, string accountID, string operationID, string matchID, ResultCode resultCode)
             : this(messageType, payload, accountID, operationID, matchID)
         {
-            this.resultCode = resultCode;
         }
 
         public void OverwriteDataWithNewObject(object payload)

@@ -127,81 +127,78 @@ namespace ClientNetworking
             }
         }
 
-        // Pays the offerings from the wallet and grants their contents. The engine response carries the outcome as the
-        // game's shop engine reports it.
+        // Pays the offerings from the wallet and grants their contents; the caller holds Sync. The engine response carries
+        // the outcome as the game's shop engine reports it.
         private static PurchaseShopOfferingsResponse Settle(Account account, List<PurchaseRequestDatum> purchases, string invoiceId)
         {
-            lock (Sync)
+            DateTime now = Now;
+            List<string> invalid = purchases.Where(p => !state.offerings.TryGetValue(p.shopOfferingId, out ShopOfferingInfo o) || !OnSale(o, now) || p.quantity <= 0
+                    || o.limited && account.purchaseCounts.GetValueOrDefault(p.shopOfferingId) + p.quantity > o.limitCount)
+                .Select(p => p.shopOfferingId).ToList();
+
+            var price = new Dictionary<string, long>();
+            foreach (PurchaseRequestDatum p in purchases.Where(p => !invalid.Contains(p.shopOfferingId)))
             {
-                DateTime now = Now;
-                List<string> invalid = purchases.Where(p => !state.offerings.TryGetValue(p.shopOfferingId, out ShopOfferingInfo o) || !OnSale(o, now) || p.quantity <= 0
-                        || o.limited && account.purchaseCounts.GetValueOrDefault(p.shopOfferingId) + p.quantity > o.limitCount)
-                    .Select(p => p.shopOfferingId).ToList();
-
-                var price = new Dictionary<string, long>();
-                foreach (PurchaseRequestDatum p in purchases.Where(p => !invalid.Contains(p.shopOfferingId)))
+                foreach (KeyValuePair<string, string> cost in FromJson<Dictionary<string, string>>(state.offerings[p.shopOfferingId].priceData))
                 {
-                    foreach (KeyValuePair<string, string> cost in FromJson<Dictionary<string, string>>(state.offerings[p.shopOfferingId].priceData))
-                    {
-                        price[cost.Key] = price.GetValueOrDefault(cost.Key) + long.Parse(cost.Value) * p.quantity;
-                    }
+                    price[cost.Key] = price.GetValueOrDefault(cost.Key) + long.Parse(cost.Value) * p.quantity;
                 }
-                Dictionary<string, long> missingFunds = price.Where(c => c.Value > account.wallet.GetValueOrDefault(c.Key))
-                    .ToDictionary(c => c.Key, c => c.Value - account.wallet.GetValueOrDefault(c.Key));
-
-                PurchaseStatus status;
-                string message;
-                if (invalid.Count > 0)
-                {
-                    status = PurchaseStatus.DENIED;
-                    message = "shop offerings not on sale or over their limit: " + string.Join(", ", invalid);
-                }
-                else if (missingFunds.Count > 0)
-                {
-                    status = PurchaseStatus.INSUFFICIENT_FUNDS;
-                    message = "insufficient funds";
-                }
-                else
-                {
-                    foreach (KeyValuePair<string, long> cost in price)
-                    {
-                        account.wallet[cost.Key] -= cost.Value;
-                    }
-                    foreach (PurchaseRequestDatum p in purchases)
-                    {
-                        OfferingContents contents = FromJson<OfferingContents>(state.offerings[p.shopOfferingId].offeringData);
-                        foreach (KeyValuePair<string, long> currency in contents.currencies)
-                        {
-                            AddCurrency(account, currency.Key, currency.Value * p.quantity);
-                        }
-                        foreach (KeyValuePair<string, int> item in contents.items)
-                        {
-                            AddItem(account, ItemKey(item.Key), item.Value * p.quantity);
-                        }
-                        account.purchaseCounts[p.shopOfferingId] = account.purchaseCounts.GetValueOrDefault(p.shopOfferingId) + p.quantity;
-                    }
-                    status = PurchaseStatus.PAID;
-                    message = "paid";
-                }
-
-                var response = new PurchaseShopOfferingsResponse
-                {
-                    invoiceId = invoiceId,
-                    purchaseStatus = status,
-                    message = message,
-                    invalidShopOfferings = invalid
-                };
-                response.engineResponse = JsonConvert.SerializeObject(new
-                {
-                    purchaseStatus = status.ToString(),
-                    response.invoiceId,
-                    message,
-                    invalidShopOfferings = invalid,
-                    missingFunds
-                });
-                state.invoiceStatuses[response.invoiceId] = status == PurchaseStatus.PAID ? "SUCCEEDED" : "FAILED";
-                return response;
             }
+            Dictionary<string, long> missingFunds = price.Where(c => c.Value > account.wallet.GetValueOrDefault(c.Key))
+                .ToDictionary(c => c.Key, c => c.Value - account.wallet.GetValueOrDefault(c.Key));
+
+            PurchaseStatus status;
+            string message;
+            if (invalid.Count > 0)
+            {
+                status = PurchaseStatus.DENIED;
+                message = "shop offerings not on sale or over their limit: " + string.Join(", ", invalid);
+            }
+            else if (missingFunds.Count > 0)
+            {
+                status = PurchaseStatus.INSUFFICIENT_FUNDS;
+                message = "insufficient funds";
+            }
+            else
+            {
+                foreach (KeyValuePair<string, long> cost in price)
+                {
+                    account.wallet[cost.Key] -= cost.Value;
+                }
+                foreach (PurchaseRequestDatum p in purchases)
+                {
+                    OfferingContents contents = FromJson<OfferingContents>(state.offerings[p.shopOfferingId].offeringData);
+                    foreach (KeyValuePair<string, long> currency in contents.currencies)
+                    {
+                        AddCurrency(account, currency.Key, currency.Value * p.quantity);
+                    }
+                    foreach (KeyValuePair<string, int> item in contents.items)
+                    {
+                        AddItem(account, ItemKey(item.Key), item.Value * p.quantity);
+                    }
+                    account.purchaseCounts[p.shopOfferingId] = account.purchaseCounts.GetValueOrDefault(p.shopOfferingId) + p.quantity;
+                }
+                status = PurchaseStatus.PAID;
+                message = "paid";
+            }
+
+            var response = new PurchaseShopOfferingsResponse
+            {
+                invoiceId = invoiceId,
+                purchaseStatus = status,
+                message = message,
+                invalidShopOfferings = invalid
+            };
+            response.engineResponse = JsonConvert.SerializeObject(new
+            {
+                purchaseStatus = status.ToString(),
+                response.invoiceId,
+                message,
+                invalidShopOfferings = invalid,
+                missingFunds
+            });
+            state.invoiceStatuses[response.invoiceId] = status == PurchaseStatus.PAID ? "SUCCEEDED" : "FAILED";
+            return response;
         }
 
         internal static BatchPurchaseCountsResponse GetPurchaseCounts(string accountId, BatchPurchaseCountsRequest request)

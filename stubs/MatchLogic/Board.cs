@@ -22,9 +22,6 @@ namespace MatchLogic
         public bool isGameOver;
         // 1 or 2 once a player has won, else 0.
         public int winner;
-        // -1 turns the coin off.
-        public int coinState;
-        public DateTime matchStartTime;
         public List<string> abilityBlockList = new List<string>();
         public BoardEntity boardEntity;
         public PlayerEntity player1;
@@ -309,14 +306,13 @@ namespace MatchLogic
             boardEntity.SetMetaData(MetaDataKey.MatchMode, matchMode.ToString());
         }
 
+        // The stand-in keeps neither the start time nor the coin state: no rule reads them.
         public void UpdateMatchBoardWithOverriddenEntityMatchStartTimes(DateTime startTime)
         {
-            matchStartTime = startTime;
         }
 
         public void SetCoinState(int state)
         {
-            coinState = state;
         }
 
         public void DisableTutorial()

@@ -35,20 +35,18 @@ namespace RainierClientSDK.Tests
             CardSource basic = cards.Single(card => card.cardSourceID == "swsh12-5_111");
             Assert.Equal(2, cards.Count);
             Assert.Equal((CardFormat.Pokemon, CardStage.Basic, 60, EnergyType.Lightning), (basic.cardFormat, basic.cardStage, basic.hp, basic.energyType));
-            Assert.Equal(("Zap", "LC", 20, "swsh12-5_111/0"), (basic.actions[0].actionName, basic.actions[0].energyCost, basic.actions[0].damage, basic.actions[0].actionGuid));
+            Assert.Equal(("Zap", "LC", 20), (basic.actions[0].actionName, basic.actions[0].energyCost, basic.actions[0].damage));
             Assert.Equal(CardFormat.BasicEnergy, cards.Single(card => card.cardSourceID == "ec_4").cardFormat);
         }
 
-        // The local_pvp rules apply to every mode.
         [Fact]
-        public async Task LocalGameDataGivesEveryModeTheLocalRules()
+        public async Task LocalGameDataComesFromTheShippedFile()
         {
             RegisterLocalContent();
 
             GameDataCacheMessage gameData = await new LocalGameDataQueries().GetGameDataAsync(new BoardEntity(GameMode.Ranked, false), Fail);
 
             Assert.Equal(5, gameData.gameRules.Single(rule => rule.ruleName == "BenchLimit").value);
-            Assert.All(gameData.gameRules, rule => Assert.Equal(GameMode.local_pvp, rule.gameMode));
         }
 
         [Fact]

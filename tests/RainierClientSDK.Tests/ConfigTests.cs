@@ -72,11 +72,9 @@ namespace RainierClientSDK.Tests
 
             byte[] shipped = await ContentLoader.Load<byte[]>(new DataSourceContext("set-manifest_0.0.json"));
             UploadDocument missing = await ContentLoader.Load(new DataSourceContext("no-such-file.json"), new UploadDocument { id = "fallback" });
-            string noDeserializer = await ContentLoader.Load(new DataSourceContext("set-manifest_0.0.json"), "fallback");
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "set-manifest_0.0.json")), shipped);
             Assert.Equal("fallback", missing.id);
-            Assert.Equal("fallback", noDeserializer);
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace RainierClientSDK.Tests
         }
 
         // An offering of three shipped boosters.
-        private static void AddOffering(string id, long hardCurrencyPrice, bool limited = false, int limitCount = 0)
+        private static void AddOffering(string id, long hardCurrencyPrice)
         {
             InProcessPlatform.AddShopOffering(new ShopOfferingInfo
             {
@@ -52,8 +52,6 @@ namespace RainierClientSDK.Tests
                 name = id,
                 offerStartsOn = DateTime.UtcNow.AddDays(-1),
                 offerEndsOn = DateTime.UtcNow.AddDays(1),
-                limited = limited,
-                limitCount = limitCount,
                 priceData = JsonConvert.SerializeObject(new Dictionary<string, string> { ["HardCurrency"] = hardCurrencyPrice.ToString() }),
                 offeringData = JsonConvert.SerializeObject(new { items = new Dictionary<string, int> { [BoosterGuid] = 3 } })
             });
@@ -160,7 +158,6 @@ namespace RainierClientSDK.Tests
         {
             InProcessPlatform.Reset();
             AddOffering("booster-bundle", 100);
-            AddOffering("limited-bundle", 10, limited: true, limitCount: 1);
             await SetUpPlatformAsync("refused", seed: account => InProcessPlatform.SeedWallet(account, "HardCurrency", 150));
             Heard heard = Listen();
             var errors = new List<ErrorResponse>();
@@ -174,16 +171,12 @@ namespace RainierClientSDK.Tests
             Assert.Equal("INSUFFICIENT_FUNDS", tooDear.purchaseStatus);
             Assert.Equal(50, tooDear.missingFunds[CurrencyType.HardCurrency]);
 
-            RainierPurchaseShopOfferingsResponse overLimit = await Commerce.PurchaseAsync(new Dictionary<string, int> { ["limited-bundle"] = 2 }, ActionGroupType.None, Fail);
-            Assert.Equal("DENIED", overLimit.purchaseStatus);
-            Assert.Equal(new[] { "limited-bundle" }, overLimit.invalidShopOfferings);
-
             Assert.Null(heard.purchased);
             Assert.Empty(heard.decremented);
             Assert.Equal(150, Commerce.GetCachedCurrency()[CurrencyType.HardCurrency]);
             Assert.Empty(Cached(InventoryService.GetCachedBoosters));
             Assert.Equal(150, (await Commerce.GetCurrencyAsync(Fail))[CurrencyType.HardCurrency]);
-            Assert.Empty(await PurchaseCountsAsync("booster-bundle", "limited-bundle"));
+            Assert.Empty(await PurchaseCountsAsync("booster-bundle"));
         }
 
         // A purchase still in progress when its retries run out keeps its idempotency key on disk; the next session

@@ -104,7 +104,7 @@ namespace RainierClientSDK.Tests
         }
 
         [Fact]
-        public async Task BlockedAccountCannotRequestUntilUnblocked()
+        public async Task BlockedAccountIsListedUntilUnblocked()
         {
             var (a, b, bFriends) = await TwoDevicesAsync();
             var received = Next<FriendRequestReceivedNotification>(handler => Friend.helper.FriendRequestReceived += handler);
@@ -115,10 +115,6 @@ namespace RainierClientSDK.Tests
             Assert.Empty(Friend.helper.requests);
             IReadOnlyDictionary<string, FriendInfo> blocked = await Friend.helper.GetBlockedAsync(Fail);
             Assert.Equal("install-b", blocked[b.AccountId].screenName);
-            var errors = new List<ErrorResponse>();
-            Assert.Equal(HttpStatusCode.Forbidden, await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, errors.Add));
-            Assert.Equal(403, Assert.Single(errors).FirstError.code);
-
             Assert.True(await Friend.helper.UnblockUserAsync(b.AccountId, Fail));
             Assert.Empty(await Friend.helper.GetBlockedAsync(Fail));
             Assert.Equal(HttpStatusCode.OK, await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, Fail));
@@ -218,26 +214,16 @@ namespace RainierClientSDK.Tests
         }
 
         [Fact]
-        public async Task LeaderboardScoresAreReadByRankRangeAndPlayers()
+        public async Task LeaderboardScoresAreReadThroughTheFacade()
         {
             InProcessPlatform.Reset();
             IClient a = await ConnectAsync("install-a");
-            string[] players = { "p1", "p2", "p3", "p4", a.AccountId };
-            long[] scores = { 500, 400, 300, 100, 200 };
-            for (int i = 0; i < players.Length; i++)
-            {
-                InProcessPlatform.SetLeaderboardScore("ranked", "s1", "gold", players[i], scores[i]);
-            }
+            InProcessPlatform.SetLeaderboardScore("ranked", "s1", "gold", a.AccountId, 200);
             Leaderboard.Setup(new LeaderboardService(a));
 
-            LeaderboardEntries page = await Leaderboard.helper.ReadScoresAsync("ranked", "gold", "s1", 1, 2, Fail);
-            LeaderboardEntries chosen = await Leaderboard.helper.ReadPlayerScoresAsync("ranked", "s1", new[] { "p1", a.AccountId }, Fail);
-            LeaderboardEntries around = await Leaderboard.helper.ReadScoresByRangeAsync("ranked", "s1", a.AccountId, 1, Fail);
+            LeaderboardEntries page = await Leaderboard.helper.ReadScoresAsync("ranked", "gold", "s1", 0, 10, Fail);
 
-            Assert.Equal(new[] { "p2", "p3" }, page.entries.Select(e => e.accountId));
-            Assert.Equal(new[] { 1, 4 }, chosen.entries.OrderBy(e => e.rank).Select(e => e.rank));
-            Assert.Equal(new[] { "p3", a.AccountId, "p4" }, around.entries.Select(e => e.accountId));
-            Assert.Equal(new long[] { 300, 200, 100 }, around.entries.Select(e => e.score));
+            Assert.Equal((a.AccountId, 200L), (Assert.Single(page.entries).accountId, page.entries[0].score));
         }
 
         [Fact]

@@ -15,14 +15,10 @@ namespace ClientNetworking.Models
             this.errors = errors;
         }
 
-        // The errors of the cause, if any, follow the new one.
+        // a first-commit caller passes a cause, always null: it is not kept
         public ErrorResponse(int code, string message, ErrorResponse cause = null)
         {
             errors = new List<ServiceError> { new ServiceError(code, message) };
-            if (cause != null)
-            {
-                errors.AddRange(cause.errors);
-            }
         }
 
         public ServiceError FirstError => errors.Count > 0 ? errors[0] : null;

@@ -5,15 +5,12 @@ using SharedLogicUtils.DataTypes;
 
 namespace SharedLogicUtils.source.FeatureFlags
 {
-    // The flags it is constructed with (none: every flag off); there is nothing to download.
+    // Every flag off; there is nothing to download.
     public class MockFeatureFlagService : FeatureFlagService
     {
+        // the set-ups pass no flags
         public MockFeatureFlagService(IReadOnlyDictionary<string, bool> featureMap = null)
         {
-            if (featureMap != null)
-            {
-                SetFeatureMap(featureMap);
-            }
         }
 
         public override Task DownloadFeatureFlagsAsync(Action<ErrorResponse> onError)
