@@ -36,7 +36,7 @@ namespace SharedSDKUtils
             OverwriteDataWithNewObject(payload);
         }
 
-        // the result code first-commit callers pass is not kept: nothing reads it
+        // nothing reads the result code, so it is not kept
         public ServerMessage(MessageType messageType, object payload, string accountID, string operationID, string matchID, ResultCode resultCode)
             : this(messageType, payload, accountID, operationID, matchID)
         {

@@ -15,7 +15,7 @@ namespace ClientNetworking.Models
             this.errors = errors;
         }
 
-        // a first-commit caller passes a cause, always null: it is not kept
+        // callers pass no cause (null at most), so it is not kept
         public ErrorResponse(int code, string message, ErrorResponse cause = null)
         {
             errors = new List<ServiceError> { new ServiceError(code, message) };
