@@ -451,6 +451,9 @@ namespace RainierClientSDK
             }
             else if (recvMessage.messageType == MessageType.BOARD_STATE_MATCH_CATCH_UP)
             {
+                if (MatchInfoOrCachesAreNullRequeue(message, recvMessage, match))
+                    return false;
+
                 ProcessMatchCatchUpMessage(recvMessage, match);
 
             }
@@ -539,24 +542,24 @@ namespace RainierClientSDK
                     await Task.Delay(TimeSpan.FromMilliseconds(100));
                 }
 
-                readyTimer = new CancellationTokenSource();
+                var timer = readyTimer = new CancellationTokenSource();
                 try
                 {
-                    await Task.Delay((int)timeoutMS, readyTimer.Token);
+                    await Task.Delay((int)timeoutMS, timer.Token);
                 }
                 catch
                 {
-                    if(readyTimer.IsCancellationRequested)
+                    if(timer.IsCancellationRequested)
                     {
-                        readyTimer.Dispose();
-                        readyTimer = null;
+                        timer.Dispose();
+                        Interlocked.CompareExchange(ref readyTimer, null, timer);
                         return;
                     }
                 }
 
-                readyTimer.Dispose();
-                readyTimer = null;
-                MatchUserOperations.OpponentReadyTimeOut("");
+                timer.Dispose();
+                if (Interlocked.CompareExchange(ref readyTimer, null, timer) == timer)
+                    MatchUserOperations.OpponentReadyTimeOut("");
             });
         }
 
@@ -674,7 +677,10 @@ namespace RainierClientSDK
             }
 
             CleanUpAllMatches();
-            _playerMessages.Clear();
+            lock (_playerMessages)
+            {
+                _playerMessages.Clear();
+            }
 
             #region Clear Match And Operation Callbacks
 

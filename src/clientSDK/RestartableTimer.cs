@@ -44,7 +44,7 @@ namespace RainierClientSDK
                     }
                 },
                 localTokenSource.Token)
-            .ContinueWith(_ => localTokenSource.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
+            .ContinueWith(timer => { localTokenSource.Dispose(); return timer; }, TaskContinuationOptions.ExecuteSynchronously).Unwrap();
             return _timer;
         }
 

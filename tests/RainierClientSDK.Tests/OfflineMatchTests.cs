@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ClientNetworking.Models.GameServer;
 using MatchLogic;
@@ -66,6 +67,49 @@ namespace RainierClientSDK.Tests
             Assert.Contains(last.actionModifications, delta => delta is EndGameModification end && end.winner == 2);
             Assert.True(match.gameOver);
             Assert.Equal(2, match.winner);
+        }
+
+        // The log replays the operations heard so far on a board of its own, in the order they came.
+        [Fact]
+        public async Task TheMatchLogReplaysTheOperationsInOrderAndLeavesTheMatchAsItWas()
+        {
+            MatchInfo match = await MyFirstTurnAsync();
+            CardInfo basic = CardInfo.GetAllCardInfos().First(card => card.isMyCard && card.placeableBoardPos.Contains(BoardPos.P1All5Benched));
+            MatchUserOperations.PlaceCard(basic.entityID, BoardPos.P1All5Benched);
+            await events.Next<MatchOperationResult>(result => result.playerOperation.operationType == OperationType.PLACE_CARD);
+            MatchOperation checks = match.testMatchOperation;
+            DateTime finish = match.myPlayerInfo.matchFinishTime;
+
+            string log = match.PrintMatchLog(false);
+
+            var numbers = Regex.Matches(log, @"OperationNumber: (\d+)").Select(number => int.Parse(number.Groups[1].Value)).ToList();
+            Assert.True(numbers.Count > 1);
+            Assert.Equal(numbers.OrderBy(number => number), numbers);
+            Assert.Same(checks, match.testMatchOperation);
+            Assert.Equal(finish, match.myPlayerInfo.matchFinishTime);
+        }
+
+        // The game may name a card the SDK holds no card info for: the operation still goes to the server.
+        [Fact]
+        public async Task OperationsOnACardWithoutCardInfoStillGoOut()
+        {
+            MatchInfo match = await MyFirstTurnAsync();
+            var sent = new List<string>();
+            MatchUserOperations.OnBeforeSendOperationEventHandler heard = (breadcrumb, context) => sent.Add(breadcrumb);
+            MatchUserOperations.OnBeforeSendOperation += heard;
+            try
+            {
+                MatchUserOperations.AttackCard("unseen", match.GetActionByName("Zap").actionGuid);
+                MatchUserOperations.PlaceCard("unseen", BoardPos.P1All5Benched);
+                MatchUserOperations.AttachCard("unseen", "unseen too");
+                MatchUserOperations.EvolveCard("unseen", "unseen too");
+            }
+            finally
+            {
+                MatchUserOperations.OnBeforeSendOperation -= heard;
+            }
+
+            Assert.Equal(4, sent.Count);
         }
 
         [Fact]
@@ -140,6 +184,51 @@ namespace RainierClientSDK.Tests
             Assert.Equal(index + 2, match.currentMessageIndex);
         }
 
+        // The same, the early result coming in an ordered group of messages.
+        [Fact]
+        public async Task AGroupHoldingAResultAheadOfTheNextIndexWaitsForTheMissingOne()
+        {
+            await SetUpOfflineAsync();
+            await EnterMatchAsync();
+            await events.Next<PlayerSelection>();
+            MatchInfo match = MatchService.GetMatchInfo();
+            int index = match.currentMessageIndex;
+            var ahead = new ServerMessage(MessageType.MATCH_OPERATION, Result(match, index + 2), OfflineAI.AccountID, match.currentOperationId, match.matchID);
+
+            Deliver(match, MessageType.ORDERED_CLIENT_MESSAGE_GROUP, new List<ServerMessage> { ahead });
+            Deliver(match, MessageType.MATCH_OPERATION, Result(match, index + 1));
+            await events.Next<MatchOperationResult>(result => result.messageIndex == index + 1);
+
+            Assert.Equal(index + 2, (await events.Next<MatchOperationResult>()).messageIndex);
+        }
+
+        // A server may seat the local player second.
+        [Fact]
+        public async Task TheLocalPlayerSeatedSecondOwnsTheirEntities()
+        {
+            await SetUpOfflineAsync();
+            await EnterMatchAsync();
+            var me = new PlayerEntity { isPlayer1 = false, ownerPlayerId = "LocalPlayer" };
+            Deliver(MatchService.GetMatchInfo(), MessageType.MATCH_CREATED, new MatchCreated
+            {
+                matchId = "seated-second",
+                players = new[]
+                {
+                    new PlayerDetails(new GameState.PlayerInfo { playerID = OfflineAI.AccountID, playerName = "Professor" }, "", 60),
+                    new PlayerDetails(new GameState.PlayerInfo { playerID = "LocalPlayer", playerName = "Me" }, me.entityID, 60),
+                },
+            });
+            await events.Next<MatchCreated>();
+            MatchInfo second = MatchService.GetMatchInfo("seated-second");
+            MatchOperationResult result = Result(second, 1);
+            result.updatedEntities.Add(me);
+
+            Deliver(second, MessageType.MATCH_OPERATION, result);
+            await events.Next<MatchOperationResult>(heard => heard.playerOperation.matchID == second.matchID);
+
+            Assert.True(second.IsMyEntity(me.entityID));
+        }
+
         [Fact]
         public async Task CatchUpResyncsOnlyAMatchThatIsBehind()
         {
@@ -200,6 +289,17 @@ namespace RainierClientSDK.Tests
             Assert.Equal(OperationStatus.OperationStatus_INPROGRESS, (await events.Next<MatchOperationResult>()).operationStatus);
             MatchUserOperations.SelectInput(choose);
             await events.Next<OpponentSelectionInfo>();
+        }
+
+        // The match once both players chose their active cards, at the player's first turn.
+        private async Task<MatchInfo> MyFirstTurnAsync()
+        {
+            await SetUpOfflineAsync();
+            await EnterMatchAsync();
+            await ChooseActiveAsync();
+            MatchInfo match = MatchService.GetMatchInfo();
+            await events.Next<MatchOperationResult>(result => match.myPlayerInfo.isMyTurn && match.GetRoundCount() == 1);
+            return match;
         }
 
         // A server message as the connection hands it to MatchService.

@@ -123,7 +123,7 @@ namespace RainierClientSDK
             {
                 attackOutcomes.Add(cardAction.actionSourceID, new List<ActionOutcome>());
             }
-            attackOutcomes[cardAction.actionSourceID] = actionOutcomes;
+            attackOutcomes[cardAction.actionSourceID].AddRange(actionOutcomes);
         }
 
         static bool ShouldCalculateAttackOutcome(CardAction cardAction, CardEntity cardEntity)

@@ -48,7 +48,7 @@ namespace RainierClientSDK
         private List<MatchEntity> matchEntities = new List<MatchEntity>();
         private List<MatchEntity> cachedAllEntityList = new List<MatchEntity>();
         private Dictionary<BoardPos, List<CardEntity>> undefinedCards = new Dictionary<BoardPos, List<CardEntity>>();
-        private ConcurrentBag<MatchOperationResult> allOperations = new ConcurrentBag<MatchOperationResult>();
+        private ConcurrentQueue<MatchOperationResult> allOperations = new ConcurrentQueue<MatchOperationResult>();
 
         private int printTurn = -1;
         private int printAction;
@@ -344,7 +344,7 @@ namespace RainierClientSDK
 
             currentOperationId = result.operationID;
             currentOperationStatus = result.operationStatus;
-            allOperations.Add(result);
+            allOperations.Enqueue(result);
         }
 
         internal void UpdateMatchInfo(MatchOperationResult matchOperationResult)
@@ -974,7 +974,7 @@ namespace RainierClientSDK
 
         public bool IsMyEntity(string entityID)
         {
-            return GetMatchEntity(entityID).isPlayer1 && isPlayer1;
+            return GetMatchEntity(entityID).isPlayer1 == isPlayer1;
         }
 
         public string PrintMatchLog(bool verbose)
@@ -1022,8 +1022,19 @@ namespace RainierClientSDK
                     var _undefinedCards = new Dictionary<BoardPos, List<CardEntity>>(undefinedCards);
                     undefinedCards = new Dictionary<BoardPos, List<CardEntity>>();
 
+                    var _cachedAllEntityList = cachedAllEntityList;
+                    var _testMatchOperation = testMatchOperation;
+                    var _stateInformation = stateInformation;
+                    var _matchStarted = matchStarted;
+                    var _canEndTurn = canEndTurn;
+                    var _canRetreat = canRetreat;
+                    var _myPlayerInfo = myPlayerInfo;
+                    var _opPlayerInfo = opPlayerInfo;
+                    myPlayerInfo = new PlayerInfo(_myPlayerInfo.details) { isPlayer1 = _myPlayerInfo.isPlayer1 };
+                    opPlayerInfo = new PlayerInfo(_opPlayerInfo.details) { isPlayer1 = _opPlayerInfo.isPlayer1 };
+
                     savedBoardState = boardState;
-                    CreateNewBoardState(boardState.featureSet, boardState.p1Deck.Count, boardState.p2Deck.Count);
+                    CreateNewBoardState(boardState.featureSet, (isPlayer1 ? myPlayerInfo : opPlayerInfo).details.deckSize, (isPlayer1 ? opPlayerInfo : myPlayerInfo).details.deckSize);
 
                     foreach (var operationResult in allOperations)
                     {
@@ -1091,6 +1102,14 @@ namespace RainierClientSDK
                     savedBoardState = null;
                     matchEntities = _matchEntities;
                     undefinedCards = _undefinedCards;
+                    cachedAllEntityList = _cachedAllEntityList;
+                    testMatchOperation = _testMatchOperation;
+                    stateInformation = _stateInformation;
+                    matchStarted = _matchStarted;
+                    canEndTurn = _canEndTurn;
+                    canRetreat = _canRetreat;
+                    myPlayerInfo = _myPlayerInfo;
+                    opPlayerInfo = _opPlayerInfo;
                     
                     
                 }

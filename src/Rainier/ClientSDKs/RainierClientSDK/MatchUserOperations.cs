@@ -163,7 +163,7 @@ namespace RainierClientSDK
 
             RainierServiceLogger.Log("--MatchUserOperations.AttackCard \nMatchID:" + match.matchID + "\n"
                                      + $"RoundCount:{match.GetRoundCount()}\n"
-                                     + "EntityID:" + activeCard.entityID + "\nName" + playerLogValue + "\n ActionName:" + action.actionName);
+                                     + "EntityID:" + fromEntityID + "\nName" + playerLogValue + "\n ActionName:" + action.actionName);
 
             PlayerOperation playerOperation = CreateUseCardOperation(fromEntityID, actionGuid, match);
             OnBeforeSendOperation?.Invoke(playerOperation.Format(playerLogValue), playerOperation.Metadata());
@@ -186,7 +186,7 @@ namespace RainierClientSDK
 
             RainierServiceLogger.Log("--MatchUserOperations.PlaceCard \nMatchID:" + match.matchID + "\n" 
                                      + $"RoundCount:{match.GetRoundCount()}\n"
-                                     + "EntityID:" + draggedCard.entityID + "\n FromPOS:" + draggedCard.currentPos.ToString()
+                                     + "EntityID:" + fromEntityID + "\n FromPOS:" + (draggedCard == null ? "" : draggedCard.currentPos.ToString())
                                      +"\nCardName" + playerLogValue + "\nToPos:" + targetPos.ToString());
 
 
@@ -213,12 +213,12 @@ namespace RainierClientSDK
 
             RainierServiceLogger.Log("--MatchUserOperations.AttachCard \nMatchID:" + match.matchID + "\n" 
                                      + $"RoundCount:{match.GetRoundCount()}\n"
-                                     + "FromEntityID:" + draggedCard.entityID + "\n" + $"FromPOS:{draggedCard.currentPos}\n"
-                                     +"FromCard" + draggedCardLogValue + "\nToEntityID:" + targetCard.entityID + "\n"
-                                     + $"ToPOS:{targetCard.currentPos}\n" + "ToCard" + targetCardLogValue + "\n");
+                                     + "FromEntityID:" + fromEntityID + "\n" + $"FromPOS:{draggedCard?.currentPos}\n"
+                                     +"FromCard" + draggedCardLogValue + "\nToEntityID:" + targetEntityID + "\n"
+                                     + $"ToPOS:{targetCard?.currentPos}\n" + "ToCard" + targetCardLogValue + "\n");
 
             PlayerOperation playerOperation = CreateAttachCardOperation(fromEntityID, targetEntityID, match);
-            OnBeforeSendOperation?.Invoke(playerOperation.Format(draggedCard, targetCard), playerOperation.Metadata());
+            OnBeforeSendOperation?.Invoke(playerOperation.Format(draggedCardLogValue, targetCardLogValue), playerOperation.Metadata());
             MatchService.SendOperation(playerOperation, match);
             RainierServiceLogger.Flush();
         }
@@ -240,9 +240,9 @@ namespace RainierClientSDK
 
             RainierServiceLogger.Log("--MatchUserOperations.EvolveCard \nMatchID:" + match.matchID + "\n" 
                                      + $"RoundCount:{match.GetRoundCount()}\n"
-                                     + "FromEntityID:" + draggedCard.entityID + "\n" + $"FromPOS:{draggedCard.currentPos}\n"
-                                     +"FromCard" + draggedCardLogValue + "\nToEntityID:" + targetCard.entityID + "\n"
-                                     + $"ToPOS:{targetCard.currentPos}\n" + "ToCard" + targetCardLogValue + "\n");
+                                     + "FromEntityID:" + fromEntityID + "\n" + $"FromPOS:{draggedCard?.currentPos}\n"
+                                     +"FromCard" + draggedCardLogValue + "\nToEntityID:" + targetEntityID + "\n"
+                                     + $"ToPOS:{targetCard?.currentPos}\n" + "ToCard" + targetCardLogValue + "\n");
 
             PlayerOperation playerOperation = CreateEvolveCardOperation(fromEntityID, targetEntityID, match);
             OnBeforeSendOperation?.Invoke(playerOperation.Format(draggedCardLogValue, targetCardLogValue), playerOperation.Metadata());

@@ -412,10 +412,7 @@ namespace RainierClientSDK
                 bool useAbilityPresent = _allPassives.Any( x => x.actionType == ActionType.UseAbility ) || _allPossibleUsable.Any( x => x.actionType == ActionType.UseAbility) || _allTriggered.Any( x => x.actionType == ActionType.UseAbility);
                 hasAbility = useAbilityPresent;
 
-                if( hasAbility )
-                {
-                    hasDisabledAbility = cardEntity.HasBlockedAbility();
-                }
+                hasDisabledAbility = hasAbility && cardEntity.HasBlockedAbility();
             }
         }
 
@@ -475,7 +472,7 @@ namespace RainierClientSDK
             }
             if( !actionOutcomes.ContainsKey( copiedAction.actionSourceID ) )
                 actionOutcomes.Add( copiedAction.actionSourceID, new List<ActionOutcome>() );
-            actionOutcomes[copiedAction.actionSourceID] = newOperationResults;
+            actionOutcomes[copiedAction.actionSourceID].AddRange( newOperationResults );
         }
 
         private void UpdateAttachableEntities(MatchInfo matchInfo)
@@ -732,6 +729,8 @@ namespace RainierClientSDK
                             case ModifySpecialConditions.EffectTag.BlockParalysis:
                             case ModifySpecialConditions.EffectTag.BlockPoison:
                             case ModifySpecialConditions.EffectTag.BlockSleep:
+                                _posStatusEffects.Add( status );
+                                continue;
 
                             // Nitty Gritty
                             case ModifySpecialConditions.EffectTag.BlockToxic:
@@ -760,9 +759,9 @@ namespace RainierClientSDK
                                 }
                                 continue;
                             case ModifyRetreat.EffectTag.NoRetreat:
+                            case ModifyRetreat.EffectTag.Increase:
                                 _negStatusEffects.Add( status );
                                 continue;
-                            case ModifyRetreat.EffectTag.Increase:
                             case ModifyRetreat.EffectTag.Free:
                             case ModifyRetreat.EffectTag.FreeAbility:
                             case ModifyRetreat.EffectTag.FreeRetreat:

@@ -14,17 +14,22 @@ namespace RainierClientSDK
         public HandleMessageResult HandleMessage(HandleMessageContext context)
         {
             var messageList = context.ServerMessage.GetValue<System.Collections.Generic.List<ServerMessage>>();
+            var result = HandleMessageResult.Success;
 
             foreach (var serverMessage in messageList)
             {
                 var handler = _messageHandlerFactory.GetMessageHandler(serverMessage.messageType, context.MatchInfo) ;
-                 handler.HandleMessage(new HandleMessageContext(serverMessage,
+                var messageResult = handler.HandleMessage(new HandleMessageContext(serverMessage,
                     context.MatchInfo,
                     readyTimer: context.ReadyTimer,
                     tattleTimers: context.TattleTimers));
+                if (messageResult.Status == HandleMessageResultStatus.Requeue)
+                    return messageResult;
+                if (messageResult.Status == HandleMessageResultStatus.Failure)
+                    result = messageResult;
             }
             
-            return HandleMessageResult.Success;
+            return result;
         }
     }
 }
