@@ -8,6 +8,7 @@ using RainierClientSDK.Query;
 using RainierClientSDK.source.CardInfo;
 using RainierClientSDK.source.Game;
 using RainierClientSDK.source.OfflineMatch;
+using SharedLogicUtils.DataTypes;
 using SharedSDKUtils;
 using Xunit;
 using static RainierClientSDK.Tests.TestPlatform;
@@ -64,6 +65,19 @@ namespace RainierClientSDK.Tests
 
             Assert.Equal("Tidefin", cards.Single().cardName);
             Assert.Equal(30, cards.Single().actions.Single().damage);
+        }
+
+        [Fact]
+        public async Task CardDataOfAFailedPlatformQueryIsNull()
+        {
+            InProcessPlatform.Reset();
+            CardInfoFacade.Setup(new PlatformQuery(await ConnectAsync("card-data-2")));
+            var errors = new List<ErrorResponse>();
+
+            var cards = await CardInfoFacade.GetCardDataAsync(new List<string> { "sv2-010" }, errors.Add);
+
+            Assert.Null(cards);
+            Assert.NotEmpty(errors);
         }
 
         [Fact]

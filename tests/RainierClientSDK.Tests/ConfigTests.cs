@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using CardDatabase.DataAccess;
 using ClientNetworking;
 using RainierClientSDK.CompendiumLoader;
 using RainierClientSDK.Config;
@@ -103,6 +104,24 @@ namespace RainierClientSDK.Tests
         }
 
         [Fact]
+        public async Task CompendiumOfTheMockSetupReportsASetOfTheManifestWithoutItsDocument()
+        {
+            string cacheFolder = Path.Combine(NewTempDirectory(), "config-cache-mock");
+            var compendium = new RainierCompendiumLoader(new LocalConfigLoader(cacheFolder, useCache: true));
+            File.WriteAllText(Path.Combine(cacheFolder, "set-manifest_0.0.json"), @"{ ""id"": ""set-manifest_0.0"", ""values"": [
+                { ""keyName"": ""manifest"", ""content"": { ""sets"": [ ""sv1"", ""sv2"" ] } } ] }");
+            File.WriteAllText(Path.Combine(cacheFolder, "sv1-compendium_0.0.json"), @"{ ""id"": ""sv1-compendium_0.0"", ""values"": [
+                { ""keyName"": ""compendium"", ""content"": { ""sv1_002"": ""00000001-0000-0000-0001-000000000002"" } } ] }");
+            var errors = new List<ErrorResponse>();
+
+            await compendium.LoadCompendiums(false, errors.Add);
+
+            Assert.True(compendium.TryGetGuid("card-compendium", "sv1_002", out string guid));
+            Assert.Equal(Sv1002Guid, guid);
+            Assert.Contains(errors, error => error.FirstError.code == 44001 && error.FirstError.message.Contains("sv2-compendium_0.0"));
+        }
+
+        [Fact]
         public async Task MockSetupLoaderMergesTheEntriesOfItsCacheFolderThatAreInTheirWindow()
         {
             string cacheFolder = Path.Combine(NewTempDirectory(), "config-cache-mock");
@@ -137,6 +156,29 @@ namespace RainierClientSDK.Tests
             Assert.Equal(ErrorCode.ParsingError, emptyErrors.First().FirstError.code);
             Assert.Null(missing);
             Assert.Equal(ErrorCode.DocumentNotFound, missingErrors.First().FirstError.code);
+        }
+
+        [Fact]
+        public async Task MockSetupLoaderReportsAnUnreadableDocumentAndAMissingCardTable()
+        {
+            string cacheFolder = Path.Combine(NewTempDirectory(), "config-cache-mock");
+            var loader = new LocalConfigLoader(cacheFolder, useCache: true);
+            File.WriteAllText(Path.Combine(cacheFolder, "mixed_0.0.json"), @"{ ""id"": ""mixed_0.0"", ""values"": [
+                { ""keyName"": ""flags"", ""content"": { ""a"": true } },
+                { ""keyName"": ""list"", ""content"": [ 1, 2 ] } ] }");
+            File.WriteAllText(Path.Combine(cacheFolder, "sv1-card-database-en-US_0.0.json"), @"{ ""id"": ""sv1-card-database-en-US_0.0"", ""values"": [
+                { ""keyName"": ""version"", ""content"": { ""v"": 1 } } ] }");
+            var mixedErrors = new List<ErrorResponse>();
+            var tableErrors = new List<ErrorResponse>();
+
+            ConfigDocument mixed = await loader.GetDocumentAsync("mixed_0.0", mixedErrors.Add);
+            var table = await loader.GetValueAsync<CardDataTable>("sv1-card-database-en-US_0.0", "table", tableErrors.Add);
+
+            Assert.Null(mixed.id);
+            Assert.Equal(new[] { ErrorCode.ParsingError, ErrorCode.DocumentNotFound }, mixedErrors.Select(error => error.FirstError.code));
+            Assert.DoesNotContain("mixed_0.0", loader.GetCachedConfigList());
+            Assert.Null(table);
+            Assert.Equal(ErrorCode.KeyNotFound, tableErrors.Single().FirstError.code);
         }
 
         [Fact]

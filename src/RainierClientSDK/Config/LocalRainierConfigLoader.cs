@@ -179,6 +179,10 @@ namespace RainierClientSDK.Config
                         onError?.Invoke(ErrorResponseUtils.GetErrorResponse(42074, $"Exception when calling custom conversion function <{typeof(T).Name}>: '{documentNameAndVersion}'\n{e}"));
                     }
                 }
+                else
+                {
+                    onError?.Invoke(ErrorResponseUtils.GetErrorResponse(44002, $"Could not find key '{keyName}' in document '{documentNameAndVersion}'"));
+                }
             }
             else if (!doc.TryGetValue(keyName, out result, onError))
             {

@@ -45,6 +45,10 @@ namespace RainierClientSDK.source.CardInfo
             {
                 cardIDs = cardIDs
             }, (ErrorResponse errorResponse) => { onError?.Invoke(errorResponse); });
+            if (didActionSucceed?.cardData == null)
+            {
+                return null;
+            }
 
             return new ReadOnlyCollection<CardSource>(JsonConvert.DeserializeObject<List<CardSource>>(didActionSucceed.cardData, DeserializeResolver.settings));
         }
@@ -65,7 +69,7 @@ namespace RainierClientSDK.source.CardInfo
                                           .Where((cardSource) => { return cardIDs.Contains(cardSource.cardSourceID); });
 
                 _cachedCardSources = new ReadOnlyCollection<CardSource>(filteredCardSources.ToList());
-                _cachedCardList = cardIDs;
+                _cachedCardList = new List<string>(cardIDs);
             }
 
             return _cachedCardSources;
@@ -91,7 +95,7 @@ namespace RainierClientSDK.source.CardInfo
                 int cacheSize = CardCache.GetCacheSize(); // get the size of the cache so we can see if it gets bigger
 
                 // 2. Fetch from server
-                ClientHandler.instance.MockClient.SendGameMessage(new ServerMessage(MessageType.CARD_QUERY, cardIDs, ClientHandler.instance.accountID, new Guid().ToString(), MatchService._gameID, 0));
+                ClientHandler.instance.MockClient.SendGameMessage(new ServerMessage(MessageType.CARD_QUERY, cardIDs, ClientHandler.instance.accountID, Guid.NewGuid().ToString(), MatchService._gameID, 0));
 
                 // 3. Wait for the cache to resolve.
                 while (CardCache.GetCacheSize() <= cacheSize && timeoutMs > 0)

@@ -19,7 +19,7 @@ namespace RainierClientSDK.Config
         private readonly string cachePath;
         private bool useCache = true;
         private string cacheFile => Path.Combine(cachePath, "config-cache.json");
-        private ConfigDocumentList cachedDocuments = null;
+        private ConfigDocumentList cachedDocuments = new ConfigDocumentList();
 
         private DateTime overrideTime;
 
@@ -94,6 +94,7 @@ namespace RainierClientSDK.Config
             {
                 File.Delete(cacheFile);
             }
+            cachedDocuments = new ConfigDocumentList();
         }
         #endregion
 
@@ -236,6 +237,8 @@ namespace RainierClientSDK.Config
                             {
                                 contentType = entry.contentType,
                                 contentString = JsonConvert.SerializeObject(jsonData),
+                                contentBinary = entry.contentBinary,
+                                isBinary = entry.isBinary
                             };
                             document.keys[entry.keyName] = newConfig;
                         }
@@ -250,6 +253,7 @@ namespace RainierClientSDK.Config
                 }
                 catch (Exception e)
                 {
+                    document = default(ConfigDocument);
                     if (fileName == id)
                     {
                         onError?.Invoke(ErrorResponseUtils.GetErrorResponse(ErrorCode.ParsingError, $"skipping local file '{file}' because of an exception while parsing:\n'{e.Message}'\n"));
@@ -350,6 +354,7 @@ namespace RainierClientSDK.Config
                 if (!document.keys.TryGetValue(keyName, out ConfigData data))
                 {
                     onError?.Invoke(ErrorResponseUtils.GetErrorResponse(ErrorCode.KeyNotFound, $"Could not find key '{keyName}' in document '{document.id}'"));
+                    return null;
                 }
                 result = conversionFunctions[typeof(T)](data) as T;
             }

@@ -25,7 +25,7 @@ namespace RainierClientSDK.Config
 		private IClient client;
 		private readonly string cachePath;
 		private readonly ILogger logger;
-		private ConfigDocumentList cachedDocuments;
+		private ConfigDocumentList cachedDocuments = new ConfigDocumentList();
 		private string oldCacheFile { get { return Path.Combine(cachePath, "config-cache.json"); } }
 
 		private readonly Dictionary<Type, Func<ConfigData, object>> conversionFunctions = new Dictionary<Type, Func<ConfigData, object>>()
@@ -86,6 +86,7 @@ namespace RainierClientSDK.Config
 			if(Directory.Exists(cachePath))
 				Directory.Delete(cachePath, true);
 			Directory.CreateDirectory(cachePath);
+			cachedDocuments = new ConfigDocumentList();
 		}
 		
 		public async Task GetDocumentsNonAllocAsync(List<string> configIDs, List<ConfigDocument> docs, Action<ErrorResponse> onError)
@@ -140,7 +141,7 @@ namespace RainierClientSDK.Config
 						{
 							onError?.Invoke(ErrorResponseUtils.GetErrorResponse((int)ErrorMessageType.ConfigServiceCacheMismatch,
 								$"config service indicated that revision '{responseDoc.Value.revision}' is the latest but local cache has no document for '{responseDoc.Key}'"));
-							return;
+							continue;
 						}
 						else
 							logger?.Log($"Config Document '{responseDoc.Key}' matched revision '{responseDoc.Value.revision}' and will be pulled from cache.", LogFlag.Config);
@@ -358,6 +359,8 @@ namespace RainierClientSDK.Config
 						return default;
 					}
 				}
+				else
+					onError?.Invoke(ErrorResponseUtils.GetErrorResponse(ErrorCode.KeyNotFound, $"could not find key '{keyName}' in document '{id}'"));
 			}
 			else
 				doc.TryGetValue(keyName, out configValue, onError);
@@ -394,6 +397,8 @@ namespace RainierClientSDK.Config
 								$"Exception when calling custom conversion function <{typeof(T).Name}>: '{doc.id}'\n{e}"));
 						}
 					}
+					else
+						onError?.Invoke(ErrorResponseUtils.GetErrorResponse(ErrorCode.KeyNotFound, $"could not find key '{configIDKeyMap[doc.id]}' in document '{doc.id}'"));
 				}
 				else
 					doc.TryGetValue(configIDKeyMap[doc.id], out configValue, onError);

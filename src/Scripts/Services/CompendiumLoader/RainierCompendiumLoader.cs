@@ -212,7 +212,10 @@ namespace RainierClientSDK.CompendiumLoader
             
             foreach (var setDoc in setDocs)
             {
-                setDoc.TryGetValue<Dictionary<string, string>>("compendium", out var setCompendiumContent);
+                if (!setDoc.TryGetValue<Dictionary<string, string>>("compendium", out var setCompendiumContent))
+                {
+                    continue;
+                }
                 foreach (var compendiumPair in setCompendiumContent)
                 {
                     if (!compendium.TryGetKey(compendiumPair.Value, out _))
