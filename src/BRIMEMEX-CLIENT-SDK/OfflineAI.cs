@@ -158,10 +158,10 @@ namespace RainierClientSDK
 				{
 					string lastOperationID = lastOperation.operationID;
 					Thread.Sleep(1000);
-					if (lastOperation != null && lastOperationID == lastOperation.operationID)
+					MatchLogic.MatchOperation operation = lastOperation;
+					if (operation != null && lastOperationID == operation.operationID && Interlocked.CompareExchange(ref lastOperation, null, operation) == operation)
 					{
-						RunOperation(lastOperation);
-						lastOperation = null;
+						RunOperation(operation);
 					}
 				}
 				Thread.Sleep(random.Next(1000, 2000));
@@ -454,7 +454,7 @@ namespace RainierClientSDK
 				if (card.GetCardFormat(board) == CardFormat.Item && !usedCards.Contains(card.cardSourceID))
 				{
 					var actions = card.GetUseActions(state);
-					if (actions.Count == 0) return false;
+					if (actions.Count == 0) continue;
 					string action = actions[0].actionGuid;
 					if (CanUseCard(card.entityID, action, matchID, p2ID, 2, restriction))
 					{
@@ -474,7 +474,7 @@ namespace RainierClientSDK
 				if (card.GetCardFormat(board) == CardFormat.Supporter)
 				{
 					var actions = card.GetUseActions(state);
-					if (actions.Count == 0) return false;
+					if (actions.Count == 0) continue;
 					string action = actions[0].actionGuid;
 					if (CanUseCard(card.entityID, action, matchID, p2ID, 2, restriction))
 					{

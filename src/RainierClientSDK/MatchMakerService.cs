@@ -91,6 +91,7 @@ namespace RainierClientSDK
         {
             Console.WriteLine("OfflineMatchMakerService.OnJoinGame");
             _matchMakeSettings = null;
+            this.onJoinGame?.Invoke(game?.ticket, game?.ticket);
             if (handleMessageThread == null || (!handleMessageThread.IsAlive))
             {
                 handleMessageThread = new Thread(MatchService.HandlePlayerMessages);

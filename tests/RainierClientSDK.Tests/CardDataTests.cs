@@ -88,6 +88,19 @@ namespace RainierClientSDK.Tests
         }
 
         [Fact]
+        public async Task AFailedGameDataQueryIsReportedToTheGame()
+        {
+            InProcessPlatform.Reset();
+            Game.Setup(new PlatformQuery(await ConnectAsync("game-data-2")));
+            var errors = new List<SharedLogicUtils.DataTypes.ErrorResponse>();
+
+            GameDataCacheMessage gameData = await Game.GetGameDataAsync(new BoardEntity(GameMode.Ranked, false), errors.Add);
+
+            Assert.Null(gameData);
+            Assert.NotEmpty(errors);
+        }
+
+        [Fact]
         public async Task TheBotsCustomizationsComeFromThePlatformQuery()
         {
             InProcessPlatform.Reset();

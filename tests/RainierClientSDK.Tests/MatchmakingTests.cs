@@ -71,6 +71,29 @@ namespace RainierClientSDK.Tests
             serviceC.RequestCancelMatchmaking();
         }
 
+        // A search the game leaves by disconnecting proposes no match to a player still waiting in the lobby.
+        [Fact]
+        public async Task ASearchLeftByDisconnectingMatchesNobody()
+        {
+            var game = new LocalRainierClient();
+            new ClientHandler(game);
+            MockPlatformClient mockA = await LoginMockAsync("mm-left-a", id => game.AccountID = id);
+            MockPlatformClient mockB = await LoginMockAsync("mm-left-b", id => { });
+            var serviceB = new MockMatchMakerService(mockB);
+            otherServices.Add(serviceB);
+            var joinedB = NewSource<string>();
+            serviceB.onJoinGame = (ticket, _) => joinedB.TrySetResult(ticket);
+            serviceB.EnterMatchmaking(Search(GameMode.QuickPlay));
+
+            MatchMaker.Setup(new MockMatchMakerService(mockA));
+            MatchMaker.EnterMatchmaking(Search(GameMode.QuickPlay), ticket => { }, error => { });
+            // the search's first look at the lobby finds the other player
+            await Task.Delay(500);
+            MatchMaker.Disconnect();
+
+            await Assert.ThrowsAsync<TimeoutException>(() => joinedB.Task.WaitAsync(TimeSpan.FromSeconds(4)));
+        }
+
         [Fact]
         public async Task PlatformClientsInTheQueueAreMatchedOnTheFirstSearch()
         {
@@ -141,6 +164,22 @@ namespace RainierClientSDK.Tests
 
             MatchMaker.RequestCancelMatchmaking();
             Assert.Equal(42065, errors[1].FirstError.code);
+        }
+
+        [Fact]
+        public async Task ADenialWithAPlainTextReasonEndsTheSearch()
+        {
+            InProcessPlatform.Reset();
+            IClient a = await ConnectAsync("mm-denied-a");
+            SetupPlatformMatchMaker(a, new MatchMakerTimerSettings());
+            var denied = NewSource<ErrorResponse>();
+            MatchMaker.EnterMatchmaking(Search(GameMode.Ranked), gameId => { }, error => denied.TrySetResult(error));
+
+            InProcessPlatform.DenyMatchmaking(a.AccountId, 16100, "matchmaking is closed");
+            ErrorResponse error = await Within(denied);
+            await Until(() => !MatchMaker.InMatchmaking);
+
+            Assert.Equal((42040, "matchmaking is closed"), (error.FirstError.code, error.FirstError.message));
         }
 
         [Fact]

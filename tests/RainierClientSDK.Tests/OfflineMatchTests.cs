@@ -84,6 +84,35 @@ namespace RainierClientSDK.Tests
         }
 
         [Fact]
+        public async Task OfflineMatchmakingTellsTheGameThatItJoined()
+        {
+            await SetUpOfflineAsync();
+            var joined = NewSource<string>();
+
+            MatchMaker.EnterMatchmaking(new MatchmakingContext { gameMode = GameMode.local_pvp }, gameId => joined.TrySetResult(gameId),
+                error => joined.TrySetException(new Exception(error.ToString())));
+            await Within(joined);
+
+            Assert.False(MatchMaker.InMatchmaking);
+        }
+
+        // On the platform the bot's settings come from a query: when it fails, the offline client hears that the match is not made.
+        [Fact]
+        public async Task AFailedQueryForTheBotsSettingsCancelsTheOfflineMatch()
+        {
+            ClientNetworking.InProcessPlatform.Reset();
+            PlatformRainierClient rainier = await SetUpPlatformAsync("offline-platform");
+            handler = ClientHandler.instance;
+            await handler.SwitchOffline(true, new MatchMakerTimerSettings());
+            var cancelled = NewSource<ClientNetworking.Models.ErrorResponse>();
+            rainier.OfflineClient.OnError = (client, message, error) => cancelled.TrySetResult(error);
+
+            MatchMaker.EnterMatchmaking(new MatchmakingContext { gameMode = GameMode.local_pvp }, gameId => { }, error => { });
+
+            Assert.Equal(24011, (await Within(cancelled)).FirstError.code);
+        }
+
+        [Fact]
         public async Task AnOperationTheRulesRefuseIsReportedAndChangesNothing()
         {
             await SetUpOfflineAsync();

@@ -66,6 +66,26 @@ namespace RainierClientSDK.Tests
             Assert.False(rainier.IsConnected);
         }
 
+        // Setting the same client up again while it is connected ends the first session before the second begins.
+        [Fact]
+        public async Task ASecondPlatformSetUpRunsOnItsOwnConnection()
+        {
+            InProcessPlatform.Reset();
+            PlatformRainierClient rainier = await SetUpPlatformAsync("setup-install");
+            var statuses = new List<NetworkStatus>();
+            var errors = new List<ErrorResponse>();
+
+            await SetUpAsync(rainier, "setup-install", false, new InProcessStage(), networkStatusChange: status => { lock (statuses) { statuses.Add(status); } });
+            MatchMaker.EnterMatchmaking(new MatchmakingContext(), gameId => { }, errors.Add);
+            bool matchmaking = MatchMaker.InMatchmaking;
+            ClientHandler.instance.Disconnect();
+            await Until(() => { lock (statuses) { return statuses.Contains(NetworkStatus.Disconnected); } });
+
+            Assert.Empty(errors);
+            Assert.True(matchmaking);
+            Assert.Equal(new[] { NetworkStatus.Connected, NetworkStatus.Disconnected }, statuses);
+        }
+
         // Without a stage the set-up runs on the Mock* services. Their MockQuery refuses every query by design (42009),
         // which the inventory set-up counts as blocking: the set-up ends FAILED, with the mock services in place.
         [Fact]

@@ -98,9 +98,9 @@ namespace RainierClientSDK.Tests
 
         // ClientHandler.Setup as the game calls it; ClientHandler.instance is the handler.
         public static Task<bool> SetUpAsync(IRainierClient rainier, string installId, bool useMock, IStage stage = null, string localStorageDirectory = null,
-            Action<ErrorResponse> onError = null)
+            Action<ErrorResponse> onError = null, Action<NetworkStatus> networkStatusChange = null)
         {
-            return new ClientHandler(rainier).Setup(useMock, installId, null, null, null, null, null, new ClientSetupContext("tests", "1.0", "1.0", ""),
+            return new ClientHandler(rainier).Setup(useMock, installId, null, null, networkStatusChange, null, null, new ClientSetupContext("tests", "1.0", "1.0", ""),
                 stage, "local", localStorageDirectory ?? NewTempDirectory(), InventoryConfig.AllTrue(), "idfv", "en", 0, "sku", "device", "type", "os",
                 "session", new MatchMakerTimerSettings(), new NullLogger(), null, onError);
         }

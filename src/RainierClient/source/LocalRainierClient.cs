@@ -157,6 +157,7 @@ namespace RainierClientSDK
                 {
                     onError?.Invoke(ErrorResponseUtils.GetErrorResponse(42022, 
                         "failed to connect to mock. Please retry.", null));
+                    return false;
                 }
                 matchMakerService = new MockMatchMakerService(MockClient);
             }

@@ -30,6 +30,11 @@ namespace RainierClientSDK.source.OfflineMatch
                         onError?.Invoke(response);
                     });
 
+            if (Query.QueryUtils.CheckHasErrors(customization, onError))
+            {
+                return null;
+            }
+
             return customization.customization;
         }
     }

@@ -18,21 +18,28 @@ namespace RainierClientSDK
 		private static readonly Dictionary<string, bool> gameFeatures = new Dictionary<string, bool>();
 
 		static List<Tuple<string, ServerMessage>> receivedMessages   = new List<Tuple<string, ServerMessage>>();
-		static bool                               active             = false;
+		static volatile bool                      active             = false;
+		static volatile Thread                    updateThread;
 
 		internal static void AddMessage(string playerId, ServerMessage message)
 		{
-			receivedMessages.Add(new Tuple<string, ServerMessage>(playerId, message));
+			lock (receivedMessages)
+			{
+				receivedMessages.Add(new Tuple<string, ServerMessage>(playerId, message));
+			}
 		}
 
 
 		internal static void StartUpdate(int updateLoopSleepMs=DefaultUpdateLoopSleepMs)
 		{
 			OfflineClient.Instance.Reconnect();
-			receivedMessages.Clear();
+			lock (receivedMessages)
+			{
+				receivedMessages.Clear();
+			}
 			active = true;
 			_updateLoopSleepMs = updateLoopSleepMs;
-			var updateThread = new Thread(UpdateLoop);
+			updateThread = new Thread(UpdateLoop);
 			updateThread.Start();
 		}
 
@@ -54,7 +61,7 @@ namespace RainierClientSDK
 
 		static void UpdateLoop()
 		{
-			while (active)
+			while (active && updateThread == Thread.CurrentThread)
 			{
 				if (receivedMessages.Count > 0)
 				{

@@ -39,6 +39,11 @@ namespace RainierClientSDK.source.Game
                     onError?.Invoke(errorResponse);
                 });
 
+            if (QueryUtils.CheckHasErrors(response, onError))
+            {
+                return null;
+            }
+
             return JsonConvert.DeserializeObject<GameDataCacheMessage>(response.gameData,DeserializeResolver.settings);
         }
     }

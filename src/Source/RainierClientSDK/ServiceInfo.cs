@@ -20,7 +20,10 @@ namespace RainierClientSDK
 				});
 
             Console.WriteLine(actuatorResponse);
-            DateTimeProvider.EnvironmentTimeOffsetSeconds = actuatorResponse.timeTravelOffset;
+            if (actuatorResponse != null)
+            {
+                DateTimeProvider.EnvironmentTimeOffsetSeconds = actuatorResponse.timeTravelOffset;
+            }
 
             return actuatorResponse;
         }

@@ -457,6 +457,10 @@ namespace RainierClientSDK
             {
                 UpdateCustomizations(state, playerSettings, playerSettings.name, messageID);
             }
+            else
+            {
+                SendMessage(CreateCancelErrorMessage("Failed to get AI customizations"));
+            }
         }
 
         private static ServerMessage CreateMatchFound(GameState state, MatchOperation matchOperation)

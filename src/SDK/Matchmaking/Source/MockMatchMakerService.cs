@@ -66,6 +66,7 @@ namespace RainierClientSDK.source.Matchmaking
             this.client.OnMatchProposal -= OnMatchProposal;
             this.client.OnJoinGame -= OnJoinGame;
             this.client.OnCancelMatchmaking -= OnCancelMatchmaking;
+            _matchMakeSettings = null;
         
             handleMessageThread = null;
         }
@@ -187,7 +188,12 @@ namespace RainierClientSDK.source.Matchmaking
 
         void AcceptMatch(object playerID)
         {
-            client.SendAcceptRequest(_matchMakeSettings.DebugLobbyCode,
+            MatchMakeSettings settings = _matchMakeSettings;
+            if (settings == null)
+            {
+                return;
+            }
+            client.SendAcceptRequest(settings.DebugLobbyCode,
                 (string)playerID);
         }
 

@@ -20,9 +20,9 @@ namespace RainierClientSDK
 
 		private Action<IClient, string> connectionCallback;
 		private string                  accountID;
-		private bool                    disconnect;
+		private volatile bool           disconnect;
 		private bool                    connected;
-		private Thread                  loop;
+		private volatile Thread         loop;
 		private readonly ILogger        _logger;
 
 		private static OfflineClient instance;
@@ -149,7 +149,7 @@ namespace RainierClientSDK
 
 		void UpdateLoop()
 		{
-			while (!disconnect)
+			while (!disconnect && loop == Thread.CurrentThread)
 			{
 				if (receivedMessages.IsEmpty == false)
 				{

@@ -65,6 +65,7 @@ namespace RainierClientSDK
         Action<NetworkStatus> networkStatusChange = null;
         IMatchMakerService matchMakerService;
         ILogger logger;
+        Task disconnecting = Task.CompletedTask;
 
         /// <summary>
         /// Get the IClient for direct access to the PlatformSDK IClient.
@@ -181,6 +182,7 @@ namespace RainierClientSDK
                 logger.Log("Attempting setup when client is already connected. Disconnecting first.", LogFlag.SDK);
                 Disconnect();
             }
+            await disconnecting;
 
             Status = ClientHandler.ClientStatus.CONNECTING_TO_SERVICE;
 
@@ -399,7 +401,7 @@ namespace RainierClientSDK
 
                 leaderboardService = new LeaderboardService(Client);
 
-                if (matchMakerService == null)
+                if (!useMock)
                 {
                     matchMakerService = new PlatformMatchMakerService(Client, logger, matchMakerTimerSettings);
                 }
@@ -575,10 +577,10 @@ namespace RainierClientSDK
                 UseOffline = false;
             }
 
-            DisconnectFromStageAsync();
+            disconnecting = DisconnectFromStageAsync();
         }
         
-        private async void DisconnectFromStageAsync()
+        private async Task DisconnectFromStageAsync()
         {
             if (Client != null)
             {

@@ -460,7 +460,7 @@ namespace RainierClientSDK.source.Matchmaking
                 {
                     rainierResponse = JsonConvert.DeserializeObject<RainierResponse>(message.message);
                 }
-                catch (JsonSerializationException)
+                catch (JsonException)
                 {
                     rainierResponse.error = 42040;
                     rainierResponse.message = message.message;
