@@ -124,7 +124,7 @@ namespace RainierClientSDK.source.Quest
 
             return new GetActiveQuestsResponse()
             {
-                error = result.error,
+                error = result?.error ?? 42027,
                 updatedQuestSlots = GetCachedQuestSlotsCopy()
             };
         }
@@ -159,7 +159,7 @@ namespace RainierClientSDK.source.Quest
                     "Wallet Service unavailable. Unable to display currency update.",
                     null));
             }
-            else if (response.currencyGranted == null)
+            else if (response.status == CompleteQuestResponse.Status.Success && response.currencyGranted == null)
             {
                 onError?.Invoke(SharedLogicUtils.Utils.ErrorResponseUtils.GetErrorResponse(
                     42027,
@@ -221,7 +221,7 @@ namespace RainierClientSDK.source.Quest
 
             return new RerollQuestResponse()
             {
-                error = result.error,
+                error = result?.error ?? 42027,
                 updatedQuestSlots = GetCachedQuestSlotsCopy()
             };
         }

@@ -153,10 +153,16 @@ namespace RainierClientSDK.Tests
             Assert.Equal(42100, Assert.Single(errors).FirstError.code);
             Assert.Equal("deck-1", refused.GetActiveDeckForMode(GameMode.Ranked));
 
-            // a new account has no "player" profile yet
+            // a new account has no "player" profile yet: the cached info stays
             errors.Clear();
             Assert.Null(await Player.GetPlayerInfoAsync(errors.Add));
             Assert.Equal(404, Assert.Single(errors).FirstError.code);
+            Assert.Equal("deck-1", Player.GetCachedPlayerInfo().GetActiveDeckForMode(GameMode.Ranked));
+
+            // a failed FTUE version read reaches onError
+            errors.Clear();
+            Assert.Null(await Player.GetFTUEVersionAsync(errors.Add));
+            Assert.NotEmpty(errors);
         }
 
         // Player in the mock environment and locally
@@ -361,6 +367,8 @@ namespace RainierClientSDK.Tests
 
             Assert.Equal("Ash{profile-name}", ProfileService.GetPlayerName());
             Assert.Equal("deck-1", Assert.Single(decks).Value);
+            // no active deck has been read from the profile
+            Assert.Null(ProfileService.GetActivePlayerDeckInfo());
             rainier.Disconnect();
         }
 

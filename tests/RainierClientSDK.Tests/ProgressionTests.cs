@@ -111,6 +111,21 @@ namespace RainierClientSDK.Tests
             Assert.Equal(new[] { "win-3", "play-5" }, Quest.GetCachedQuestSlots().Select(s => s.quests[0].id));
         }
 
+        [Fact]
+        public async Task QuestQueriesWithoutAnAnswerReturnAnError()
+        {
+            InProcessPlatform.Reset();
+            await SetUpPlatformAsync("progression-quest-unanswered");
+            var errors = new List<ErrorResponse>();
+
+            GetActiveQuestsResponse read = await Quest.GetActiveQuestSlotsAsync(errors.Add);
+            RerollQuestResponse rerolled = await Quest.RerollQuestAsync("win-3", errors.Add);
+
+            Assert.Equal((42027, 42027), (read.error, rerolled.error));
+            Assert.Empty(rerolled.updatedQuestSlots);
+            Assert.Equal(42027, errors.Last().FirstError.code);
+        }
+
         // Prestige: level 3 with level 4 pending; finalizing makes the pending level current and pays 100 a level gained.
         private static void RegisterPrestigeServer()
         {

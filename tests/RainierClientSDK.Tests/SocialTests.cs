@@ -55,6 +55,28 @@ namespace RainierClientSDK.Tests
         }
 
         [Fact]
+        public async Task RequestsSentBothWaysAreBothAccepted()
+        {
+            var (a, b, bFriends) = await TwoDevicesAsync();
+            var bReceived = Next<FriendRequestReceivedNotification>(handler => bFriends.FriendRequestReceived += handler);
+            var aReceived = Next<FriendRequestReceivedNotification>(handler => Friend.helper.FriendRequestReceived += handler);
+            var accepted = Next<FriendRequestAcceptedNotification>(handler => Friend.helper.FriendRequestAccepted += handler);
+            await Friend.helper.SendFriendRequestAsync(b.AccountId, "install-b", Friend.ProfileKeys, Fail);
+            await Within(bReceived);
+            await bFriends.SendFriendRequestAsync(a.AccountId, "install-a", Friend.ProfileKeys, Fail);
+            await Within(aReceived);
+
+            Assert.True(await bFriends.AcceptFriendRequestAsync(a.AccountId, Friend.ProfileKeys, Fail));
+            await Within(accepted);
+            // B's own request is still listed while B is already a friend
+            Assert.Contains(b.AccountId, (await Friend.helper.GetAllRequestsAsync(Fail)).Keys);
+            Assert.True(await Friend.helper.AcceptFriendRequestAsync(b.AccountId, Friend.ProfileKeys, Fail));
+
+            Assert.Empty(Friend.helper.requests);
+            Assert.Equal(FriendRequestType.None, Friend.helper.friends[b.AccountId].requestType);
+        }
+
+        [Fact]
         public async Task FriendAndRequestListsCarryProfileKeysAndSignedIds()
         {
             var (a, b, bFriends) = await TwoDevicesAsync();

@@ -47,7 +47,7 @@ namespace RainierClientSDK.source.Player.Implementations
 				cachedInfo = playerInfo;
 
 			}
-			catch (JsonSerializationException e)
+			catch (JsonException e)
 			{
 				onError?.Invoke(ErrorResponseUtils.GetErrorResponse(PLAYER_PROFILE_INFO_FAILED_SERIALIZATION,
 					string.Format("Failed to deserialize player profile info json at path '{0}' because {1}", path, e)));

@@ -42,7 +42,7 @@ namespace RainierClientSDK.source.Player.Implementations
 				onError?.Invoke(error.ToShared());
 			});
 
-			cachedProfileInfo = profileInfo;
+			cachedProfileInfo = profileInfo ?? cachedProfileInfo;
 			return profileInfo;
 		}
 
@@ -146,8 +146,11 @@ namespace RainierClientSDK.source.Player.Implementations
 			{
 				onError?.Invoke(response);
 			});
-			cachedProfileInfo.ftueVersion = ftueVersionResponse.ftueVersion;
-			cachedProfileInfo.ftueCheckpoint = ftueVersionResponse.ftueCheckpoint;
+			if (ftueVersionResponse != null)
+			{
+				cachedProfileInfo.ftueVersion = ftueVersionResponse.ftueVersion;
+				cachedProfileInfo.ftueCheckpoint = ftueVersionResponse.ftueCheckpoint;
+			}
 			return ftueVersionResponse;
 		}
 

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using RainierClientSDK.Query;
 using SharedLogicUtils.DataTypes;
 using System.Collections.Concurrent;
+using System.Net;
 
 namespace RainierClientSDK.source.News
 {
@@ -32,14 +33,23 @@ namespace RainierClientSDK.source.News
 		
 		public static async Task<IReadOnlyCollection<string>> GetReadNewsAsync(Action<ErrorResponse> onError)
 		{
+			bool failed = false, notFound = false;
 			HashSet<string> result = await serviceQuery.GetUserDataAsync<HashSet<string>>(READ_NEWS_KEY, response =>
 			{
+				failed = true;
+				notFound |= response.FirstError?.code == (int)HttpStatusCode.NotFound;
 				onError?.Invoke(response);
 			});
 
 			if (result == null)
 			{
 				result = new HashSet<string>();
+			}
+
+			// a new player has no read list yet (not found); any other failure leaves the cache to be fetched again
+			if (failed && !notFound)
+			{
+				return result;
 			}
 			
 			readNews = new ConcurrentDictionary<string, byte>();
@@ -99,6 +109,7 @@ namespace RainierClientSDK.source.News
 				{
 					onError?.Invoke(response);
 					success = false;
+					readNews.TryRemove(news_id, out _);
 				});
 
 			return success;

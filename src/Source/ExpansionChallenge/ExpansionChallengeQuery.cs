@@ -461,7 +461,7 @@ namespace RainierClientSDK.source.ExpansionChallenge
 			var profileData = profile.profileData;
 			
 			// early return if already unlocked
-			if (profileData.currentLevel > tierLevel)
+			if (profileData.currentLevel >= tierLevel)
 			{
 				return new PurchaseTierResponse()
 				{

@@ -59,7 +59,7 @@ namespace RainierClientSDK
 
         public static DeckInfo GetActivePlayerDeckInfo()
         {
-            var activeDeckId = userProfile.Get<string>("activeDeckID");
+            var activeDeckId = userProfile.Get<Dictionary<string, string>>("activeDeckIDs")?.GetValueOrDefault(MatchLogic.GameMode.GameMode_Online.ToString());
             if (string.IsNullOrEmpty(activeDeckId))
             {
                 Console.Error.WriteLine("No Active Deck");

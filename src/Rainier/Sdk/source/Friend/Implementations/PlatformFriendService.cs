@@ -116,9 +116,12 @@ namespace RainierClientSDK.source.Friend.Implementations
         {
             //Handle accepted request
             string requestAccountId = message.ptcsAccountId;
-            if (ConvertCachedRequestToFriend(requestAccountId) == false)
+            lock (CacheLock)
             {
-                friendsCache[requestAccountId] = FriendInfo.FromAcceptedRequest(message);
+                if (ConvertCachedRequestToFriend(requestAccountId) == false)
+                {
+                    friendsCache[requestAccountId] = FriendInfo.FromAcceptedRequest(message);
+                }
             }
 
             // Only request for friend's online status 
@@ -159,12 +162,15 @@ namespace RainierClientSDK.source.Friend.Implementations
 
         private void _UpdateOnlineStatusInFriendsCache(string accountId, bool isOnline)
         {
-            if (friendsCache.TryGetValue(accountId, out FriendInfo friend))
+            lock (CacheLock)
             {
-                if (friend.online != isOnline)
+                if (friendsCache.TryGetValue(accountId, out FriendInfo friend))
                 {
-                    friend.online = isOnline;
-                    friendsCache[accountId] = friend;
+                    if (friend.online != isOnline)
+                    {
+                        friend.online = isOnline;
+                        friendsCache[accountId] = friend;
+                    }
                 }
             }
         }
@@ -205,7 +211,7 @@ namespace RainierClientSDK.source.Friend.Implementations
 
                 friend.requestType = FriendRequestType.None;
                 requestsCache.Remove(friendId);
-                friendsCache.Add(friendId, friend);
+                friendsCache.TryAdd(friendId, friend);
             }
 
             return true;
@@ -226,7 +232,10 @@ namespace RainierClientSDK.source.Friend.Implementations
             
             if (success)
             {
-                requestsCache.Remove(accountId);
+                lock (CacheLock)
+                {
+                    requestsCache.Remove(accountId);
+                }
             }
 
             return success;
@@ -412,7 +421,10 @@ namespace RainierClientSDK.source.Friend.Implementations
 
             if (success)
             {
-                requestsCache.Remove(accountId);
+                lock (CacheLock)
+                {
+                    requestsCache.Remove(accountId);
+                }
             }
 
             return success;            
@@ -516,7 +528,10 @@ namespace RainierClientSDK.source.Friend.Implementations
 
             if (success)
             {
-                friendsCache.Remove(accountId);
+                lock (CacheLock)
+                {
+                    friendsCache.Remove(accountId);
+                }
             }
 
             return success;
