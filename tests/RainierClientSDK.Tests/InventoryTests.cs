@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ClientNetworking;
@@ -222,6 +223,23 @@ namespace RainierClientSDK.Tests
             Assert.Equal("nothing to dust", refused.message);
         }
 
+        [Fact]
+        public async Task DustingAllLowersTheOwnedCountsAndRaisesTheWallet()
+        {
+            InProcessPlatform.Reset();
+            InProcessPlatform.RegisterQueryHandler("dust-all-items-v-0-1", json => JsonConvert.SerializeObject(new DustResponse
+            {
+                results = new List<DustResult> { new DustResult { clientId = "ec_4", howManyTurnedToDust = 9, currencyType = CurrencyType.DustSpark, currencyRewarded = 45 } }
+            }));
+            await SetUpPlatformAsync("inventory-dust-all", new Dictionary<string, int> { [Ec4Guid] = 10 },
+                accountId => InProcessPlatform.SeedWallet(accountId, "DustSpark", 10));
+
+            await InventoryService.DustAllItemsAsync(ActionGroupType.ACCOUNT, Fail);
+
+            Assert.Equal(new Dictionary<string, int> { ["ec_4"] = 1 }, Cached(InventoryService.GetCachedOwnedCards));
+            Assert.Equal(10 + 45, Commerce.GetCachedCurrency()[CurrencyType.DustSpark]);
+        }
+
         // Decks
 
         [Fact]
@@ -280,6 +298,75 @@ namespace RainierClientSDK.Tests
             Assert.Equal(ErrorResponse.ERROR_CODE_BUILD_REQUEST_ITEM_FAILURE, Assert.Single(errors).FirstError.code);
             Assert.True(InventoryService.deck.IsCollectionDirty(deck.collectionID));
             Assert.Equal(new Dictionary<string, int> { [Ec4Guid] = 60 }, Items(Assert.Single(await PlatformCollectionsAsync(rainier.Client))));
+        }
+
+        [Fact]
+        public async Task ADeckMarkedForDeletionStaysSoThroughARefreshAndAClearedCacheDeletesNothing()
+        {
+            InProcessPlatform.Reset();
+            PlatformRainierClient rainier = await SetUpPlatformAsync("inventory-deck-marks");
+            var kept = new DeckInfo { deckName = "Kept", cards = new Dictionary<string, int> { ["ec_4"] = 60 } };
+            var deleted = new DeckInfo { deckName = "Deleted", cards = new Dictionary<string, int> { ["ec_4"] = 60 } };
+            InventoryService.deck.UpdateCollection(kept, Fail);
+            InventoryService.deck.UpdateCollection(deleted, Fail);
+            await InventoryService.deck.SaveCollectionsAsync(Fail);
+
+            InventoryService.deck.DeleteCollection(deleted, Fail);
+            await InventoryService.deck.GetCollectionsAsync(new Dictionary<string, DeckInfo>(), Fail, true);
+            await InventoryService.deck.SaveCollectionsAsync(Fail);
+            // an edit dropped with the cache
+            kept.deckName = "Renamed";
+            InventoryService.deck.UpdateCollection(kept, Fail);
+            InventoryService.deck.ClearCache();
+            await InventoryService.deck.SaveCollectionsAsync(Fail);
+
+            Assert.Equal("Kept", Assert.Single(await PlatformCollectionsAsync(rainier.Client)).name);
+        }
+
+        [Fact]
+        public async Task ADeckEditedWhileItIsSavedStaysDirtyAndTheNextSaveSendsTheEdit()
+        {
+            InProcessPlatform.Reset();
+            PlatformRainierClient rainier = await SetUpPlatformAsync("inventory-deck-edit-during-save");
+            var deck = new DeckInfo { deckName = "First", cards = new Dictionary<string, int> { ["ec_4"] = 60 } };
+            InventoryService.deck.UpdateCollection(deck, Fail);
+            await InventoryService.deck.SaveCollectionsAsync(Fail);
+            // the game renames the deck again while the save of the first rename is under way
+            InventoryService.CollectionService.OnCollectionUpdated += (previous, data) =>
+            {
+                if (data.name == "Second")
+                {
+                    deck.deckName = "Third";
+                    InventoryService.deck.UpdateCollection(deck, Fail);
+                }
+            };
+
+            deck.deckName = "Second";
+            InventoryService.deck.UpdateCollection(deck, Fail);
+            await InventoryService.deck.SaveCollectionsAsync(Fail);
+            bool dirty = InventoryService.deck.IsCollectionDirty(deck.collectionID);
+            await InventoryService.deck.SaveCollectionsAsync(Fail);
+
+            Assert.True(dirty);
+            Assert.Equal("Third", Assert.Single(await PlatformCollectionsAsync(rainier.Client)).name);
+        }
+
+        [Fact]
+        public async Task AMalformedUnsavedDecksFileIsReportedAndTheSaveGoesOn()
+        {
+            InProcessPlatform.Reset();
+            string folder = NewTempDirectory();
+            PlatformRainierClient rainier = await SetUpPlatformAsync("inventory-unsaved-malformed", localStorageDirectory: folder);
+            Assert.True(InventoryService.deck.WriteUnsavedCollectionsToDisk(Fail));
+            File.WriteAllText(Directory.GetFiles(folder, "unsaved-deckinfo.json", SearchOption.AllDirectories).Single(), "[{\"deckName\":");
+            var errors = new List<ErrorResponse>();
+
+            InventoryService.deck.UpdateCollection(new DeckInfo { deckName = "Fire", cards = new Dictionary<string, int> { ["ec_4"] = 60 } }, Fail);
+            bool saved = await InventoryService.deck.SaveCollectionsAsync(errors.Add);
+
+            Assert.True(saved);
+            Assert.Equal(42013, Assert.Single(errors).FirstError.code);
+            Assert.Equal("Fire", Assert.Single(await PlatformCollectionsAsync(rainier.Client)).name);
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace RainierClientSDK.source.Inbox
                     var nextPaginationKey = result.GetPaginationKey();
                     if (!string.IsNullOrEmpty(nextPaginationKey))
                     {
-                        var additionalMessages = await Inbox.LatestInboxMessagesAsync(nextPaginationKey);
+                        var additionalMessages = await Inbox.LatestInboxMessagesAsync(nextPaginationKey, onError);
                         result.AddInboxData(additionalMessages.GetInboxData());
                     }
                 }

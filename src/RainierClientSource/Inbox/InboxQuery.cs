@@ -214,7 +214,7 @@ namespace RainierClientSDK.source.Inbox
                     if (String.IsNullOrEmpty(itemData.clientId))
                     {
                         logger.Log("We've been asked to Update inventory cache with an empty ItemData.", LogFlag.Warning);
-                        return;
+                        continue;
                     }
 
                     ownedItemsHelper.AddItemsToCacheByClientId(itemData.clientId, itemData.amount,

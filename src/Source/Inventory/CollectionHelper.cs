@@ -180,6 +180,16 @@ namespace RainierClientSDK.Inventory
                 onError?.Invoke(ErrorResponseUtils.GetErrorResponse(42013, $"failed to read unsaved collections from disk because '{e}'"));
                 return unsavedCollections;
             }
+            catch (UnauthorizedAccessException e)
+            {
+                onError?.Invoke(ErrorResponseUtils.GetErrorResponse(42012, $"failed to read unsaved collections from disk because '{e}'"));
+                return unsavedCollections;
+            }
+            catch (JsonException e)
+            {
+                onError?.Invoke(ErrorResponseUtils.GetErrorResponse(42013, $"failed to read unsaved collections from disk because '{e}'"));
+                return unsavedCollections;
+            }
         }
 
         /// <summary>
@@ -202,6 +212,7 @@ namespace RainierClientSDK.Inventory
                 {
                     dirtyCollectionsCopy = new HashSet<string>(dirtyCollections);
                     cachedCollectionsCopy = new Dictionary<string, T>(cachedCollections);
+                    dirtyCollections.ExceptWith(dirtyCollectionsCopy);
                 }
             foreach (string id in dirtyCollectionsCopy)
             {
@@ -271,10 +282,9 @@ namespace RainierClientSDK.Inventory
                 }
             }
 
-            // clear dirty collections
+            // mark the collections that failed to save dirty again
                 lock (cacheLock)
                 {
-                    dirtyCollections.ExceptWith(dirtyCollectionsCopy);
                     dirtyCollections.UnionWith(failedToSaveCollections);
                 }
 
@@ -344,7 +354,7 @@ namespace RainierClientSDK.Inventory
                         cachedCollections[pair.Key] = (T)existingCollectionObject.FromData(collectionData, onError);
                     }
                     // if it's metadataTag matches our T.metadataTag then cache it
-                    else if (!string.IsNullOrEmpty(pair.Value.metadata))
+                    else if (!string.IsNullOrEmpty(pair.Value.metadata) && !dirtyCollections.Contains(pair.Key))
                     {
                         string type = pair.Value.metadata.Split(',')[0];
                         if (type == existingCollectionObject.metadataTag)
@@ -410,6 +420,7 @@ namespace RainierClientSDK.Inventory
             lock (cacheLock)
             {
                 cachedCollections.Clear();
+                dirtyCollections.Clear();
             }
         }
 

@@ -61,7 +61,14 @@ namespace RainierClientSDK.Inventory {
                 }
             }
 
-            await Task.WhenAll(getCollectionTasks);
+            try
+            {
+                await Task.WhenAll(getCollectionTasks);
+            }
+            catch (Exception)
+            {
+                // each faulted task is reported below
+            }
 
             ErrorResponse error = new ErrorResponse();
 

@@ -108,6 +108,12 @@ namespace RainierClientSDK.Inventory
 
             // build a list of errors where we failed to build all items from the collection. we won't try to update the collection if invalid, so it won't persist locally or on the server
             var compendium = await service.GetCompendiumAsync(onError);
+            if (compendium == null)
+            {
+                onError?.Invoke(ErrorResponseUtils.GetErrorResponse(ErrorResponse.ERROR_CODE_COMPENDIUM_NOT_LOADED,
+                    "Compendium not loaded. Collection cannot be updated without a compendium"));
+                return false;
+            }
             var errors = new ErrorResponse();
             foreach (var countedItem in data.items)
             {

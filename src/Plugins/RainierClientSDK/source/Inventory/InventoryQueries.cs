@@ -241,7 +241,15 @@ namespace RainierClientSDK.Inventory
                 }
             );
             
-            QueryUtils.CheckHasErrors(response, onError);
+            if (!QueryUtils.CheckHasErrors(response, onError))
+            {
+                UpdateCachedCurrencyFromDustResponse(response);
+
+                foreach (DustResult result in response.results)
+                {
+                    ownedItemsHelper.AddItemsToCacheByClientId(result.clientId, -result.howManyTurnedToDust, onError);
+                }
+            }
 
             return response;
         }

@@ -36,7 +36,7 @@ namespace RainierClientSDK.Inventory
 
         public static async Task SetLookAsync(AvatarLookType look, Action<ErrorResponse> onError)
         {
-            await helper?.outfitQueries?.SetLookAsync(look, onError);
+            await (helper?.outfitQueries?.SetLookAsync(look, onError) ?? Task.CompletedTask);
         }
         
         public static source.Inventory.Outfit.UserAvatarSettings userAvatarSettings => 
@@ -44,7 +44,7 @@ namespace RainierClientSDK.Inventory
 
         public static async Task<bool> SetHasRandomizedAvatar(bool hasRandomizeAvatar, Action<ErrorResponse> onError)
         {
-            return await helper?.outfitQueries?.SetHasRandomizedAvatar(hasRandomizeAvatar, onError);
+            return await (helper?.outfitQueries?.SetHasRandomizedAvatar(hasRandomizeAvatar, onError) ?? Task.FromResult(false));
         }
 
         public static void GetCachedOwnedCards(ref Dictionary<string, int> reference)
@@ -55,7 +55,7 @@ namespace RainierClientSDK.Inventory
         public static async Task<Dictionary<string, int>> GetOwnedCardsAsync(
             Dictionary<string, int> reference, Action<ErrorResponse> onError)
         {
-            return await helper?.cardQueries.GetCardsAsync(reference, onError);
+            return await (helper?.cardQueries.GetCardsAsync(reference, onError) ?? Task.FromResult<Dictionary<string, int>>(null));
         }
 
         public static void GetCachedOwnedOutfitItems(ref Dictionary<string, int> reference)
@@ -66,7 +66,7 @@ namespace RainierClientSDK.Inventory
         public static async Task<Dictionary<string, int>> GetOwnedOutfitItemsAsync(
             Dictionary<string, int> reference, Action<ErrorResponse> onError)
         {
-            return await helper?.outfitQueries?.GetOutfitItemsAsync(reference, onError);
+            return await (helper?.outfitQueries?.GetOutfitItemsAsync(reference, onError) ?? Task.FromResult<Dictionary<string, int>>(null));
         }
 
         public static void GetCachedBoosters(ref Dictionary<string, int> reference)
@@ -82,7 +82,7 @@ namespace RainierClientSDK.Inventory
         public static async Task<Dictionary<string, int>> GetBoostersAsync(
             Dictionary<string, int> reference, Action<ErrorResponse> onError)
         {
-            return await helper?.boosterQueries.GetBoostersAsync(reference, onError);
+            return await (helper?.boosterQueries.GetBoostersAsync(reference, onError) ?? Task.FromResult<Dictionary<string, int>>(null));
         }
 
         public static void GetCachedDeckCustomizations(ref Dictionary<string, int> reference)
@@ -93,7 +93,7 @@ namespace RainierClientSDK.Inventory
         public static async Task<Dictionary<string, int>> GetDeckCustomizationsAsync(
             Dictionary<string, int> reference, Action<ErrorResponse> onError)
         {
-            return await helper?.GetDeckCustomizationsAsync(reference, onError);
+            return await (helper?.GetDeckCustomizationsAsync(reference, onError) ?? Task.FromResult<Dictionary<string, int>>(null));
         }
         
         public static int GetDeckCustomizationCount(string id)
@@ -104,43 +104,43 @@ namespace RainierClientSDK.Inventory
         public static async Task<BoosterOpenResponse> OpenBoosterAsync_V_0_5(BoosterContext boosterContext,
             Action<ErrorResponse> onError)
         {
-            return await helper?.boosterQueries.OpenBoosterAsync_V_0_5(boosterContext, onError);
+            return await (helper?.boosterQueries.OpenBoosterAsync_V_0_5(boosterContext, onError) ?? Task.FromResult<BoosterOpenResponse>(null));
         }
 
         public static async Task<BattleBoxOpenResponse> OpenBattleBoxAsync_V_1_1(
             BattleBoxContext battleBoxContext, Action<ErrorResponse> onError)
         {
-            return await helper?.boosterQueries.OpenBattleBoxAsync_V_1_1(battleBoxContext, onError);
+            return await (helper?.boosterQueries.OpenBattleBoxAsync_V_1_1(battleBoxContext, onError) ?? Task.FromResult<BattleBoxOpenResponse>(null));
         }
         
         [Obsolete("replace with DustItemsAsync using the ActionGroupType")]
         public static async Task<DustResponse> DustItemsAsync(List<string> items, Action<ErrorResponse> onError)
         {
-            return await helper?.DustItems_V_0_1_Async(items, onError);
+            return await (helper?.DustItems_V_0_1_Async(items, onError) ?? Task.FromResult<DustResponse>(null));
         }
         
         public static async Task<DustResponse> DustItemsAsync(List<string> items, 
             ActionGroupType actionGroupType, Action<ErrorResponse> onError)
         {
-            return await helper?.DustItems_V_0_1_Async(items, actionGroupType, onError);
+            return await (helper?.DustItems_V_0_1_Async(items, actionGroupType, onError) ?? Task.FromResult<DustResponse>(null));
         }
         
         [Obsolete("replace with DustAllItemsAsync using the ActionGroupType")]
         public static async Task<DustResponse> DustAllItemsAsync(Action<ErrorResponse> onError)
         {
-            return await helper?.DustAllItems_V_0_1_Async(onError);
+            return await (helper?.DustAllItems_V_0_1_Async(onError) ?? Task.FromResult<DustResponse>(null));
         }
         
         public static async Task<DustResponse> DustAllItemsAsync(
             ActionGroupType actionGroupType, Action<ErrorResponse> onError)
         {
-            return await helper?.DustAllItems_V_0_1_Async(actionGroupType, onError);
+            return await (helper?.DustAllItems_V_0_1_Async(actionGroupType, onError) ?? Task.FromResult<DustResponse>(null));
         }
 
         public static async Task<DeckInfo> AddDeckToCollectionFromDefinitionAsync(
             string definition, string localizedName, Action<ErrorResponse> onError)
         {
-            return await helper?.deckQueries?.BuildDeckFromDefinitionAsync(definition, localizedName, onError);
+            return await (helper?.deckQueries?.BuildDeckFromDefinitionAsync(definition, localizedName, onError) ?? Task.FromResult<DeckInfo>(null));
         }
         
         public static DeckInfo AddDeckToCollectionFromDefinition(

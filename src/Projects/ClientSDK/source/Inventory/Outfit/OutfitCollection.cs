@@ -77,7 +77,8 @@ namespace RainierClientSDK.source.Inventory.Outfit
                     // If it has no id then it was a mistake and should just be removed
                     ErrorResponseUtils.GetErrorResponse(
                         errorCode: 42020,
-                        errorMessage: "failed to load collection from disk because the id is empty.");
+                        errorMessage: "failed to load collection from disk because the id is empty.",
+                        errorResponse: errors);
                     continue;
                 }
 
@@ -170,7 +171,7 @@ namespace RainierClientSDK.source.Inventory.Outfit
 
                 lock (cacheLock)
                 {
-                    if (!String.IsNullOrEmpty(outfitData.Key) && cachedCollections.ContainsKey(outfitData.Key))
+                    if (!String.IsNullOrEmpty(outfitData.Key) && (cachedCollections.ContainsKey(outfitData.Key) || dirtyCollections.Contains(outfitData.Key)))
                     {
                         continue;
                     }

@@ -256,8 +256,13 @@ namespace RainierClientSDK.source.CodeCardRedemption
                     response.itemData = itemData;
                     return response;
                 }
+
+                response.status = ItemInfo.Status.Failed_DeckAccessoryFailure;
+                response.itemData = itemData;
+                return response;
             }
             
+            response.status = ItemInfo.Status.Failed_NoKeyInCompendium;
             response.itemData = itemData;
             return response;
         }

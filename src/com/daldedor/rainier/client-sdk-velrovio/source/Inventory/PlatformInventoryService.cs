@@ -119,6 +119,8 @@ namespace RainierClientSDK.Inventory
           _ = ErrorResponseUtils.GetErrorResponse(
             42038, $"failed to set item from guid '{guid}' retrieved from key '{itemKey}'",
             return_error);
+
+          continue;
         }
 
         serviceItem.count = kvp.Value;

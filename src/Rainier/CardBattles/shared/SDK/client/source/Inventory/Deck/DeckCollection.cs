@@ -38,7 +38,7 @@ namespace RainierClientSDK.source.Inventory.Deck
 		public bool ImportDeckEditorString ( string deckString, Action<ErrorResponse> onError )
 		{
 			var result = DeckInfo.TryImportDeckEditorCardsString ( deckString, out DeckInfo deckInfo,
-				 type => onError ( ErrorResponseUtils.GetErrorResponse ( ( int ) type, "Failed to import deck string." ) ) );
+				 type => onError?.Invoke ( ErrorResponseUtils.GetErrorResponse ( ( int ) type, "Failed to import deck string." ) ) );
 
 			if ( result )
 			{
@@ -65,7 +65,7 @@ namespace RainierClientSDK.source.Inventory.Deck
 					continue;
 				}
 
-				bool equal = true;
+				bool equal = deck.cards.Count == existing.cards.Count;
 				foreach ( var kvpInner in deck.cards )
 				{
 					if ( !existing.cards.ContainsKey ( kvpInner.Key ) )

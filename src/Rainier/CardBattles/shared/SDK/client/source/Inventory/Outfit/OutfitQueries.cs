@@ -251,7 +251,7 @@ namespace RainierClientSDK.source.Inventory.Outfit
 				userAvatarSettings = newSettings;
 			}
 
-			return true;
+			return success;
 		}
 	}
 }
