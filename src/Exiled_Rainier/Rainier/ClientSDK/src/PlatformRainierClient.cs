@@ -318,6 +318,7 @@ namespace RainierClientSDK
                 if (!IsConnected)
                 {
                     onError?.Invoke(ErrorResponseUtils.GetErrorResponse(42022, "failed to connect to mock. Please retry."));
+                    return false;
                 }
 
                 matchMakerService = new MockMatchMakerService(MockClient);
