@@ -783,7 +783,7 @@ namespace RainierClientSDK
             }
         }
 
-        private static bool ShouldPerformAttachEnergyOperation(MatchInfo match, PlayerOperation playerOperation, string daldedorID, string attackGuid, int missingEnergy, CanPerformRestriction restriction)
+        private static bool ShouldPerformAttachEnergyOperation(MatchInfo match, PlayerOperation playerOperation, string attackerID, string attackGuid, int missingEnergy, CanPerformRestriction restriction)
         {
             var backup = match.testMatchOperation.CopyOperation();
             match.testMatchOperation.SetPlayerOperation(playerOperation);
@@ -793,7 +793,7 @@ namespace RainierClientSDK
             {
                 StateInformation stateInfo = new StateInformation(match.testMatchOperation, null);
                 List<string> energyTypesThatFulfillAttack = new List<string>();
-                if (match.testMatchOperation.workingBoard.GetEntityByID(daldedorID) is CardEntity cardEntity)
+                if (match.testMatchOperation.workingBoard.GetEntityByID(attackerID) is CardEntity cardEntity)
                 {
                     if (match.testMatchOperation.workingBoard.GetActionByGUID(attackGuid) is CardAction attackAction)
                     {
