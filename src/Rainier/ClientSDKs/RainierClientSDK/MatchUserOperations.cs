@@ -34,14 +34,14 @@ namespace RainierClientSDK
 
         internal static PlayerOperation CreateAttachCardOperation(string fromEntityID, string targetEntityID, MatchInfo match, string accountID = null)
         {
-            BoardPos targetEntityPos = match.GetMatchEntity(targetEntityID)?.currentPos ?? 0;
+            BoardPos targetEntityPos = match.GetMatchEntity(targetEntityID)?.currentPos ?? BoardPos.UNKNOWN;
             
             return new PlayerOperation(OperationType.ATTACH_CARD, match.matchID, fromEntityID, "", targetEntityID, targetEntityPos, accountID ?? ClientHandler.instance.accountID);
         }
 
         internal static PlayerOperation CreateEvolveCardOperation(string fromEntityID, string targetEntityID, MatchInfo match, string accountID = null)
         {
-            BoardPos targetEntityPos = match.GetMatchEntity(targetEntityID)?.currentPos ?? 0;
+            BoardPos targetEntityPos = match.GetMatchEntity(targetEntityID)?.currentPos ?? BoardPos.UNKNOWN;
             string triggeredAction = "";
             CardEntity cardEntity =
                 match.testMatchOperation.workingBoard.GetEntityByID(fromEntityID) as CardEntity;
