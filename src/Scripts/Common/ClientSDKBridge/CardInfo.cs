@@ -651,7 +651,7 @@ namespace RainierClientSDK
                         {
                             continue;
                         }
-                        SubAction.SubActionType blockedEffect = (SubAction.SubActionType)blockedStatus.blockedSubActionType;
+                        SubAction.SubActionType blockedEffect = blockedStatus.blockedSubActionType;
                         switch( blockedEffect )
                         {
                             case SubAction.SubActionType.Damage:
