@@ -601,9 +601,9 @@ namespace RainierClientSDK
 
                 if( cardEntity.attachedTools.Count > 0 )
                 {
-                    foreach( var energyCard in cardEntity.attachedTools )
+                    foreach( var toolCard in cardEntity.attachedTools )
                     {
-                        allStatuses.AddRange( MatchUserOperations.GetStatusEffects( energyCard.entityID, matchID ) );
+                        allStatuses.AddRange( MatchUserOperations.GetStatusEffects( toolCard.entityID, matchID ) );
                     }
                 }
             }
