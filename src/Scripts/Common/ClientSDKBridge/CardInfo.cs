@@ -409,8 +409,7 @@ namespace RainierClientSDK
                     }
                 }
 
-                bool useAbilityPresent = _allPassives.Any( x => x.actionType == ActionType.UseAbility ) || _allPossibleUsable.Any( x => x.actionType == ActionType.UseAbility) || _allTriggered.Any( x => x.actionType == ActionType.UseAbility);
-                hasAbility = useAbilityPresent;
+                hasAbility = _allPassives.Any( x => x.actionType == ActionType.UseAbility ) || _allPossibleUsable.Any( x => x.actionType == ActionType.UseAbility) || _allTriggered.Any( x => x.actionType == ActionType.UseAbility);
 
                 hasDisabledAbility = hasAbility && cardEntity.HasBlockedAbility();
             }
