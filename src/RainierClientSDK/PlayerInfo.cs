@@ -213,8 +213,7 @@ namespace RainierClientSDK
                         _negStatusEffects.Add(appliedStatusEffect);
                         break;
                     case StatusEffectKey.Evolve:
-                        var evolve = appliedStatusEffect;
-                        switch ((EvolveEffects.EffectTag)evolve.statusEffect.GetEffectEnumValue())
+                        switch ((EvolveEffects.EffectTag)appliedStatusEffect.statusEffect.GetEffectEnumValue())
                         {
                             case EvolveEffects.EffectTag.CanEvolveFirstTurn:
                             case EvolveEffects.EffectTag.CanEvolveFromDeck:
