@@ -86,8 +86,7 @@ namespace RainierClientSDK
         public bool HasTimeLeftInMatch()
         {
             double totalSecsLeftInMatch = (matchFinishTime - TimeProvider.source.DateTimeProvider.UtcNowTimeTraveled).TotalSeconds;
-            bool hasTimeLeftInMatch = (totalSecsLeftInMatch > 0);
-            return hasTimeLeftInMatch;
+            return totalSecsLeftInMatch > 0;
         }
         #endregion
 
