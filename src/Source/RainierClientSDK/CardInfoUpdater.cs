@@ -72,8 +72,7 @@ namespace RainierClientSDK
 
         private static bool IsTargetValid(CardEntity cardEntity, MatchBoard matchBoard)
         {
-            MatchEntity selectedEntity = null;
-            selectedEntity = GetTargetOfAttack(cardEntity, matchBoard);
+            MatchEntity selectedEntity = GetTargetOfAttack(cardEntity, matchBoard);
             
             if (selectedEntity == null || selectedEntity.entityID == "PRIVATE")
             {
