@@ -8,10 +8,10 @@ namespace RainierClientSDK
         public HandleMessageResult HandleMessage(HandleMessageContext context)
         {
             var value = context.ServerMessage.GetValue<int[]>();
-            var playerIndex = value[0];
-            var undefinedCardCount = value[1];
+            var p1DeckCount = value[0];
+            var p2DeckCount = value[1];
 
-            context.MatchInfo.SetCountOfUndefinedCardsInPlayerDecks(playerIndex, undefinedCardCount);
+            context.MatchInfo.SetCountOfUndefinedCardsInPlayerDecks(p1DeckCount, p2DeckCount);
 
             MatchService.receiveUpdateCardCount?.Invoke(context.MatchInfo.matchID, value);
 
