@@ -99,13 +99,13 @@ namespace RainierClientSDK
                 }
                 
                 var message = context.ServerMessage;
-                var ops = GetHandledMessageIndex(context);
+                var receivedIndex = GetHandledMessageIndex(context);
                 Services.Metrics.Increment("msg.requeue.idx",
-                    $"({message.messageType}:{message.messageIndex}); exp:{context.MatchInfo.currentMessageIndex + 1} rx:{ops}");
+                    $"({message.messageType}:{message.messageIndex}); exp:{context.MatchInfo.currentMessageIndex + 1} rx:{receivedIndex}");
                 return $"--MatchService.HandlePlayerMessage {message.messageType}\n"
                        + $"Received match operation with the incorrect index. Placing back in queue\n"
                        + $"MessageID:" + message.messageID + "\n"
-                       + $"Expected {context.MatchInfo.currentMessageIndex + 1} but received {ops}\n";
+                       + $"Expected {context.MatchInfo.currentMessageIndex + 1} but received {receivedIndex}\n";
             }
         }
 
@@ -133,13 +133,13 @@ namespace RainierClientSDK
                 }
                 
                 var message = context.ServerMessage;
-                var ops = _getHandledMessageOperationId(context);
+                var receivedOperationId = _getHandledMessageOperationId(context);
                 Services.Metrics.Increment("msg.requeue.opid",
-                    $"({message.messageType}:{message.messageIndex}); exp:{context.MatchInfo.currentOperationId} rx:{ops}");
+                    $"({message.messageType}:{message.messageIndex}); exp:{context.MatchInfo.currentOperationId} rx:{receivedOperationId}");
                 return $"--MatchService.HandlePlayerMessage {message.messageType}\n"
                        + $"Received match operation with mismatched operation id. Placing back in queue\n"
                        + $"MessageID:" + message.messageID + "\n"
-                       + "Expected " + context.MatchInfo.currentOperationId + " but received " + ops + "\n";
+                       + "Expected " + context.MatchInfo.currentOperationId + " but received " + receivedOperationId + "\n";
             }
         }
 
