@@ -86,8 +86,7 @@ namespace RainierClientSDK
         public bool HasTimeLeftInMatch()
         {
             double totalSecsLeftInMatch = (matchFinishTime - TimeProvider.source.DateTimeProvider.UtcNowTimeTraveled).TotalSeconds;
-            bool hasTimeLeftInMatch = (totalSecsLeftInMatch > 0);
-            return hasTimeLeftInMatch;
+            return totalSecsLeftInMatch > 0;
         }
         #endregion
 
@@ -213,8 +212,7 @@ namespace RainierClientSDK
                         _negStatusEffects.Add(appliedStatusEffect);
                         break;
                     case StatusEffectKey.Evolve:
-                        var evolve = appliedStatusEffect;
-                        switch ((EvolveEffects.EffectTag)evolve.statusEffect.GetEffectEnumValue())
+                        switch ((EvolveEffects.EffectTag)appliedStatusEffect.statusEffect.GetEffectEnumValue())
                         {
                             case EvolveEffects.EffectTag.CanEvolveFirstTurn:
                             case EvolveEffects.EffectTag.CanEvolveFromDeck:

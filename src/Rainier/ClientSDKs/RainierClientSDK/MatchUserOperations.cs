@@ -34,14 +34,14 @@ namespace RainierClientSDK
 
         internal static PlayerOperation CreateAttachCardOperation(string fromEntityID, string targetEntityID, MatchInfo match, string accountID = null)
         {
-            BoardPos targetEntityPos = match.GetMatchEntity(targetEntityID)?.currentPos ?? 0;
+            BoardPos targetEntityPos = match.GetMatchEntity(targetEntityID)?.currentPos ?? BoardPos.UNKNOWN;
             
             return new PlayerOperation(OperationType.ATTACH_CARD, match.matchID, fromEntityID, "", targetEntityID, targetEntityPos, accountID ?? ClientHandler.instance.accountID);
         }
 
         internal static PlayerOperation CreateEvolveCardOperation(string fromEntityID, string targetEntityID, MatchInfo match, string accountID = null)
         {
-            BoardPos targetEntityPos = match.GetMatchEntity(targetEntityID)?.currentPos ?? 0;
+            BoardPos targetEntityPos = match.GetMatchEntity(targetEntityID)?.currentPos ?? BoardPos.UNKNOWN;
             string triggeredAction = "";
             CardEntity cardEntity =
                 match.testMatchOperation.workingBoard.GetEntityByID(fromEntityID) as CardEntity;
@@ -783,7 +783,7 @@ namespace RainierClientSDK
             }
         }
 
-        private static bool ShouldPerformAttachEnergyOperation(MatchInfo match, PlayerOperation playerOperation, string daldedorID, string attackGuid, int missingEnergy, CanPerformRestriction restriction)
+        private static bool ShouldPerformAttachEnergyOperation(MatchInfo match, PlayerOperation playerOperation, string attackerID, string attackGuid, int missingEnergy, CanPerformRestriction restriction)
         {
             var backup = match.testMatchOperation.CopyOperation();
             match.testMatchOperation.SetPlayerOperation(playerOperation);
@@ -793,7 +793,7 @@ namespace RainierClientSDK
             {
                 StateInformation stateInfo = new StateInformation(match.testMatchOperation, null);
                 List<string> energyTypesThatFulfillAttack = new List<string>();
-                if (match.testMatchOperation.workingBoard.GetEntityByID(daldedorID) is CardEntity cardEntity)
+                if (match.testMatchOperation.workingBoard.GetEntityByID(attackerID) is CardEntity cardEntity)
                 {
                     if (match.testMatchOperation.workingBoard.GetActionByGUID(attackGuid) is CardAction attackAction)
                     {

@@ -409,8 +409,7 @@ namespace RainierClientSDK
                     }
                 }
 
-                bool useAbilityPresent = _allPassives.Any( x => x.actionType == ActionType.UseAbility ) || _allPossibleUsable.Any( x => x.actionType == ActionType.UseAbility) || _allTriggered.Any( x => x.actionType == ActionType.UseAbility);
-                hasAbility = useAbilityPresent;
+                hasAbility = _allPassives.Any( x => x.actionType == ActionType.UseAbility ) || _allPossibleUsable.Any( x => x.actionType == ActionType.UseAbility) || _allTriggered.Any( x => x.actionType == ActionType.UseAbility);
 
                 hasDisabledAbility = hasAbility && cardEntity.HasBlockedAbility();
             }
@@ -601,9 +600,9 @@ namespace RainierClientSDK
 
                 if( cardEntity.attachedTools.Count > 0 )
                 {
-                    foreach( var energyCard in cardEntity.attachedTools )
+                    foreach( var toolCard in cardEntity.attachedTools )
                     {
-                        allStatuses.AddRange( MatchUserOperations.GetStatusEffects( energyCard.entityID, matchID ) );
+                        allStatuses.AddRange( MatchUserOperations.GetStatusEffects( toolCard.entityID, matchID ) );
                     }
                 }
             }
@@ -651,7 +650,7 @@ namespace RainierClientSDK
                         {
                             continue;
                         }
-                        SubAction.SubActionType blockedEffect = (SubAction.SubActionType)blockedStatus.blockedSubActionType;
+                        SubAction.SubActionType blockedEffect = blockedStatus.blockedSubActionType;
                         switch( blockedEffect )
                         {
                             case SubAction.SubActionType.Damage:
