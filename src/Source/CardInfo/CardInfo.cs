@@ -41,16 +41,16 @@ namespace RainierClientSDK.source.CardInfo
 
         public async Task<ReadOnlyCollection<CardSource>> GetCardDataAsync(List<string> cardIDs, System.Action<ErrorResponse> onError)
         {
-            var didActionSucceed = await serviceQuery.SelectQueryAsync<CardInfoContext, CardDataResponse>(new CardInfoContext("card-get-carddata")
+            var response = await serviceQuery.SelectQueryAsync<CardInfoContext, CardDataResponse>(new CardInfoContext("card-get-carddata")
             {
                 cardIDs = cardIDs
             }, (ErrorResponse errorResponse) => { onError?.Invoke(errorResponse); });
-            if (didActionSucceed?.cardData == null)
+            if (response?.cardData == null)
             {
                 return null;
             }
 
-            return new ReadOnlyCollection<CardSource>(JsonConvert.DeserializeObject<List<CardSource>>(didActionSucceed.cardData, DeserializeResolver.settings));
+            return new ReadOnlyCollection<CardSource>(JsonConvert.DeserializeObject<List<CardSource>>(response.cardData, DeserializeResolver.settings));
         }
     }
 
