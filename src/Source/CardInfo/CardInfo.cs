@@ -88,8 +88,8 @@ namespace RainierClientSDK.source.CardInfo
         public async Task<ReadOnlyCollection<CardSource>> GetCardDataAsync(List<string> cardIDs, System.Action<ErrorResponse> onError)
         {
             // 1. Check local cache
-            var isCardCached = GetRequestedCardsFromCache(cardIDs);
-            if (isCardCached.Contains(null))
+            var cachedCards = GetRequestedCardsFromCache(cardIDs);
+            if (cachedCards.Contains(null))
             {
                 int timeoutMs = MAX_DURATION; // max allowed to wait for the server
                 int cacheSize = CardCache.GetCacheSize(); // get the size of the cache so we can see if it gets bigger
@@ -105,27 +105,27 @@ namespace RainierClientSDK.source.CardInfo
                 }
 
                 // 4. Get all cardIds
-                isCardCached = GetRequestedCardsFromCache(cardIDs);
+                cachedCards = GetRequestedCardsFromCache(cardIDs);
 
                 // 5. Remove nulls
-                isCardCached.RemoveAll(x => x is null);
+                cachedCards.RemoveAll(x => x is null);
             }
 
             // 6. Return
-            return new ReadOnlyCollection<CardSource>(isCardCached);
+            return new ReadOnlyCollection<CardSource>(cachedCards);
         }
 
         // Synchronous call
         private List<CardSource> GetRequestedCardsFromCache(List<string> cardIDs)
         {
-            List<CardSource> didCachedCardsSucceed = new List<CardSource>();
+            List<CardSource> cachedCards = new List<CardSource>();
 
             foreach (var cardId in cardIDs)
             {
-                didCachedCardsSucceed.Add(CardCache.Get(cardId));
+                cachedCards.Add(CardCache.Get(cardId));
             }
 
-            return didCachedCardsSucceed;
+            return cachedCards;
         }
     }
 }
