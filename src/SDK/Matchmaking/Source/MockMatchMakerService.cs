@@ -138,13 +138,13 @@ namespace RainierClientSDK.source.Matchmaking
             }
         }
 
-        void RequestMatch(object playerID)
+        void RequestMatch(string playerID)
         {
             if (_matchMakeSettings == null)
             {
                 return;
             }
-            client.SendRequestMatch(_matchMakeSettings.DebugLobbyCode, (string)playerID);
+            client.SendRequestMatch(_matchMakeSettings.DebugLobbyCode, playerID);
         }
 
         void RequestPlayerList()
