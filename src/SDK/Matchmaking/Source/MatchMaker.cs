@@ -67,37 +67,37 @@ namespace RainierClientSDK.source.Matchmaking
         {
             helper.service.EnterMatchmaking(context);
             
-            helper.service.onCancelMatchmake = (s, s1) =>
+            helper.service.onCancelMatchmake = (cancelled, error) =>
             {
-                onCancelGame?.Invoke(s1);
+                onCancelGame?.Invoke(error);
             };
 
-            helper.service.onJoinError = (s1) =>
+            helper.service.onJoinError = (error) =>
             {
-                onCancelGame?.Invoke(s1);
+                onCancelGame?.Invoke(error);
             };
             
-            helper.service.onJoinGame = (s, s1) =>
+            helper.service.onJoinGame = (ticket, gameId) =>
             {
-                onJoinGame?.Invoke(s1);
+                onJoinGame?.Invoke(gameId);
             };
         }
 
         public static void SendDirectMatch(FriendDirectMatchContext context, SignedAccountId friendID, Action<string> onJoinGame, Action<ErrorResponse> onCancelGame)
         {
-            helper.service.onCancelMatchmake = (s, s1) =>
+            helper.service.onCancelMatchmake = (cancelled, error) =>
             {
-                onCancelGame?.Invoke(s1);
+                onCancelGame?.Invoke(error);
             };
 
-            helper.service.onJoinError = (s1) =>
+            helper.service.onJoinError = (error) =>
             {
-                onCancelGame?.Invoke(s1);
+                onCancelGame?.Invoke(error);
             };
             
-            helper.service.onJoinGame = (s, s1) =>
+            helper.service.onJoinGame = (ticket, gameId) =>
             {
-                onJoinGame?.Invoke(s1);
+                onJoinGame?.Invoke(gameId);
             };
 
             if (String.IsNullOrEmpty(context.deckID))
@@ -112,19 +112,19 @@ namespace RainierClientSDK.source.Matchmaking
 
         public static void AcceptDirectMatchInvitation(FriendDirectMatchContext context, SignedAccountId fromAccountId, Action<string> onJoinGame, Action<ErrorResponse> onCancelGame, Action<ErrorResponse> onError)
         {
-            helper.service.onCancelMatchmake = (s, s1) =>
+            helper.service.onCancelMatchmake = (cancelled, error) =>
             {
-                onCancelGame?.Invoke(s1);
+                onCancelGame?.Invoke(error);
             };
 
-            helper.service.onJoinError = (s1) =>
+            helper.service.onJoinError = (error) =>
             {
-                onCancelGame?.Invoke(s1);
+                onCancelGame?.Invoke(error);
             };
             
-            helper.service.onJoinGame = (s, s1) =>
+            helper.service.onJoinGame = (ticket, gameId) =>
             {
-                onJoinGame?.Invoke(s1);
+                onJoinGame?.Invoke(gameId);
             };
             if (String.IsNullOrEmpty(context.deckID))
             {
