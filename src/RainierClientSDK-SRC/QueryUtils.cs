@@ -98,8 +98,7 @@ namespace RainierClientSDK.source.Query
             byte[] combined = new byte[ lowBytes.Length + highBytes.Length ];
             highBytes.CopyTo( combined, 0 );
             lowBytes.CopyTo( combined, 8 );
-            Guid g = new Guid( combined );
-            return g.ToString();
+            return new Guid( combined ).ToString();
         }
     }
 }
