@@ -52,9 +52,9 @@ namespace RainierClientSDK
             offlineMatchQueries = providedMatchQueries;
         }
 
-        private static void LogMsg(string format, GameState state, string operationID, string messageID, string playerID)
+        private static void LogMsg(string message, GameState state, string operationID, string messageID, string playerID)
         {
-            Console.WriteLine($"OfflineAdapter Log \nMatchID:" + state?.matchId + "\nOperationID:" + operationID + "\nmessageID:" + messageID + "\n" + format);
+            Console.WriteLine($"OfflineAdapter Log \nMatchID:" + state?.matchId + "\nOperationID:" + operationID + "\nmessageID:" + messageID + "\n" + message);
         }
 
         //creates a new match with two players, and their decks,
