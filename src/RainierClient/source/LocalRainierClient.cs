@@ -82,9 +82,9 @@ namespace RainierClientSDK
             IClientLogger platformLogger = null,
             Action<ErrorResponse> onError = null)
         {
-            var totalTime = DateTime.Now;
+            var startTime = DateTime.Now;
             logger = iLogger;
-            logger?.Log($"[{"ClientHandler"}][{totalTime}] Begin ClientHandler.Setup", LogFlag.ClientRainier);
+            logger?.Log($"[{nameof(ClientHandler)}][{startTime}] Begin ClientHandler.Setup", LogFlag.ClientRainier);
 
             if (IsConnected)
             {
@@ -235,7 +235,7 @@ namespace RainierClientSDK
             loginCallback?.Invoke(true, errorResponse.ToString());
             Status = ClientHandler.ClientStatus.READY;
 
-            logger?.Log($"[{"ClientHandler"}][{DateTime.Now}] End ClientHandler.setup after " + $"'{(DateTime.Now - totalTime).TotalSeconds}' seconds", LogFlag.ClientRainier);
+            logger?.Log($"[{nameof(ClientHandler)}][{DateTime.Now}] End ClientHandler.setup after " + $"'{(DateTime.Now - startTime).TotalSeconds}' seconds", LogFlag.ClientRainier);
             return true;
         }
 
