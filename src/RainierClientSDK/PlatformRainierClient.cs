@@ -685,7 +685,7 @@ namespace RainierClientSDK
                 OfflineMessageHandler.SetFeature(pair.Key, pair.Value);
             }
 
-            OfflineMessageHandler.StartUpdate(200);
+            OfflineMessageHandler.StartUpdate(OfflineMessageHandler.DefaultUpdateLoopSleepMs);
         }
 
         public void ClearOnPlayerMessage()

@@ -170,7 +170,7 @@ namespace RainierClientSDK
                     new LocalGameDataQueries(),
                     new LocalOfflineMatchQueries());
 
-                OfflineMessageHandler.StartUpdate(200);
+                OfflineMessageHandler.StartUpdate(OfflineMessageHandler.DefaultUpdateLoopSleepMs);
             }
 
             // setup MatchMaker

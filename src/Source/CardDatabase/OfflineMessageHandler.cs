@@ -10,7 +10,7 @@ namespace RainierClientSDK
 	{
 		public static bool MessagesInQueue => (receivedMessages.Count > 0);
 
-		const int DefaultUpdateLoopSleepMs = 200;
+		internal const int DefaultUpdateLoopSleepMs = 200;
 		static int _updateLoopSleepMs = DefaultUpdateLoopSleepMs;
 
 		public static GameState gameState = null;
