@@ -436,7 +436,7 @@ namespace RainierClientSDK
                 32001
             };
 
-            RainierClientSDK.source.BuildAndBattle.Implementations.PlatformBuildAndBattleQuery bnbQuery = new RainierClientSDK.source.BuildAndBattle.Implementations.PlatformBuildAndBattleQuery(serviceQuery, deckQueries.deck); ;
+            RainierClientSDK.source.BuildAndBattle.Implementations.PlatformBuildAndBattleQuery bnbQuery = new RainierClientSDK.source.BuildAndBattle.Implementations.PlatformBuildAndBattleQuery(serviceQuery, deckQueries.deck);
 
             InventoryQueries inventoryQueries = new InventoryQueries(inventoryService, ConfigLoader, compendiumLoader, serviceQuery, collectionService, wallet, ownedItemsHelper, deckQueries, logger, localStorageDirectoryForPlayer);
 
