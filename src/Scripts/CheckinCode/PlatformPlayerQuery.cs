@@ -53,17 +53,17 @@ namespace RainierClientSDK.source.Player.Implementations
 
 		public async Task<PlayerProfileInfo> SetActiveDeckAsync(GameMode gameMode, string deckID, Action<ErrorResponse> onError)
 		{
-			Dictionary<GameMode, string> oldActiveDecksBymode = new Dictionary<GameMode, string>();
+			Dictionary<GameMode, string> oldActiveDecksByMode = new Dictionary<GameMode, string>();
 
 			if (gameMode == GameMode.Standard)
 			{
-				oldActiveDecksBymode.Add(GameMode.QuickPlay, cachedProfileInfo.GetActiveDeckForMode(GameMode.QuickPlay));
-				oldActiveDecksBymode.Add(GameMode.Tutorial, cachedProfileInfo.GetActiveDeckForMode(GameMode.Tutorial));
-				oldActiveDecksBymode.Add(GameMode.Ranked, cachedProfileInfo.GetActiveDeckForMode(GameMode.Ranked));
+				oldActiveDecksByMode.Add(GameMode.QuickPlay, cachedProfileInfo.GetActiveDeckForMode(GameMode.QuickPlay));
+				oldActiveDecksByMode.Add(GameMode.Tutorial, cachedProfileInfo.GetActiveDeckForMode(GameMode.Tutorial));
+				oldActiveDecksByMode.Add(GameMode.Ranked, cachedProfileInfo.GetActiveDeckForMode(GameMode.Ranked));
 			}
 			else
 			{
-				oldActiveDecksBymode.Add(gameMode, cachedProfileInfo.GetActiveDeckForMode(gameMode));
+				oldActiveDecksByMode.Add(gameMode, cachedProfileInfo.GetActiveDeckForMode(gameMode));
 			}
 
 			cachedProfileInfo.SetActiveDeckForMode(gameMode, deckID);
@@ -80,7 +80,7 @@ namespace RainierClientSDK.source.Player.Implementations
 
 			if (hasErrors) //The change did not go through, revert it 
 			{
-				foreach (var pair in oldActiveDecksBymode)
+				foreach (var pair in oldActiveDecksByMode)
 				{
 					cachedProfileInfo.SetActiveDeckForMode(pair.Key, pair.Value);
 				}
