@@ -20,16 +20,12 @@ namespace RainierClientSDK.source.Consent
         {
             Console.WriteLine("CONSENT: GetConsentAsync Called");
 
-            var contracts = await consentQuery.GetContractsAsync(onError);
-
-            return contracts;
+            return await consentQuery.GetContractsAsync(onError);
         }
         
         public static async Task<bool> SetConsentAsync(List<ConsentData> pConsentData, Action<SharedLogicUtils.DataTypes.ErrorResponse> onError)
         {
-            var result = await consentQuery.UpdateContractsAsync(pConsentData, onError);
-
-            return result;
+            return await consentQuery.UpdateContractsAsync(pConsentData, onError);
         }
     }
 }
