@@ -37,14 +37,12 @@ namespace RainierClientSDK.source.LocalizationDebug
                     _cachedCredentials = new LocalizationCredentials();
                 }
 
-                LocalizationDebugCredentialsResponse pLocCredentialsResponse = new LocalizationDebugCredentialsResponse
+                return new LocalizationDebugCredentialsResponse
                 {
                     error = LocalizationDebugCredentialsResponse.CODE_ERROR_NO_CREDENTIALS_AVAILABLE,                
                     message = "",
                     localizationCredentials = _cachedCredentials
                 };
-
-                return pLocCredentialsResponse;
             }
         }
     }
