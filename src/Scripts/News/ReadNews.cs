@@ -84,9 +84,7 @@ namespace RainierClientSDK.source.News
 			if(!hasReadNews)
 				return false;
 			
-			bool result = readNews.TryGetValue(news_id, out _);
-
-			return result;
+			return readNews.TryGetValue(news_id, out _);
 		}
 		
 		public static async Task<bool> SetNewsItemReadAsync(string news_id, Action<ErrorResponse> onError)
