@@ -94,8 +94,7 @@ namespace RainierClientSDK.source.CardDex
                 throw new SharedLogicUtils.Loading.DataSourceUnavailableException(updatedErrorMessage);
             }
             
-            var missionGroups = ResearchMissionLoadUtils.LoadMissionGroupsFromMissionIdGroups(missionIdGroupsFromConfig, loadedMissions.TryGetValue, LogWithLogger);
-            return missionGroups;
+            return ResearchMissionLoadUtils.LoadMissionGroupsFromMissionIdGroups(missionIdGroupsFromConfig, loadedMissions.TryGetValue, LogWithLogger);
         }
         
         private void LogWithLogger(string msg)
