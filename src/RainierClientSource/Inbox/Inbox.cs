@@ -153,22 +153,22 @@ namespace RainierClientSDK.source.Inbox
         public static async Task<InboxServiceResponse> ClaimInboxRewards(MessageInfo inboxMessageInfo, Action<ErrorResponse> onError = null)
         {
             var rewardsByMessageIds = new Dictionary<string, string>();
-            SharedLogicUtils.source.DataTypes.Inbox.InboxDataPayloadAction premiumData = null;
-            string contextObj;
-            if (inboxMessageInfo.data != null && inboxMessageInfo.data.TryGetValue("action", out contextObj))
+            SharedLogicUtils.source.DataTypes.Inbox.InboxDataPayloadAction actionPayload = null;
+            string actionJson;
+            if (inboxMessageInfo.data != null && inboxMessageInfo.data.TryGetValue("action", out actionJson))
             {
                 try
                 {
-                    premiumData = Newtonsoft.Json.JsonConvert.DeserializeObject<SharedLogicUtils.source.DataTypes.Inbox.InboxDataPayloadAction>(contextObj);
+                    actionPayload = Newtonsoft.Json.JsonConvert.DeserializeObject<SharedLogicUtils.source.DataTypes.Inbox.InboxDataPayloadAction>(actionJson);
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine(e);
                 }
             }
-            if (premiumData != null)
+            if (actionPayload != null)
             {
-                rewardsByMessageIds[inboxMessageInfo.messageId] = premiumData.metadata;
+                rewardsByMessageIds[inboxMessageInfo.messageId] = actionPayload.metadata;
             }
             else
             {
