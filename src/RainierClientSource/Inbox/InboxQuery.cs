@@ -138,12 +138,12 @@ namespace RainierClientSDK.source.Inbox
 
 
         private static void UpdateCachedCurrency(
-            InboxServiceResponse.ClaimResponseData inboxServiceResponse,
+            InboxServiceResponse.ClaimResponseData claimResponseData,
             WalletService walletService, ILogger logger)
         {
-            if (inboxServiceResponse != null && inboxServiceResponse.grantedItemData != null)
+            if (claimResponseData != null && claimResponseData.grantedItemData != null)
             {
-                foreach (var itemData in inboxServiceResponse.grantedItemData)
+                foreach (var itemData in claimResponseData.grantedItemData)
                 {
                     switch (itemData.itemType)
                     {
@@ -165,15 +165,15 @@ namespace RainierClientSDK.source.Inbox
         }
 
         private void UpdateCachedInventory(
-            InboxServiceResponse.ClaimResponseData inboxServiceResponse,
+            InboxServiceResponse.ClaimResponseData claimResponseData,
             RainierClientSDK.Inventory.OwnedItemsHelper ownedItemsHelper,
             ILogger logger)
         {
-            if (inboxServiceResponse != null && inboxServiceResponse.grantedItemData != null)
+            if (claimResponseData != null && claimResponseData.grantedItemData != null)
             {
-                for (int i = 0; i < inboxServiceResponse.grantedItemData.Count; i++)
+                for (int i = 0; i < claimResponseData.grantedItemData.Count; i++)
                 {
-                    var itemData = inboxServiceResponse.grantedItemData[i];
+                    var itemData = claimResponseData.grantedItemData[i];
 
                     if (itemData.itemType == ItemData.ItemType.Soft || itemData.itemType == ItemData.ItemType.Hard || itemData.itemType == ItemData.ItemType.Trader || itemData.itemType == ItemData.ItemType.Referee)
                     {
@@ -220,7 +220,7 @@ namespace RainierClientSDK.source.Inbox
                     ownedItemsHelper.AddItemsToCacheByClientId(itemData.clientId, itemData.amount,
                         response => logger?.Log(response?.ToString(), LogFlag.Error));
 
-                    inboxServiceResponse.grantedItemData[i] = itemData;
+                    claimResponseData.grantedItemData[i] = itemData;
                 }
             }
         }
