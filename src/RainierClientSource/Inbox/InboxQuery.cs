@@ -84,12 +84,11 @@ namespace RainierClientSDK.source.Inbox
                 return inboxServiceResponse;
             }
 
-            var errorResponseForBadRequest = new InboxServiceResponse
+            return new InboxServiceResponse
             {
                 error = 400,
                 message = "Cannot claim rewards with null rewardsByMessageIds"
             };
-            return errorResponseForBadRequest;
         }
 
         public async Task<InboxServiceResponse> ClaimInboxRewards_V_0_0(
@@ -128,12 +127,11 @@ namespace RainierClientSDK.source.Inbox
                 return inboxServiceResponse;
             }
 
-            var errorResponseForBadRequest = new InboxServiceResponse
+            return new InboxServiceResponse
             {
                 error = 400,
                 message = "Cannot claim rewards with null rewardsByMessageIds"
             };
-            return errorResponseForBadRequest;
         }
 
 
