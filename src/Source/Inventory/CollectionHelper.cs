@@ -345,22 +345,22 @@ namespace RainierClientSDK.Inventory
                 foreach (KeyValuePair<string, CollectionData> pair in newCollections)
                 {
                     //check to see if it exists
-                    T existingCollectionObject = new T();
+                    T newCollectionObject = new T();
                     if (cachedCollections.TryGetValue(pair.Key, out T collectionObject))
                     {
                         // if it exists we should replace it in the cached (because we downloaded newer data from the service)
                         CollectionData collectionData = collectionObject.ToData();
                         collectionData.serverAuthoritativeMetadata = pair.Value.serverAuthoritativeMetadata;
-                        cachedCollections[pair.Key] = (T)existingCollectionObject.FromData(collectionData, onError);
+                        cachedCollections[pair.Key] = (T)newCollectionObject.FromData(collectionData, onError);
                     }
                     // if it's metadataTag matches our T.metadataTag then cache it
                     else if (!string.IsNullOrEmpty(pair.Value.metadata) && !dirtyCollections.Contains(pair.Key))
                     {
                         string type = pair.Value.metadata.Split(',')[0];
-                        if (type == existingCollectionObject.metadataTag)
+                        if (type == newCollectionObject.metadataTag)
                         {
-                            existingCollectionObject = (T)existingCollectionObject.FromData(pair.Value, onError);
-                            cachedCollections.Add(pair.Key, existingCollectionObject);
+                            newCollectionObject = (T)newCollectionObject.FromData(pair.Value, onError);
+                            cachedCollections.Add(pair.Key, newCollectionObject);
                         }
                     }
                     // if it doesn't have a metadata then we don't want to cache it.  We don't want to delete it just keep it around
