@@ -93,23 +93,23 @@ namespace RainierClientSDK.source.Wallet
         {
             lock (cacheLock)
             {
-                foreach (var delta in amount)
+                foreach (var balance in amount)
                 {
-                    if (!currencyCache.ContainsKey(delta.Key))
+                    if (!currencyCache.ContainsKey(balance.Key))
                     {
-                        currencyCache.Add(delta.Key, 0);
+                        currencyCache.Add(balance.Key, 0);
                     }
-                    var change = delta.Value - currencyCache[delta.Key];
-                    currencyCache[delta.Key] = delta.Value;
+                    var change = balance.Value - currencyCache[balance.Key];
+                    currencyCache[balance.Key] = balance.Value;
 
                     // Invoke update actions
                     if (change > 0)
                     {
-                        onCurrencyIncremented?.Invoke(delta.Key, change);
+                        onCurrencyIncremented?.Invoke(balance.Key, change);
                     }
                     else if (change < 0)
                     {
-                        onCurrencyDecremented?.Invoke(delta.Key, change);
+                        onCurrencyDecremented?.Invoke(balance.Key, change);
                     }
                 }
             }
