@@ -27,12 +27,12 @@ namespace RainierClientSDK.source.CodeCardRedemption.DataTypes
 
     public Validation GetValidationStatus(CouponStatusData couponStatusData)
     {
-      string e = couponStatusData.validationStatus;
+      string validationStatus = couponStatusData.validationStatus;
 
-      if (string.Equals(e, "valid", StringComparison.OrdinalIgnoreCase)) return Validation.Valid;
-      if (string.Equals(e, "invalid", StringComparison.OrdinalIgnoreCase)) return Validation.Invalid;
-      if (string.Equals(e, "consumed", StringComparison.OrdinalIgnoreCase)) return Validation.Consumed;
-      if (string.Equals(e, "noOfferAssigned", StringComparison.OrdinalIgnoreCase)) return Validation.NotAssigned;
+      if (string.Equals(validationStatus, "valid", StringComparison.OrdinalIgnoreCase)) return Validation.Valid;
+      if (string.Equals(validationStatus, "invalid", StringComparison.OrdinalIgnoreCase)) return Validation.Invalid;
+      if (string.Equals(validationStatus, "consumed", StringComparison.OrdinalIgnoreCase)) return Validation.Consumed;
+      if (string.Equals(validationStatus, "noOfferAssigned", StringComparison.OrdinalIgnoreCase)) return Validation.NotAssigned;
 
       return Validation.Unknown;
     }
