@@ -344,11 +344,11 @@ namespace RainierClientSDK.Inventory
                 
                 foreach (var item in response.remappedItems)
                 {
-                    CountedItem itemId = new CountedItem();
-                    InventoryServiceUtils.SetItemFromGuid(itemId, item.Key);
-                    itemId.count = item.Value;
+                    CountedItem recoveredItem = new CountedItem();
+                    InventoryServiceUtils.SetItemFromGuid(recoveredItem, item.Key);
+                    recoveredItem.count = item.Value;
                     
-                    recoveredItems[index] = itemId;
+                    recoveredItems[index] = recoveredItem;
                     index += 1;
                 }
 
