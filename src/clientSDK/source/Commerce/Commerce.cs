@@ -104,8 +104,7 @@ namespace RainierClientSDK.source.Commerce
         /// <param name="onError">callback for optional local error handling</param>
         public static async Task<ReadOnlyDictionary<string, RainierShopOffering>> GetShopOfferingsAsync(Action<ErrorResponse> onError)
         {
-            var offerings = await CommerceService.GetPurchaseOfferingsAsync(onError);
-            return offerings;
+            return await CommerceService.GetPurchaseOfferingsAsync(onError);
         }
 
         /// <summary>
@@ -219,8 +218,7 @@ namespace RainierClientSDK.source.Commerce
         /// <param name="onError">callback for optional local error handling</param>
         public static async Task<ReadOnlyDictionary<CurrencyType, long>> GetCurrencyAsync(Action<ErrorResponse> onError)
         {
-            var currencies = await walletService.GetCurrencyAsync(onError);
-            return currencies;
+            return await walletService.GetCurrencyAsync(onError);
         }
 
         /// <summary>
